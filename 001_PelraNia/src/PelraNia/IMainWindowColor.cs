@@ -1,0 +1,7 @@
+namespace PelraNia
+{
+    public interface IMainWindowColor
+    {
+        System.Drawing.Color MainWindowColor();
+    }
+}

@@ -1,0 +1,8 @@
+namespace TORVITRO
+{
+    public enum GGOrientation
+    {
+        Horizontal = 0,
+        Vertical = 1,
+    }
+}
