@@ -14,5 +14,12 @@ namespace PelraNia
 	{
 		public string Response;
 		public HttpStatusCode StatusCode { get; private set; }
+
+		public SNRequestException(string method, string url, string data, HttpStatusCode statusCode, Exception inner, string response)
+			: base(method + " " + url + ": " + inner?.Message, inner)
+		{
+			StatusCode = statusCode;
+			Response = response;
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 
 namespace PelraNia {
     /// <summary>
@@ -7,5 +8,8 @@ namespace PelraNia {
     /// </summary>
     public class SNUnauthorizedException : Exception {
         public string Response;
+
+        public SNUnauthorizedException(HttpMethod method, Uri uri, HttpResponseMessage response)
+            : base(method + " " + uri + ": " + (int)response.StatusCode + " " + response.ReasonPhrase) { }
     }
 }

@@ -1,3 +1,4 @@
+using TORVITRO;
 using PelraNia.Implementations;
 using PelraNia.Interfaces;
 using System;

@@ -136,8 +136,8 @@ namespace PelraNia.Api2015
 					// Entries with an unparsable start are dropped; an end before its start
 					// collapses to a zero-length span.
 					return (from it in response
-							select new { s = SNUtils.ParseDatetime(it.since, DateTime.MinValue),
-								e = SNUtils.ParseDatetime(it.until, DateTime.MinValue) }
+							select new { s = it.since.ParseDatetime(DateTime.MinValue),
+								e = it.until.ParseDatetime(DateTime.MinValue) }
 						   into it where it.s != DateTime.MinValue select new SNTimeline(it.s, it.s <= it.e ? it.e : it.s)).ToArray();
 				}
 			}

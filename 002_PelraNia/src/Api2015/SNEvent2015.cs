@@ -4,7 +4,8 @@ namespace PelraNia.Api2015
 	using PelraNia.Implementations;
 	using PelraNia.Interfaces;
 	using PelraNia.Resources.Strings;
-	using AKJson;
+	using static AKJson;
+	using SerializableAttribute = AKJson.SerializableAttribute;
 	using System;
 	using System.Collections;
 	using System.Collections.Generic;

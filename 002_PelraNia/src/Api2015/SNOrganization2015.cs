@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
-using AKJson;
+using static AKJson;
+using SerializableAttribute = AKJson.SerializableAttribute;
 using System.Linq;
 using PelraNia.Interfaces;
 using TORVITRO;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using AKJson;
+using static AKJson;
 using System.Linq;
 using PelraNia.Interfaces;
 using TORVITRO;

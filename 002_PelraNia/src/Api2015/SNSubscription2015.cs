@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using AKJson;
+using static AKJson;
 using PelraNia.Interfaces;
 using TORVITRO;
 using PelraNia.Implementations;

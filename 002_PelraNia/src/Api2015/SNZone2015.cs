@@ -330,7 +330,7 @@ namespace PelraNia.Api2015
 		    // Only entries with a parseable created_at and an armed or disarmed type are kept.
 		    // Order follows the server's descending order.
 		    return AKJson.DecodeOrNull<List<IncidentDto>>(json)
-                .Select(it => new {it, date = SNUtils.ParseDatetime(it.created_at)})
+                .Select(it => new {it, date = it.created_at.ParseDatetime()})
                 .Where(it => it.date.HasValue)
                 .Select(it => new {it, isArmed = it.it.type == "LOCATION_ARMED"})
                 .Select(it => new {it, isDisarmed = it.it.it.type == "LOCATION_DISARMED"})

@@ -19,7 +19,7 @@ namespace PelraNia.Implementations
         /// Returns null for null or empty text and for unparsable text, logging only the parse
         /// failure.
         /// </summary>
-        public static DateTime? ParseDatetime(string text)
+        public static DateTime? ParseDatetime(this string text)
         {
             try
             {
@@ -40,7 +40,7 @@ namespace PelraNia.Implementations
         /// Same as the nullable overload, but falls back to the given default on empty or bad
         /// input.
         /// </summary>
-        public static DateTime ParseDatetime(string text, DateTime defolt)
+        public static DateTime ParseDatetime(this string text, DateTime defolt)
         {
             try
             {
@@ -59,7 +59,7 @@ namespace PelraNia.Implementations
         /// Unlike the DateTime overloads, this keeps the instant but re-expresses it in the given
         /// offset; e.g. "2015-03-01T12:00Z" with offset +02:00 gives 14:00 +02:00.
         /// </summary>
-        public static DateTimeOffset ParseDatetime(string text, DateTimeOffset defolt, TimeSpan offset)
+        public static DateTimeOffset ParseDatetime(this string text, DateTimeOffset defolt, TimeSpan offset)
         {
             try
             {

@@ -18,7 +18,7 @@ namespace PelraNia.Implementations
     {
         public static TaskScheduler scheduler = null;
 
-        public enum Versions { Unknown, Api2014, Api2015_S7_1_0 }
+        public enum Versions { Unknown, Api2014, Api2015_S7_1_0, None = Unknown, V2014 = Api2014 }
 
         private const string ContentTypeApplicationXWwwFormUrlencoded = "application/x-www-form-urlencoded";
         private const string ContentTypeApplicationJson = "application/json";
@@ -171,6 +171,10 @@ namespace PelraNia.Implementations
                 if(resp != null && (resp.StatusCode == HttpStatusCode.NotFound || resp.StatusCode == HttpStatusCode.Unauthorized))
                     return Versions.Api2014;
                 throw new AggregateException(e);
+            }
+            catch (Exception e) when (e is SNUnauthorizedException || (e as SNRequestException)?.StatusCode == HttpStatusCode.NotFound)
+            {
+                return Versions.Api2014;
             }
             catch (HttpRequestException e)
             {

@@ -1,0 +1,7 @@
+// Namespaces that the files import and that hold nothing the program uses.
+namespace AK { }
+namespace AKMobile { }
+namespace Charp { }
+namespace GG.ObbevioMobile { }
+namespace PelraNia.Resources.Strings { }
+namespace PelraNia.Interfaces.User { }
