@@ -1,4 +1,5 @@
 using TORVITRO;
+using PelraNia.Implementations;
 using PelraNia.Interfaces;
 using System;
 using System.Drawing;
@@ -141,7 +142,7 @@ namespace PelraNia
 					}
 				});
 
-				await server.Update(groups: true, locations: true, users: false, sensorList: true);
+				await server.Update(true, true, false, true);
 				server.StartLocationsState(token);
 			}
 			catch (Exception ex) { ex.LogException(); }

@@ -1,4 +1,5 @@
 using TORVITRO;
+using PelraNia.Implementations;
 using System;
 using System.Drawing;
 using System.Linq;

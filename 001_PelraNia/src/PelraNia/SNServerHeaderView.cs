@@ -105,12 +105,12 @@ namespace PelraNia
 					// Message errors show the server's own text and retry the update only if the
 					// user agrees.
 					if (await new GGAlert() { Message = GGUtils.ExtractMessage(error, "") + "\n\n" + Localization.T("Retry") + "?", PositiveButton = Localization.T("Yes"), NegativeButton = Localization.T("No") }.GetResult())
-						await server.Update(authorizationRequired: true);
+						await server.Update(true, true, false, true);
 				}
 				else
 				{
 					if (await new GGAlert() { Title = Localization.T("Unknown error"), Message = GGUtils.ExtractMessage(error, "") + "\n\n" + Localization.T("Retry") + "?", PositiveButton = Localization.T("Yes"), NegativeButton = Localization.T("No") }.GetResult())
-						await server.Update(authorizationRequired: true);
+						await server.Update(true, true, false, true);
 				}
 			}
 			catch (Exception ex)

@@ -1,4 +1,5 @@
 using TORVITRO;
+using PelraNia.Implementations;
 using PelraNia.Interfaces;
 using System;
 using System.Linq;

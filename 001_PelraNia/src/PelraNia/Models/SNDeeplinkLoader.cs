@@ -27,7 +27,7 @@ namespace PelraNia.Models
             var sn = await SNServerCollection.GetAll();
             var ss = sn.Where(it => it.ServerHost == server).ToList();
 
-            await GGUtils.WhenAll(ss.Select(it => it.Update(force: true, snapshotsToo: true, updateVersion: true)));
+            await GGUtils.WhenAll(ss.Select(it => it.Update(true, false, false, false)));
             await GGUtils.WhenAll(ss.Select(it => it.Organizations.UpdateAsync()));
 
             await Task.Delay(50);
