@@ -40,6 +40,10 @@ namespace PelraNia
 		public readonly string Username;
 		public readonly string Password;
 		static Task<SNRemoteConfig> configSource = null;
+		/// <summary>
+		/// Where the file is read; the host points it at a server that can be reached.
+		/// </summary>
+		public static string ConfigUrl = "https://push.example/mobile_config.html";
 
 		private SNRemoteConfig(string json)
 		{
@@ -88,7 +92,7 @@ namespace PelraNia
 
 					return new SNRemoteConfig
 					(
-						await rest.DownloadStringAsync("https://push.example/mobile_config.html")
+						await rest.DownloadStringAsync(ConfigUrl)
 					);
 				}
 				catch (Exception) { ; }

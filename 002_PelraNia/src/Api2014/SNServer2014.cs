@@ -5,6 +5,7 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using PelraNia.Implementations;
 using PelraNia.Interfaces;
+using TORVITRO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
@@ -80,7 +81,30 @@ namespace PelraNia.Api2014
 
         public async Task Update(bool organization, bool zones, bool channels, bool subscriptions)
         {
-            await Task.Delay(1);
+            try
+            {
+                _observableIsUpdating.OnNext(true);
+                if (organization)
+                    await Organizations.UpdateAsync();
+                var oo = Organizations.ToArray();
+                _observableOrganizations.OnNext(oo);
+                if (zones)
+                    await GGUtils.WhenAll(oo.Select(it => it.Zones.UpdateAsync()));
+                if (channels)
+                    await GGUtils.WhenAll(oo.SelectMany(it => it.Zones).Select(it => it.Channels.UpdateAsync()));
+                if (subscriptions)
+                    await Subscriptions.UpdateAsync();
+                _observableError.OnNext(null);
+            }
+            catch (Exception ex)
+            {
+                ex.LogException();
+                _observableError.OnNext(ex);
+            }
+            finally
+            {
+                _observableIsUpdating.OnNext(false);
+            }
         }
 
 
