@@ -565,7 +565,7 @@ public class ffVideoSource : IDisposable
 	}
 
 	/// <summary>
-	/// Returns false only for the -35 result. Any other read error throws, and the packet is always
+	/// Returns false only for the -11 result. Any other read error throws, and the packet is always
 	/// freed on failure. Video packets are queued, audio packets are queued only when an audio
 	/// decoder exists, and all others are freed.
 	/// </summary>
@@ -573,11 +573,11 @@ public class ffVideoSource : IDisposable
 	{
 		var packet = NewPacket();
 		int packetReadResult = ff.av_read_frame(pFormatContext, packet);
-		TORVITRO.GGDebug.Assert(packetReadResult == 0 || packetReadResult == -35 || packetReadResult == -541478725 /* AVERROR_EOF */, "av_read_frame, err:" + packetReadResult + ", " + ff.av_strerror_helper(packetReadResult));
+		TORVITRO.GGDebug.Assert(packetReadResult == 0 || packetReadResult == -11 || packetReadResult == -541478725 /* AVERROR_EOF */, "av_read_frame, err:" + packetReadResult + ", " + ff.av_strerror_helper(packetReadResult));
 		if (packetReadResult < 0)
 		{
 			DeletePacket(packet);
-			if (packetReadResult == -35)
+			if (packetReadResult == -11)
 			{
 				TORVITRO.GGDebug.Trace("av_read_frame, err:" + packetReadResult + ", " + ff.av_strerror_helper(packetReadResult));
 				return false;

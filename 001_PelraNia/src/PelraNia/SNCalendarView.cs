@@ -66,43 +66,43 @@ namespace PelraNia
 
                             new SNNewSectionLine(250, 1),
 
-                            monthName1 = new MonthNameView
+                            (monthName1 = new MonthNameView
 			                {
 					            Margin = new TORVITRO.GGThickness(8, 16, 8, 0),
-			                },
+			                }),
 			                new WeekDayNamesView
 			                {
 					            Margin = new TORVITRO.GGThickness(8, 0),
 			                },
-			                month1 = new MonthView
+			                (month1 = new MonthView
 			                {
 					            Margin = new TORVITRO.GGThickness(8, 0),
                                 ChangeDateCommand = ChangeDate,
-			                },
+			                }),
 
-                            monthName2 = new MonthNameView
+                            (monthName2 = new MonthNameView
 			                {
 					            Margin = new TORVITRO.GGThickness(8, 16, 8, 0),
-			                },
+			                }),
 			                new WeekDayNamesView
 			                {
 					            Margin = new TORVITRO.GGThickness(8, 0),
 			                },
-			                month2 = new MonthView
+			                (month2 = new MonthView
 			                {
 					            Margin = new TORVITRO.GGThickness(8, 0),
                                 ChangeDateCommand = ChangeDate,
-			                },
+			                }),
 
                             // start time
 			                new SNNewSectionHeader(L.Filter.StartTime) { Margin = new TORVITRO.GGThickness(8, 24, 8, 0) },
 							new SNNewSectionLine(250, 1) { Margin = new TORVITRO.GGThickness(8, 0) },
-			                startTimeView = new TimeView(),
+			                (startTimeView = new TimeView()),
 
                             // end time
 			                new SNNewSectionHeader(L.Filter.EndTime) { Margin = new TORVITRO.GGThickness(8, 24, 8, 0) },
 							new SNNewSectionLine(250, 1) { Margin = new TORVITRO.GGThickness(8, 0) },
-			                endTimeView = new TimeView(),
+			                (endTimeView = new TimeView()),
                         },
                     },
                 },

@@ -40,6 +40,19 @@ namespace PelraNia
 							{
 								new GGStackView(GGOrientation.Vertical, width, 10) {
 									Padding = new GGThickness(8, -8, 8, 8),
+									Spacing = 8,
+									BackgroundColor = Color.White,
+									CornerRadius = 4,
+									SubViews = {
+										new SNSectionHeaderView(Localization.T("Servers")),
+										new SNSectionButtonView(L.AddServer) {
+											TextColor = Constants.primary_color,
+											OnAction = delegate {OpenAddServerAction.TryInvoke();}
+										}
+									}
+								},
+								new GGStackView(GGOrientation.Vertical, width, 10) {
+									Padding = new GGThickness(8, -8, 8, 8),
 									BackgroundColor = Color.White,
 									CornerRadius = 4,
 									SubViews = {

@@ -346,16 +346,16 @@ namespace PelraNia
 		    // the menu entry's role gate.
 		    if(role == "admin" || role == "operator"){
 		      var items = new []{
-			new o<string, string, DateTime?>(Constants.ic_do_not_disturb_off_white_48pt_2x, L.Disable, null),
+			new { Icon = Constants.ic_do_not_disturb_off_white_48pt_2x, Text = L.Disable, DateTime = (DateTime?)null },
 		      }.ToList();
 		      
 		      // The Disable entry is offered only when the channel is currently muted.
 		      if(muteUntil == null) items.Clear();
 		      
 		      items.AddRange(new []{
-			new o<string, string, DateTime?>(Constants.ic_do_not_disturb_on_white_48pt_2x, L.FifteenMinutes, DateTime.Now.AddMinutes(15)),
-			new o<string, string, DateTime?>(Constants.ic_do_not_disturb_on_white_48pt_2x, L.OneHour, DateTime.Now.AddHours(1)),
-			new o<string, string, DateTime?>(Constants.ic_do_not_disturb_on_white_48pt_2x, L.TwoHours, DateTime.Now.AddHours(2)),
+			new { Icon = Constants.ic_do_not_disturb_on_white_48pt_2x, Text = L.FifteenMinutes, DateTime = (DateTime?)DateTime.Now.AddMinutes(15) },
+			new { Icon = Constants.ic_do_not_disturb_on_white_48pt_2x, Text = L.OneHour, DateTime = (DateTime?)DateTime.Now.AddHours(1) },
+			new { Icon = Constants.ic_do_not_disturb_on_white_48pt_2x, Text = L.TwoHours, DateTime = (DateTime?)DateTime.Now.AddHours(2) },
 		      });
 		      
 		      var subtitle = muteUntil != null ? L.DoNotDisturbEnabledTo + "\n" + muteUntil.Value.ToHipsterString() : L.DoNotDisturbDisabled;

@@ -173,17 +173,17 @@ namespace PelraNia
         /// </summary>
         public static String[] TopicsList = new[]
                                 {
-                                    "BelnevioSaleCheck",
-                                    "BelnevioReturnCheck",
-                                    "BelnevioCancelCheck",
-                                    "BelnevioTOCheck",
-                                    "BelnevioLNRCheck",
-                                    "BelnevioVRCheck",
-                                    "BelnevioDeleteGoods",
-                                    "BelnevioChangeQuantity",
-                                    "BelnevioCashInOut",
-                                    "BelnevioXReport",
-                                    "BelnevioZReport",
+                                    "BerlioSaleCheck",
+                                    "BerlioReturnCheck",
+                                    "BerlioCancelCheck",
+                                    "BerlioTOCheck",
+                                    "BerlioLNRCheck",
+                                    "BerlioVRCheck",
+                                    "BerlioDeleteGoods",
+                                    "BerlioChangeQuantity",
+                                    "BerlioCashInOut",
+                                    "BerlioXReport",
+                                    "BerlioZReport",
                                 };
 
         readonly SNSectionRadioView futureToPass;

@@ -41,8 +41,8 @@ namespace PelraNia
                     IsVisible = showTime,
                     SubViews =
                     {
-                        futureToPass = new SNSectionRadioView(L.Filter.ByDescendingTime, true),
-                        passToFuture = new SNSectionRadioView(L.Filter.ByAscendingTime, false),
+                        (futureToPass = new SNSectionRadioView(L.Filter.ByDescendingTime, true)),
+                        (passToFuture = new SNSectionRadioView(L.Filter.ByAscendingTime, false)),
                         new SNNewSectionLine(250, 1),
                     },
 				},

@@ -100,8 +100,8 @@ namespace PelraNia {
                 
                 try {
                     var actions = new[] {
-                        new { Icon = Constants.ic_videocam_white_48dp, Text = T("Video"), Action = (Action)OnVideo },
-                        new { Icon = Constants.ic_search_white_48dp, Text = T("Events"), Action = (Action)OnEvents },
+                        new { Icon = Constants.ic_videocam_white_48dp, Text = Localization.T("Video"), Action = (Action)OnVideo },
+                        new { Icon = Constants.ic_search_white_48dp, Text = Localization.T("Events"), Action = (Action)OnEvents },
                     };
 
                     // The snapshot task is handed to the sheet unawaited so the menu opens while
@@ -170,13 +170,13 @@ namespace PelraNia {
             var contentH = h - 56;
 
             SubViews.AddRange(
-                noPlansTextView = new GGTextView(T("No plans"), w, h) {
+                noPlansTextView = new GGTextView(Localization.T("No plans"), w, h) {
                     Center = new PointF(w/2, h/2),
                     AutoresizingMask = Autoresizing.WidthHeight,
                     Visible = false,
                     TextColor = Color.Gray,
                 },
-                errorLoadingView = new GGTextView(T("Load failed"), w, h) {
+                errorLoadingView = new GGTextView(Localization.T("Load failed"), w, h) {
                     Center = new PointF(w/2, h/2),
                     AutoresizingMask = Autoresizing.WidthHeight,
                     Visible = false,

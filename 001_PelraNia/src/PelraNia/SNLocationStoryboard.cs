@@ -1,3 +1,4 @@
+using System;
 using Android.Widget;
 using TORVITRO;
 using PelraNia.Interfaces;

@@ -144,7 +144,7 @@ namespace PelraNia {
             eventsStoryboard,
             new SNEventsStoryboard(_setter) {
                 BackAction = state.CompleteWithBack,
-                Filter = new(arg0.Channel.Zone) {
+                Filter = new(120, arg0.Channel.Zone) {
                     Until = arg0.StartTime.AddSeconds(1),
                 }
             },

@@ -35,6 +35,98 @@ namespace PelraNia
 		readonly SerialDisposable serverSubscription;
 		readonly SerialDisposable zonesSubscription;
 
+		public SNMapScreen()
+		{
+			var width = Size.Width;
+			var height = Size.Height;
+
+			Disposables.Add(serverSubscription = new SerialDisposable());
+			Disposables.Add(zonesSubscription = new SerialDisposable());
+
+			SubViews.AddRange(new GGView[] {
+				(mapView = new GGMapView() {
+					Position = new PointF(0, 56),
+					Size = new SizeF(width, height - 56),
+					AutoresizingMask = Autoresizing.WidthHeight
+				}),
+				(serverHeaderView = new SNServerHeaderView(false) {
+					Position = new PointF(0, 56),
+					Size = new SizeF(width, 70),
+					AutoresizingMask = Autoresizing.WidthBottom,
+					BackgroundColor = Color.FromArgb(191, Color.White),
+					UnauthorizedAction = (it) => GGUtils.TryInvoke(UnauthorizedAction, it)
+				}),
+				new GGImageButtonView(Constants.ic_gps_fixed_white_48pt_2x, 24, 48, 48, OnGotoMyLocation) {
+					Center = new PointF(width - 34, height - 90),
+					AutoresizingMask = Autoresizing.LeftTop,
+					BackgroundColor = Constants.menu_color,
+					CornerRadius = 24,
+					TintColor = Constants.main_action_color
+				},
+				new GGImageButtonView(Constants.ic_zoom_out_map_white_48pt_2x, 24, 48, 48, OnZoomOut) {
+					Center = new PointF(width - 34, height - 34),
+					AutoresizingMask = Autoresizing.LeftTop,
+					BackgroundColor = Constants.menu_color,
+					CornerRadius = 24,
+					TintColor = Constants.main_action_color
+				},
+				new GGButtonView(Localization.T("Open"), 120, 48, OnOpenLocation) {
+					Center = new PointF(width / 2, height - 34),
+					AutoresizingMask = Autoresizing.Left | Autoresizing.Right | Autoresizing.Top,
+					TextSize = 16,
+					CornerRadius = 4,
+					BackgroundColor = Constants.menu_color,
+					TextColor = Color.White
+				},
+				new GGView(width, 40) {
+					Position = new PointF(0, -35),
+					AutoresizingMask = Autoresizing.WidthBottom,
+					BackgroundColor = Constants.menu_color
+				},
+				new GGView(width, 56) {
+					AutoresizingMask = Autoresizing.WidthBottom,
+					BackgroundColor = Constants.menu_color,
+					SubViews = {
+						new GGImageButtonView(Constants.ic_menu_white_48dp, 48, 48, () => sidemenuView.Show()) {
+							Center = new PointF(25, 28),
+							AutoresizingMask = Autoresizing.RightBottom,
+							TintColor = Constants.main_action_color
+						},
+						(searchPanel = new GGGridView(width - 100, 40) {
+							Center = new PointF(width / 2, 28),
+							AutoresizingMask = Autoresizing.WidthBottom,
+							BackgroundColor = Color.FromArgb(31, Color.White),
+							CornerRadius = 4,
+							Padding = new GGThickness(12, 0, 0, 0),
+							ColumnDefinitions = new GGGridLength[] { GGGridLength.Star, 40f },
+							Cells = {
+								{ (searchInputView = new GGTextInputView("", Localization.T("Search"), 100, 40) {
+									TextAlign = -1,
+									TextColor = Constants.main_action_color,
+									HintColor = Constants.main_action_color_inactive,
+									TextChanged = OnSearchTextChanged
+								}), 0, 0 },
+								{ new GGImageButtonView(Constants.ic_clear_white_48pt_2x, 40, 40, OnSearchClear) { TintColor = Constants.main_action_color }, 1, 0 }
+							}
+						}),
+						new GGImageButtonView(Constants.ic_list_white_48pt_2x, 48, 48, () => GGUtils.TryInvoke(OpenServerAction)) {
+							Center = new PointF(width - 25, 28),
+							AutoresizingMask = Autoresizing.LeftBottom,
+							TintColor = Constants.main_action_color
+						}
+					}
+				},
+				(sidemenuView = new SNServersSidemenu(width, height, 0) {
+					OpenServerAction = (it) => OnSelectServer(it, screenCts.Token),
+					SignInAction = () => GGUtils.TryInvoke(OpenAddServerAction),
+					SignOutAction = OnSignOut,
+					OpenSettingsAction = () => GGUtils.TryInvoke(OpenSettingsAction)
+				})
+			});
+
+			mapView.MarkerClicked += MapView_MarkerClicked;
+		}
+
 		public override void OnEnter()
 		{
 			#region DEBUG

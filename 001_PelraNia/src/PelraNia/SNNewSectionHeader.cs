@@ -10,7 +10,7 @@ namespace PelraNia {
             this.Margin = new GGThickness(16, 24, 16, 0);
             this.TextColor = Constants.ui_light_text_color;
             this.TextSize = 13;
-            this.TextAlign = TextAlign.Left;
+            this.TextAlign = TORVITRO.TextAlign.Left;
         }
     }
 }

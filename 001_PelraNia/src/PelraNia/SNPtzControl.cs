@@ -21,7 +21,7 @@ namespace PelraNia
 
         private event Action<Graphics> annotations = null;
 
-        public SNPtzControl(ISNPtz ptz, float width, float height) : base(width, height, useSoftware: true)
+        public SNPtzControl(ISNPtz ptz, float width, float height) : base(width, height, catchTouches: true)
         {
             this.ptz = ptz;
         }

@@ -58,9 +58,9 @@ namespace PelraNia
 			set => iconView.TintColor = value;
 		}
 
-		public SNSectionCheckboxView(string text, bool yes, System.Action<bool> onChange = null) : base(300, 48)
+		public SNSectionCheckboxView(string text, bool value, System.Action<bool> change = null) : base(300, 48)
 		{
-			this.onChange = onChange;
+			this.onChange = change;
 
 			float frameWidth = 300;
 			// The button is added first so the icon, label and check mark are drawn on top of it.
@@ -92,7 +92,7 @@ namespace PelraNia
 
 			);
 			// Applied through the property so the initial state also sets the image and bold text.
-			Checked = yes;
+			Checked = value;
 		}
 
 		void OnCheckboxTapped()

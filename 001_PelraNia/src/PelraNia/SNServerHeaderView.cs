@@ -37,8 +37,8 @@ namespace PelraNia
 							ColumnDefinitions = new[] { GGGridLength.Auto, new GGGridLength(55) },
 							Cells =
 							{
-								{ serverNameAndUser = new GGTextView("", s, s){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.Center, TextColor = onDarkBg ? Color.White : Color.DarkGray }, 0, 0 },
-								{ serverName = new GGTextView("", s, s){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.Center, TextColor = Color.Black }, 0, 0 },
+								{ serverNameAndUser = new GGTextView("", s, s){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.ALIGN_CENTER, TextColor = onDarkBg ? Color.White : Color.DarkGray }, 0, 0 },
+								{ serverName = new GGTextView("", s, s){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.ALIGN_CENTER, TextColor = Color.Black }, 0, 0 },
 								{ warningButton = new GGImageButtonView(Constants.ic_warning_white_48dp, s, s, OnWarning){ Margin = new GGThickness(8), BackgroundColor = Color.Orange, CornerRadius = 5, IsVisible = false }, 1, 0 }
 							}
 						},

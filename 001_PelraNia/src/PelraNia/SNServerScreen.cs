@@ -2,6 +2,7 @@ using TORVITRO;
 using PelraNia.Implementations;
 using PelraNia.Interfaces;
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -35,6 +36,80 @@ namespace PelraNia
 		public Action OpenAddServerAction;
 		public Action OpenMapAction;
 		CancellationTokenSource cts;
+
+		public SNServerScreen()
+		{
+			var width = Size.Width;
+			var height = Size.Height;
+
+			SubViews.AddRange(new GGView[] {
+				(serverView = new SNServerView() {
+					Position = new PointF(0, 56),
+					Size = new SizeF(width, height - 56),
+					AutoresizingMask = Autoresizing.WidthHeight,
+					OpenLocationAction = (it) => GGUtils.TryInvoke(OpenLocationAction, it),
+					OpenLocationEventsAction = (it) => GGUtils.TryInvoke(OpenLocationEventsAction, it),
+					OpenLocationMapAction = (it) => GGUtils.TryInvoke(OpenLocationMapAction, it),
+					OpenEmergencyNumberAction = (it) => GGUtils.TryInvoke(OpenEmergencyNumberAction, it),
+					UnauthorizedAction = (it) => GGUtils.TryInvoke(UnauthorizedAction, it)
+				}),
+				(noServersView = new SNNoServersView(() => GGUtils.TryInvoke(OpenAddServerAction)) {
+					Center = new PointF(width / 2, height / 2),
+					AutoresizingMask = Autoresizing.LeftRightTopBottom,
+					IsVisible = false
+				}),
+				new GGView(width, 40) {
+					Position = new PointF(0, -35),
+					AutoresizingMask = Autoresizing.WidthBottom,
+					BackgroundColor = Constants.menu_color
+				},
+				new GGView(width, 56) {
+					AutoresizingMask = Autoresizing.WidthBottom,
+					BackgroundColor = Constants.menu_color,
+					SubViews = {
+						new GGImageButtonView(Constants.ic_menu_white_48dp, 48, 48, () => sidemenuView.Show()) {
+							Center = new PointF(25, 28),
+							AutoresizingMask = Autoresizing.RightBottom,
+							TintColor = Constants.main_action_color
+						},
+						(searchPanel = new GGView(width - 100, 40) {
+							Center = new PointF(width / 2, 28),
+							AutoresizingMask = Autoresizing.WidthBottom,
+							BackgroundColor = Color.FromArgb(31, Color.White),
+							CornerRadius = 4,
+							SubViews = {
+								// Shown by OnEnterAsync after its short delay.
+								(searchInputView = new GGTextInputView("", Localization.T("Search"), width - 152, 40) {
+									Position = new PointF(12, 0),
+									AutoresizingMask = Autoresizing.WidthHeight,
+									TextAlign = -1,
+									TextColor = Constants.main_action_color,
+									HintColor = Constants.main_action_color_inactive,
+									IsVisible = false,
+									TextChanged = OnSearchTextChanged
+								}),
+								new GGImageButtonView(Constants.ic_clear_white_48pt_2x, 40, 40, OnSearchClear) {
+									Position = new PointF(width - 140, 0),
+									AutoresizingMask = Autoresizing.LeftHeight,
+									TintColor = Constants.main_action_color
+								}
+							}
+						}),
+						new GGImageButtonView(Constants.ic_public_white_48pt_2x, 48, 48, () => GGUtils.TryInvoke(OpenMapAction)) {
+							Center = new PointF(width - 25, 28),
+							AutoresizingMask = Autoresizing.LeftBottom,
+							TintColor = Constants.main_action_color
+						}
+					}
+				},
+				(sidemenuView = new SNServersSidemenu(width, height, 0) {
+					OpenServerAction = OnSelectServer,
+					SignInAction = () => GGUtils.TryInvoke(OpenAddServerAction),
+					SignOutAction = OnSignOut,
+					OpenSettingsAction = () => GGUtils.TryInvoke(OpenSettingsAction)
+				})
+			});
+		}
 
 		private void OnSearchClear()
 		{

@@ -13,7 +13,7 @@ using Java.Lang;
 
 using TORVITRO;
 using PelraNia.Interfaces;
-using PelraNia.Models.SNDeeplink;
+using static PelraNia.Models.SNDeeplink;
 
 using AndroidX.Core.Content;
 

@@ -1,4 +1,5 @@
 using System;
+using GG.Android;
 
 namespace PelraNia;
 
@@ -47,7 +48,7 @@ public class SNUnauthorizedScreen : SNScreen
                                         TextAlign = TORVITRO.GGView.ViewAlign.LEFT,
                                         TextColor = System.Drawing.Color.Red,
                                         Visible = false
-                                    }.Track(out _errorView),
+                                    }.Out(out _errorView),
                                     new TORVITRO.GGTextView(server.ServerAddress, borderlessWidth, 48) // сервер
                                     {
                                         TextColor = System.Drawing.Color.Gray,
@@ -65,7 +66,7 @@ public class SNUnauthorizedScreen : SNScreen
                                     new TORVITRO.GGTextInputView("", Localization.T("Password"), borderlessWidth, 48)
                                     {
                                         IsPassword = true,
-                                    }.Track(out _passwordInputView),
+                                    }.Out(out _passwordInputView),
                                     new TORVITRO.GGView(borderlessWidth, 2)
                                     {
                                         BackgroundColor = System.Drawing.Color.Gray
@@ -119,7 +120,7 @@ public class SNUnauthorizedScreen : SNScreen
                         AutoresizingMask = TORVITRO.GGView.Autoresizing.LeftBottom,
                         Visible = true,
                         TintColor = Constants.main_action_color,
-                    }.Track(out _doneButton),
+                    }.Out(out _doneButton),
                 },
             },
             new TORVITRO.GGActivityLineView(Constants.primary_color, width, 15) // полоска загрузки
@@ -127,7 +128,7 @@ public class SNUnauthorizedScreen : SNScreen
                 Position = new System.Drawing.PointF(0, 56),
                 AutoresizingMask = TORVITRO.GGView.Autoresizing.WidthHeight,
                 Visible = false,
-            }.Track(out _activityView),
+            }.Out(out _activityView),
         });
     }
 

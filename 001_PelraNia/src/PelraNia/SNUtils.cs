@@ -18,7 +18,6 @@ using AndroidX.Core.Content;
 using TORVITRO;
 using PelraNia.Interfaces;
 using static TORVITRO.GGUtils;
-using Android = global::Android;
 using Monitor = System.Threading.Monitor;
 using Number = System.Double;
 using Version = System.Version;

@@ -10,6 +10,8 @@ using Android.Views;
 
 using TORVITRO;
 
+using Machine = PelraNia.SNStateMachine<PelraNia.SNVideoPlayerScreen2.States, PelraNia.SNVideoPlayerScreen2.TriggerTypes, PelraNia.SNVideoPlayerScreen2.Trigger>;
+
 namespace PelraNia
 {
 	public class SNVideoPlayerScreen2 : SNScreen, IMainWindowColor
@@ -101,7 +103,275 @@ namespace PelraNia
 
 		SavedStates savedState;
 
+		public SNVideoPlayerScreen2(Interfaces.ISNChannel channel, DateTime? time)
+		{
+			this.channel = channel;
+			ptz = channel.GetPtz();
+			awaitableTime = new ConcurrentQueue<Tuple<DateTime, CancellationToken>>();
+			timelineFilter = new Interfaces.SNEventFilter(120, null, channel);
+			// No time means live; a time plays the archive from there.
+			savedState = time.HasValue ? SavedStates.PlayingTime : SavedStates.PlayingLive;
+			playbackSince = time ?? DateTime.Now.ToUniversalTime();
 
+			var width = Size.Width;
+			var height = Size.Height;
+			var timelineHeight = 110f;
+
+			BackgroundColor = Color.Black;
+			SubViews.AddRange(
+				new GGView[] {
+					(videoView = new GGVideoView2(width, height) {
+						AutoresizingMask = Autoresizing.WidthHeight
+					}),
+					(canvasView = new GGOpenglCustomView(width, height) {
+						AutoresizingMask = Autoresizing.WidthHeight,
+						Gestures = { new GGTapGesture(OnToggleUITap) }
+					}),
+					(zoomControl = new SNZoomControl(width, height, OnZoomTransform, OnToggleUITap) {
+						AutoresizingMask = Autoresizing.WidthHeight,
+						SubViews = {
+							new GGImageButtonView(Constants.ic_fullscreen_white_48pt_2x, 48, 48, OnCloseZoomTap) {
+								Center = new PointF(width - 25, height - 25),
+								AutoresizingMask = Autoresizing.LeftTop,
+								TintColor = Constants.main_action_color
+							}
+						}
+					}),
+					(ptzControl = new SNPtzControl(ptz, width, height) {
+						AutoresizingMask = Autoresizing.WidthHeight
+					}),
+					(notHiddeableView = new GGView(width, height) {
+						AutoresizingMask = Autoresizing.WidthHeight,
+						SubViews = {
+							(timeTextView = new GGTextView("", width / 2 - 32, 44) {
+								Position = new PointF(8, 0),
+								AutoresizingMask = Autoresizing.RightBottom,
+								TextAlign = -1,
+								TextSize = 13,
+								TextColor = Color.White
+							}),
+							(noAudioView = new GGImageButtonView(Constants.ic_volume_off_white_48dp, 48, 48, null) {
+								Center = new PointF(width - 25, 28),
+								AutoresizingMask = Autoresizing.LeftBottom,
+								TintColor = Constants.main_action_color,
+								Visible = false
+							}),
+							(ptzCloseButton = new GGImageButtonView(Constants.icon_ptz_on, 48, 48, OnPtzClose) {
+								Center = new PointF(25, 28),
+								AutoresizingMask = Autoresizing.RightBottom
+							}),
+							(ptzHomeButton = new GGImageButtonView(Constants.ic_home_white_48dp, 48, 48, OnPtzHome) {
+								Center = new PointF(75, 28),
+								AutoresizingMask = Autoresizing.RightBottom,
+								TintColor = Constants.main_action_color
+							}),
+							(activityIndicator = new GGActivityView(false, 50, 50) {
+								Center = new PointF(width / 2, height / 2),
+								AutoresizingMask = Autoresizing.LeftRightTopBottom
+							}),
+							// The message sits inside the error view, so both show and hide together.
+							(errorView = new GGTextView(Localization.T("Error of playing video"), width, 100) {
+								Center = new PointF(width / 2, height / 2),
+								AutoresizingMask = Autoresizing.Width | Autoresizing.TopBottom,
+								TextLineAlign = 1,
+								TextSize = 18,
+								TextColor = Constants.error_text_color,
+								SubViews = {
+									(errorMessageView = new GGTextView("", width, 70) {
+										Position = new PointF(0, 30),
+										AutoresizingMask = Autoresizing.WidthHeight,
+										TextLineAlign = 1,
+										TextSize = 14,
+										TextColor = Color.White
+									})
+								}
+							})
+						}
+					}),
+					// Full-screen in screen coordinates: the timeline at the bottom, where
+					// CanvasView_Drawing draws it, and the nearby-cameras strip under the header.
+					(archiveControls = new GGView(width, height) {
+						AutoresizingMask = Autoresizing.WidthHeight,
+						SubViews = {
+							(timelineView = new SNTimelineView2(width, timelineHeight, playbackSince, channel.Zone.GetUtcOffset) {
+								Position = new PointF(0, height - timelineHeight),
+								AutoresizingMask = Autoresizing.WidthTop
+							}),
+							(playButton = new GGImageButtonView(Constants.ic_play_arrow_white_48dp, 56, 80, 80, OnPlayTap) {
+								Center = new PointF(width / 2, height - timelineHeight - 50),
+								AutoresizingMask = Autoresizing.Left | Autoresizing.Right | Autoresizing.Top
+							}),
+							(pauseButton = new GGImageButtonView(Constants.ic_pause_white_48dp, 56, 80, 80, OnPauseTap) {
+								Center = new PointF(width / 2, height - timelineHeight - 50),
+								AutoresizingMask = Autoresizing.Left | Autoresizing.Right | Autoresizing.Top
+							}),
+							(nearestCamerasView = new GGRecyclerView(GGOrientation.Horizontal, OnNearestCameraCreate, OnNearestCameraFill) {
+								Size = new SizeF(width, 100),
+								Position = new PointF(0, -44),
+								AutoresizingMask = Autoresizing.WidthBottom,
+								BackgroundColor = Constants.menu_color_transparent,
+								IsVisible = false,
+								Layout = new GGRecyclerView.AspectHorizontalLayout {
+									Padding = 0,
+									ColumnSpacing = 0
+								}
+							}),
+							(activityNearestCamerasView = new GGActivityView(false, 40, 40) {
+								Center = new PointF(width / 2, 106),
+								AutoresizingMask = Autoresizing.Left | Autoresizing.Right | Autoresizing.Bottom,
+								IsVisible = false
+							}),
+							(noDataTextView = new GGTextView(Localization.T("No nearby cameras"), width, 100) {
+								Position = new PointF(0, 56),
+								AutoresizingMask = Autoresizing.WidthBottom,
+								TextSize = 15,
+								TextColor = Color.White,
+								IsVisible = false
+							}),
+							(nearestCamerasShowButton = new GGImageButtonView(Constants.ic_expand_more_white_48dp, 48, 48, OnShowNearestCameras) {
+								Position = new PointF(width / 2 - 24, 56),
+								AutoresizingMask = Autoresizing.Left | Autoresizing.Right | Autoresizing.Bottom,
+								TintColor = Constants.main_action_color
+							}),
+							(nearestCamerasHideButton = new GGImageButtonView(Constants.ic_expand_less_white_48dp, 48, 48, OnHideNearestCameras) {
+								Position = new PointF(width / 2 - 24, 56),
+								AutoresizingMask = Autoresizing.Left | Autoresizing.Right | Autoresizing.Bottom,
+								TintColor = Constants.main_action_color,
+								IsVisible = false
+							})
+						}
+					}),
+					(headerView = new GGView(width, 56) {
+						AutoresizingMask = Autoresizing.WidthBottom,
+						BackgroundColor = Constants.menu_color_transparent,
+						SubViews = {
+							new GGTextView(channel.Name, width - 150, 56) {
+								Position = new PointF(50, 0),
+								AutoresizingMask = Autoresizing.WidthHeight,
+								TailTruncation = true,
+								TextSize = 22,
+								TextColor = Constants.menu_title_color
+							},
+							new GGImageButtonView(Constants.ic_arrow_back_white_48dp, 48, 48, () => GGUtils.TryInvoke(BackAction)) {
+								Center = new PointF(25, 28),
+								AutoresizingMask = Autoresizing.RightBottom,
+								TintColor = Constants.main_action_color
+							},
+							new GGImageButtonView(ptz != null ? Constants.icon_ptz_off : Constants.icon_ptz_not_available, 48, 48, OnPtzOpen) {
+								Center = new PointF(width - 75, 28),
+								AutoresizingMask = Autoresizing.LeftBottom
+							},
+							new GGImageButtonView(Constants.ic_menu_white_48dp, 48, 48, () => sidemenuView.Show()) {
+								Center = new PointF(width - 25, 28),
+								AutoresizingMask = Autoresizing.LeftBottom,
+								TintColor = Constants.main_action_color
+							}
+						}
+					}),
+					(sidemenuView = new SNSidemenu(width, height) {
+						Items = {
+							new SNSidemenuItem(Constants.ic_file_download_white_48pt_2x, Localization.T("Save frame to gallery"), OnSnapshot),
+							new SNSidemenuItem(Constants.ic_camera_alt_white_48dp, Localization.T("Share frame"), OnShareSnapshot),
+							new SNSidemenuItem(Constants.ic_link_white_48pt_2x, Localization.T("Share link"), OnShareLink),
+							new SNSidemenuItem(Constants.ic_mail_outline_white_48pt_2x, Localization.T("Share by email"), OnShareByEmail),
+							new SNSidemenuItem(Constants.ic_videocam_white_48dp, Localization.T("Resolution"), OnStream),
+							new SNSidemenuItem(Constants.ic_filter_list_white_48dp, Localization.T("Filter"), OnShowFilterView)
+						}
+					}),
+					(filterViewBack = new GGButtonView(width, height, OnHideFilterView) {
+						AutoresizingMask = Autoresizing.WidthHeight,
+						IsVisible = false,
+						BackgroundColor = Color.FromArgb(192, Color.Black)
+					}),
+					(filterView = new SNFilterView(timelineFilter, false) {
+						Size = new SizeF(300, height),
+						Position = new PointF(width - 300, 0),
+						AutoresizingMask = Autoresizing.LeftHeight,
+						IsVisible = false,
+						ApplyFilterCommand = OnFilterChanged,
+						CloseViewCommand = OnHideFilterView,
+						OpenDrawRegionAction = (it) => GGUtils.TryInvoke(OpenDrawRegionAction, it)
+					})
+				}
+			);
+
+			videoView.RequestRender += canvasView.RequestRender;
+			canvasView.Drawing += CanvasView_Drawing;
+			canvasView.Destroying += CanvasView_Destroying;
+			timelineView.PlayingTime = playbackSince;
+			Disposables.Add(timelineView.TimeChanged.Subscribe(OnTimelineTap));
+
+			// PTZ is always live: a stream that ends or fails there is reconnected after a pause,
+			// while outside PTZ the play button restarts it.
+			machine = new Machine();
+			machine.StateChanged += ApplyState;
+			machine.Transitions.AddRange(new[] {
+				Machine.Create(States.Initial, TriggerTypes.TapTimeline, States.RestartingUiVisible, ActionStartVideoTimeline),
+				Machine.Create(States.Initial, TriggerTypes.TapPtzOpen, States.RestartingPtz, ActionStartVideoLive),
+				Machine.Create(States.Initial, TriggerTypes.TapPause, States.FinishedUiVisible, ActionStopVideo),
+
+				Machine.Create(States.RestartingUiVisible, TriggerTypes.TapPause, States.FinishedUiVisible, ActionStopVideo),
+				Machine.Create(States.RestartingUiVisible, TriggerTypes.TapTimeline, States.RestartingUiVisible, ActionStartVideoTimeline),
+				Machine.Create(States.RestartingUiVisible, TriggerTypes.TapPtzOpen, States.RestartingPtz, ActionStartVideoLive),
+				Machine.Create(States.RestartingUiVisible, TriggerTypes.VideoConnecting, States.ConnectingUiVisible),
+
+				Machine.Create(States.ConnectingUiVisible, TriggerTypes.TapPause, States.FinishedUiVisible, ActionStopVideo),
+				Machine.Create(States.ConnectingUiVisible, TriggerTypes.TapTimeline, States.RestartingUiVisible, ActionStartVideoTimeline),
+				Machine.Create(States.ConnectingUiVisible, TriggerTypes.TapPtzOpen, States.RestartingPtz, ActionStartVideoLive),
+				Machine.Create(States.ConnectingUiVisible, TriggerTypes.VideoPlaying, States.PlayingUiVisible),
+				Machine.Create(States.ConnectingUiVisible, TriggerTypes.VideoFinished, States.FinishedUiVisible),
+				Machine.Create(States.ConnectingUiVisible, TriggerTypes.VideoFailed, States.FailedUiVisible, ActionSetErrorMessage),
+
+				Machine.Create(States.PlayingUiVisible, TriggerTypes.TapPause, States.FinishedUiVisible, ActionStopVideo),
+				Machine.Create(States.PlayingUiVisible, TriggerTypes.TapTimeline, States.RestartingUiVisible, ActionStartVideoTimeline),
+				Machine.Create(States.PlayingUiVisible, TriggerTypes.TapToggleUIVisibility, States.PlayingUiHidden),
+				Machine.Create(States.PlayingUiVisible, TriggerTypes.TapPtzOpen, States.RestartingPtz, ActionStartVideoLive),
+				Machine.Create(States.PlayingUiVisible, TriggerTypes.VideoFinished, States.FinishedUiVisible),
+				Machine.Create(States.PlayingUiVisible, TriggerTypes.VideoFailed, States.FailedUiVisible, ActionSetErrorMessage),
+
+				Machine.Create(States.PlayingUiHidden, TriggerTypes.TapToggleUIVisibility, States.PlayingUiVisible),
+				Machine.Create(States.PlayingUiHidden, TriggerTypes.VideoFinished, States.FinishedUiHidden),
+				Machine.Create(States.PlayingUiHidden, TriggerTypes.VideoFailed, States.FailedUiVisible, ActionSetErrorMessage),
+
+				Machine.Create(States.FailedUiVisible, TriggerTypes.TapPlay, States.RestartingUiVisible, ActionStartVideo),
+				Machine.Create(States.FailedUiVisible, TriggerTypes.TapPause, States.FinishedUiVisible, ActionStopVideo),
+				Machine.Create(States.FailedUiVisible, TriggerTypes.TapTimeline, States.RestartingUiVisible, ActionStartVideoTimeline),
+				Machine.Create(States.FailedUiVisible, TriggerTypes.TapPtzOpen, States.RestartingPtz, ActionStartVideoLive),
+
+				Machine.Create(States.FinishedUiVisible, TriggerTypes.TapPlay, States.RestartingUiVisible, ActionStartVideo),
+				Machine.Create(States.FinishedUiVisible, TriggerTypes.TapTimeline, States.RestartingUiVisible, ActionStartVideoTimeline),
+				Machine.Create(States.FinishedUiVisible, TriggerTypes.TapToggleUIVisibility, States.FinishedUiHidden),
+				Machine.Create(States.FinishedUiVisible, TriggerTypes.TapPtzOpen, States.RestartingPtz, ActionStartVideoLive),
+
+				Machine.Create(States.FinishedUiHidden, TriggerTypes.TapToggleUIVisibility, States.FinishedUiVisible),
+
+				Machine.Create(States.RestartingPtz, TriggerTypes.TapPtzClose, States.RestartingUiVisible),
+				Machine.Create(States.RestartingPtz, TriggerTypes.VideoConnecting, States.ConnectingPtz),
+
+				Machine.Create(States.ConnectingPtz, TriggerTypes.TapPtzClose, States.ConnectingUiVisible),
+				Machine.Create(States.ConnectingPtz, TriggerTypes.VideoPlaying, States.PlayingPtz),
+				Machine.Create(States.ConnectingPtz, TriggerTypes.VideoFinished, States.RestartingPtz, ActionWaitForReconect, ActionStartVideoLive),
+				Machine.Create(States.ConnectingPtz, TriggerTypes.VideoFailed, States.FailedPtz, ActionSetErrorMessage, ActionWaitForReconect, ActionStartVideoLive),
+
+				Machine.Create(States.PlayingPtz, TriggerTypes.TapPtzClose, States.PlayingUiVisible),
+				Machine.Create(States.PlayingPtz, TriggerTypes.VideoFinished, States.RestartingPtz, ActionWaitForReconect, ActionStartVideoLive),
+				Machine.Create(States.PlayingPtz, TriggerTypes.VideoFailed, States.FailedPtz, ActionSetErrorMessage, ActionWaitForReconect, ActionStartVideoLive),
+
+				// The reconnect is already queued when a close tap gets here.
+				Machine.Create(States.FailedPtz, TriggerTypes.TapPtzClose, States.RestartingUiVisible),
+				Machine.Create(States.FailedPtz, TriggerTypes.VideoConnecting, States.ConnectingPtz),
+			});
+			// Any other trigger keeps the state: a tap on a control that state hides, or a report
+			// from an attempt that a newer one has replaced.
+			foreach (States state in Enum.GetValues(typeof(States)))
+			{
+				foreach (TriggerTypes type in Enum.GetValues(typeof(TriggerTypes)))
+				{
+					machine.Transitions.Add(Machine.Ignore(state, type));
+				}
+			}
+			ApplyState(States.Initial);
+		}
 
 		void OnFilterChanged(Interfaces.SNEventFilter filter)
 		{

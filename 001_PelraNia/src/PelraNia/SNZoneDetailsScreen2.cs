@@ -76,17 +76,17 @@ namespace PelraNia
 							AutoresizingMask = Autoresizing.RightBottom,
 							TintColor = Constants.main_action_color
 						},
-						armDisarmButtonView = new GGImageButtonView(48, 48, OnArmDisarm) {
+						(armDisarmButtonView = new GGImageButtonView(48, 48, OnArmDisarm) {
 							Center = new PointF(width - 75, 28),
 							AutoresizingMask = Autoresizing.LeftBottom,
 							TintColor = Constants.main_action_color,
 							Visible = false
-						},
-						armDisarmActivityView = new GGActivityView(false, 48, 48) {
+						}),
+						(armDisarmActivityView = new GGActivityView(false, 48, 48) {
 							Center = new PointF(width - 75, 28),
 							AutoresizingMask = Autoresizing.LeftBottom,
 							Visible = false
-						},
+						}),
 						new GGImageButtonView(Constants.ic_search_white_48dp, 48, 48, OnFilter) {
 							Center = new PointF(width - 25, 28),
 							AutoresizingMask = Autoresizing.LeftHeight,

@@ -26,7 +26,7 @@ namespace PelraNia {
         float currentScale = 0.1f;
         PointF currentShift = PointF.Empty;
         
-        public SNZoomableView(float width, float height): base(width, height, null) {
+        public SNZoomableView(float width, float height): base(width, height, (Action<SizeF, float>)null, null) {
             onTransform = new Action<SizeF, float>(OnTransform);
             SizeChanged += SNZoomableView_SizeChanged;
         }

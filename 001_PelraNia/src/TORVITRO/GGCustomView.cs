@@ -59,6 +59,14 @@ public class GGCustomView : GGView
 		return this.nativeView;
 	}
 
+	/// <summary>
+	/// Asks for OnDraw to run again; callable from any thread
+	/// </summary>
+	public void Invalidate()
+	{
+		this.nativeView.PostInvalidate();
+	}
+
 	protected virtual void OnDraw(System.Drawing.Graphics g)
 	{
 	}

@@ -37,6 +37,22 @@ namespace TORVITRO
 				Write(LogLevels.Error, "Assertion failed: " + message + Environment.NewLine + new StackTrace(1, true));
 		}
 
+		/// <summary>
+		/// Asserts that the caller runs on the UI thread
+		/// </summary>
+		public static void Validate()
+		{
+			Assert(Android.OS.Looper.MyLooper() == Android.OS.Looper.MainLooper, "not on the UI thread");
+		}
+
+		/// <summary>
+		/// Traces the current value of a counter
+		/// </summary>
+		public static void Watch(string name, int value)
+		{
+			Write(LogLevels.Debug, name + " = " + value);
+		}
+
 		public static void LogException(Exception ex)
 		{
 			ex.LogException(LogLevels.Error);

@@ -29,7 +29,7 @@ namespace TORVITRO
             _getter = () => GGUtils_Shared.GetImage(bytes);
             _getterAsync = null;
         }
-        public GGImageSource(Func<byte[]> source, TaskScheduler scheduler)
+        public GGImageSource(Func<byte[]> source, TaskScheduler scheduler = null)
         {
             _getter = null;
             _getterAsync = async () =>

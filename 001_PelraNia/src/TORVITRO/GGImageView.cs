@@ -73,7 +73,7 @@ namespace TORVITRO {
 			GGAndroid.CleanupImages(NativeView);
 			_view.SetImageBitmap(bmp);
 			// A null bitmap publishes Size.Empty; the subject starts at 0 by 0.
-			contentSize.OnNext(bmp != null ? new Size(bmp.Width, bmp.Height) : Size.Empty);
+			contentSize.OnNext(bmp != null ? new Size(bmp.Width, bmp.Height) : System.Drawing.Size.Empty);
 		}
 		#endregion
 

@@ -212,7 +212,7 @@ namespace TORVITRO
                 if (registred)
                     return;
                 registred = true;
-                System.Diagnostics.Debug.Listeners.Add(new AndroidTraceListener());
+                System.Diagnostics.Trace.Listeners.Add(new AndroidTraceListener());
             }
         }
     }

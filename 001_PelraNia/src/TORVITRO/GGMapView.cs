@@ -39,7 +39,13 @@ namespace TORVITRO
         {
             googleMapTaskCompletion = new();
             googleMapTask = googleMapTaskCompletion.Task;
+            // Created here so that CreateAndroidView returns this same instance.
+            mapView = new Android.Gms.Maps.MapView(Context);
+            mapView.OnCreate(null);
+            GGUtils.AsyncVoid(ts);
         }
+
+        protected override global::Android.Views.View CreateAndroidView() => mapView;
 
         /// <summary>
         /// Location permission is requested before the map is fetched, because the ready handler

@@ -38,7 +38,7 @@ namespace TORVITRO {
 			GetWriter().Commit();
 		}
 
-		public string GetString(string key, string df) {
+		public string GetString(string key, string df = null) {
 			return GetReader().GetString(key, df);
 		}
 

@@ -10,7 +10,7 @@ namespace TORVITRO
     public class GGTapGesture : GGGesture
     {
         private Action action;
-        public GGTapGesture(Action action)
+        public GGTapGesture(Action action = null)
         {
             this.action = action;
         }

@@ -14,6 +14,9 @@ namespace TORVITRO
     /// </summary>
     public class GGTextView : GGView
     {
+        public const int ALIGN_CENTER = 0;
+        public const int LINE_CENTER = 0;
+
         private string _text = "";
         public float _textSize = 20;
         private int _textAlign = 0;

@@ -500,6 +500,15 @@ namespace TORVITRO
 		
 		#endregion
 
+		#region Task
+
+		public static void DoNotAwait(this System.Threading.Tasks.Task task)
+		{
+			GGUtils.DoNotAwait(task);
+		}
+
+		#endregion
+
 		#region IDisposable
 		
 		/// <summary>

@@ -501,6 +501,16 @@ namespace TORVITRO
 
     	#region Nested types
 
+    	/// <summary>
+    	/// TextAlign and TextLineAlign values of the text views
+    	/// </summary>
+    	public static class ViewAlign
+    	{
+    		public const int LEFT = -1;
+    		public const int CENTER = 0;
+    		public const int BOTTOM = -1;
+    	}
+
     	public class SizeEventArgs : EventArgs
     	{
     		public float NewHeight { get; private set; }

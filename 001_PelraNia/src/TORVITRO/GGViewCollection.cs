@@ -118,6 +118,11 @@ public class GGViewCollection : IList<GGView>, IDisposable
         foreach (var it in items)
             this.Add(it);
     }
+
+    public void AddRange(params GGView[] items)
+    {
+        this.AddRange((IEnumerable<GGView>)items);
+    }
     //=========================================================================
     //=========================================================================
     /// <summary>

@@ -15,7 +15,7 @@ namespace TORVITRO
         /// <summary>
         /// 周波数
         /// </summary>
-        public int Frequency { get { return this.codecContext.cutoff; } }
+        public int Frequency { get { return this.codecContext.sample_rate; } }
 
         /// <summary>
         /// ffmpegで音声をデコードする

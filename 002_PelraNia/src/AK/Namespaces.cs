@@ -5,3 +5,5 @@ namespace Charp { }
 namespace GG.ObbevioMobile { }
 namespace PelraNia.Resources.Strings { }
 namespace PelraNia.Interfaces.User { }
+namespace PelraNia.Interfaces.Services { }
+namespace PelraNia.Implementations.Services { }

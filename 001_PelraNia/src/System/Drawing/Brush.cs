@@ -8,5 +8,14 @@ namespace System.Drawing
 		public Brush()
 		{
 		}
+
+		/// <summary>
+		/// The colour of a solid brush; the default for any other
+		/// </summary>
+		public Color GetColor(Color defaultColor)
+		{
+			var solid = this as SolidBrush;
+			return solid != null ? solid.Color : defaultColor;
+		}
 	}
 }

@@ -1,0 +1,257 @@
+using PelraNia.Interfaces;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using TORVITRO;
+
+namespace PelraNia
+{
+    /// <summary>
+    /// State machine of SNEventsStoryboard: the event list, one event, and drawing a search
+    /// region.
+    /// </summary>
+    public abstract class SNEventsStoryboardTemplate
+    {
+        protected CancellationTokenSource cts;
+        Func<CancellationToken, Task> stateRunner;
+
+        #region Run
+
+        public async Task RunFromStart(CancellationToken externalToken)
+        {
+            var token = GGUtils.NewCts(ref cts, externalToken).Token;
+            Continue(EventsStateRunner, new EventsState());
+            await Run(token);
+        }
+
+        /// <summary>
+        /// Ends the run; safe before any run and when called twice.
+        /// </summary>
+        protected void Stop()
+        {
+            cts?.Cancel();
+        }
+
+        async Task Run(CancellationToken token)
+        {
+            try
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    await stateRunner(token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        #endregion
+
+        #region Continue
+
+        protected void Continue<TState>(Func<CancellationToken, TState, Task> nextRunner, TState state)
+        {
+            stateRunner = token => nextRunner(token, state);
+        }
+
+        protected void Continue<TState, T1>(Func<CancellationToken, TState, T1, Task> nextRunner, TState state, T1 arg1)
+        {
+            stateRunner = token => nextRunner(token, state, arg1);
+        }
+
+        #endregion
+
+        #region State runners
+
+        async Task DrawRegionStateRunner(CancellationToken token, DrawRegionState state, Action<SNPostFactumResult> saveRegion)
+        {
+            DrawRegion(state, saveRegion);
+            var result = await state.GetResult(token);
+            result.Match(() => Continue(EventsStateRunner, new EventsState()));
+        }
+
+        async Task EventsStateRunner(CancellationToken token, EventsState state)
+        {
+            Events(state);
+            var result = await state.GetResult(token);
+            result.Match(() => Continue(ExitStateRunner, new ExitState()),
+                         (saveRegion) => Continue(DrawRegionStateRunner, new DrawRegionState(), saveRegion),
+                         (itEvent) => Continue(FullEventStateRunner, new FullEventState(), itEvent));
+        }
+
+        async Task ExitStateRunner(CancellationToken token, ExitState state)
+        {
+            Exit(state);
+            var result = await state.GetResult(token);
+            result.Match();
+        }
+
+        async Task FullEventStateRunner(CancellationToken token, FullEventState state, ISNEvent itEvent)
+        {
+            FullEvent(state, itEvent);
+            var result = await state.GetResult(token);
+            result.Match(() => Continue(EventsStateRunner, new EventsState()));
+        }
+
+        #endregion
+
+        #region States
+
+        public class State<T>
+        {
+            protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
+
+            public async Task<T> GetResult(CancellationToken token)
+            {
+                using (token.Register(() => completion.TrySetCanceled()))
+                {
+                    return await completion.Task;
+                }
+            }
+        }
+
+        public class DrawRegionState : State<DrawRegionState.Result>
+        {
+
+            #region Completion
+
+            public void CompleteWithBack()
+            {
+                completion.TrySetResult(new Result.Back());
+            }
+
+            #endregion
+
+            public abstract class Result
+            {
+                public abstract void Match(Action back);
+
+                public class Back : Result
+                {
+                    public override void Match(Action back)
+                    {
+                        back();
+                    }
+                }
+
+            }
+
+        }
+
+        public class EventsState : State<EventsState.Result>
+        {
+
+            #region Completion
+
+            public void CompleteWithBack()
+            {
+                completion.TrySetResult(new Result.Back());
+            }
+
+            public void CompleteWithOpenDrawRegion(Action<SNPostFactumResult> saveRegion)
+            {
+                completion.TrySetResult(new Result.OpenDrawRegion(saveRegion));
+            }
+
+            public void CompleteWithOpenEvent(ISNEvent itEvent)
+            {
+                completion.TrySetResult(new Result.OpenEvent(itEvent));
+            }
+
+            #endregion
+
+            public abstract class Result
+            {
+                public abstract void Match(Action back, Action<Action<SNPostFactumResult>> opendrawregion, Action<ISNEvent> openevent);
+
+                public class Back : Result
+                {
+                    public override void Match(Action back, Action<Action<SNPostFactumResult>> opendrawregion, Action<ISNEvent> openevent)
+                    {
+                        back();
+                    }
+                }
+
+                public class OpenDrawRegion : Result
+                {
+                    Action<SNPostFactumResult> result0;
+
+                    public OpenDrawRegion(Action<SNPostFactumResult> saveRegion)
+                    {
+                        result0 = saveRegion;
+                    }
+
+                    public override void Match(Action back, Action<Action<SNPostFactumResult>> opendrawregion, Action<ISNEvent> openevent)
+                    {
+                        opendrawregion(result0);
+                    }
+                }
+
+                public class OpenEvent : Result
+                {
+                    ISNEvent result0;
+
+                    public OpenEvent(ISNEvent itEvent)
+                    {
+                        result0 = itEvent;
+                    }
+
+                    public override void Match(Action back, Action<Action<SNPostFactumResult>> opendrawregion, Action<ISNEvent> openevent)
+                    {
+                        openevent(result0);
+                    }
+                }
+
+            }
+
+        }
+
+        public class ExitState : State<ExitState.Result>
+        {
+            public abstract class Result
+            {
+                public abstract void Match();
+            }
+        }
+
+        public class FullEventState : State<FullEventState.Result>
+        {
+
+            #region Completion
+
+            public void CompleteWithBack()
+            {
+                completion.TrySetResult(new Result.Back());
+            }
+
+            #endregion
+
+            public abstract class Result
+            {
+                public abstract void Match(Action back);
+
+                public class Back : Result
+                {
+                    public override void Match(Action back)
+                    {
+                        back();
+                    }
+                }
+
+            }
+
+        }
+
+        #endregion
+
+        #region Abstract methods
+
+        protected abstract void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> saveRegion);
+        protected abstract void Events(EventsState state);
+        protected abstract void Exit(ExitState state);
+        protected abstract void FullEvent(FullEventState state, ISNEvent itEvent);
+
+        #endregion
+    }
+}

@@ -1,0 +1,186 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using TORVITRO;
+
+namespace PelraNia
+{
+    /// <summary>
+    /// State machine of SNFullEventStoryboard: the full event and the video opened from it.
+    /// </summary>
+    public abstract class SNFullEventStoryboardTemplate
+    {
+        protected CancellationTokenSource cts;
+        Func<CancellationToken, Task> stateRunner;
+
+        #region Run
+
+        public async Task RunFromStart(CancellationToken externalToken)
+        {
+            var token = GGUtils.NewCts(ref cts, externalToken).Token;
+            Continue(FullEventStateRunner, new FullEventState());
+            await Run(token);
+        }
+
+        /// <summary>
+        /// Ends the run; safe before any run and when called twice.
+        /// </summary>
+        protected void Stop()
+        {
+            cts?.Cancel();
+        }
+
+        async Task Run(CancellationToken token)
+        {
+            try
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    await stateRunner(token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        #endregion
+
+        #region Continue
+
+        protected void Continue<TState>(Func<CancellationToken, TState, Task> nextRunner, TState state)
+        {
+            stateRunner = token => nextRunner(token, state);
+        }
+
+        #endregion
+
+        #region State runners
+
+        async Task ExitStateRunner(CancellationToken token, ExitState state)
+        {
+            Exit(state);
+            var result = await state.GetResult(token);
+            result.Match();
+        }
+
+        async Task FullEventStateRunner(CancellationToken token, FullEventState state)
+        {
+            FullEvent(state);
+            var result = await state.GetResult(token);
+            result.Match(() => Continue(ExitStateRunner, new ExitState()),
+                         () => Continue(VideoStateRunner, new VideoState()));
+        }
+
+        async Task VideoStateRunner(CancellationToken token, VideoState state)
+        {
+            Video(state);
+            var result = await state.GetResult(token);
+            result.Match(() => Continue(FullEventStateRunner, new FullEventState()));
+        }
+
+        #endregion
+
+        #region States
+
+        public class State<T>
+        {
+            protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
+
+            public async Task<T> GetResult(CancellationToken token)
+            {
+                using (token.Register(() => completion.TrySetCanceled()))
+                {
+                    return await completion.Task;
+                }
+            }
+        }
+
+        public class ExitState : State<ExitState.Result>
+        {
+            public abstract class Result
+            {
+                public abstract void Match();
+            }
+        }
+
+        public class FullEventState : State<FullEventState.Result>
+        {
+
+            #region Completion
+
+            public void CompleteWithBack()
+            {
+                completion.TrySetResult(new Result.Back());
+            }
+
+            public void CompleteWithOpenVideo()
+            {
+                completion.TrySetResult(new Result.OpenVideo());
+            }
+
+            #endregion
+
+            public abstract class Result
+            {
+                public abstract void Match(Action back, Action openvideo);
+
+                public class Back : Result
+                {
+                    public override void Match(Action back, Action openvideo)
+                    {
+                        back();
+                    }
+                }
+
+                public class OpenVideo : Result
+                {
+                    public override void Match(Action back, Action openvideo)
+                    {
+                        openvideo();
+                    }
+                }
+
+            }
+
+        }
+
+        public class VideoState : State<VideoState.Result>
+        {
+
+            #region Completion
+
+            public void CompleteWithBack()
+            {
+                completion.TrySetResult(new Result.Back());
+            }
+
+            #endregion
+
+            public abstract class Result
+            {
+                public abstract void Match(Action back);
+
+                public class Back : Result
+                {
+                    public override void Match(Action back)
+                    {
+                        back();
+                    }
+                }
+
+            }
+
+        }
+
+        #endregion
+
+        #region Abstract methods
+
+        protected abstract void Exit(ExitState state);
+        protected abstract void FullEvent(FullEventState state);
+        protected abstract void Video(VideoState state);
+
+        #endregion
+    }
+}

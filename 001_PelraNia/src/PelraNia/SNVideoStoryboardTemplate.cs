@@ -1,0 +1,213 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using TORVITRO;
+
+namespace PelraNia
+{
+    /// <summary>
+    /// State machine of SNVideoStoryboard: the player, another channel in it, and drawing a
+    /// search region.
+    /// </summary>
+    public abstract class SNVideoStoryboardTemplate
+    {
+        protected CancellationTokenSource cts;
+        Func<CancellationToken, Task> stateRunner;
+
+        #region Run
+
+        public async Task RunFromStartVideo(CancellationToken externalToken)
+        {
+            var token = GGUtils.NewCts(ref cts, externalToken).Token;
+            Continue(VideoStateRunner, new VideoState());
+            await Run(token);
+        }
+
+        /// <summary>
+        /// Ends the run; safe before any run and when called twice.
+        /// </summary>
+        protected void Stop()
+        {
+            cts?.Cancel();
+        }
+
+        async Task Run(CancellationToken token)
+        {
+            try
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    await stateRunner(token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        #endregion
+
+        #region Continue
+
+        protected void Continue<TState>(Func<CancellationToken, TState, Task> nextRunner, TState state)
+        {
+            stateRunner = token => nextRunner(token, state);
+        }
+
+        protected void Continue<TState, T1>(Func<CancellationToken, TState, T1, Task> nextRunner, TState state, T1 arg1)
+        {
+            stateRunner = token => nextRunner(token, state, arg1);
+        }
+
+        #endregion
+
+        #region State runners
+
+        async Task DrawRegionStateRunner(CancellationToken token, DrawRegionState state, Action<SNPostFactumResult> saveRegion)
+        {
+            DrawRegion(state, saveRegion);
+            var result = await state.GetResult(token);
+            result.Match(() => Continue(VideoStateRunner, new VideoState()));
+        }
+
+        async Task ExitStateRunner(CancellationToken token, ExitState state)
+        {
+            Exit(state);
+            var result = await state.GetResult(token);
+            result.Match();
+        }
+
+        async Task VideoStateRunner(CancellationToken token, VideoState state)
+        {
+            Video(state);
+            var result = await state.GetResult(token);
+            result.Match(() => Continue(ExitStateRunner, new ExitState()),
+                         () => Continue(VideoStateRunner, new VideoState()),
+                         (saveRegion) => Continue(DrawRegionStateRunner, new DrawRegionState(), saveRegion));
+        }
+
+        #endregion
+
+        #region States
+
+        public class State<T>
+        {
+            protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
+
+            public async Task<T> GetResult(CancellationToken token)
+            {
+                using (token.Register(() => completion.TrySetCanceled()))
+                {
+                    return await completion.Task;
+                }
+            }
+        }
+
+        public class DrawRegionState : State<DrawRegionState.Result>
+        {
+
+            #region Completion
+
+            public void CompleteWithBack()
+            {
+                completion.TrySetResult(new Result.Back());
+            }
+
+            #endregion
+
+            public abstract class Result
+            {
+                public abstract void Match(Action back);
+
+                public class Back : Result
+                {
+                    public override void Match(Action back)
+                    {
+                        back();
+                    }
+                }
+
+            }
+
+        }
+
+        public class ExitState : State<ExitState.Result>
+        {
+            public abstract class Result
+            {
+                public abstract void Match();
+            }
+        }
+
+        public class VideoState : State<VideoState.Result>
+        {
+
+            #region Completion
+
+            public void CompleteWithBack()
+            {
+                completion.TrySetResult(new Result.Back());
+            }
+
+            public void CompleteWithOpenAnotherChannel()
+            {
+                completion.TrySetResult(new Result.OpenAnotherChannel());
+            }
+
+            public void CompleteWithOpenDrawRegion(Action<SNPostFactumResult> saveRegion)
+            {
+                completion.TrySetResult(new Result.OpenDrawRegion(saveRegion));
+            }
+
+            #endregion
+
+            public abstract class Result
+            {
+                public abstract void Match(Action back, Action openanotherchannel, Action<Action<SNPostFactumResult>> opendrawregion);
+
+                public class Back : Result
+                {
+                    public override void Match(Action back, Action openanotherchannel, Action<Action<SNPostFactumResult>> opendrawregion)
+                    {
+                        back();
+                    }
+                }
+
+                public class OpenAnotherChannel : Result
+                {
+                    public override void Match(Action back, Action openanotherchannel, Action<Action<SNPostFactumResult>> opendrawregion)
+                    {
+                        openanotherchannel();
+                    }
+                }
+
+                public class OpenDrawRegion : Result
+                {
+                    Action<SNPostFactumResult> result0;
+
+                    public OpenDrawRegion(Action<SNPostFactumResult> saveRegion)
+                    {
+                        result0 = saveRegion;
+                    }
+
+                    public override void Match(Action back, Action openanotherchannel, Action<Action<SNPostFactumResult>> opendrawregion)
+                    {
+                        opendrawregion(result0);
+                    }
+                }
+
+            }
+
+        }
+
+        #endregion
+
+        #region Abstract methods
+
+        protected abstract void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> saveRegion);
+        protected abstract void Exit(ExitState state);
+        protected abstract void Video(VideoState state);
+
+        #endregion
+    }
+}
