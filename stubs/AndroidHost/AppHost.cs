@@ -1,0 +1,188 @@
+// The start of the app on this machine: a plain stand-in for the Android host, doing Android's part and no more.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+using PelraNia;
+
+namespace AndroidHost
+{
+	/// <summary>
+	/// Starts MainActivity as the launcher does and acts as the user and the system on it.
+	/// </summary>
+	public sealed class AppHost
+	{
+		public MainActivity Activity { get; private set; }
+
+		/// <summary>
+		/// serverAddress is where the demo-server config is read; dataDir holds the preferences, cache and files.
+		/// </summary>
+		public void Start(string serverAddress, string dataDir, int width, int height)
+		{
+			Host.PackageName = "com.atlas.vamobile";
+			Host.AssetsDir = Path.Combine(AppContext.BaseDirectory, "Assets");
+			Host.PrefsDir = Path.Combine(dataDir, "shared_prefs");
+			Host.CacheDir = Path.Combine(dataDir, "cache");
+			Host.FilesDir = Path.Combine(dataDir, "files");
+			Host.ExternalDir = Path.Combine(dataDir, "external");
+			Host.AutoAnswerPermissions = true;
+			Host.ScreenWidth = width;
+			Host.ScreenHeight = height;
+			SNRemoteConfig.ConfigUrl = serverAddress.TrimEnd('/') + "/mobile_config.html";
+
+			Looper.StartMainThread();
+			Host.OnUi(() =>
+			{
+				Activity = new MainActivity { Intent = new Intent("android.intent.action.MAIN") };
+				Activity.PerformCreate(null);
+				Activity.SetWindowSize(width, height);
+				Activity.PerformResume();
+			});
+		}
+
+		/// <summary>
+		/// The visible views, one a line: kind, bounds, text; text fields numbered for Type; then the open dialog.
+		/// </summary>
+		public string Screen()
+		{
+			return Looper.MainLooper.Send(() =>
+			{
+				var text = new StringBuilder();
+				var fields = 0;
+				Dump(Host.CurrentActivity?.ContentView, 0, 0, 0, text, ref fields);
+				var dialog = Host.OpenDialog;
+				if (dialog != null)
+					text.AppendLine("Dialog: " + dialog.Title + " | " + dialog.Message + " [" + dialog.PositiveButtonText + "] [" + dialog.NegativeButtonText + "]");
+				return text.ToString();
+			});
+		}
+
+		static void Dump(View view, int x, int y, int depth, StringBuilder text, ref int fields)
+		{
+			if (view == null || view.Visibility != ViewStates.Visible || view.Width <= 0 || view.Height <= 0)
+				return;
+			x += (int)view.GetX();
+			y += (int)view.GetY();
+			var line = new string(' ', depth) + view.GetType().Name + " " + x + "," + y + " " + view.Width + "x" + view.Height;
+			if (view is EditText)
+				line += " field " + fields++;
+			if (view is TextView && !string.IsNullOrEmpty(((TextView)view).Text))
+				line += " \"" + ((TextView)view).Text + "\"";
+			text.AppendLine(line);
+			var group = view as ViewGroup;
+			for (var i = 0; group != null && i < group.ChildCount; i++)
+				Dump(group.GetChildAt(i), x - (group as ScrollView)?.ScrollX ?? x, y - (group as ScrollView)?.ScrollY ?? y, depth + 1, text, ref fields);
+		}
+
+		public void Tap(float x, float y)
+		{
+			Host.OnUi(() =>
+			{
+				var activity = Host.CurrentActivity;
+				activity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Down, x, y));
+				activity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Up, x, y));
+			});
+		}
+
+		/// <summary>
+		/// Taps the middle of the last visible view whose text is the given one; false when there is none.
+		/// </summary>
+		public bool Tap(string text)
+		{
+			var line = Screen().Split('\n').LastOrDefault(it => it.EndsWith(" \"" + text + "\""));
+			if (line == null)
+				return false;
+			var parts = line.Trim().Split(' ');
+			var xy = parts[1].Split(',');
+			var size = parts[2].Split('x');
+			Tap(int.Parse(xy[0]) + int.Parse(size[0]) / 2, int.Parse(xy[1]) + int.Parse(size[1]) / 2);
+			return true;
+		}
+
+		/// <summary>
+		/// Types into the text field with that number in Screen's order.
+		/// </summary>
+		public void Type(int field, string text)
+		{
+			Host.OnUi(() =>
+			{
+				var found = new List<EditText>();
+				Fields(Host.CurrentActivity.ContentView, found);
+				found[field].Text = text;
+			});
+		}
+
+		static void Fields(View view, List<EditText> found)
+		{
+			if (view == null || view.Visibility != ViewStates.Visible || view.Width <= 0 || view.Height <= 0)
+				return;
+			if (view is EditText)
+				found.Add((EditText)view);
+			var group = view as ViewGroup;
+			for (var i = 0; group != null && i < group.ChildCount; i++)
+				Fields(group.GetChildAt(i), found);
+		}
+
+		/// <summary>
+		/// Waits until the screen shows the text; false when it doesn't within the time.
+		/// </summary>
+		public bool WaitFor(string text, double seconds = 15)
+		{
+			var until = DateTime.Now.AddSeconds(seconds);
+			while (!Screen().Contains(text))
+			{
+				if (DateTime.Now > until)
+					return false;
+				Thread.Sleep(100);
+			}
+			return true;
+		}
+
+		public void Back()
+		{
+			Host.OnUi(() => Host.CurrentActivity.PerformBackPressed());
+		}
+
+		public void Answer(bool positive)
+		{
+			var dialog = Host.OpenDialog;
+			if (positive)
+				dialog.ClickPositive();
+			else
+				dialog.ClickNegative();
+		}
+
+		/// <summary>
+		/// Delivers a push message to the app's messaging service, as the system does, off the UI thread.
+		/// </summary>
+		public void Push(Dictionary<string, string> data)
+		{
+			new PelraNia.AppFirebase.Messaging.VAMobileMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(data));
+		}
+
+		public void OpenNotification(int index)
+		{
+			Host.Notifications.ToArray()[index].Open();
+		}
+
+		/// <summary>
+		/// Opens a link as a tap on it in another app does: through the activity whose filter takes it.
+		/// </summary>
+		public bool OpenLink(string uri)
+		{
+			return Host.OpenUri(uri);
+		}
+
+		public bool Finished
+		{
+			get { return Activity.IsFinishing; }
+		}
+	}
+}

@@ -1,0 +1,94 @@
+// The start of the app on this machine: a plain stand-in for the Android host. Reads typed commands on
+// standard input and acts on the app as the user and the system would.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace AndroidHost
+{
+	static class Program
+	{
+		const string Help = @"Commands:
+  screen                 print the visible views (kind, position, size, text; text fields numbered)
+  tap X Y | tap TEXT     tap a point, or the view showing that text
+  type N TEXT            type TEXT into text field N
+  wait TEXT              wait up to 15 s until the screen shows TEXT
+  back                   the Back key
+  answer yes|no          press the open dialog's positive or negative button
+  push KEY=VALUE ...     deliver a push message
+  notifications          list the notifications shown
+  open N                 open notification N
+  link URI               open a deep link
+  quit";
+
+		static bool Prompt()
+		{
+			Console.Write("> ");
+			return true;
+		}
+
+		static void Main(string[] args)
+		{
+			var options = new Dictionary<string, string> { { "--server", "http://127.0.0.1:5080" }, { "--data", Path.Combine(Path.GetTempPath(), "pelrania-host") }, { "--size", "720x1280" } };
+			for (var i = 0; i + 1 < args.Length; i += 2)
+				options[args[i]] = args[i + 1];
+			var size = options["--size"].Split('x').Select(int.Parse).ToArray();
+			var app = new AppHost();
+			app.Start(options["--server"], options["--data"], size[0], size[1]);
+			Console.WriteLine("Started. Type help for the commands.");
+
+			string line;
+			while (Prompt() && (line = Console.ReadLine()) != null)
+			{
+				var words = line.Trim().Split(new[] { ' ' }, 2);
+				var rest = words.Length > 1 ? words[1] : "";
+				try
+				{
+					switch (words[0])
+					{
+						case "": break;
+						case "help": Console.WriteLine(Help); break;
+						case "screen": Console.Write(app.Screen()); break;
+						case "tap":
+							var xy = rest.Split(' ');
+							float x, y;
+							if (xy.Length == 2 && float.TryParse(xy[0], out x) && float.TryParse(xy[1], out y))
+								app.Tap(x, y);
+							else if (!app.Tap(rest))
+								Console.WriteLine("not on screen: " + rest);
+							break;
+						case "type":
+							var field = rest.Split(new[] { ' ' }, 2);
+							app.Type(int.Parse(field[0]), field.Length > 1 ? field[1] : "");
+							break;
+						case "wait": Console.WriteLine(app.WaitFor(rest) ? "shown: " + rest : "not shown: " + rest); break;
+						case "back": app.Back(); break;
+						case "answer": app.Answer(rest == "yes"); break;
+						case "push": app.Push(rest.Split(' ').Select(it => it.Split(new[] { '=' }, 2)).ToDictionary(it => it[0], it => it.Length > 1 ? it[1] : "")); break;
+						case "notifications":
+							var i = 0;
+							foreach (var n in Android.App.Host.Notifications.ToArray())
+								Console.WriteLine(i++ + ": " + n.Title + " | " + n.Text);
+							break;
+						case "open": app.OpenNotification(int.Parse(rest)); break;
+						case "link": Console.WriteLine(app.OpenLink(rest) ? "opened" : "no activity takes it"); break;
+						case "quit": return;
+						default: Console.WriteLine("unknown command; type help"); break;
+					}
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine("error: " + ex.Message);
+				}
+				Thread.Sleep(200);
+				if (app.Finished)
+				{
+					Console.WriteLine("The app has finished.");
+					return;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+
+namespace PelraNia.Tests
+{
+	/// <summary>
+	/// The app started by the host program (stubs/AndroidHost) in a process of its own, with fresh
+	/// data, against the server stand-in; driven with the host's typed commands.
+	/// </summary>
+	public sealed class HostedApp : IDisposable
+	{
+		readonly Process process;
+		readonly string dataDir = Path.Combine(Path.GetTempPath(), "pelrania-test-" + Guid.NewGuid().ToString("N"));
+
+		public HostedApp(ServerStandIn server)
+		{
+			var dll = Path.Combine(ServerStandIn.RepositoryRoot, "stubs", "AndroidHost", "bin", "Debug", "net10.0", "AndroidHost.dll");
+			var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			foreach (var arg in new[] { dll, "--server", server.Address, "--data", dataDir })
+				start.ArgumentList.Add(arg);
+			start.Environment["EGL_PLATFORM"] = "surfaceless";
+			start.Environment["ALSOFT_DRIVERS"] = "null";
+			process = Process.Start(start);
+			process.ErrorDataReceived += (s, e) => { };
+			process.BeginErrorReadLine();
+			ReadToPrompt();
+		}
+
+		/// <summary>
+		/// Runs one command and returns what the host printed for it.
+		/// </summary>
+		public string Do(string command)
+		{
+			process.StandardInput.WriteLine(command);
+			return ReadToPrompt();
+		}
+
+		public bool Shows(string text)
+		{
+			return Do("wait " + text).StartsWith("shown");
+		}
+
+		string ReadToPrompt()
+		{
+			var text = new StringBuilder();
+			int c;
+			while ((c = process.StandardOutput.Read()) >= 0)
+			{
+				text.Append((char)c);
+				if (text.Length >= 2 && text[text.Length - 2] == '>' && text[text.Length - 1] == ' ' && (text.Length == 2 || text[text.Length - 3] == '\n'))
+					return text.ToString(0, text.Length - 2);
+			}
+			return text.ToString();
+		}
+
+		public bool Exited
+		{
+			get { return process.WaitForExit(5000); }
+		}
+
+		public void Dispose()
+		{
+			if (!process.HasExited)
+				process.Kill(true);
+			process.WaitForExit();
+			Directory.Delete(dataDir, true);
+		}
+	}
+}
