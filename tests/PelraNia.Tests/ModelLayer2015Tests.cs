@@ -14,7 +14,8 @@ namespace PelraNia.Tests
 	/// <summary>
 	/// The 2015 API through the factory and what SNServer2015 creates, against the server stand-in.
 	/// </summary>
-	public class ModelLayer2015Tests : IClassFixture<Server2015>
+	[Collection("Server2015")]
+	public class ModelLayer2015Tests
 	{
 		readonly Server2015 stand;
 

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using Xunit;
 
 namespace PelraNia.Tests
 {
@@ -75,6 +76,9 @@ namespace PelraNia.Tests
 	{
 		public Server2015() : base("2015") { }
 	}
+
+	[CollectionDefinition("Server2015")]
+	public class Server2015Collection : ICollectionFixture<Server2015> { }
 
 	public class Server2014 : ServerStandIn
 	{
