@@ -92,7 +92,7 @@ namespace PelraNia.Implementations
         private static async Task<HttpContent> SendForContentAsync(HttpClient http, HttpRequestMessage request, CancellationToken token)
         {
             
-            HttpResponseMessage response = await http.SendAsync(request);
+            HttpResponseMessage response = await http.SendAsync(request, token);
             // 401 is raised as its own exception type so OnException can clear the stored access
             // token.
             if(response.StatusCode == HttpStatusCode.Unauthorized)
