@@ -73,6 +73,8 @@ namespace AndroidHost
 			var line = new string(' ', depth) + view.GetType().Name + " " + x + "," + y + " " + view.Width + "x" + view.Height;
 			if (view is EditText)
 				line += " field " + fields++;
+			if (view is ImageView && ((ImageView)view).Drawable != null)
+				line += " image";
 			if (view is TextView && !string.IsNullOrEmpty(((TextView)view).Text))
 				line += " \"" + ((TextView)view).Text + "\"";
 			text.AppendLine(line);
@@ -148,6 +150,16 @@ namespace AndroidHost
 		public void Back()
 		{
 			Host.OnUi(() => Host.CurrentActivity.PerformBackPressed());
+		}
+
+		public void Pause()
+		{
+			Host.OnUi(() => { Activity.PerformPause(); Activity.PerformStop(); });
+		}
+
+		public void Resume()
+		{
+			Host.OnUi(() => Activity.PerformResume());
 		}
 
 		public void Answer(bool positive)

@@ -16,6 +16,7 @@ namespace AndroidHost
   type N TEXT            type TEXT into text field N
   wait TEXT              wait up to 15 s until the screen shows TEXT
   back                   the Back key
+  pause | resume         the app goes to the background | comes back to the foreground
   answer yes|no          press the open dialog's positive or negative button
   push KEY=VALUE ...     deliver a push message
   notifications          list the notifications shown
@@ -65,6 +66,8 @@ namespace AndroidHost
 							break;
 						case "wait": Console.WriteLine(app.WaitFor(rest) ? "shown: " + rest : "not shown: " + rest); break;
 						case "back": app.Back(); break;
+						case "pause": app.Pause(); break;
+						case "resume": app.Resume(); break;
 						case "answer": app.Answer(rest == "yes"); break;
 						case "push": app.Push(rest.Split(' ').Select(it => it.Split(new[] { '=' }, 2)).ToDictionary(it => it[0], it => it.Length > 1 ? it[1] : "")); break;
 						case "notifications":

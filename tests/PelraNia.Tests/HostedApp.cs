@@ -12,13 +12,17 @@ namespace PelraNia.Tests
 	public sealed class HostedApp : IDisposable
 	{
 		readonly Process process;
-		readonly string dataDir = Path.Combine(Path.GetTempPath(), "pelrania-test-" + Guid.NewGuid().ToString("N"));
+		readonly string dataDir;
 
-		public HostedApp(ServerStandIn server)
+		/// <summary>
+		/// dataDir: the data of an earlier app to start again with; fresh data when null.
+		/// </summary>
+		public HostedApp(ServerStandIn server, string dataDir = null)
 		{
+			this.dataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "pelrania-test-" + Guid.NewGuid().ToString("N"));
 			var dll = Path.Combine(ServerStandIn.RepositoryRoot, "stubs", "AndroidHost", "bin", "Debug", "net10.0", "AndroidHost.dll");
 			var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (var arg in new[] { dll, "--server", server.Address, "--data", dataDir })
+			foreach (var arg in new[] { dll, "--server", server.Address, "--data", this.dataDir })
 				start.ArgumentList.Add(arg);
 			start.Environment["EGL_PLATFORM"] = "surfaceless";
 			start.Environment["ALSOFT_DRIVERS"] = "null";
@@ -55,6 +59,11 @@ namespace PelraNia.Tests
 			return text.ToString();
 		}
 
+		public string DataDir
+		{
+			get { return dataDir; }
+		}
+
 		public bool Exited
 		{
 			get { return process.WaitForExit(5000); }
@@ -65,7 +74,8 @@ namespace PelraNia.Tests
 			if (!process.HasExited)
 				process.Kill(true);
 			process.WaitForExit();
-			Directory.Delete(dataDir, true);
+			if (Directory.Exists(dataDir))
+				Directory.Delete(dataDir, true);
 		}
 	}
 }
