@@ -36,6 +36,7 @@ namespace AndroidHost
 			Host.ScreenWidth = width;
 			Host.ScreenHeight = height;
 			SNRemoteConfig.ConfigUrl = serverAddress.TrimEnd('/') + "/mobile_config.html";
+			Java.Lang.JavaSystem.ExitHandler = status => Activity.Finish();
 
 			Looper.StartMainThread();
 			Host.OnUi(() =>
