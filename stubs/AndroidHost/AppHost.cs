@@ -74,8 +74,8 @@ namespace AndroidHost
 			var line = new string(' ', depth) + view.GetType().Name + " " + x + "," + y + " " + view.Width + "x" + view.Height;
 			if (view is EditText)
 				line += " field " + fields++;
-			if (view is ImageView && ((ImageView)view).Drawable != null)
-				line += " image";
+			if ((view as ImageView)?.Drawable != null)
+				line += " image" + ((view as ImageView).Drawable is Android.Graphics.Drawables.BitmapDrawable image && image.Bitmap != null ? " " + image.Bitmap.Width + "x" + image.Bitmap.Height : "");
 			if (view is TextView && !string.IsNullOrEmpty(((TextView)view).Text))
 				line += " \"" + ((TextView)view).Text + "\"";
 			text.AppendLine(line);

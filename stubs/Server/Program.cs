@@ -16,6 +16,7 @@ var app = builder.Build();
 var api2014 = app.Configuration["api"] == "2014";
 var db = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")), null,
     new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip })!.AsObject();
+if (app.Configuration["role"] is string role) db["user"]!["role"] = role;
 var video = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "video.flv"));
 var videoKey = Guid.NewGuid().ToString("N");
 var output = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -20,7 +21,7 @@ namespace PelraNia.Tests
 		readonly Process process;
 		public readonly string Address;
 
-		protected ServerStandIn(string api)
+		protected ServerStandIn(string api, params string[] options)
 		{
 			TestServices.Install();
 			var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -31,7 +32,7 @@ namespace PelraNia.Tests
 
 			var dll = Path.Combine(RepositoryRoot, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
 			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (var arg in new[] { dll, "--urls", Address, "--api", api })
+			foreach (var arg in new[] { dll, "--urls", Address, "--api", api }.Concat(options))
 				start.ArgumentList.Add(arg);
 			process = Process.Start(start);
 			process.OutputDataReceived += (s, e) => { };

@@ -114,7 +114,7 @@ namespace PelraNia
 						}
 					}));
 
-					await s.Update(true, true, false, true);
+					await s.Update(true, true, true, true);
 					// Location state starts only after the update finishes; an update failure is
 					// logged and skips it.
 					s.StartLocationsState(token);
