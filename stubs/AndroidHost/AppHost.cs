@@ -148,6 +148,58 @@ namespace AndroidHost
 			return true;
 		}
 
+		/// <summary>
+		/// The markers of the visible map, one a line: title | snippet | latitude,longitude | icon size.
+		/// </summary>
+		public string Markers()
+		{
+			return Looper.MainLooper.Send(() => string.Concat(VisibleMap(Host.CurrentActivity?.ContentView)?.Markers.Select(m =>
+				m.Options.Title + " | " + m.Options.Snippet + " | " + m.Options.Position.Latitude + "," + m.Options.Position.Longitude
+				+ " | " + (m.Options.Icon == null ? "default" : m.Options.Icon.Bitmap.Width + "x" + m.Options.Icon.Bitmap.Height) + "\n") ?? new string[0]));
+		}
+
+		/// <summary>
+		/// Taps the visible map's marker with that title, or its info window; false when none shows within 15 s.
+		/// </summary>
+		public bool ClickMarker(string title, bool infoWindow)
+		{
+			var until = DateTime.Now.AddSeconds(15);
+			while (!Looper.MainLooper.Send(() =>
+			{
+				var map = VisibleMap(Host.CurrentActivity?.ContentView);
+				var marker = map?.Markers.FirstOrDefault(m => m.Options.Title == title);
+				if (marker == null)
+					return false;
+				if (infoWindow)
+					map.ClickInfoWindow(marker);
+				else
+					map.ClickMarker(marker);
+				return true;
+			}))
+			{
+				if (DateTime.Now > until)
+					return false;
+				Thread.Sleep(100);
+			}
+			return true;
+		}
+
+		static Android.Gms.Maps.GoogleMap VisibleMap(View view)
+		{
+			if (view == null || view.Visibility != ViewStates.Visible || view.Width <= 0 || view.Height <= 0)
+				return null;
+			if (view is Android.Gms.Maps.MapView)
+				return ((Android.Gms.Maps.MapView)view).Map;
+			var group = view as ViewGroup;
+			for (var i = 0; group != null && i < group.ChildCount; i++)
+			{
+				var map = VisibleMap(group.GetChildAt(i));
+				if (map != null)
+					return map;
+			}
+			return null;
+		}
+
 		public void Back()
 		{
 			Host.OnUi(() => Host.CurrentActivity.PerformBackPressed());

@@ -17,10 +17,12 @@ namespace AndroidHost
   wait TEXT              wait up to 15 s until the screen shows TEXT
   back                   the Back key
   pause | resume         the app goes to the background | comes back to the foreground
+  markers | marker TITLE [info]  list the visible map's markers; tap one, or its info window
   answer yes|no          press the open dialog's positive or negative button
   push KEY=VALUE ...     deliver a push message
   notifications          list the notifications shown
   open N                 open notification N
+  started                list the activities the app started (action, data)
   link URI               open a deep link
   quit";
 
@@ -68,6 +70,12 @@ namespace AndroidHost
 						case "back": app.Back(); break;
 						case "pause": app.Pause(); break;
 						case "resume": app.Resume(); break;
+						case "markers": Console.Write(app.Markers()); break;
+						case "marker":
+							var info = rest.EndsWith(" info");
+							if (!app.ClickMarker(info ? rest.Substring(0, rest.Length - 5) : rest, info))
+								Console.WriteLine("no marker: " + rest);
+							break;
 						case "answer": app.Answer(rest == "yes"); break;
 						case "push": app.Push(rest.Split(' ').Select(it => it.Split(new[] { '=' }, 2)).ToDictionary(it => it[0], it => it.Length > 1 ? it[1] : "")); break;
 						case "notifications":
@@ -76,6 +84,10 @@ namespace AndroidHost
 								Console.WriteLine(i++ + ": " + n.Title + " | " + n.Text);
 							break;
 						case "open": app.OpenNotification(int.Parse(rest)); break;
+						case "started":
+							foreach (var a in Android.App.Host.StartedActivities.ToArray())
+								Console.WriteLine(a.Intent.Action + " " + a.Intent.Data);
+							break;
 						case "link": Console.WriteLine(app.OpenLink(rest) ? "opened" : "no activity takes it"); break;
 						case "quit": return;
 						default: Console.WriteLine("unknown command; type help"); break;
