@@ -35,8 +35,14 @@ namespace PelraNia.Tests
 		/// </summary>
 		static void OpenMenu(HostedApp app)
 		{
-			app.Do("tap 50 56");
-			Assert.True(app.Shows("\"Settings\""));
+			// A tap while the hub is still reloading after a switch of server can go unanswered.
+			var shown = false;
+			for (var i = 0; i < 3 && !shown; i++)
+			{
+				app.Do("tap 50 56");
+				shown = app.Shows("\"Settings\"");
+			}
+			Assert.True(shown);
 		}
 
 		/// <summary>

@@ -8,6 +8,10 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
+// The app runs in processes of its own, timed as a user would; running several at once on this machine
+// makes them miss their waits.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PelraNia.Tests
 {
 	/// <summary>

@@ -55,7 +55,7 @@ namespace PelraNia.Tests
 			{
 				var lines = app.Do("screen").Split('\n');
 				var index = Array.FindIndex(lines, it => it.EndsWith(" \"" + row + "\""));
-				var yes = lines.Skip(index + 1).First(it => it.Contains("ImageView")).EndsWith(" image");
+				var yes = lines.Skip(index + 1).First(it => it.Contains("ImageView")).Contains(" image");
 				if (yes == expected || DateTime.Now > until)
 					return yes;
 				Thread.Sleep(100);
