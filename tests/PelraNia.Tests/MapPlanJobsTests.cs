@@ -44,7 +44,7 @@ namespace PelraNia.Tests
 				Assert.Equal(new[] { "Warehouse | North Stores | 52.48,13.43 | 100x100" }, Markers(app, 1));
 				app.Do("marker Warehouse");
 				TapSettled(app, "Open");
-				Assert.True(app.Shows("\"Yard\""));
+				Assert.True(app.Shows("\"Yard Offline\""));
 				Assert.Contains("\"Gate\"", app.Do("screen"));
 			}
 		}
