@@ -46,6 +46,17 @@ namespace PelraNia.Tests
 			return Do("wait " + text).StartsWith("shown");
 		}
 
+		/// <summary>
+		/// Waits until the screen stops changing (screens, sheets and menus slide in).
+		/// </summary>
+		public void Still()
+		{
+			var until = DateTime.Now.AddSeconds(15);
+			string last = null, screen;
+			while ((screen = Do("screen")) != last && DateTime.Now < until)
+				last = screen;
+		}
+
 		string ReadToPrompt()
 		{
 			var text = new StringBuilder();

@@ -92,7 +92,7 @@ namespace PelraNia.Tests
 				TapMore(app, "Main Street shop");
 				TapSettled(app, "Emergency number");
 				Assert.True(app.Shows("Select from Contacts"));
-				Still(app);
+				app.Still();
 				app.Do("type 0 +49 30 112233");
 				app.Do("tap 670 56");
 				Assert.True(app.Shows("North Stores - demo"));
@@ -116,13 +116,13 @@ namespace PelraNia.Tests
 			using (var app = new HostedApp(server))
 			{
 				Assert.True(app.Shows("Main Street shop"));
-				Still(app);
+				app.Still();
 				app.Do("tap 50 56");
 				TapSettled(app, "Settings");
 				Assert.True(app.Shows("EMERGENCY NUMBER"));
 				TapSettled(app, "Enter number");
 				Assert.True(app.Shows("Select from Contacts"));
-				Still(app);
+				app.Still();
 				app.Do("type 0 112");
 				app.Do("tap 670 56");
 				Assert.True(app.Shows("\"112\""));
@@ -151,7 +151,7 @@ namespace PelraNia.Tests
 			Assert.True(app.Shows("Loud sound"));
 			TapSettled(app, "Loud sound");
 			Assert.True(app.Shows("days ago"));
-			Still(app);
+			app.Still();
 			app.Do("tap 570 56");
 			Assert.True(app.Shows("Dialog:"));
 		}
@@ -182,17 +182,6 @@ namespace PelraNia.Tests
 			while (((line = Lines(app.Do("screen")).LastOrDefault(it => it.EndsWith("\"" + text + "\""))) == null || line != last || Bounds(line)[0] < 0 || Bounds(line)[1] + Bounds(line)[3] > 1232) && DateTime.Now < until)
 				last = line;
 			return line;
-		}
-
-		/// <summary>
-		/// Waits until the screen stops changing.
-		/// </summary>
-		static void Still(HostedApp app)
-		{
-			var until = DateTime.Now.AddSeconds(15);
-			string last = null, screen;
-			while ((screen = app.Do("screen")) != last && DateTime.Now < until)
-				last = screen;
 		}
 
 		static string PlanImage(string[] screen)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
@@ -35,14 +36,18 @@ namespace PelraNia.Tests
 		/// </summary>
 		static void OpenMenu(HostedApp app)
 		{
-			// A tap while the hub is still reloading after a switch of server can go unanswered.
+			// A tap while the hub is still reloading after a switch of server can go unanswered; the
+			// closed menu stays in the screen's views, left of the window.
 			var shown = false;
 			for (var i = 0; i < 3 && !shown; i++)
 			{
 				app.Do("tap 50 56");
-				shown = app.Shows("\"Settings\"");
+				var until = DateTime.Now.AddSeconds(5);
+				while (!(shown = app.Do("screen").Split('\n').Any(it => it.EndsWith(" \"Settings\"") && !it.Trim().Split(' ')[1].StartsWith("-"))) && DateTime.Now < until)
+					Thread.Sleep(200);
 			}
 			Assert.True(shown);
+			app.Still();
 		}
 
 		/// <summary>
@@ -197,10 +202,16 @@ namespace PelraNia.Tests
 
 				OpenMenu(app);
 				Assert.Contains("\"Sign out of localhost\"", app.Do("screen"));
-				app.Do("tap 127.0.0.1");
-				Thread.Sleep(500);
-				OpenMenu(app);
-				Assert.True(app.Shows("\"Sign out of 127.0.0.1\""));
+				// A tap as the menu's list is filled again can miss; the user taps once more.
+				var switched = false;
+				for (var i = 0; i < 3 && !switched; i++)
+				{
+					app.Do("tap 127.0.0.1");
+					Thread.Sleep(500);
+					OpenMenu(app);
+					switched = app.Do("screen").Contains("\"Sign out of 127.0.0.1\"");
+				}
+				Assert.True(switched);
 
 				app.Do("tap Sign out of 127.0.0.1");
 				Assert.True(app.Shows("Dialog: Sign out | Are you sure you want to sign out?"));

@@ -1,21 +1,12 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using PelraNia.Interfaces;
-using static TORVITRO.GGUtils;
 
 namespace PelraNia
 {
     /// <summary>
-    /// Audio detector filter: one checkbox per topic of TopicsList that one of the channels reports.
+    /// Audio detector filter
     /// </summary>
-    class SNFilterPage_AudioDetectors : SNFilterPage
+    class SNFilterPage_AudioDetectors : SNFilterPage_Topics
     {
-        public Action ChangeTypeCommand;
-
-        /// <summary>
-        /// Also the display order of the checkboxes and the set sent when nothing is ticked.
-        /// </summary>
         public static string[] TopicsList = new[]
         {
             SNTopics.BreakingGlass,
@@ -24,70 +15,9 @@ namespace PelraNia
             SNTopics.Gunshot,
         };
 
-        readonly SNSectionRadioView futureToPass;
-        readonly SNSectionRadioView passToFuture;
-
-        readonly SNNewSectionBody topicsHolder;
-        readonly Dictionary<string, SNSectionCheckboxView> topicsCheckboxes = new Dictionary<string, SNSectionCheckboxView>();
-
         public SNFilterPage_AudioDetectors(bool showTime, ISNChannel[] channels)
+            : base(showTime, channels, L.Filter.AudioDetectors, L.Filter.AudioDetectorTypes, TopicsList)
         {
-            SubViews.AddRange(new TORVITRO.GGView[]
-            {
-                new SNNewSectionHeader(L.Filter.SearchType),
-                new SNNewSectionBody
-                {
-                    SubViews =
-                    {
-                        new SNSectionButtonView(L.Filter.AudioDetectors)
-                        {
-                            OnAction = () => SafeCall(ChangeTypeCommand)
-                        },
-                        new SNNewSectionLine(250, 1),
-                    }
-                },
-                new SNNewSectionHeader(L.Filter.AudioDetectorTypes),
-                topicsHolder = new SNNewSectionBody(),
-                new SNNewSectionHeader(L.Filter.Sorting) { IsVisible = showTime },
-                new SNNewSectionBody
-                {
-                    IsVisible = showTime,
-                    SubViews =
-                    {
-                        (futureToPass = new SNSectionRadioView(L.Filter.ByDescendingTime, true)),
-                        (passToFuture = new SNSectionRadioView(L.Filter.ByAscendingTime, false)),
-                        new SNNewSectionLine(250, 1),
-                    }
-                },
-            });
-
-            // The first channel's zone names the topics of all channels.
-            var zone = channels.First().Zone;
-            var available = channels.SelectMany(it => it.Topics).Distinct().ToList();
-
-            foreach (var topic in TopicsList.Where(it => available.Contains(it)))
-                topicsHolder.SubViews.Add(topicsCheckboxes[topic] = new SNSectionCheckboxView(zone.GetLocalizedTopicName(topic), false));
-        }
-
-        public override SNEventFilter GetFilter(SNEventFilter source)
-        {
-            var result = new SNEventFilter(source.Count, source.Zone, new[] { source.Channel });
-            result.PassToFuture = passToFuture.Checked;
-            result.Topics = topicsCheckboxes.Where(it => it.Value.Checked).Select(it => it.Key).ToList();
-
-            if (result.Topics.Count == 0)
-                result.Topics = TopicsList.ToList();
-
-            return result;
-        }
-
-        public override void Clear()
-        {
-            futureToPass.Checked = true;
-            passToFuture.Checked = false;
-
-            foreach (var view in topicsCheckboxes.Values)
-                view.Checked = false;
         }
     }
 }
