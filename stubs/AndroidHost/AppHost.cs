@@ -99,7 +99,14 @@ namespace AndroidHost
 		/// </summary>
 		public bool Tap(string text)
 		{
-			var line = Screen().Split('\n').LastOrDefault(it => it.EndsWith(" \"" + text + "\""));
+			// As a user does, it waits (up to 5 s) until the view stands still: screens, sheets and menus slide in.
+			var until = DateTime.Now.AddSeconds(5);
+			string line, last = null;
+			while ((line = Screen().Split('\n').LastOrDefault(it => it.EndsWith(" \"" + text + "\""))) != last && DateTime.Now < until)
+			{
+				last = line;
+				Thread.Sleep(100);
+			}
 			if (line == null)
 				return false;
 			var parts = line.Trim().Split(' ');
