@@ -10,11 +10,8 @@ namespace PelraNia
     /// State machine of SNEventsStoryboard: the event list, one event, and drawing a search
     /// region.
     /// </summary>
-    public abstract class SNEventsStoryboardTemplate
+    public abstract class SNEventsStoryboardTemplate : SNStoryboardTemplate
     {
-        protected CancellationTokenSource cts;
-        Func<CancellationToken, Task> stateRunner;
-
         #region Run
 
         public async Task RunFromStart(CancellationToken externalToken)
@@ -22,42 +19,6 @@ namespace PelraNia
             var token = GGUtils.NewCts(ref cts, externalToken).Token;
             Continue(EventsStateRunner, new EventsState());
             await Run(token);
-        }
-
-        /// <summary>
-        /// Ends the run; safe before any run and when called twice.
-        /// </summary>
-        protected void Stop()
-        {
-            cts?.Cancel();
-        }
-
-        async Task Run(CancellationToken token)
-        {
-            try
-            {
-                while (!token.IsCancellationRequested)
-                {
-                    await stateRunner(token);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-            }
-        }
-
-        #endregion
-
-        #region Continue
-
-        protected void Continue<TState>(Func<CancellationToken, TState, Task> nextRunner, TState state)
-        {
-            stateRunner = token => nextRunner(token, state);
-        }
-
-        protected void Continue<TState, T1>(Func<CancellationToken, TState, T1, Task> nextRunner, TState state, T1 arg1)
-        {
-            stateRunner = token => nextRunner(token, state, arg1);
         }
 
         #endregion
@@ -97,19 +58,6 @@ namespace PelraNia
         #endregion
 
         #region States
-
-        public class State<T>
-        {
-            protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
-
-            public async Task<T> GetResult(CancellationToken token)
-            {
-                using (token.Register(() => completion.TrySetCanceled()))
-                {
-                    return await completion.Task;
-                }
-            }
-        }
 
         public class DrawRegionState : State<DrawRegionState.Result>
         {

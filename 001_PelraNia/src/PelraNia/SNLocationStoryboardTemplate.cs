@@ -10,11 +10,8 @@ namespace PelraNia
     /// State machine of SNLocationStoryboard: a zone's details, its plans, and the video and
     /// events opened from them.
     /// </summary>
-    public abstract class SNLocationStoryboardTemplate
+    public abstract class SNLocationStoryboardTemplate : SNStoryboardTemplate
     {
-        protected CancellationTokenSource cts;
-        Func<CancellationToken, Task> stateRunner;
-
         #region Run
 
         public async Task RunFromStart(ISNZone zone, CancellationToken externalToken)
@@ -22,42 +19,6 @@ namespace PelraNia
             var token = GGUtils.NewCts(ref cts, externalToken).Token;
             Continue(LocationStateRunner, new LocationState(), zone);
             await Run(token);
-        }
-
-        /// <summary>
-        /// Ends the run; safe before any run and when called twice.
-        /// </summary>
-        protected void Stop()
-        {
-            cts?.Cancel();
-        }
-
-        async Task Run(CancellationToken token)
-        {
-            try
-            {
-                while (!token.IsCancellationRequested)
-                {
-                    await stateRunner(token);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-            }
-        }
-
-        #endregion
-
-        #region Continue
-
-        protected void Continue<TState>(Func<CancellationToken, TState, Task> nextRunner, TState state)
-        {
-            stateRunner = token => nextRunner(token, state);
-        }
-
-        protected void Continue<TState, T1>(Func<CancellationToken, TState, T1, Task> nextRunner, TState state, T1 arg1)
-        {
-            stateRunner = token => nextRunner(token, state, arg1);
         }
 
         #endregion
@@ -149,19 +110,6 @@ namespace PelraNia
         #endregion
 
         #region States
-
-        public class State<T>
-        {
-            protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
-
-            public async Task<T> GetResult(CancellationToken token)
-            {
-                using (token.Register(() => completion.TrySetCanceled()))
-                {
-                    return await completion.Task;
-                }
-            }
-        }
 
         public class EventState : State<EventState.Result>
         {

@@ -8,11 +8,8 @@ namespace PelraNia
     /// <summary>
     /// State machine of SNSettingsStoryboard: the settings screen and the screens it opens.
     /// </summary>
-    public abstract class SNSettingsStoryboardTemplate
+    public abstract class SNSettingsStoryboardTemplate : SNStoryboardTemplate
     {
-        protected CancellationTokenSource cts;
-        Func<CancellationToken, Task> stateRunner;
-
         #region Run
 
         public async Task RunFromStart(CancellationToken externalToken)
@@ -20,37 +17,6 @@ namespace PelraNia
             var token = GGUtils.NewCts(ref cts, externalToken).Token;
             Continue(SettingsStateRunner, new SettingsState());
             await Run(token);
-        }
-
-        /// <summary>
-        /// Ends the run; safe before any run and when called twice.
-        /// </summary>
-        protected void Stop()
-        {
-            cts?.Cancel();
-        }
-
-        async Task Run(CancellationToken token)
-        {
-            try
-            {
-                while (!token.IsCancellationRequested)
-                {
-                    await stateRunner(token);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-            }
-        }
-
-        #endregion
-
-        #region Continue
-
-        protected void Continue<TState>(Func<CancellationToken, TState, Task> nextRunner, TState state)
-        {
-            stateRunner = token => nextRunner(token, state);
         }
 
         #endregion
@@ -98,27 +64,6 @@ namespace PelraNia
         #endregion
 
         #region States
-
-        public class State<T>
-        {
-            protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
-
-            public async Task<T> GetResult(CancellationToken token)
-            {
-                using (token.Register(() => completion.TrySetCanceled()))
-                {
-                    return await completion.Task;
-                }
-            }
-
-            /// <summary>
-            /// Waits without a token; SNUtils.StoryboardShowPage awaits it to release the page.
-            /// </summary>
-            public Task<T> GetResult()
-            {
-                return completion.Task;
-            }
-        }
 
         public class AddNewServerState : State<AddNewServerState.Result>
         {

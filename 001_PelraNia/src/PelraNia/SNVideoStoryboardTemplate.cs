@@ -9,11 +9,8 @@ namespace PelraNia
     /// State machine of SNVideoStoryboard: the player, another channel in it, and drawing a
     /// search region.
     /// </summary>
-    public abstract class SNVideoStoryboardTemplate
+    public abstract class SNVideoStoryboardTemplate : SNStoryboardTemplate
     {
-        protected CancellationTokenSource cts;
-        Func<CancellationToken, Task> stateRunner;
-
         #region Run
 
         public async Task RunFromStartVideo(CancellationToken externalToken)
@@ -21,42 +18,6 @@ namespace PelraNia
             var token = GGUtils.NewCts(ref cts, externalToken).Token;
             Continue(VideoStateRunner, new VideoState());
             await Run(token);
-        }
-
-        /// <summary>
-        /// Ends the run; safe before any run and when called twice.
-        /// </summary>
-        protected void Stop()
-        {
-            cts?.Cancel();
-        }
-
-        async Task Run(CancellationToken token)
-        {
-            try
-            {
-                while (!token.IsCancellationRequested)
-                {
-                    await stateRunner(token);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-            }
-        }
-
-        #endregion
-
-        #region Continue
-
-        protected void Continue<TState>(Func<CancellationToken, TState, Task> nextRunner, TState state)
-        {
-            stateRunner = token => nextRunner(token, state);
-        }
-
-        protected void Continue<TState, T1>(Func<CancellationToken, TState, T1, Task> nextRunner, TState state, T1 arg1)
-        {
-            stateRunner = token => nextRunner(token, state, arg1);
         }
 
         #endregion
@@ -89,19 +50,6 @@ namespace PelraNia
         #endregion
 
         #region States
-
-        public class State<T>
-        {
-            protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
-
-            public async Task<T> GetResult(CancellationToken token)
-            {
-                using (token.Register(() => completion.TrySetCanceled()))
-                {
-                    return await completion.Task;
-                }
-            }
-        }
 
         public class DrawRegionState : State<DrawRegionState.Result>
         {
