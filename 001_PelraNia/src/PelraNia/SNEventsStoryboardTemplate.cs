@@ -41,13 +41,6 @@ namespace PelraNia
                          (itEvent) => Continue(FullEventStateRunner, new FullEventState(), itEvent));
         }
 
-        async Task ExitStateRunner(CancellationToken token, ExitState state)
-        {
-            Exit(state);
-            var result = await state.GetResult(token);
-            result.Match();
-        }
-
         async Task FullEventStateRunner(CancellationToken token, FullEventState state, ISNEvent itEvent)
         {
             FullEvent(state, itEvent);
@@ -155,14 +148,6 @@ namespace PelraNia
 
         }
 
-        public class ExitState : State<ExitState.Result>
-        {
-            public abstract class Result
-            {
-                public abstract void Match();
-            }
-        }
-
         public class FullEventState : State<FullEventState.Result>
         {
 
@@ -197,7 +182,6 @@ namespace PelraNia
 
         protected abstract void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> saveRegion);
         protected abstract void Events(EventsState state);
-        protected abstract void Exit(ExitState state);
         protected abstract void FullEvent(FullEventState state, ISNEvent itEvent);
 
         #endregion

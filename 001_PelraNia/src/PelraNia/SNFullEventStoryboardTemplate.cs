@@ -23,13 +23,6 @@ namespace PelraNia
 
         #region State runners
 
-        async Task ExitStateRunner(CancellationToken token, ExitState state)
-        {
-            Exit(state);
-            var result = await state.GetResult(token);
-            result.Match();
-        }
-
         async Task FullEventStateRunner(CancellationToken token, FullEventState state)
         {
             FullEvent(state);
@@ -48,14 +41,6 @@ namespace PelraNia
         #endregion
 
         #region States
-
-        public class ExitState : State<ExitState.Result>
-        {
-            public abstract class Result
-            {
-                public abstract void Match();
-            }
-        }
 
         public class FullEventState : State<FullEventState.Result>
         {
@@ -130,7 +115,6 @@ namespace PelraNia
 
         #region Abstract methods
 
-        protected abstract void Exit(ExitState state);
         protected abstract void FullEvent(FullEventState state);
         protected abstract void Video(VideoState state);
 

@@ -39,13 +39,6 @@ namespace PelraNia
             result.Match(() => Continue(LocationStateRunner, new LocationState()));
         }
 
-        async Task ExitStateRunner(CancellationToken token, ExitState state)
-        {
-            Exit(state);
-            var result = await state.GetResult(token);
-            result.Match();
-        }
-
         async Task LocationStateRunner(CancellationToken token, LocationState state)
         {
             Location(state);
@@ -165,14 +158,6 @@ namespace PelraNia
 
             }
 
-        }
-
-        public class ExitState : State<ExitState.Result>
-        {
-            public abstract class Result
-            {
-                public abstract void Match();
-            }
         }
 
         public class LocationState : State<LocationState.Result>
@@ -441,7 +426,6 @@ namespace PelraNia
 
         protected abstract void Event(EventState state, ISNEvent itEvent);
         protected abstract void Events(EventsState state, SNEventFilter filter);
-        protected abstract void Exit(ExitState state);
         protected abstract void Location(LocationState state);
         protected abstract void Location(LocationState state, ISNZone zone);
         protected abstract void Plans(PlansState state);

@@ -44,13 +44,6 @@ namespace PelraNia
             result.Match(() => Continue(SettingsStateRunner, new SettingsState()));
         }
 
-        async Task ExitStateRunner(CancellationToken token, ExitState state)
-        {
-            Exit(state);
-            var result = await state.GetResult(token);
-            result.Match();
-        }
-
         async Task SettingsStateRunner(CancellationToken token, SettingsState state)
         {
             Settings(state);
@@ -149,14 +142,6 @@ namespace PelraNia
 
         }
 
-        public class ExitState : State<ExitState.Result>
-        {
-            public abstract class Result
-            {
-                public abstract void Match();
-            }
-        }
-
         public class SettingsState : State<SettingsState.Result>
         {
 
@@ -231,7 +216,6 @@ namespace PelraNia
         protected abstract void AddNewServer(AddNewServerState state);
         protected abstract void EditPasscode(EditPasscodeState state);
         protected abstract void EmergencyNumber(EmergencyNumberState state);
-        protected abstract void Exit(ExitState state);
         protected abstract void Settings(SettingsState state);
 
         #endregion

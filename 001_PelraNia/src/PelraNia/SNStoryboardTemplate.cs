@@ -45,6 +45,23 @@ namespace PelraNia
             stateRunner = token => nextRunner(token, state, arg1);
         }
 
+        protected async Task ExitStateRunner(CancellationToken token, ExitState state)
+        {
+            Exit(state);
+            var result = await state.GetResult(token);
+            result.Match();
+        }
+
+        protected abstract void Exit(ExitState state);
+
+        public class ExitState : State<ExitState.Result>
+        {
+            public abstract class Result
+            {
+                public abstract void Match();
+            }
+        }
+
         public class State<T>
         {
             protected TaskCompletionSource<T> completion = new TaskCompletionSource<T>();

@@ -31,13 +31,6 @@ namespace PelraNia
             result.Match(() => Continue(VideoStateRunner, new VideoState()));
         }
 
-        async Task ExitStateRunner(CancellationToken token, ExitState state)
-        {
-            Exit(state);
-            var result = await state.GetResult(token);
-            result.Match();
-        }
-
         async Task VideoStateRunner(CancellationToken token, VideoState state)
         {
             Video(state);
@@ -77,14 +70,6 @@ namespace PelraNia
 
             }
 
-        }
-
-        public class ExitState : State<ExitState.Result>
-        {
-            public abstract class Result
-            {
-                public abstract void Match();
-            }
         }
 
         public class VideoState : State<VideoState.Result>
@@ -153,7 +138,6 @@ namespace PelraNia
         #region Abstract methods
 
         protected abstract void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> saveRegion);
-        protected abstract void Exit(ExitState state);
         protected abstract void Video(VideoState state);
 
         #endregion
