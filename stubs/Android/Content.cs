@@ -295,7 +295,10 @@ namespace Android.Content.Res
 		public Stream Open(string fileName)
 		{
 			if (fileName == null) throw new ArgumentNullException(nameof(fileName));
-			return File.OpenRead(Path.Combine(Host.AssetsDir, fileName));
+			var stream = File.OpenRead(Path.Combine(Host.AssetsDir, fileName));
+			if (fileName.EndsWith(".png") || fileName.EndsWith(".jpg"))
+				Android.Graphics.BitmapFactory.OpenedAsset = Path.GetFileNameWithoutExtension(fileName);
+			return stream;
 		}
 	}
 }

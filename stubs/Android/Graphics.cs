@@ -43,6 +43,9 @@ namespace Android.Graphics
 		internal SKBitmap Sk;
 		internal Bitmap(SKBitmap sk) { Sk = sk; }
 
+		/// <summary>The asset it was decoded from (file name without extension), for the host to show; null otherwise.</summary>
+		public string Name { get; internal set; }
+
 		public int Width => Sk?.Width ?? 0;
 		public int Height => Sk?.Height ?? 0;
 		public bool HasAlpha => Sk != null && Sk.AlphaType != SKAlphaType.Opaque;
@@ -109,6 +112,9 @@ namespace Android.Graphics
 	/// <summary>Decodes PNG, JPEG, GIF, WebP, BMP; null for bytes that are not an image.</summary>
 	public static class BitmapFactory
 	{
+		/// <summary>The picture asset last opened on this thread, named on the next bitmap decoded on it.</summary>
+		[ThreadStatic] internal static string OpenedAsset;
+
 		public static Bitmap DecodeByteArray(byte[] data, int offset, int length) => DecodeByteArray(data, offset, length, null);
 		public static Bitmap DecodeStream(Stream stream)
 		{
@@ -125,7 +131,9 @@ namespace Android.Graphics
 			var opaque = codec.Info.AlphaType == SKAlphaType.Opaque;
 			var type = opaque && opts?.InPreferredConfig == Bitmap.Config.Rgb565 ? SKColorType.Rgb565 : SKColorType.Rgba8888;
 			var sk = SKBitmap.Decode(codec, codec.Info.WithColorType(type).WithAlphaType(opaque ? SKAlphaType.Opaque : SKAlphaType.Premul));
-			return sk == null ? null : new Bitmap(sk);
+			var name = OpenedAsset;
+			OpenedAsset = null;
+			return sk == null ? null : new Bitmap(sk) { Name = name };
 		}
 
 		public class Options : Java.Lang.Object

@@ -26,7 +26,10 @@ namespace AndroidHost
 		/// </summary>
 		public void Start(string serverAddress, string dataDir, int width, int height)
 		{
-			Host.PackageName = "com.atlas.vamobile";
+			// The package's name and installed version, as the system reads them from the app's manifest.
+			var manifest = System.Xml.Linq.XElement.Load(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
+			Host.PackageName = (string)manifest.Attribute("package");
+			Host.VersionName = (string)manifest.Attribute(System.Xml.Linq.XName.Get("versionName", "http://schemas.android.com/apk/res/android"));
 			Host.AssetsDir = Path.Combine(AppContext.BaseDirectory, "Assets");
 			Host.PrefsDir = Path.Combine(dataDir, "shared_prefs");
 			Host.CacheDir = Path.Combine(dataDir, "cache");
@@ -49,7 +52,7 @@ namespace AndroidHost
 		}
 
 		/// <summary>
-		/// The visible views, one a line: kind, bounds, text; text fields numbered for Type; then the open dialog.
+		/// The visible views, one a line: kind, bounds, text or the picture's size and name; text fields numbered for Type; then the open dialog.
 		/// </summary>
 		public string Screen()
 		{
@@ -75,7 +78,8 @@ namespace AndroidHost
 			if (view is EditText)
 				line += " field " + fields++;
 			if ((view as ImageView)?.Drawable != null)
-				line += " image" + ((view as ImageView).Drawable is Android.Graphics.Drawables.BitmapDrawable image && image.Bitmap != null ? " " + image.Bitmap.Width + "x" + image.Bitmap.Height : "");
+				line += " image" + ((view as ImageView).Drawable is Android.Graphics.Drawables.BitmapDrawable image && image.Bitmap != null ? " " + image.Bitmap.Width + "x" + image.Bitmap.Height
+					+ (image.Bitmap.Name != null ? " \"" + image.Bitmap.Name + "\"" : "") : "");
 			if (view is TextView && !string.IsNullOrEmpty(((TextView)view).Text))
 				line += " \"" + ((TextView)view).Text + "\"";
 			text.AppendLine(line);
@@ -95,7 +99,7 @@ namespace AndroidHost
 		}
 
 		/// <summary>
-		/// Taps the middle of the last visible view whose text is the given one; false when there is none.
+		/// Taps the middle of the last visible view whose text, or picture's name, is the given one; false when there is none.
 		/// </summary>
 		public bool Tap(string text)
 		{

@@ -12,7 +12,7 @@ namespace AndroidHost
 	{
 		const string Help = @"Commands:
   screen                 print the visible views (kind, position, size, text; text fields numbered)
-  tap X Y | tap TEXT     tap a point, or the view showing that text
+  tap X Y | tap TEXT     tap a point, or the view showing that text or picture (as screen names it)
   type N TEXT            type TEXT into text field N
   wait TEXT              wait up to 15 s until the screen shows TEXT
   back                   the Back key
@@ -36,7 +36,10 @@ namespace AndroidHost
 		{
 			var options = new Dictionary<string, string> { { "--server", "http://127.0.0.1:5080" }, { "--data", Path.Combine(Path.GetTempPath(), "pelrania-host") }, { "--size", "720x1280" } };
 			for (var i = 0; i + 1 < args.Length; i += 2)
-				options[args[i]] = args[i + 1];
+				if (args[i] == "--remote-config")
+					Android.App.Host.RemoteConfig[args[i + 1].Split('=')[0]] = args[i + 1].Substring(args[i + 1].IndexOf('=') + 1);
+				else
+					options[args[i]] = args[i + 1];
 			var size = options["--size"].Split('x').Select(int.Parse).ToArray();
 			var app = new AppHost();
 			app.Start(options["--server"], options["--data"], size[0], size[1]);

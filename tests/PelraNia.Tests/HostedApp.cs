@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace PelraNia.Tests
@@ -15,14 +16,14 @@ namespace PelraNia.Tests
 		readonly string dataDir;
 
 		/// <summary>
-		/// dataDir: the data of an earlier app to start again with; fresh data when null.
+		/// dataDir: the data of an earlier app to start again with; fresh data when null. hostArgs: more of the host's options.
 		/// </summary>
-		public HostedApp(ServerStandIn server, string dataDir = null)
+		public HostedApp(ServerStandIn server, string dataDir = null, params string[] hostArgs)
 		{
 			this.dataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "pelrania-test-" + Guid.NewGuid().ToString("N"));
 			var dll = Path.Combine(ServerStandIn.RepositoryRoot, "stubs", "AndroidHost", "bin", "Debug", "net10.0", "AndroidHost.dll");
 			var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (var arg in new[] { dll, "--server", server.Address, "--data", this.dataDir })
+			foreach (var arg in new[] { dll, "--server", server.Address, "--data", this.dataDir }.Concat(hostArgs))
 				start.ArgumentList.Add(arg);
 			start.Environment["EGL_PLATFORM"] = "surfaceless";
 			start.Environment["ALSOFT_DRIVERS"] = "null";

@@ -1,3 +1,4 @@
+using System.Threading;
 using Xunit;
 
 namespace PelraNia.Tests
@@ -18,6 +19,34 @@ namespace PelraNia.Tests
 			{
 				Assert.True(app.Shows("Main Street shop"));
 				Assert.Contains("North Stores - demo", app.Do("screen"));
+			}
+		}
+
+		static string UpdateConfig(string version)
+		{
+			return "update_config={\"apk_url\":\"http://127.0.0.1:9/app.apk\",\"apk_version\":\"" + version + "\"}";
+		}
+
+		[Fact]
+		public void J2ANewerVersionInTheRemoteConfigAsksToUpdateAndUpdateOpensItsLink()
+		{
+			using (var app = new HostedApp(server, null, "--remote-config", UpdateConfig("1.2")))
+			{
+				Assert.True(app.Shows("Dialog: New vesrion avaliable | The new version 1.2 is avaliable. [Update] [Cancel]"));
+				app.Do("answer yes");
+				Assert.Contains("android.intent.action.VIEW http://127.0.0.1:9/app.apk", app.Do("started"));
+			}
+		}
+
+		[Fact]
+		public void J2TheInstalledVersionWithAnotherNumberOfPartsIsNotOlder()
+		{
+			// The manifest's version is 1.0; 1.0.0 is the same version.
+			using (var app = new HostedApp(server, null, "--remote-config", UpdateConfig("1.0.0")))
+			{
+				Assert.True(app.Shows("Main Street shop"));
+				Thread.Sleep(2000);
+				Assert.DoesNotContain("Dialog:", app.Do("screen"));
 			}
 		}
 	}
