@@ -19,7 +19,7 @@ namespace PelraNia.Models
 
         static public Matchable<OpenVideoPayload, SingInPayload> FromAnyLink(Uri uri)
         {
-            if (uri.Scheme.StartsWith("vamobile", StringComparison.OrdinalIgnoreCase))
+            if (uri.Scheme.EndsWith("vamobile", StringComparison.OrdinalIgnoreCase))
                 return FromObbevioLink(uri);
             else
                 return FromHttpLink(uri);
