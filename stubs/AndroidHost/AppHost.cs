@@ -99,6 +99,22 @@ namespace AndroidHost
 		}
 
 		/// <summary>
+		/// Moves one finger from (x1, y1) to (x2, y2) in ten steps, as a swipe or a drag.
+		/// </summary>
+		public void Drag(float x1, float y1, float x2, float y2)
+		{
+			Host.OnUi(() => Host.CurrentActivity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Down, x1, y1)));
+			for (var i = 1; i <= 10; i++)
+			{
+				var x = x1 + (x2 - x1) * i / 10;
+				var y = y1 + (y2 - y1) * i / 10;
+				Thread.Sleep(10);
+				Host.OnUi(() => Host.CurrentActivity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Move, x, y)));
+			}
+			Host.OnUi(() => Host.CurrentActivity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Up, x2, y2)));
+		}
+
+		/// <summary>
 		/// Taps the middle of the last visible view whose text, or picture's name, is the given one; false when there is none.
 		/// </summary>
 		public bool Tap(string text)

@@ -13,6 +13,7 @@ namespace AndroidHost
 		const string Help = @"Commands:
   screen                 print the visible views (kind, position, size, text; text fields numbered)
   tap X Y | tap TEXT     tap a point, or the view showing that text or picture (as screen names it)
+  drag X1 Y1 X2 Y2       move one finger from X1 Y1 to X2 Y2 (a swipe)
   type N TEXT            type TEXT into text field N
   wait TEXT              wait up to 15 s until the screen shows TEXT
   back                   the Back key
@@ -64,6 +65,10 @@ namespace AndroidHost
 								app.Tap(x, y);
 							else if (!app.Tap(rest))
 								Console.WriteLine("not on screen: " + rest);
+							break;
+						case "drag":
+							var points = rest.Split(' ').Select(float.Parse).ToArray();
+							app.Drag(points[0], points[1], points[2], points[3]);
 							break;
 						case "type":
 							var field = rest.Split(new[] { ' ' }, 2);
