@@ -27,6 +27,8 @@ namespace PelraNia.Tests
 				start.ArgumentList.Add(arg);
 			start.Environment["EGL_PLATFORM"] = "surfaceless";
 			start.Environment["ALSOFT_DRIVERS"] = "null";
+			if (server.Certificate != null)
+				start.Environment["SSL_CERT_FILE"] = server.Certificate;
 			process = Process.Start(start);
 			process.ErrorDataReceived += (s, e) => { };
 			process.BeginErrorReadLine();

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xunit;
 
@@ -28,15 +30,11 @@ namespace PelraNia.Tests
 		protected ServerStandIn(string api, params string[] options)
 		{
 			TestServices.Install();
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			Address = "http://127.0.0.1:" + port;
+			Address = "http://127.0.0.1:" + FreePort();
 
 			var dll = Path.Combine(RepositoryRoot, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
 			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (var arg in new[] { dll, "--urls", Address, "--api", api }.Concat(options))
+			foreach (var arg in new[] { dll, "--Kestrel:Endpoints:Http:Url=" + Address, "--api", api }.Concat(options))
 				start.ArgumentList.Add(arg);
 			process = Process.Start(start);
 			process.OutputDataReceived += (s, e) => { };
@@ -59,6 +57,14 @@ namespace PelraNia.Tests
 				}
 		}
 
+		/// <summary>
+		/// The certificate the app's host is to trust, for a stand-in that serves https too; null for one that doesn't.
+		/// </summary>
+		public virtual string Certificate
+		{
+			get { return null; }
+		}
+
 		public static string RepositoryRoot
 		{
 			get
@@ -68,6 +74,15 @@ namespace PelraNia.Tests
 					dir = dir.Parent;
 				return dir.FullName;
 			}
+		}
+
+		protected static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
 		}
 
 		public void Dispose()
@@ -84,6 +99,43 @@ namespace PelraNia.Tests
 
 	[CollectionDefinition("Server2015")]
 	public class Server2015Collection : ICollectionFixture<Server2015> { }
+
+	/// <summary>
+	/// The 2015 stand-in serving https too, on HttpsHost, with a certificate made here for 127.0.0.1: a sign-in link
+	/// names its server without a scheme, and the app reaches such a server by https.
+	/// </summary>
+	public class Server2015Https : ServerStandIn
+	{
+		static readonly string certificate = Path.Combine(Path.GetTempPath(), "pelrania-test-" + Guid.NewGuid().ToString("N") + ".pem");
+		static readonly int httpsPort = FreePort();
+
+		public Server2015Https() : base("2015", "--Kestrel:Endpoints:Https:Url=https://127.0.0.1:" + httpsPort,
+			"--Kestrel:Endpoints:Https:Certificate:Path=" + MakeCertificate(), "--Kestrel:Endpoints:Https:Certificate:KeyPath=" + certificate + ".key") { }
+
+		public string HttpsHost
+		{
+			get { return "127.0.0.1:" + httpsPort; }
+		}
+
+		public override string Certificate
+		{
+			get { return certificate; }
+		}
+
+		static string MakeCertificate()
+		{
+			using (var key = RSA.Create(2048))
+			{
+				var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+				var names = new SubjectAlternativeNameBuilder();
+				names.AddIpAddress(IPAddress.Loopback);
+				request.CertificateExtensions.Add(names.Build());
+				File.WriteAllText(certificate, request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).ExportCertificatePem());
+				File.WriteAllText(certificate + ".key", key.ExportPkcs8PrivateKeyPem());
+			}
+			return certificate;
+		}
+	}
 
 	public class Server2014 : ServerStandIn
 	{
