@@ -98,6 +98,56 @@ namespace AndroidHost
 			});
 		}
 
+		static void Touch(MotionEventActions action, int index, float[] xs, float[] ys)
+		{
+			Host.OnUi(() => Host.CurrentActivity.DispatchTouchEvent(new MotionEvent(action, index, xs.Select((x, i) => i).ToArray(), xs, ys)));
+		}
+
+		/// <summary>
+		/// Puts two fingers 200 px apart about (x, y) and moves them in steps until their distance is factor times that.
+		/// </summary>
+		public void Pinch(float x, float y, float factor)
+		{
+			Touch(MotionEventActions.Down, 0, new[] { x - 100 }, new[] { y });
+			for (var i = 0; i <= 10; i++)
+			{
+				var half = 100 * (1 + (factor - 1) * i / 10);
+				Touch(i == 0 ? MotionEventActions.PointerDown : MotionEventActions.Move, i == 0 ? 1 : 0, new[] { x - half, x + half }, new[] { y, y });
+				Thread.Sleep(16);
+			}
+			Touch(MotionEventActions.PointerUp, 1, new[] { x - 100 * factor, x + 100 * factor }, new[] { y, y });
+			Touch(MotionEventActions.Up, 0, new[] { x - 100 * factor }, new[] { y });
+		}
+
+		/// <summary>
+		/// The visible GL view's last frame read back, in a region of it (all of it when w is 0): how many pixels are not
+		/// black, the bounds they lie in, and the four commonest colours.
+		/// </summary>
+		public string Frame(int x, int y, int w, int h)
+		{
+			var frame = Looper.MainLooper.Send(() => Visible<Android.Opengl.GLSurfaceView>(Host.CurrentActivity?.ContentView))?.CaptureFrame();
+			if (frame == null)
+				return "no GL frame\n";
+			if (w <= 0)
+				(x, y, w, h) = (0, 0, frame.Width, frame.Height);
+			var pixels = new byte[frame.Width * frame.Height * 4];
+			System.Runtime.InteropServices.Marshal.Copy(Android.Graphics.AndroidBitmap.LockPixels(frame), pixels, 0, pixels.Length);
+			var colours = new Dictionary<int, int>();
+			int count = 0, left = int.MaxValue, top = int.MaxValue, right = -1, bottom = -1;
+			for (var row = Math.Max(y, 0); row < Math.Min(y + h, frame.Height); row++)
+				for (var column = Math.Max(x, 0); column < Math.Min(x + w, frame.Width); column++)
+				{
+					var i = (row * frame.Width + column) * 4;
+					var colour = pixels[i] << 16 | pixels[i + 1] << 8 | pixels[i + 2];
+					colours[colour] = colours.GetValueOrDefault(colour) + 1;
+					if (colour != 0)
+						(count, left, top, right, bottom) = (count + 1, Math.Min(left, column), Math.Min(top, row), Math.Max(right, column), Math.Max(bottom, row));
+				}
+			frame.Recycle();
+			return count + " pixels not black" + (count > 0 ? " in " + left + "," + top + " " + (right - left + 1) + "x" + (bottom - top + 1) : "") + "; "
+				+ string.Join(", ", colours.OrderByDescending(it => it.Value).Take(4).Select(it => "#" + it.Key.ToString("x6") + " " + it.Value)) + "\n";
+		}
+
 		/// <summary>
 		/// Moves one finger from (x1, y1) to (x2, y2) in ten steps, as a swipe or a drag.
 		/// </summary>
@@ -213,16 +263,24 @@ namespace AndroidHost
 
 		static Android.Gms.Maps.GoogleMap VisibleMap(View view)
 		{
+			return Visible<Android.Gms.Maps.MapView>(view)?.Map;
+		}
+
+		/// <summary>
+		/// The first visible view of that kind in the tree.
+		/// </summary>
+		static T Visible<T>(View view) where T : View
+		{
 			if (view == null || view.Visibility != ViewStates.Visible || view.Width <= 0 || view.Height <= 0)
 				return null;
-			if (view is Android.Gms.Maps.MapView)
-				return ((Android.Gms.Maps.MapView)view).Map;
+			if (view is T)
+				return (T)view;
 			var group = view as ViewGroup;
 			for (var i = 0; group != null && i < group.ChildCount; i++)
 			{
-				var map = VisibleMap(group.GetChildAt(i));
-				if (map != null)
-					return map;
+				var found = Visible<T>(group.GetChildAt(i));
+				if (found != null)
+					return found;
 			}
 			return null;
 		}

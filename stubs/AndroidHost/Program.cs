@@ -14,6 +14,8 @@ namespace AndroidHost
   screen                 print the visible views (kind, position, size, text; text fields numbered)
   tap X Y | tap TEXT     tap a point, or the view showing that text or picture (as screen names it)
   drag X1 Y1 X2 Y2       move one finger from X1 Y1 to X2 Y2 (a swipe)
+  pinch X Y FACTOR       pinch two fingers about X Y, their distance times FACTOR (above 1 spreads them)
+  frame [X Y W H]        the visible GL view's last frame (or a region of it): pixels not black, their bounds, commonest colours
   type N TEXT            type TEXT into text field N
   wait TEXT              wait up to 15 s until the screen shows TEXT
   back                   the Back key
@@ -69,6 +71,14 @@ namespace AndroidHost
 						case "drag":
 							var points = rest.Split(' ').Select(float.Parse).ToArray();
 							app.Drag(points[0], points[1], points[2], points[3]);
+							break;
+						case "pinch":
+							var pinch = rest.Split(' ').Select(float.Parse).ToArray();
+							app.Pinch(pinch[0], pinch[1], pinch[2]);
+							break;
+						case "frame":
+							var region = rest == "" ? new int[4] : rest.Split(' ').Select(int.Parse).ToArray();
+							Console.Write(app.Frame(region[0], region[1], region[2], region[3]));
 							break;
 						case "type":
 							var field = rest.Split(new[] { ' ' }, 2);

@@ -347,8 +347,32 @@ app.MapGet("/video/{id}/{stream:int}/{kind}", (HttpContext c, string id, int str
         }
         else if (kind != "live.flv" || cam["online"]!.GetValue<bool>() != true) return Results.NotFound();
     }
-    return Results.Bytes(video, "video/x-flv");
+    return Results.Stream(body => Play(body, c.RequestAborted), "video/x-flv");
 });
+
+// Sends the FLV as a server's live or archive stream goes: the header at once, then each tag when its
+// timestamp is due, 5 s ahead as a server's buffer is, the clip over and over (its script tag once, the
+// timestamps going on) until the client goes.
+async Task Play(Stream body, CancellationToken token)
+{
+    var tags = new List<(int At, int Size, int Time)>();
+    for (var at = (video[5] << 24 | video[6] << 16 | video[7] << 8 | video[8]) + 4; at + 11 <= video.Length; at += tags[^1].Size)
+        tags.Add((at, 11 + (video[at + 1] << 16 | video[at + 2] << 8 | video[at + 3]) + 4, video[at + 7] << 24 | video[at + 4] << 16 | video[at + 5] << 8 | video[at + 6]));
+    var clip = tags[^1].Time + tags.First(t => t.Time > 0).Time;
+    await body.WriteAsync(video.AsMemory(0, tags[0].At), token);
+    var start = DateTime.UtcNow;
+    for (var loop = 0; ; loop++)
+        foreach (var (at, size, time) in tags.Where(t => loop == 0 || video[t.At] != 18))
+        {
+            var tag = video[at..(at + size)];
+            var t = time + loop * clip;
+            (tag[4], tag[5], tag[6], tag[7]) = ((byte)(t >> 16), (byte)(t >> 8), (byte)t, (byte)(t >> 24));
+            var due = start.AddMilliseconds(t - 5000) - DateTime.UtcNow;
+            if (due > TimeSpan.Zero) await Task.Delay(due, token);
+            await body.WriteAsync(tag, token);
+            await body.FlushAsync(token);
+        }
+}
 
 if (!api2014)
 {
