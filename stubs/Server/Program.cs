@@ -28,6 +28,22 @@ var archiveSince = new ConcurrentDictionary<string, DateTimeOffset>();
 var mainSockets = new ConcurrentDictionary<WebSocket, SemaphoreSlim>();
 var nextSub = 1;
 
+// Events given by "ago_minutes" happened that long before the start; "repeat" copies follow, each "every_minutes" older.
+var started = DateTimeOffset.UtcNow;
+foreach (var e in Items("events").Where(e => e["ago_minutes"] != null).ToList())
+{
+    Arr("events").Remove(e);
+    for (var k = 0; k < (e["repeat"]?.GetValue<int>() ?? 1); k++)
+    {
+        var copy = e.DeepClone().AsObject();
+        foreach (var key in new[] { "ago_minutes", "repeat", "every_minutes" }) copy.Remove(key);
+        var start = started.AddMinutes(-e["ago_minutes"]!.GetValue<int>() - k * (e["every_minutes"]?.GetValue<int>() ?? 0));
+        copy["id"] = k == 0 ? S(e, "id") : $"{S(e, "id")}-{k}";
+        (copy["start_time"], copy["end_time"]) = (Iso(start), Iso(start.AddSeconds(5)));
+        Arr("events").Add(copy);
+    }
+}
+
 JsonArray Arr(string name) => db[name]!.AsArray();
 IEnumerable<JsonObject> Items(string name) => Arr(name).Select(n => n!.AsObject());
 JsonObject? Find(string name, string? id) => Items(name).FirstOrDefault(o => S(o, "id") == id);
