@@ -200,8 +200,8 @@ namespace PelraNia
 					}
 				}
 				// Sits outside the try, so it also runs after a failed load, using whatever events
-				// and incidents are then held.
-				noResult.Visible = (events.Count + incidents.Length == 0);
+				// and incidents are then held; it counts what the list shows.
+				noResult.Visible = MergeSource(filter, events, incidents).Count == 0;
 			}
 			// Paging continues even when the initial load was skipped due to cancellation; the
 			// loop exits at once on a cancelled token.
