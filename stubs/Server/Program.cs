@@ -206,8 +206,9 @@ IEnumerable<JsonObject> Events(HttpContext c)
     var faces = Set(c, "facelist_id");
     var plates = Set(c, "platelist_id");
     var text = Q(c, "text") ?? "";
+    // until is exclusive: the app asks up to a second after an event to take it in.
     var found = Items("events").Where(e => cams.Contains(S(e, "camera_id"))
-        && (since == null || Start(e) >= since) && (until == null || Start(e) <= until)
+        && (since == null || Start(e) >= since) && (until == null || Start(e) < until)
         && (levels == null || levels.Contains(e["level"]!.GetValue<int>()))
         && (topics == null || topics.Contains(S(e, "topic")!))
         && (objects == null || objects.Contains(ObjectKind(e) ?? ""))

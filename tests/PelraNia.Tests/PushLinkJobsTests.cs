@@ -37,7 +37,7 @@ namespace PelraNia.Tests
 
 				// Three of Parking's level in the 15 minutes before it: the location's events up to it.
 				Assert.True(app.Shows("Main Street shop"));
-				PushAndOpen(app, "Barrier", serverId + " location_id=202 channel_id=22 event_id=1018");
+				PushAndOpen(app, "Barrier", serverId + " location_id=202 channel_id=22 event_id=1022");
 				Assert.True(app.Shows("NY 5120, NY: Plate detected"));
 				var list = app.Do("screen");
 				Assert.Contains("\"Parking\"", list);
