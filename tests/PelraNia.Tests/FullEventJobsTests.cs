@@ -76,7 +76,7 @@ namespace PelraNia.Tests
 				app.Do("tap ic_menu_white_48dp");
 				Assert.True(app.Shows("Share frame"));
 				app.Do("tap Share frame");
-				Assert.Contains("android.intent.action.CHOOSER", app.Do("started"));
+				Assert.True(app.Started("android.intent.action.CHOOSER"));
 				Assert.Single(Directory.GetFiles(Path.Combine(app.DataDir, "cache", "images"), "* Main Street shop Entrance.png"));
 
 				app.Do("tap ic_play_arrow_white_48dp");

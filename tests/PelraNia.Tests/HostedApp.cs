@@ -50,6 +50,21 @@ namespace PelraNia.Tests
 		}
 
 		/// <summary>
+		/// Waits up to 15 s until the activities the app started (the host's `started`) list the text.
+		/// </summary>
+		public bool Started(string text)
+		{
+			var until = DateTime.Now.AddSeconds(15);
+			while (!Do("started").Contains(text))
+			{
+				if (DateTime.Now > until)
+					return false;
+				System.Threading.Thread.Sleep(200);
+			}
+			return true;
+		}
+
+		/// <summary>
 		/// Waits until the screen stops changing (screens, sheets and menus slide in).
 		/// </summary>
 		public void Still()

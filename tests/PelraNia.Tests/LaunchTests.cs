@@ -34,7 +34,7 @@ namespace PelraNia.Tests
 			{
 				Assert.True(app.Shows("Dialog: New vesrion avaliable | The new version 1.2 is avaliable. [Update] [Cancel]"));
 				app.Do("answer yes");
-				Assert.Contains("android.intent.action.VIEW http://127.0.0.1:9/app.apk", app.Do("started"));
+				Assert.True(app.Started("android.intent.action.VIEW http://127.0.0.1:9/app.apk"));
 			}
 		}
 

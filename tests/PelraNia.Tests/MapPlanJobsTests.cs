@@ -106,7 +106,7 @@ namespace PelraNia.Tests
 				CallFromAnEventOfMainStreetShop(app);
 				Assert.Contains("Dialog:  | Call: +49 30 112233 [Call] [Cancel]", app.Do("screen"));
 				app.Do("answer yes");
-				Assert.Contains("android.intent.action.DIAL tel:+49 30 112233", app.Do("started"));
+				Assert.True(app.Started("android.intent.action.DIAL tel:+49 30 112233"));
 			}
 		}
 
