@@ -25,6 +25,7 @@ var subs = new List<Sub>();
 var pushIds = new Dictionary<string, string?>();
 var usage = new Dictionary<string, List<JsonNode>>();
 var archiveSince = new ConcurrentDictionary<string, DateTimeOffset>();
+var liveSince = new ConcurrentDictionary<string, DateTimeOffset>();
 var mainSockets = new ConcurrentDictionary<WebSocket, SemaphoreSlim>();
 var nextSub = 1;
 
@@ -363,6 +364,7 @@ app.MapGet("/video/{id}/{stream:int}/{kind}", (HttpContext c, string id, int str
             archiveSince[$"{id}/{stream}"] = since;
         }
         else if (kind != "live.flv" || cam["online"]!.GetValue<bool>() != true) return Results.NotFound();
+        else liveSince[$"{id}/{stream}"] = DateTimeOffset.UtcNow;
     }
     return Results.Stream(body => Play(body, c.RequestAborted), "video/x-flv");
 });
@@ -512,7 +514,7 @@ if (!api2014)
     app.Map("/s7/ws/{kind}", (HttpContext c, string kind) => Socket(c, Locked(() =>
     {
         var cam = Find("cameras", Q(c, "camera_id"));
-        DateTimeOffset? since = kind == "live" ? DateTimeOffset.UtcNow
+        DateTimeOffset? since = kind == "live" ? liveSince.TryGetValue($"{S(cam, "id")}/{Q(c, "stream")}", out var l) ? l : DateTimeOffset.UtcNow
             : kind == "archive" && cam != null ? archiveSince.TryGetValue($"{S(cam, "id")}/{Q(c, "stream")}", out var a) ? a : Records(cam).First().Since : null;
         return cam == null || since == null ? null : new List<JsonNode> { new JsonObject { ["data"] = new JsonObject { ["playback_since"] = Iso(since.Value) } } };
     }), false));
