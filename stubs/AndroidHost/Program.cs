@@ -25,7 +25,8 @@ namespace AndroidHost
   push KEY=VALUE ...     deliver a push message
   notifications          list the notifications shown
   open N                 open notification N
-  started                list the activities the app started (action, data)
+  started                list the activities the app started (action, data; a chooser's target and its stream)
+  media                  list the pictures the app put in the media store (uri, title)
   link URI               open a deep link
   quit";
 
@@ -104,7 +105,15 @@ namespace AndroidHost
 						case "open": app.OpenNotification(int.Parse(rest)); break;
 						case "started":
 							foreach (var a in Android.App.Host.StartedActivities.ToArray())
-								Console.WriteLine(a.Intent.Action + " " + a.Intent.Data);
+							{
+								var target = a.Intent.GetExtra(Android.Content.Intent.ExtraIntent) as Android.Content.Intent;
+								Console.WriteLine(a.Intent.Action + " " + a.Intent.Data + (target == null ? "" : " " + target + " " + target.GetExtra(Android.Content.Intent.ExtraStream)));
+							}
+							break;
+						case "media":
+							lock (Android.Content.ContentResolver.Rows)
+								foreach (var row in Android.Content.ContentResolver.Rows)
+									Console.WriteLine(row.Key + " " + row.Value.Values["title"]);
 							break;
 						case "link": Console.WriteLine(app.OpenLink(rest) ? "opened" : "no activity takes it"); break;
 						case "quit": return;
