@@ -96,7 +96,7 @@ namespace PelraNia.Tests
 		static bool Drawn(HostedApp app, int x, int y, string color)
 		{
 			var until = DateTime.Now.AddSeconds(15);
-			while (app.Do("pixel " + x + " " + y).Trim() != color)
+			while (!app.Do("frame " + x + " " + y + " 1 1").EndsWith("; " + color + " 1\n"))
 				if (DateTime.Now > until)
 					return false;
 			return true;
@@ -110,16 +110,16 @@ namespace PelraNia.Tests
 				// The timeline (its last 220 px) spans 30 min around 11:04:55: the Motion event of
 				// 11:06 (level Normal) is a green bar at x 386-398, Face matched of 11:05 (Critical) red at 364.
 				OpenEntranceAtTheEvent(app);
-				Assert.True(Drawn(app, 392, 1174, "#5CB85C"));
-				Assert.True(Drawn(app, 364, 1174, "#D9534F"));
+				Assert.True(Drawn(app, 392, 1174, "#5cb85c"));
+				Assert.True(Drawn(app, 364, 1174, "#d9534f"));
 
 				SideMenu(app, "Filter");
 				Assert.True(app.Shows("EVENT FILTER"));
 				app.Do("tap Critical");
 				Assert.True(app.Shows("\"ic_check_white_48dp\""));
 				app.Do("tap Apply");
-				Assert.True(Drawn(app, 392, 1174, "#DEDEDE"));
-				Assert.True(Drawn(app, 364, 1174, "#D9534F"));
+				Assert.True(Drawn(app, 392, 1174, "#dedede"));
+				Assert.True(Drawn(app, 364, 1174, "#d9534f"));
 
 				SideMenu(app, "Filter");
 				Assert.True(app.Shows("All types"));
