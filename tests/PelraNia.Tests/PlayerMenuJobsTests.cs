@@ -23,18 +23,6 @@ namespace PelraNia.Tests
 		}
 
 		/// <summary>
-		/// Main Street shop, then the camera tile's " LIVE" (the last one is Entrance's), until it plays.
-		/// </summary>
-		static void OpenEntranceLive(HostedApp app)
-		{
-			Assert.True(app.Shows("Main Street shop"));
-			app.Do("tap Main Street shop");
-			Assert.True(app.Shows("Entrance"));
-			Assert.Equal("", app.Do("tap  LIVE"));
-			Assert.True(app.Shows("ic_pause_white_48dp"));
-		}
-
-		/// <summary>
 		/// Entrance's Face matched event of 09:05 UTC (11:05 in the shop), played from 5 s before it.
 		/// </summary>
 		static void OpenEntranceAtTheEvent(HostedApp app)
@@ -163,7 +151,7 @@ namespace PelraNia.Tests
 				app.Do("tap Use best resolution by default");
 				app.Do("back");
 
-				OpenEntranceLive(app);
+				VideoJobsTests.OpenLiveEntrance(app);
 				Assert.Equal("1280x720", TickedStream(app));
 				// The sheet goes and the video starts again on that stream.
 				app.Do("tap 320x240");
@@ -176,7 +164,7 @@ namespace PelraNia.Tests
 				// The setting still asks for the largest, but the camera keeps the chosen one.
 				using (var again = new HostedApp(server, app.DataDir))
 				{
-					OpenEntranceLive(again);
+					VideoJobsTests.OpenLiveEntrance(again);
 					Assert.Equal("320x240", TickedStream(again));
 				}
 			}
@@ -209,7 +197,7 @@ namespace PelraNia.Tests
 		{
 			using (var app = new HostedApp(server))
 			{
-				OpenEntranceLive(app);
+				VideoJobsTests.OpenLiveEntrance(app);
 				app.Do("tap icon_ptz_off");
 				Assert.True(app.Shows("\"ic_home_white_48dp\""));
 				// The PTZ overlay covers the picture once the live video plays again.
@@ -296,7 +284,7 @@ namespace PelraNia.Tests
 		{
 			using (var app = new HostedApp(server))
 			{
-				OpenEntranceLive(app);
+				VideoJobsTests.OpenLiveEntrance(app);
 				SideMenu(app, "Save frame to gallery");
 				Assert.True(app.Shows("Dialog:  | Operation complete"));
 				Assert.Equal("content://media/external/images/media/1 Entrance / Main Street shop / North Stores", app.Do("media").Trim());

@@ -124,7 +124,7 @@ namespace PelraNia.Tests
 			}
 		}
 
-		static void OpenLiveEntrance(HostedApp app)
+		internal static void OpenLiveEntrance(HostedApp app)
 		{
 			Assert.True(app.Shows("\"Main Street shop\""));
 			app.Do("tap Main Street shop");
