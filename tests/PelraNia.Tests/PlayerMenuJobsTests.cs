@@ -168,6 +168,12 @@ namespace PelraNia.Tests
 					Assert.Equal("320x240", TickedStream(again));
 				}
 			}
+			// Without the setting, a camera not yet chosen for plays its smallest stream.
+			using (var app = new HostedApp(server))
+			{
+				VideoJobsTests.OpenLiveEntrance(app);
+				Assert.Equal("320x240", TickedStream(app));
+			}
 		}
 
 		/// <summary>
