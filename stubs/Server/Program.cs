@@ -24,8 +24,8 @@ var sessions = new ConcurrentDictionary<string, Session>();
 var subs = new List<Sub>();
 var pushIds = new Dictionary<string, string?>();
 var usage = new Dictionary<string, List<JsonNode>>();
-var archiveSince = new ConcurrentDictionary<string, DateTimeOffset>();
-var liveSince = new ConcurrentDictionary<string, DateTimeOffset>();
+// When each camera stream's video link last began ("live/11/0", "archive/11/0"), for the playback websockets.
+var linkSince = new ConcurrentDictionary<string, DateTimeOffset>();
 var mainSockets = new ConcurrentDictionary<WebSocket, SemaphoreSlim>();
 var nextSub = 1;
 
@@ -361,10 +361,10 @@ app.MapGet("/video/{id}/{stream:int}/{kind}", (HttpContext c, string id, int str
         if (kind == "archive.flv")
         {
             if (T(Q(c, "since")) is not DateTimeOffset since || !Recorded(cam, since)) return Results.NotFound();
-            archiveSince[$"{id}/{stream}"] = since;
+            linkSince[$"archive/{id}/{stream}"] = since;
         }
         else if (kind != "live.flv" || cam["online"]!.GetValue<bool>() != true) return Results.NotFound();
-        else liveSince[$"{id}/{stream}"] = DateTimeOffset.UtcNow;
+        else linkSince[$"live/{id}/{stream}"] = DateTimeOffset.UtcNow;
     }
     return Results.Stream(body => Play(body, c.RequestAborted), "video/x-flv");
 });
@@ -514,8 +514,8 @@ if (!api2014)
     app.Map("/s7/ws/{kind}", (HttpContext c, string kind) => Socket(c, Locked(() =>
     {
         var cam = Find("cameras", Q(c, "camera_id"));
-        DateTimeOffset? since = kind == "live" ? liveSince.TryGetValue($"{S(cam, "id")}/{Q(c, "stream")}", out var l) ? l : DateTimeOffset.UtcNow
-            : kind == "archive" && cam != null ? archiveSince.TryGetValue($"{S(cam, "id")}/{Q(c, "stream")}", out var a) ? a : Records(cam).First().Since : null;
+        DateTimeOffset? link = linkSince.TryGetValue($"{kind}/{S(cam, "id")}/{Q(c, "stream")}", out var l) ? l : null;
+        DateTimeOffset? since = kind == "live" ? link ?? DateTimeOffset.UtcNow : kind == "archive" && cam != null ? link ?? Records(cam).First().Since : null;
         return cam == null || since == null ? null : new List<JsonNode> { new JsonObject { ["data"] = new JsonObject { ["playback_since"] = Iso(since.Value) } } };
     }), false));
 }

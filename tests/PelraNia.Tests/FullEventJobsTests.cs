@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using SkiaSharp;
 using Xunit;
 
@@ -100,15 +99,15 @@ namespace PelraNia.Tests
 				foreach (var (option, minutes) in new[] { ("15 minutes", 15), ("2 hours", 120), ("1 hour", 60) })
 				{
 					app.Do("tap " + option);
-					Assert.True(Hides(app, option));
+					Assert.True(app.Hides(option));
 					Assert.True(app.Shows(Indicator));
 					app.Do("tap " + Indicator.Trim('"'));
 					Assert.True(app.Shows("enabled to"));
 					Assert.InRange((MutedUntil(app.Do("screen")) - DateTimeOffset.Now.AddMinutes(minutes)).TotalMinutes, -2, 2);
 				}
 				app.Do("tap Disable");
-				Assert.True(Hides(app, "Disable"));
-				Assert.True(Hides(app, Indicator));
+				Assert.True(app.Hides("Disable"));
+				Assert.True(app.Hides(Indicator));
 			}
 		}
 
@@ -145,21 +144,6 @@ namespace PelraNia.Tests
 		{
 			var start = screen.IndexOf("enabled to\n") + "enabled to\n".Length;
 			return DateTimeOffset.ParseExact(screen.Substring(start, screen.IndexOf('"', start) - start), "ddd dd MMM yyyy HH:mm:ss K", CultureInfo.InvariantCulture);
-		}
-
-		/// <summary>
-		/// Waits up to 15 s until the screen no longer shows the text.
-		/// </summary>
-		static bool Hides(HostedApp app, string text)
-		{
-			var until = DateTime.Now.AddSeconds(15);
-			while (app.Do("screen").Contains(text))
-			{
-				if (DateTime.Now > until)
-					return false;
-				Thread.Sleep(100);
-			}
-			return true;
 		}
 	}
 }

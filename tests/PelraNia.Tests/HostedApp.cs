@@ -50,18 +50,34 @@ namespace PelraNia.Tests
 		}
 
 		/// <summary>
-		/// Waits up to 15 s until the activities the app started (the host's `started`) list the text.
+		/// Runs the command until what it prints passes the test, for up to 15 s; false when it never does.
 		/// </summary>
-		public bool Started(string text)
+		public bool Until(string command, Func<string, bool> test)
 		{
 			var until = DateTime.Now.AddSeconds(15);
-			while (!Do("started").Contains(text))
+			while (!test(Do(command)))
 			{
 				if (DateTime.Now > until)
 					return false;
-				System.Threading.Thread.Sleep(200);
+				System.Threading.Thread.Sleep(100);
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// Waits until the activities the app started (the host's `started`) list the text.
+		/// </summary>
+		public bool Started(string text)
+		{
+			return Until("started", it => it.Contains(text));
+		}
+
+		/// <summary>
+		/// Waits until the screen no longer shows the text (menus and sheets slide out).
+		/// </summary>
+		public bool Hides(string text)
+		{
+			return Until("screen", it => !it.Contains(text));
 		}
 
 		/// <summary>

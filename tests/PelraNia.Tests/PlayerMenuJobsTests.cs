@@ -42,7 +42,7 @@ namespace PelraNia.Tests
 		/// </summary>
 		static void SideMenu(HostedApp app, string item)
 		{
-			Assert.True(Gone(app, "\"Save frame to gallery\""));
+			Assert.True(app.Hides("\"Save frame to gallery\""));
 			Assert.Equal("", app.Do("tap ic_menu_white_48dp"));
 			Assert.True(SlidTo(app, "\"Save frame to gallery\"", 420, 70));
 			Assert.Equal("", app.Do("tap " + item));
@@ -67,27 +67,11 @@ namespace PelraNia.Tests
 		}
 
 		/// <summary>
-		/// Waits until the screen no longer shows the text (menus and sheets slide out).
-		/// </summary>
-		static bool Gone(HostedApp app, string text)
-		{
-			var until = DateTime.Now.AddSeconds(15);
-			while (app.Do("screen").Contains(text))
-				if (DateTime.Now > until)
-					return false;
-			return true;
-		}
-
-		/// <summary>
 		/// The colour the timeline draws at a point, once it is the expected one (markers load after the screen).
 		/// </summary>
 		static bool Drawn(HostedApp app, int x, int y, string color)
 		{
-			var until = DateTime.Now.AddSeconds(15);
-			while (!app.Do("frame " + x + " " + y + " 1 1").EndsWith("; " + color + " 1\n"))
-				if (DateTime.Now > until)
-					return false;
-			return true;
+			return app.Until("frame " + x + " " + y + " 1 1", it => it.EndsWith("; " + color + " 1\n"));
 		}
 
 		[Fact]
@@ -155,7 +139,7 @@ namespace PelraNia.Tests
 				Assert.Equal("1280x720", TickedStream(app));
 				// The sheet goes and the video starts again on that stream.
 				app.Do("tap 320x240");
-				Assert.True(Gone(app, "\"320x240\""));
+				Assert.True(app.Hides("\"320x240\""));
 				Assert.True(app.Shows("ic_pause_white_48dp"));
 				Assert.Equal("320x240", TickedStream(app));
 				app.Do("quit");
@@ -276,10 +260,8 @@ namespace PelraNia.Tests
 		/// </summary>
 		static string Started(HostedApp app, int count)
 		{
-			var until = DateTime.Now.AddSeconds(15);
-			string[] started;
-			while ((started = app.Do("started").Trim().Split('\n')).Length < count && DateTime.Now < until)
-				Thread.Sleep(100);
+			string[] started = null;
+			app.Until("started", it => (started = it.Trim().Split('\n')).Length >= count);
 			Assert.Equal(count, started.Length);
 			Assert.StartsWith("android.intent.action.CHOOSER ", started[count - 1]);
 			return started[count - 1];

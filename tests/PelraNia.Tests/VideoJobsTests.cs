@@ -140,14 +140,7 @@ namespace PelraNia.Tests
 		/// </summary>
 		static bool FrameShows(HostedApp app, string region, string text)
 		{
-			var until = DateTime.Now.AddSeconds(15);
-			while (!app.Do("frame " + region).Contains(text))
-			{
-				if (DateTime.Now > until)
-					return false;
-				Thread.Sleep(200);
-			}
-			return true;
+			return app.Until("frame " + region, it => it.Contains(text));
 		}
 
 		/// <summary>
