@@ -169,21 +169,35 @@ namespace AndroidHost
 		/// </summary>
 		public bool Tap(string text)
 		{
-			// As a user does, it waits (up to 5 s) until the view stands still: screens, sheets and menus slide in.
+			// As a user does, it waits (up to 5 s) until the view is on the screen and stands still: screens, sheets and menus slide in.
 			var until = DateTime.Now.AddSeconds(5);
 			string line, last = null;
-			while ((line = Screen().Split('\n').LastOrDefault(it => it.EndsWith(" \"" + text + "\""))) != last && DateTime.Now < until)
+			while (((line = Screen().Split('\n').LastOrDefault(it => it.EndsWith(" \"" + text + "\""))) != last || line != null && !OnScreen(Middle(line))) && DateTime.Now < until)
 			{
 				last = line;
 				Thread.Sleep(100);
 			}
 			if (line == null)
 				return false;
+			var (x, y) = Middle(line);
+			Tap(x, y);
+			return true;
+		}
+
+		/// <summary>
+		/// The middle of a view from its line in Screen.
+		/// </summary>
+		static (int, int) Middle(string line)
+		{
 			var parts = line.Trim().Split(' ');
 			var xy = parts[1].Split(',');
 			var size = parts[2].Split('x');
-			Tap(int.Parse(xy[0]) + int.Parse(size[0]) / 2, int.Parse(xy[1]) + int.Parse(size[1]) / 2);
-			return true;
+			return (int.Parse(xy[0]) + int.Parse(size[0]) / 2, int.Parse(xy[1]) + int.Parse(size[1]) / 2);
+		}
+
+		static bool OnScreen((int x, int y) point)
+		{
+			return point.x >= 0 && point.y >= 0 && point.x < Host.ScreenWidth && point.y < Host.ScreenHeight - Host.StatusBarHeight;
 		}
 
 		/// <summary>
