@@ -81,6 +81,8 @@ namespace PelraNia.Tests
 				app.Do("tap 100 1210");
 				Assert.True(app.Shows("\"02 Jun,08:00:0"));
 
+				// The pause button comes back once the new link plays.
+				Assert.True(app.Shows("\"ic_pause_white_48dp\""));
 				app.Do("tap ic_pause_white_48dp");
 				Assert.True(app.Shows("\"ic_play_arrow_white_48dp\""));
 				var paused = Time(app);
