@@ -153,15 +153,13 @@ namespace AndroidHost
 		/// </summary>
 		public void Drag(float x1, float y1, float x2, float y2)
 		{
-			Host.OnUi(() => Host.CurrentActivity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Down, x1, y1)));
+			Touch(MotionEventActions.Down, 0, new[] { x1 }, new[] { y1 });
 			for (var i = 1; i <= 10; i++)
 			{
-				var x = x1 + (x2 - x1) * i / 10;
-				var y = y1 + (y2 - y1) * i / 10;
 				Thread.Sleep(10);
-				Host.OnUi(() => Host.CurrentActivity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Move, x, y)));
+				Touch(MotionEventActions.Move, 0, new[] { x1 + (x2 - x1) * i / 10 }, new[] { y1 + (y2 - y1) * i / 10 });
 			}
-			Host.OnUi(() => Host.CurrentActivity.DispatchTouchEvent(MotionEvent.Obtain(MotionEventActions.Up, x2, y2)));
+			Touch(MotionEventActions.Up, 0, new[] { x2 }, new[] { y2 });
 		}
 
 		/// <summary>

@@ -18,6 +18,11 @@ var db = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, 
     new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip })!.AsObject();
 if (app.Configuration["role"] is string role) db["user"]!["role"] = role;
 var video = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "video.flv"));
+// The clip's FLV tags (where each begins, its size with the size field after it, its timestamp in ms) and how long one round of it is.
+var videoTags = new List<(int At, int Size, int Time)>();
+for (var at = (video[5] << 24 | video[6] << 16 | video[7] << 8 | video[8]) + 4; at + 11 <= video.Length; at += videoTags[^1].Size)
+    videoTags.Add((at, 11 + (video[at + 1] << 16 | video[at + 2] << 8 | video[at + 3]) + 4, video[at + 7] << 24 | video[at + 4] << 16 | video[at + 5] << 8 | video[at + 6]));
+var clipLength = videoTags[^1].Time + videoTags.First(t => t.Time > 0).Time;
 var videoKey = Guid.NewGuid().ToString("N");
 var output = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var sessions = new ConcurrentDictionary<string, Session>();
@@ -374,17 +379,13 @@ app.MapGet("/video/{id}/{stream:int}/{kind}", (HttpContext c, string id, int str
 // timestamps going on) until the client goes.
 async Task Play(Stream body, CancellationToken token)
 {
-    var tags = new List<(int At, int Size, int Time)>();
-    for (var at = (video[5] << 24 | video[6] << 16 | video[7] << 8 | video[8]) + 4; at + 11 <= video.Length; at += tags[^1].Size)
-        tags.Add((at, 11 + (video[at + 1] << 16 | video[at + 2] << 8 | video[at + 3]) + 4, video[at + 7] << 24 | video[at + 4] << 16 | video[at + 5] << 8 | video[at + 6]));
-    var clip = tags[^1].Time + tags.First(t => t.Time > 0).Time;
-    await body.WriteAsync(video.AsMemory(0, tags[0].At), token);
+    await body.WriteAsync(video.AsMemory(0, videoTags[0].At), token);
     var start = DateTime.UtcNow;
     for (var loop = 0; ; loop++)
-        foreach (var (at, size, time) in tags.Where(t => loop == 0 || video[t.At] != 18))
+        foreach (var (at, size, time) in videoTags.Where(t => loop == 0 || video[t.At] != 18))
         {
             var tag = video[at..(at + size)];
-            var t = time + loop * clip;
+            var t = time + loop * clipLength;
             (tag[4], tag[5], tag[6], tag[7]) = ((byte)(t >> 16), (byte)(t >> 8), (byte)t, (byte)(t >> 24));
             var due = start.AddMilliseconds(t - 5000) - DateTime.UtcNow;
             if (due > TimeSpan.Zero) await Task.Delay(due, token);

@@ -54,16 +54,12 @@ namespace PelraNia.Tests
 		/// </summary>
 		static bool SlidTo(HostedApp app, string ending, int x, int y)
 		{
-			var until = DateTime.Now.AddSeconds(15);
-			while (true)
+			return app.Until("screen", screen =>
 			{
-				var line = app.Do("screen").Split('\n').LastOrDefault(it => it.EndsWith(" " + ending));
+				var line = screen.Split('\n').LastOrDefault(it => it.EndsWith(" " + ending));
 				var at = line?.Trim().Split(' ')[1].Split(',').Select(int.Parse).ToArray();
-				if (at != null && Math.Abs(at[0] - x) <= 20 && Math.Abs(at[1] - y) <= 20)
-					return true;
-				if (DateTime.Now > until)
-					return false;
-			}
+				return at != null && Math.Abs(at[0] - x) <= 20 && Math.Abs(at[1] - y) <= 20;
+			});
 		}
 
 		/// <summary>
