@@ -212,9 +212,10 @@ IEnumerable<JsonObject> Events(HttpContext c)
     var faces = Set(c, "facelist_id");
     var plates = Set(c, "platelist_id");
     var text = Q(c, "text") ?? "";
-    // until is exclusive: the app asks up to a second after an event to take it in.
+    // since and until are exclusive: the app asks from a second before to a second after an event to take it in,
+    // and the timeline asks for the gap after its newest marker from that marker's start.
     var found = Items("events").Where(e => cams.Contains(S(e, "camera_id"))
-        && (since == null || Start(e) >= since) && (until == null || Start(e) < until)
+        && (since == null || Start(e) > since) && (until == null || Start(e) < until)
         && (levels == null || levels.Contains(e["level"]!.GetValue<int>()))
         && (topics == null || topics.Contains(S(e, "topic")!))
         && (objects == null || objects.Contains(ObjectKind(e) ?? ""))
