@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq;
 
 namespace PelraNia
 {
@@ -33,12 +34,9 @@ namespace PelraNia
             g.DrawLine(pen, x1 + ox, y1 + oy, x2 + ox, y2 + oy);
         }
 
-        /// <summary>
-        /// Paths are passed through with their own coordinates and get no offset.
-        /// </summary>
         public override void DrawPath(Pen pen, GraphicsPath path)
         {
-            g.DrawPath(pen, path);
+            g.DrawPath(pen, Shift(path));
         }
 
         public override void DrawString(string s, Font font, Brush brush, float x, float y)
@@ -48,7 +46,18 @@ namespace PelraNia
 
         public override void FillPath(Brush brush, GraphicsPath path)
         {
-            g.FillPath(brush, path);
+            g.FillPath(brush, Shift(path));
+        }
+
+        /// <summary>
+        /// A copy of the path with each point moved by the offset.
+        /// </summary>
+        private GraphicsPath Shift(GraphicsPath path)
+        {
+            var shifted = new GraphicsPath();
+            foreach (var figure in path.Figures)
+                shifted.AddPolygon(figure.Select(it => new PointF(it.X + ox, it.Y + oy)).ToArray());
+            return shifted;
         }
 
         public override void FillRectangle(Brush brush, float x, float y, float width, float height)

@@ -35,6 +35,16 @@ namespace System.Drawing
 		}
 
 		/// <summary>
+		/// Adds the points as a closed figure of their own
+		/// </summary>
+		public void AddPolygon(PointF[] points)
+		{
+			CloseFigure();
+			figures[figures.Count - 1].AddRange(points);
+			CloseFigure();
+		}
+
+		/// <summary>
 		/// Ends the current figure; what is added next starts a new one
 		/// </summary>
 		public void CloseFigure()
