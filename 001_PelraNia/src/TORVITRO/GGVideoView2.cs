@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -105,7 +106,7 @@ namespace TORVITRO
             var tasksCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var token = tasksCancellation.Token;
 
-            DateTime? syncAudioTime = null;
+            var syncAudioTime = new StrongBox<DateTime?>();
 
             var decodingTask = DecodingTask(videoSource, token);
             var copyTask = CopyTask(videoSource, availableImages, queuedImages, availableSamples, queuedSamples, token);
@@ -117,7 +118,7 @@ namespace TORVITRO
             {
                 // Playback ends as soon as any one worker finishes, whether it completes or
                 // faults; the others are stopped in the finally block.
-                await Task.WhenAny(tasks);
+                await await Task.WhenAny(tasks);
             }
             catch (Exception ex)
             {
@@ -268,14 +269,14 @@ namespace TORVITRO
 
             GGDebug.Trace("finished $$$$$$$$$$$$$$$$$$$$$$$$$$$$$$");
         }
-        async Task DrawingTask(ConcurrentQueue<ffFrame> availableImages, ConcurrentQueue<ffFrame> queuedImages, DateTime? syncAudioTime, CancellationToken token)
+        async Task DrawingTask(ConcurrentQueue<ffFrame> availableImages, ConcurrentQueue<ffFrame> queuedImages, StrongBox<DateTime?> syncAudioTime, CancellationToken token)
         {
             await drawingScheduler;
 
             while(!token.IsCancellationRequested)
             {
                 Thread.Sleep(1);
-                var now = syncAudioTime.HasValue ? syncAudioTime.Value : DateTime.Now;
+                var now = syncAudioTime.Value ?? DateTime.Now;
                 // Only frames already due are taken, at most 3 per pass; the first one is rendered
                 // and all are returned to the pool, so stale frames are dropped rather than shown
                 // late.
@@ -297,7 +298,7 @@ namespace TORVITRO
             GGDebug.Trace("finished $$$$$$$$$$$$$$$$$$$$$$$$$$$$$$");
         }
 
-        async Task AudioTask(ffVideoSource videoSource, ConcurrentQueue<ffFrame> availableSamples, ConcurrentQueue<ffFrame> queuedSamples, DateTime? syncAudioTime, CancellationToken token)
+        async Task AudioTask(ffVideoSource videoSource, ConcurrentQueue<ffFrame> availableSamples, ConcurrentQueue<ffFrame> queuedSamples, StrongBox<DateTime?> syncAudioTime, CancellationToken token)
         {
             await audioScheduler;
             try
@@ -316,7 +317,7 @@ namespace TORVITRO
                         {
                             // The audio clock is set 120 ms ahead of the sample's presentation
                             // time.
-                            syncAudioTime = frame.PresentationTime.AddMilliseconds(120);
+                            syncAudioTime.Value = frame.PresentationTime.AddMilliseconds(120);
 
                             var plane = frame.GetPlane(0);
                             try
@@ -338,7 +339,7 @@ namespace TORVITRO
             }
             catch (DllNotFoundException)
             {
-                syncAudioTime = null;
+                syncAudioTime.Value = null;
                 while (!token.IsCancellationRequested)
                 {
                     Thread.Sleep(1);
