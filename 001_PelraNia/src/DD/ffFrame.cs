@@ -216,21 +216,20 @@ public sealed class ffFrame : IDisposable
 		planes[2].FillFrom(frame.data2, frame.linesize2);
 	}
 
-	public void CopyYUV420vFrom(int width, int height, IntPtr bytes0, IntPtr bytes1)
+	public void CopyYUV420vFrom(int width, int height, int stride, IntPtr bytes0, IntPtr bytes1)
 	{
 		TORVITRO.GGDebug.Assert(Type == Types.YUV420v);
 		SetPlanesCount(2);
 		planes[0].Alloc(Width, Height, 1);
-		// Source rows are assumed packed, so the stride equals Width. For chroma, Width also
-		// equals the interleaved row size.
-		planes[0].FillFrom(bytes0, Width);
+		// Source rows of both planes are stride bytes apart. For chroma, Width equals the
+		// interleaved row size.
+		planes[0].FillFrom(bytes0, stride);
 		planes[1].Alloc(Width / 2, Height / 2, 2);
-		planes[1].FillFrom(bytes1, Width);
+		planes[1].FillFrom(bytes1, stride);
 	}
 
     /// <summary>
-    /// Sets the size itself. Luma uses the given stride, and chroma rows are assumed packed at
-    /// Width/2.
+    /// Sets the size itself. Luma rows are the given stride apart, and chroma rows half of it.
     /// </summary>
     public void CopyYUVpFrom(int width, int height, int stride, IntPtr bytes0, IntPtr bytes1, IntPtr bytes2)
     {
@@ -241,9 +240,9 @@ public sealed class ffFrame : IDisposable
 		planes[0].Alloc(Width, Height, 1);
 		planes[0].FillFrom(bytes0, stride);
 		planes[1].Alloc(Width / 2, Height / 2, 1);
-		planes[1].FillFrom(bytes1, Width /2);
+		planes[1].FillFrom(bytes1, stride /2);
 		planes[2].Alloc(Width / 2, Height / 2, 1);
-		planes[2].FillFrom(bytes2, Width /2);
+		planes[2].FillFrom(bytes2, stride /2);
 	}
 
 	/// <summary>
@@ -510,7 +509,7 @@ public class ffVideoSource : IDisposable
     }
 
 	/// <summary>
-	/// Order: decoder, then the codecs of all streams, then the input, then queued packets under
+	/// Order: decoders, then the codecs of all streams, then the input, then queued packets under
 	/// their locks. Fields are reset, so a second call does nothing more.
 	/// </summary>
 	public void Dispose()
@@ -518,6 +517,8 @@ public class ffVideoSource : IDisposable
 		TORVITRO.GGDebug.Trace();
 		if (decoder != null) decoder.Dispose();
 		decoder = null;
+		if (audioDecoder != null) audioDecoder.Dispose();
+		audioDecoder = null;
         // close the codec
         if (streams != null)
         {

@@ -184,8 +184,8 @@ public unsafe class ffHardwareDecoder : ffDecoder
             if (chunkSize < 0 || chunkSize > packet.size - offset - 4)
                 break;
 
-            // Units of 30 bytes or less are skipped and not sent to the decoder.
-            if (chunkSize > 30) // size only first prefix[4], check it if you need!!!
+            // Empty units are skipped and not sent to the decoder.
+            if (chunkSize > 0) // size only first prefix[4], check it if you need!!!
                 this.PutInputBuffer(ref found, packet.data + offset + 4, chunkSize, packet.pts);
 
             offset += (4 + chunkSize);
@@ -260,9 +260,10 @@ public unsafe class ffHardwareDecoder : ffDecoder
 
     void TryGetOutputFrame(ref Boolean found)
     {
+        var outputBufferIndex = -1;
         try
         {
-            var outputBufferIndex = this.decoder.DequeueOutputBuffer(this.outputBufferInfo, timeoutUs);
+            outputBufferIndex = this.decoder.DequeueOutputBuffer(this.outputBufferInfo, timeoutUs);
 
             GGDebug.Assert(this.outputBufferInfo.Offset == 0, "offset:" + this.outputBufferInfo.Offset);
 
@@ -336,9 +337,9 @@ public unsafe class ffHardwareDecoder : ffDecoder
                             int    stride = this.decoder.OutputFormat.GetInteger("stride");
                             IntPtr pSrc   = outputBuffer.GetDirectBufferAddress();
 
-                            // Planar layout is assumed with no padding: for 640x480, the Y plane
-                            // is 307 200 bytes and U and V are 76 800 bytes each.
-                            var ysz = width * height;
+                            // Planar layout with rows stride bytes apart: for 640x480 and stride
+                            // 640, the Y plane is 307 200 bytes and U and V are 76 800 bytes each.
+                            var ysz = stride * height;
                             var uvsz = ysz / 4;
 
                             var pU = pSrc + ysz;
@@ -358,7 +359,7 @@ public unsafe class ffHardwareDecoder : ffDecoder
                             var plane1 = pSrc + (stride * height) ; // Offset via full stride for plane 0
 
                             this.frame.SetFrameInfo(width, height, TimeSpan.FromMilliseconds(this.outputBufferInfo.PresentationTimeUs / 1000), ffFrame.Types.YUV420v);
-                            this.frame.CopyYUV420vFrom(width,height, pSrc, plane1);
+                            this.frame.CopyYUV420vFrom(width,height,stride, pSrc, plane1);
                         }
                         else
                         {
@@ -380,6 +381,9 @@ public unsafe class ffHardwareDecoder : ffDecoder
         catch (Exception ex)
         {
             GGDebug.LogException(ex);
+            // A buffer dequeued before the failure still goes back to the codec.
+            if (outputBufferIndex >= 0)
+                GGUtils.SafeCall(() => this.decoder.ReleaseOutputBuffer(outputBufferIndex, false));
         }
     }
     /// <summary>
