@@ -138,6 +138,11 @@ namespace TORVITRO
 			mesh.Positions[4] = x + width; mesh.Positions[5] = y + height;
 			mesh.Positions[6] = x + width; mesh.Positions[7] = y;
 
+			mesh.UVs[0] = mesh.UVs[2] = srcRect.Left / image.Width;
+			mesh.UVs[4] = mesh.UVs[6] = srcRect.Right / image.Width;
+			mesh.UVs[1] = mesh.UVs[7] = srcRect.Top / image.Height;
+			mesh.UVs[3] = mesh.UVs[5] = srcRect.Bottom / image.Height;
+
 			matrix.MapPoints(mesh.Positions);
 
 			DrawMesh(GetMaterial(image), mesh);
@@ -409,7 +414,7 @@ namespace TORVITRO
 				handle = GL.GetAttribLocation(program.Handle, name);
 			}
 
-			public void Set(float[] data, int size, int stride)
+			public void Set(IntPtr data, int size, int stride)
 			{
 				GL.VertexAttribPointer(handle, size, VertexAttribPointerType.Float, false, stride, data);
 				GL.EnableVertexAttribArray(handle);
@@ -522,7 +527,7 @@ namespace TORVITRO
 
 			/// <summary>
 			/// The default is one quad of 4 vertices forming two triangles. Its UVs cover the whole
-			/// texture, which is what DrawImage relies on.
+			/// texture.
 			/// </summary>
 			public Mesh()
 			{
@@ -828,17 +833,20 @@ namespace TORVITRO
 				VertexColor = new ProgramSlot(program, "VertexColor");
 			}
 
-			public override void Draw(Mesh mesh)
+			public override unsafe void Draw(Mesh mesh)
 			{
 				program.Activate();
-				VertexPosition.Set(mesh.Positions, Mesh.PositionSize, Mesh.PositionStride);
-				VertexColor.Set(mesh.Colors, Mesh.ColorSize, Mesh.ColorStride);
+				fixed (float* positions = mesh.Positions, colors = mesh.Colors)
+				{
+					VertexPosition.Set((IntPtr)positions, Mesh.PositionSize, Mesh.PositionStride);
+					VertexColor.Set((IntPtr)colors, Mesh.ColorSize, Mesh.ColorStride);
 
-				// Each material sets blending itself, because other materials may change GL state
-				// between batches.
-				GL.Enable(EnableCap.Blend);
-				GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
-				GL.DrawElements(BeginMode.Triangles, mesh.TrisCount * 3, DrawElementsType.UnsignedShort, mesh.TrisIndices);
+					// Each material sets blending itself, because other materials may change GL state
+					// between batches.
+					GL.Enable(EnableCap.Blend);
+					GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
+					GL.DrawElements(BeginMode.Triangles, mesh.TrisCount * 3, DrawElementsType.UnsignedShort, mesh.TrisIndices);
+				}
 			}
 		}
 
@@ -874,16 +882,19 @@ namespace TORVITRO
 				Texture0 = new ProgramUniform(program, "Texture0", 0);
 			}
 
-			public override void Draw(Mesh mesh)
+			public override unsafe void Draw(Mesh mesh)
 			{
 				program.Activate();
-				VertexPosition.Set(mesh.Positions, Mesh.PositionSize, Mesh.PositionStride);
-				VertexUV.Set(mesh.UVs, Mesh.UVSize, Mesh.UVStride);
-				Texture0.Set(texture);
+				fixed (float* positions = mesh.Positions, uvs = mesh.UVs)
+				{
+					VertexPosition.Set((IntPtr)positions, Mesh.PositionSize, Mesh.PositionStride);
+					VertexUV.Set((IntPtr)uvs, Mesh.UVSize, Mesh.UVStride);
+					Texture0.Set(texture);
 
-				GL.Enable(EnableCap.Blend);
-				GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
-				GL.DrawElements(BeginMode.Triangles, mesh.TrisCount * 3, DrawElementsType.UnsignedShort, mesh.TrisIndices);
+					GL.Enable(EnableCap.Blend);
+					GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
+					GL.DrawElements(BeginMode.Triangles, mesh.TrisCount * 3, DrawElementsType.UnsignedShort, mesh.TrisIndices);
+				}
 			}
 		}
 
@@ -931,17 +942,20 @@ namespace TORVITRO
 				Texture0 = new ProgramUniform(program, "Texture0", 0);
 			}
 
-			public override void Draw(Mesh mesh)
+			public override unsafe void Draw(Mesh mesh)
 			{
 				program.Activate();
-				VertexPosition.Set(mesh.Positions, Mesh.PositionSize, Mesh.PositionStride);
-				VertexColor.Set(mesh.Colors, Mesh.ColorSize, Mesh.ColorStride);
-				VertexUV.Set(mesh.UVs, Mesh.UVSize, Mesh.UVStride);
-				Texture0.Set(font.Texture);
+				fixed (float* positions = mesh.Positions, colors = mesh.Colors, uvs = mesh.UVs)
+				{
+					VertexPosition.Set((IntPtr)positions, Mesh.PositionSize, Mesh.PositionStride);
+					VertexColor.Set((IntPtr)colors, Mesh.ColorSize, Mesh.ColorStride);
+					VertexUV.Set((IntPtr)uvs, Mesh.UVSize, Mesh.UVStride);
+					Texture0.Set(font.Texture);
 
-				GL.Enable(EnableCap.Blend);
-				GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
-				GL.DrawElements(BeginMode.Triangles, mesh.TrisCount * 3, DrawElementsType.UnsignedShort, mesh.TrisIndices);
+					GL.Enable(EnableCap.Blend);
+					GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
+					GL.DrawElements(BeginMode.Triangles, mesh.TrisCount * 3, DrawElementsType.UnsignedShort, mesh.TrisIndices);
+				}
 			}
 		}
 		#endregion

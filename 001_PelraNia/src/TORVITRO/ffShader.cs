@@ -8,7 +8,7 @@ namespace TORVITRO
     /// Draws one decoded YUV frame on a full-screen quad; the fragment shader is chosen once from
     /// the frame type given to the constructor, and every frame passed in must have that same type.
     /// </summary>
-    public class ffShader : IDisposable
+    public unsafe class ffShader : IDisposable
     {
         /// <summary>
         /// Each vertex holds three floats (x, y, z), so the stride is 12 bytes even though only x
@@ -317,14 +317,17 @@ namespace TORVITRO
 
             GL.UniformMatrix4(_orthoMatrixSlot, false, ref matrix);
                 
-            // Two of the three floats per vertex are read, with a 12-byte stride, so z is skipped.
-            GL.VertexAttribPointer(_positionSlot, 2, VertexAttribPointerType.Float, false, VerticesStride, Vertices);
-            GL.EnableVertexAttribArray(_positionSlot);
-                
-            GL.VertexAttribPointer(_texCoordSlot, 2, VertexAttribPointerType.Float, false, UVsStride, UVs);
-            GL.EnableVertexAttribArray(_texCoordSlot);
+            fixed (float* vertices = Vertices, uvs = UVs)
+            {
+                // Two of the three floats per vertex are read, with a 12-byte stride, so z is skipped.
+                GL.VertexAttribPointer(_positionSlot, 2, VertexAttribPointerType.Float, false, VerticesStride, (IntPtr)vertices);
+                GL.EnableVertexAttribArray(_positionSlot);
+                    
+                GL.VertexAttribPointer(_texCoordSlot, 2, VertexAttribPointerType.Float, false, UVsStride, (IntPtr)uvs);
+                GL.EnableVertexAttribArray(_texCoordSlot);
 
-            GL.DrawElements(BeginMode.Triangles, Indices.Length, DrawElementsType.UnsignedShort, Indices);
+                GL.DrawElements(BeginMode.Triangles, Indices.Length, DrawElementsType.UnsignedShort, Indices);
+            }
         }
 
         public void SetFrame(ffFrame frame)
@@ -349,13 +352,16 @@ namespace TORVITRO
 
             GL.UniformMatrix4(_orthoMatrixSlot, false, ref matrix);
                 
-            GL.VertexAttribPointer(_positionSlot, 2, VertexAttribPointerType.Float, false, VerticesStride, Vertices);
-            GL.EnableVertexAttribArray(_positionSlot);
-                
-            GL.VertexAttribPointer(_texCoordSlot, 2, VertexAttribPointerType.Float, false, UVsStride, UVs);
-            GL.EnableVertexAttribArray(_texCoordSlot);
+            fixed (float* vertices = Vertices, uvs = UVs)
+            {
+                GL.VertexAttribPointer(_positionSlot, 2, VertexAttribPointerType.Float, false, VerticesStride, (IntPtr)vertices);
+                GL.EnableVertexAttribArray(_positionSlot);
+                    
+                GL.VertexAttribPointer(_texCoordSlot, 2, VertexAttribPointerType.Float, false, UVsStride, (IntPtr)uvs);
+                GL.EnableVertexAttribArray(_texCoordSlot);
 
-            GL.DrawElements(BeginMode.Triangles, Indices.Length, DrawElementsType.UnsignedShort, Indices);
+                GL.DrawElements(BeginMode.Triangles, Indices.Length, DrawElementsType.UnsignedShort, Indices);
+            }
         }
 
     }
