@@ -84,6 +84,23 @@ namespace PelraNia.Tests
 		}
 
 		[Fact]
+		public void J12APlanCameraThatTheLocationHasNotLeavesThePlanAndItsOtherCameras()
+		{
+			using (var app = new HostedApp(server))
+			{
+				Assert.True(app.Shows("Head office"));
+				TapSettled(app, "Head office");
+				Assert.True(app.Shows("Lobby plan"));
+				TapSettled(app, "Lobby plan");
+
+				// The plan's Stairs camera is none of Head office's: the plan shows all the same, with Lobby on it.
+				Assert.True(app.Until("screen", it => PlanImage(Lines(it)).StartsWith("ImageView")));
+				Assert.Contains("\"Lobby\"", app.Do("screen"));
+				Assert.DoesNotContain("Load failed", app.Do("screen"));
+			}
+		}
+
+		[Fact]
 		public void J26ALocationsEmergencyNumberIsKeptShownAndDialled()
 		{
 			using (var app = new HostedApp(server))

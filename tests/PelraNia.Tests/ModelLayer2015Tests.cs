@@ -167,8 +167,10 @@ namespace PelraNia.Tests
 
 			Assert.Equal(new[] { "11", "12" }, plan.Items.Select(it => it.Channel.Id));
 			Assert.Equal(90, plan.Items[0].Angle);
-			Assert.Equal(0.7f, lobby.Items.Single().X, 3);
-			Assert.Equal(0.8f, lobby.Items.Single().Y, 3);
+			// The plan's Stairs camera is none of the location's: kept, without a channel.
+			Assert.Equal(new[] { "21", null }, lobby.Items.Select(it => it.Channel?.Id));
+			Assert.Equal(0.7f, lobby.Items[0].X, 3);
+			Assert.Equal(0.8f, lobby.Items[0].Y, 3);
 			Assert.NotEmpty(await plan.DownloadImageAsync());
 		}
 

@@ -36,7 +36,7 @@ namespace PelraNia {
 
                     _item = value;
 
-                    var name = _item.Channel.ToMonad(_ => _.Name);
+                    var name = _item.Channel.ToMonad(_ => _.Name).Else(() => "");
                     textView.Text = (string)name;
                     // Label width is the measured text plus 5 of padding, capped at the marker
                     // width of 100; longer names are tail-truncated.
@@ -45,7 +45,7 @@ namespace PelraNia {
                     // Angle minus 90 turns the icon from its drawn orientation to the item's
                     // angle.
                     imageView.Rotation = _item.Angle - 90;
-                    subscription = _item.Channel.Observe().Subscribe(OnChannelChanged);
+                    if(_item.Channel != null) Disposables.Add(subscription = _item.Channel.Observe().Subscribe(OnChannelChanged));
                 }
             }
 
