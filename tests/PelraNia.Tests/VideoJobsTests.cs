@@ -73,6 +73,8 @@ namespace PelraNia.Tests
 				Assert.Contains(", #5cb85c ", markers);
 				Assert.Contains(", #d9534f ", markers);
 
+				// Fingers pinched together until they meet at one x: the timeline takes it without an error.
+				Assert.DoesNotContain("error", app.Do("pinch 360 1180 0"));
 				// A pinch widens it to 24 h: not recorded (grey) from 18:00Z the day before until 06:00Z.
 				app.Do("pinch 360 1180 0.02");
 				Assert.True(FrameShows(app, "0 1188 260 8", "; #808080 "));

@@ -760,7 +760,7 @@ namespace PelraNia
                 // interval stays between 2 minutes and 24 hours.
                 var percent = (float)Math.Abs(touches[0].PrevX - touches[1].PrevX) / (float)Math.Abs(touches[0].X - touches[1].X);
 
-                if (Math.Abs(percent) < 0.1)
+                if (Math.Abs(percent) < 0.1 || !float.IsFinite(percent))
                     GGDebug.Trace("percent:" + percent);
                 else
                     timeInterval = timeInterval.Multiply(percent);
