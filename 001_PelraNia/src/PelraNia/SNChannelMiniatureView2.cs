@@ -93,6 +93,7 @@ namespace PelraNia {
             try {
                 // A short delay lets rapid rebinds cancel before any snapshot work starts.
                 await Task.Delay(100);
+                if (token.IsCancellationRequested) return;
 
                 // A non-null result is used at once; only a null falls through to the network
                 // download.
