@@ -66,6 +66,21 @@ namespace PelraNia.Tests
 		}
 
 		[Fact]
+		public void J21APageThatFailsToLoadLeavesTheAppRunning()
+		{
+			using (var own = new Server2015())
+			using (var app = new HostedApp(own))
+			{
+				OpenEventSearch(app, "Parking");
+				Assert.True(app.Shows("\"Barrier sensor: Sensor activated\""));
+				own.Dispose();
+				for (var i = 0; i < 40; i++)
+					app.Do("drag 360 1100 360 100");
+				Assert.DoesNotContain("Uncaught exception", app.Errors);
+			}
+		}
+
+		[Fact]
 		public void J22TheCommonFilterAndEachTopicPageReachTheServerAsTheirQuery()
 		{
 			using (var app = new HostedApp(server))

@@ -14,6 +14,7 @@ namespace PelraNia.Tests
 	{
 		readonly Process process;
 		readonly string dataDir;
+		readonly StringBuilder errors = new StringBuilder();
 
 		/// <summary>
 		/// dataDir: the data of an earlier app to start again with; fresh data when null. hostArgs: more of the host's options.
@@ -30,7 +31,7 @@ namespace PelraNia.Tests
 			if (server.Certificate != null)
 				start.Environment["SSL_CERT_FILE"] = server.Certificate;
 			process = Process.Start(start);
-			process.ErrorDataReceived += (s, e) => { };
+			process.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
 			process.BeginErrorReadLine();
 			ReadToPrompt();
 		}
@@ -107,6 +108,14 @@ namespace PelraNia.Tests
 		public string DataDir
 		{
 			get { return dataDir; }
+		}
+
+		/// <summary>
+		/// What the host wrote to standard error so far: the app's log and the exceptions that escaped on its main thread.
+		/// </summary>
+		public string Errors
+		{
+			get { lock (errors) return errors.ToString(); }
 		}
 
 		public bool Exited

@@ -186,10 +186,11 @@ namespace PelraNia
 						await events.UpdateAsync();
 						// Incidents come from the filter's zone, or the channel's zone when no
 						// zone is set.
-						incidents = await (filter.Zone ?? filter.Channel.Zone).GetIncidentsAsync();
+						var zoneIncidents = await (filter.Zone ?? filter.Channel.Zone).GetIncidentsAsync();
 						// A newer filter or screen exit cancels this token, so a late result does
 						// not overwrite the list.
 						if (token.IsCancellationRequested) return;
+						incidents = zoneIncidents;
 						eventsView.ItemsSource = MergeSource(filter, events, incidents);
 						eventCounter.Text = events.Count.ToString() + "+" + incidents.Length.ToString();
 						eventsView.ContentOffset = new PointF(0, 0);
@@ -218,7 +219,19 @@ namespace PelraNia
 					activityBottomView.Visible = true;
 					using (GGUtils.Using(() => activityBottomView.Visible = false))
 					{
-						var hasMore = await events.LoadNext(120);
+						bool hasMore;
+						try
+						{
+							hasMore = await events.LoadNext(120);
+						}
+						catch (Exception ex)
+						{
+							// A failed fetch is logged; like any other, it needs another scroll near
+							// the end to be tried again.
+							GGDebug.LogException(ex);
+							endIsReached = false;
+							continue;
+						}
 						// The flag is reset after each fetch, so another page needs another scroll
 						// near the end.
 						endIsReached = false;
