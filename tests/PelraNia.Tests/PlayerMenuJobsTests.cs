@@ -288,7 +288,8 @@ namespace PelraNia.Tests
 				SideMenu(app, "Share by email");
 				var email = Started(app, 3);
 				Assert.Contains("act=android.intent.action.SENDTO dat=mailto:", email);
-				Assert.Contains(" file://", email);
+				// Handed over from the app's cache through its file provider, as the frame is.
+				Assert.Contains(" content://", email);
 				Assert.EndsWith(" Main Street shop Entrance.png", email);
 			}
 		}

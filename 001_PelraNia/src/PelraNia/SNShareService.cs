@@ -158,12 +158,15 @@ namespace PelraNia
             // stream extra.
             try
             {
-                // For example, imageName "2024-01-02 10-20-30 Lobby Cam1" becomes <external
-                // storage>/tmp/2024-01-02 10-20-30 Lobby Cam1.png.
-                var fileName = System.IO.Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "tmp", imageName + ".png");
+                // For example, imageName "2024-01-02 10-20-30 Lobby Cam1" becomes <app
+                // cache>/images/2024-01-02 10-20-30 Lobby Cam1.png, handed over through the
+                // FileProvider with a read grant as in ShareImage.
+                var context = GGDirector.Instance.Activity;
+                var fileName = System.IO.Path.Combine(context.CacheDir.AbsolutePath, "images", imageName + ".png");
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(fileName));
                 System.IO.File.WriteAllBytes(fileName, image);
-                intent.PutExtra(Intent.ExtraStream, Android.Net.Uri.Parse("file://" + fileName));
+                intent.PutExtra(Intent.ExtraStream, FileProvider.GetUriForFile(context, $"{context.PackageName}.fileprovider", new Java.IO.File(fileName)));
+                intent.AddFlags(ActivityFlags.GrantReadUriPermission);
             }
             catch (System.Exception ex)
             {
