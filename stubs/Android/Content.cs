@@ -177,6 +177,7 @@ namespace Android.Content
 		public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
 		public void Put(string key, string value) => Values[key] = value;
 		public void Put(string key, int value) => Values[key] = value;
+		public void Put(string key, long value) => Values[key] = value;
 	}
 
 	public static class ContentUris

@@ -276,7 +276,7 @@ namespace PelraNia
 			// A null result from the picker is treated as cancellation.
 			if (data == null) throw new TaskCanceledException();
 			var id = data.Data.LastPathSegment;
-			var cc = GGDirector.Instance.Activity.ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "contact_id = ?", new []{id}, null);
+			using var cc = GGDirector.Instance.Activity.ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "contact_id = ?", new []{id}, null);
 			var numbers = new List<string>();
 			for (var move = cc.MoveToFirst(); move; move = cc.MoveToNext())
 			{
@@ -287,9 +287,9 @@ namespace PelraNia
 		}
 		
 		/// <summary>
-		/// All three dates are seconds since 1970. The image is decoded first, and a MediaStore row
-		/// is inserted only if the bytes form a bitmap. It is then re-encoded as JPEG at quality
-		/// 90.
+		/// The dates added and modified are seconds since 1970, the date taken milliseconds. The
+		/// image is decoded first, and a MediaStore row is inserted only if the bytes form a
+		/// bitmap. It is then re-encoded as JPEG at quality 90.
 		/// </summary>
 		public static async Task SaveToGallery(DateTime time, byte[] bytes, string title)
 		{
@@ -299,8 +299,8 @@ namespace PelraNia
 			Bitmap? source = null;
 			try
 			{
-				var longTimeNow = (int) From1970(DateTime.Now).TotalSeconds;
-				var longTime = (int) From1970(time).TotalSeconds;
+				var longTimeNow = (int) From1970(DateTime.UtcNow).TotalSeconds;
+				var longTime = (long) From1970(time).TotalMilliseconds;
 				var values = new ContentValues();
 				values.Put("title", title);
 				values.Put("_display_name", $"{title}.jpg");
