@@ -57,7 +57,7 @@ namespace PelraNia
             intent.SetAction("OpenDeeplink#" + DateTime.Now.Ticks);
             // SingleTop with ClearTop reuses an existing MainActivity and removes what sits above
             // it, so it gets the link without a second instance.
-            intent.SetFlags(ActivityFlags.NoHistory | ActivityFlags.SingleTop | ActivityFlags.ClearTop);
+            intent.SetFlags(ActivityFlags.SingleTop | ActivityFlags.ClearTop);
             intent.SetData(deepLink);
 
             StartActivity(intent);

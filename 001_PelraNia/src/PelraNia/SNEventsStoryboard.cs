@@ -97,6 +97,7 @@ namespace PelraNia
             Stop();
 
             eventsScreenResult.Dispose();
+            postFactumSettingsScreen.Dispose();
             fullEventStoryboard.Dispose();
         }
 
