@@ -86,11 +86,18 @@ namespace PelraNia
 
 			if (yes)
 			{
-                // The URL comes straight from remote config; a missing or malformed value reaches
-                // Parse and StartActivity unchecked.
-                Android.Net.Uri uri = Android.Net.Uri.Parse(updateUrl);
-				Android.Content.Intent intent = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
-				StartActivity(intent);
+                // The URL comes straight from remote config; a missing or malformed value, or one
+                // no installed app handles, makes Parse or StartActivity throw, which is logged.
+				try
+				{
+					Android.Net.Uri uri = Android.Net.Uri.Parse(updateUrl);
+					Android.Content.Intent intent = new Android.Content.Intent(Android.Content.Intent.ActionView, uri);
+					StartActivity(intent);
+				}
+				catch (Exception ex)
+				{
+					GGDebug.LogException(ex);
+				}
 			}
 		}
 

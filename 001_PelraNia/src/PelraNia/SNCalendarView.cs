@@ -145,9 +145,9 @@ namespace PelraNia
             // previous state was. From a range, the first tap collapses it. From a single day, the
             // first tap may extend it and the second collapses it again. The third tap then
             // extends the selection to date2, or restarts it at date2 if date2 is earlier.
-            ChangeDate(date1);
-            ChangeDate(date1);
-            ChangeDate(date2);
+            ChangeDate(date1.Date);
+            ChangeDate(date1.Date);
+            ChangeDate(date2.Date);
 
             // The first grid shows the month of the earliest of date1, date2 and one month ago,
             // and the second grid shows the month after it. For example, with today 10 March and

@@ -89,6 +89,8 @@ namespace PelraNia
 			// Short pause before touching the thumbnail, so tiles scrolled past quickly do little
 			// work.
 			await Task.Delay(200);
+			if (token.IsCancellationRequested)
+				return;
 
 			// A thumbnail returned at once is shown straight away and no fetch is started.
 			var miniature = model.TryGetMiniature(MINIATURE_SIZE, MINIATURE_SIZE);

@@ -172,10 +172,10 @@ namespace PelraNia
 				await Task.Delay(TimeSpan.FromSeconds(step));
 
 				var dx = (float)(Math.Sin(t * speed) * 10);
-				this.panel.SetCenter(this.Size.Width / 2 + dx, this.Size.Height / 2);
+				this.panel.SetCenter(this.Size.Width / 2 + dx, this.Size.Height / 2 + this.panel.Size.Height / 10);
 			}
 
-			this.panel.SetCenter(this.Size.Width / 2, this.Size.Height / 2);
+			this.panel.SetCenter(this.Size.Width / 2, this.Size.Height / 2 + this.panel.Size.Height / 10);
 			this.currentPasscode = "";
 		}
 
@@ -235,6 +235,13 @@ namespace PelraNia
 			{
 				GGDebug.LogException(ex);
 			}
+		}
+
+		public override void OnExit()
+		{
+			base.OnExit();
+			// Leaving the screen ends the loop waiting on the keypad; OnEnter starts a new one.
+			GGUtils.DeleteCts(ref cts);
 		}
 
 		/// <summary>

@@ -179,6 +179,7 @@ namespace PelraNia
 			if (!passCodeFlag)
 			{
 				await Task.Delay(5); // to block previous screen because Xamarin can make 2 OnEnter and OnExits calls...
+				if (screen.passcodeView != null) return;
 
 				screen.passcodeView = new SNPasscodeScreen(screen.Size.Width, screen.Size.Height);
 				screen.SubViews.Add(screen.passcodeView);

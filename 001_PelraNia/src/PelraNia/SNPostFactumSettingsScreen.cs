@@ -174,13 +174,13 @@ namespace PelraNia
                 if (bytes != null)
                     imageView.ImageSource = new GGImageSource(() => bytes);
 
-                // Skipped when the load throws, so the activity line stays visible after a
-                // failure.
+                // Skipped when the load throws; the catch then hides the activity line.
                 activityView.Visible = false;
             }
             catch (Exception ex)
             {
                 GGDebug.LogException(ex);
+                activityView.Visible = false;
             }
         }
 

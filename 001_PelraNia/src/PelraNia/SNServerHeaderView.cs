@@ -57,6 +57,7 @@ namespace PelraNia
 			if (s == null)
 			{
 				activityView.IsVisible = false;
+				warningButton.IsVisible = false;
 				serverNameAndUser.Text = "";
 			}
 			else

@@ -19,6 +19,7 @@ namespace PelraNia
 		private readonly GGRecyclerView locationList;
 		private CancellationTokenSource cts;
 		private ISNZone[] zones;
+		private string filter;
 		private readonly SNServerHeaderView serverHeaderView;
 		private readonly CompositeDisposable subscriptions = new CompositeDisposable();
 
@@ -108,9 +109,10 @@ namespace PelraNia
 						if (first || !it)
 						{
 							first = false;
-							// Zones are sorted by name; SetFilter works on this array.
+							// Zones are sorted by name; SetFilter works on this array and keeps the
+							// filter last set.
 							zones = s.GetZones().OrderBy(z => z.Name).ToArray();
-							locationList.ItemsSource = zones.Cast<object>().ToArray();
+							SetFilter(filter);
 						}
 					}));
 
@@ -128,6 +130,7 @@ namespace PelraNia
 
 		internal void SetFilter(string filter)
 		{
+			this.filter = filter;
 			if (string.IsNullOrWhiteSpace(filter))
 			{
 				// An empty or whitespace filter shows all zones; before any source is set the list

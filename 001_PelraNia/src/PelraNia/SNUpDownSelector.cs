@@ -26,7 +26,7 @@ namespace PelraNia
 				},
 				label = new GGTextView ("-", 100, 60) {
 					Position = new System.Drawing.PointF (0, 30),
-					AutoresizingMask = TORVITRO.GGView.Autoresizing.Width | TORVITRO.GGView.Autoresizing.Bottom | TORVITRO.GGView.Autoresizing.Top
+					AutoresizingMask = TORVITRO.GGView.Autoresizing.WidthHeight
 				},
 				new GGImageButtonView (Constants.ic_expand_more_white_48dp, 32, 100, 40, OnDown) {
 					Position = new System.Drawing.PointF (0, 80),

@@ -89,7 +89,7 @@ namespace PelraNia
 			// Fit scale: for example container 400x300 and content 800x400 give min(0.5, 0.75) =
 			// 0.5.
 			var minScale = GGUtils.Min(Size.Width / contentView.Size.Width, Size.Height / contentView.Size.Height);
-			var maxScale = GGUtils.Max(maxBounds.Width / contentView.Size.Width, maxBounds.Height / contentView.Size.Height);
+			var maxScale = GGUtils.Min(maxBounds.Width / contentView.Size.Width, maxBounds.Height / contentView.Size.Height);
 			scale = GGUtils.Clamp(scale, minScale, maxScale);
 			// The offset grows with the scale so the point under the fingers stays roughly in
 			// place.
