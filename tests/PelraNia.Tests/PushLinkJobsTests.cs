@@ -116,6 +116,16 @@ namespace PelraNia.Tests
 			}
 		}
 
+		[Fact]
+		public void J4ASignInLinkTheAppBuildsGoesByHttpsAndReadsBack()
+		{
+			var link = new PelraNia.Models.SNDeeplink.SingInPayload(server.HttpsHost, "demo", "demo-pass").ToHttpLink();
+
+			Assert.StartsWith("https://", link);
+			PelraNia.Models.SNDeeplink.FromAnyLink(new Uri(link)).Match(it => Assert.Fail(link),
+				it => Assert.Equal((server.HttpsHost, "demo", "demo-pass"), (it.ServerHost, it.Username, it.Password)));
+		}
+
 		/// <summary>
 		/// Delivers a push message with that title, checks its notification and opens it.
 		/// </summary>

@@ -193,7 +193,7 @@ namespace PelraNia.Models
                     + Uri.EscapeDataString(Password);
 
                 var plainTextBytes = Encoding.UTF8.GetBytes(s);
-                return string.Format("http://push.example/deeplink/{0}", Convert.ToBase64String(plainTextBytes));
+                return string.Format("https://push.example/deeplink/{0}", Convert.ToBase64String(plainTextBytes));
             }
         }
 
