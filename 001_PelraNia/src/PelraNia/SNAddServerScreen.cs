@@ -104,7 +104,7 @@ namespace PelraNia
 				},
 				(_activityView = new GGActivityLineView(Constants.primary_color, width, 15) {
 					Position = new PointF(0, 56),
-					AutoresizingMask = Autoresizing.WidthHeight,
+					AutoresizingMask = Autoresizing.WidthBottom,
 					Visible = false
 				})
 			});
@@ -182,8 +182,7 @@ namespace PelraNia
 				}
 
 				// The spinner replaces the done button only after validation passes; on exception
-				// the catch restores the button, but a null result from CreateServer2 leaves the
-				// spinner showing.
+				// or a null result from CreateServer2 the button comes back.
 				this._errorView.Visible = false;
 				this._errorView.SetSize(this._errorView.Size.Width, 1);
 				this._doneButton.Visible = false;
@@ -196,6 +195,12 @@ namespace PelraNia
 					// again.
 					SNServerScreen.LastServerId = newServer.ServerId;
 					BackAction.TryInvoke();
+				}
+				else
+				{
+					this._doneButton.Visible = true;
+					this._activityView.Visible = false;
+					ShowError(Localization.T("USERNAME_AND_PASSWORD_ARE_INCORRECT"));
 				}
 			}
 			catch (Exception ex)

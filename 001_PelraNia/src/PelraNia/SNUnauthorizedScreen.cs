@@ -126,7 +126,7 @@ public class SNUnauthorizedScreen : SNScreen
             new TORVITRO.GGActivityLineView(Constants.primary_color, width, 15) // полоска загрузки
             {
                 Position = new System.Drawing.PointF(0, 56),
-                AutoresizingMask = TORVITRO.GGView.Autoresizing.WidthHeight,
+                AutoresizingMask = TORVITRO.GGView.Autoresizing.WidthBottom,
                 Visible = false,
             }.Out(out _activityView),
         });
@@ -150,8 +150,8 @@ public class SNUnauthorizedScreen : SNScreen
         {
             await Server.RegisterAsync(_passwordInputView.Text);
 
-            // Only an authorized result saves and leaves. Otherwise the screen stays, and the
-            // button and loading line stay as set above.
+            // Only an authorized result saves and leaves. Otherwise the screen stays and shows
+            // the error, as for a failed request.
             if (Server.IsAutorized)
             {
                 // The whole collection is saved, not just this server, so the new sign-in state is
@@ -162,6 +162,8 @@ public class SNUnauthorizedScreen : SNScreen
 
                 TORVITRO.GGUtils.TryInvoke(BackAction);
             }
+            else
+                throw new Exception(Localization.T("USERNAME_AND_PASSWORD_ARE_INCORRECT"));
         }
         catch (Exception ex)
         {
