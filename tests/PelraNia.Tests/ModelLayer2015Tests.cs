@@ -103,6 +103,19 @@ namespace PelraNia.Tests
 			Assert.True((await Zone(actor, "101").GetIncidentsAsync()).First().IsLocationDisarmedType);
 		}
 
+		[Fact]
+		public async Task ARestoredServerIsSetUpBeforeItsRoleItsChangesAndItsLocationStates()
+		{
+			var signedIn = await SignInAsync();
+			Func<SNServerWrapper> restore = () => new SNServerWrapper(stand.Address, ServerStandIn.User, signedIn.ServerId, signedIn.AccessToken);
+
+			Assert.Equal("admin", await restore().GetUserRoleAsync());
+			Assert.Equal(signedIn.AccessToken, (await restore().Observe().FirstAsync()).AccessToken);
+			var cts = new CancellationTokenSource();
+			restore().StartLocationsState(cts.Token);
+			cts.Cancel();
+		}
+
 		static async Task Until(Func<bool> condition)
 		{
 			for (var i = 0; i < 100 && !condition(); i++)

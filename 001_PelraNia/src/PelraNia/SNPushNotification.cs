@@ -475,7 +475,7 @@ namespace PelraNia
 
     public IObservable<ISNServer> Observe()
     {
-      return server.Observe();
+      return Observable.FromAsync(() => Init()).SelectMany(_ => server.Observe());
     }
 
     public async Task RegisterAsync(string password)
@@ -486,7 +486,11 @@ namespace PelraNia
 
     public void StartLocationsState(System.Threading.CancellationToken token)
     {
-      server.StartLocationsState(token);
+      GGUtils.AsyncVoid(async () =>
+      {
+        await Init();
+        server.StartLocationsState(token);
+      });
     }
 
     public async Task Unregister()
@@ -501,9 +505,10 @@ namespace PelraNia
       await server.Update(organization, zones, channels, subscriptions);
     }
 
-    public Task<string> GetUserRoleAsync()
+    public async Task<string> GetUserRoleAsync()
     {
-      return server.GetUserRoleAsync();
+      await Init();
+      return await server.GetUserRoleAsync();
     }
   }
 }
