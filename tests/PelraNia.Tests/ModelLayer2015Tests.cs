@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reactive.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PelraNia.Implementations;
@@ -114,6 +117,43 @@ namespace PelraNia.Tests
 			var cts = new CancellationTokenSource();
 			restore().StartLocationsState(cts.Token);
 			cts.Cancel();
+		}
+
+		[Fact]
+		public async Task TheWebsocketAnswersAnEmptyPingAndConnectsAgainAfterAShortHandshake()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var messages = new List<string>();
+			var socket = new SNWebSocket("ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/s7/ws/main");
+			socket.ObserveMessages().Subscribe(it => { lock (messages) messages.Add(it); });
+			var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+			_ = socket.Start(cts.Token);
+
+			// The first answer ends inside its headers; the socket connects again 5 s later.
+			using (var first = await listener.AcceptTcpClientAsync())
+				await Answer(first, Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\n"));
+			using (var second = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10)))
+			{
+				// An empty ping, then the text "hi".
+				await Answer(second, Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\n\r\n").Concat(new byte[] { 0x89, 0, 0x81, 2, (byte)'h', (byte)'i' }).ToArray());
+				await Until(() => { lock (messages) return messages.Contains("hi"); });
+				cts.Cancel();
+			}
+			listener.Stop();
+
+			Assert.Equal(new[] { "hi" }, messages);
+		}
+
+		/// <summary>
+		/// Reads the websocket's upgrade request, up to its blank line, and writes the answer.
+		/// </summary>
+		static async Task Answer(TcpClient client, byte[] answer)
+		{
+			var request = "";
+			while (!request.EndsWith("\n\n"))
+				request += (char)client.GetStream().ReadByte();
+			await client.GetStream().WriteAsync(answer);
 		}
 
 		static async Task Until(Func<bool> condition)

@@ -157,7 +157,7 @@ namespace PelraNia
 
 				var error = false;
 				i = 0;
-				while (true)
+				while (i < payload_length)
 				{
 					var receivedBytes = stream.Read(bytes, i, payload_length - i);
 					if (receivedBytes == 0)
@@ -205,7 +205,10 @@ namespace PelraNia
 			while (true)
 			{
 				token.ThrowIfCancellationRequested();
-				response += ((char)stream.ReadByte()).ToString();
+				var b = stream.ReadByte();
+				if (b == -1)
+					throw new EndOfStreamException(response);
+				response += ((char)b).ToString();
 				if (response.EndsWith("\r\n\r\n") || response.EndsWith("\n\n"))
 				{
 					break;
