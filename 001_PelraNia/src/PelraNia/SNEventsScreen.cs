@@ -74,7 +74,7 @@ namespace PelraNia
 			}}),
 				(sidemenuView = new SNSidemenu(width, height) {
 				  Items = {
-						(doNotDisturbMenuItem = new SNSidemenuItem(Constants.ic_do_not_disturb_on_white_48pt_2x, L.DoNotDisturb, OnMuteUntil)),
+						(doNotDisturbMenuItem = new SNSidemenuItem(Constants.ic_do_not_disturb_on_white_48pt_2x, L.DoNotDisturb, OnMuteUntil) { IsVisible = false }),
 				    new SNSidemenuItem (Constants.ic_file_download_white_48pt_2x, Localization.T("Save frame to gallery"), OnSave),
 				    new SNSidemenuItem (Constants.ic_camera_alt_white_48dp, Localization.T("Share frame"), OnShareSnapshot),
 				  }
@@ -92,12 +92,12 @@ namespace PelraNia
 			    doNotDisturbButton.IsVisible = it.HasValue;
 			  }));
 
-			// The continuation reads task.Result, so a failed role request throws here; only admin
-			// and operator see the menu entry.
-			channel.Zone.Organization.Server.GetUserRoleAsync().ContinueWith(task => 
+			// The continuation reads task.Result, so a failed role request throws here, is logged
+			// and leaves the entry hidden; only admin and operator see the menu entry.
+			GGDebug.LogException(channel.Zone.Organization.Server.GetUserRoleAsync().ContinueWith(task => 
 			{
 			  doNotDisturbMenuItem.IsVisible = task.Result == "admin" || task.Result == "operator";
-			});
+			}, GGDirector.UIScheduler));
 			  
 			Gestures.Add(GGSwipeGesture.SwipeToLeft(OnSwipeLeft));
 			Gestures.Add(GGSwipeGesture.SwipeToRight(OnSwipeRight));
