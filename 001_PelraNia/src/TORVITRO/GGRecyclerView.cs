@@ -41,12 +41,12 @@ namespace TORVITRO
 			// Keeps the relative scroll position across a resize. A content size within 5 units of
 			// the viewport counts as not scrollable and maps to 0, so the fraction is never
 			// divided by a near-zero span.
-			var xOfs = contentView.Size.Width <= this.Size.Width + 5
+			var xOfs = contentView.Size.Width <= oldWidth + 5
 				? 0
-				: this.ContentOffset.X / Math.Max(1, contentView.Size.Width - this.Size.Width);
-			var yOfs = contentView.Size.Height <= this.Size.Height + 5
+				: this.ContentOffset.X / Math.Max(1, contentView.Size.Width - oldWidth);
+			var yOfs = contentView.Size.Height <= oldHeight + 5
 				? 0
-				: this.ContentOffset.Y / Math.Max(1, contentView.Size.Height - this.Size.Height);
+				: this.ContentOffset.Y / Math.Max(1, contentView.Size.Height - oldHeight);
 
 			// RefreshFull hides every visible view and recomputes the layout, so the fraction has
 			// to be captured before this call and reapplied after it.
@@ -73,13 +73,13 @@ namespace TORVITRO
 		{
 			if (Disposables.IsDisposed) return;
 
-			var newCopy = source ?? new object[0];
+			var newCopy = (source ?? new object[0]).Cast<object>().ToList();
 			// An element-wise equal list skips all work. This keeps filled views and their pending
 			// loads intact when the same items are assigned again.
 			if (newCopy.Cast<object>().SequenceEqual(itemsSource.Cast<object>()))
 				return;
 
-			itemsSource = source ?? new object[0];
+			itemsSource = newCopy;
 			RefreshPartial();
 			GGRecyclerView_ScrollChanged(this, ContentOffset);
 		}

@@ -53,8 +53,8 @@ namespace TORVITRO
 
         protected override void OnTouches(GGTouch[] touches)
         {
-            // No touch leaves Value unchanged. More than one touch makes SingleOrDefault throw.
-            var touch = touches.SingleOrDefault();
+            // No touch leaves Value unchanged. Touches after the first are ignored.
+            var touch = touches.FirstOrDefault();
 
             if (touch != null)
             {                

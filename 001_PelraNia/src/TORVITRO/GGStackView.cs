@@ -124,7 +124,7 @@ namespace TORVITRO
                     float y = padding.Top;
                     foreach (var subView in visibleViews)
                     {                        
-                        subView.SetSize(contentWidth - subView.Margin.Left - subView.Margin.Right, subView.MeasureHeight(contentWidth));
+                        subView.SetSize(contentWidth - subView.Margin.Left - subView.Margin.Right, subView.MeasureHeight(contentWidth - subView.Margin.Left - subView.Margin.Right));
                         subView.SetPosition(padding.Left + subView.Margin.Left, y + subView.Margin.Top);
                         subView.AutoresizingMask = Autoresizing.None; // manually resize this view;                        
 

@@ -23,11 +23,10 @@ namespace TORVITRO {
 			// The native switch and the cached flag start equal, set from state.
 			_isChecked = state;
 
-			// The cached flag follows user toggles only when onChange is given; without it,
-			// IsChecked can fall out of step with the widget.
-			if(onChange != null) _view.CheckedChange += (sender, e)=> {
+			// The cached flag follows user toggles; onChange is called only when given.
+			_view.CheckedChange += (sender, e)=> {
 				this._isChecked = e.IsChecked;
-				onChange(e.IsChecked);
+				if(onChange != null) onChange(e.IsChecked);
 			};
 		}
 		#endregion

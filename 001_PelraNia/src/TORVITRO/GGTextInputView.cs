@@ -80,9 +80,9 @@ namespace TORVITRO {
 		}
 
 		/// <summary>
-		/// False is stored here, but the native view is not changed until Enabled is set.
+		/// True, as the native view starts enabled.
 		/// </summary>
-		bool _enabled = false;
+		bool _enabled = true;
 		public bool Enabled {
 			get { return _enabled; }
 			set { _enabled = value; _view.Enabled = value; }

@@ -37,6 +37,7 @@ namespace TORVITRO
 			var pos = self.Position();
 			var limit = self.Limit();
 			var bytes = new byte[limit];
+			self.Position(0);
 			self.Get(bytes);
 			self.Position(pos);
 			self.Limit(limit);
@@ -90,6 +91,7 @@ namespace TORVITRO
 			bitmapOptions.InPreferredConfig = Android.Graphics.Bitmap.Config.Rgb565;
 			
 			var image = BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length, bitmapOptions);
+			if (image == null) return null;
 			
 			// The "> 0" checks keep ResizeToFitIn from dividing by a zero side.
 			if (image.Width > 2048 && image.Height > 0 || image.Height > 2048 && image.Width > 0)
@@ -198,9 +200,9 @@ namespace TORVITRO
 			var manager = activity.GetSystemService(Context.NotificationService) as NotificationManager;
 			if (manager == null) return;
 
-			// Millisecond is only 0-999; adding the running counter separates ids for
-			// notifications posted within the same millisecond.
-			var nowMs = DateTime.UtcNow.Millisecond + notificationCounter;
+			// The time in milliseconds, cut to an int; adding the running counter separates ids
+			// for notifications posted within the same millisecond.
+			var nowMs = unchecked((int)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) + notificationCounter;
 
 			Intent intent = null;
 
@@ -427,7 +429,11 @@ namespace TORVITRO
 				if (self.TryDequeue(out result))
 				{
 					if (!func(result))
+					{
+						// The head changed after the peek; the item goes back rather than being lost.
+						self.Enqueue(result);
 						break;
+					}
 					
 					if (dequeue == null) dequeue = new List<T>();
 					
@@ -460,7 +466,11 @@ namespace TORVITRO
 				if (self.TryDequeue(out result))
 				{
 					if (!func(result))
+					{
+						// The head changed after the peek; the item goes back rather than being lost.
+						self.Enqueue(result);
 						break;
+					}
 					
 					if (dequeue == null) dequeue = new List<T>();
 					

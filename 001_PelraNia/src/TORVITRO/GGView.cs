@@ -289,7 +289,7 @@ namespace TORVITRO
     	/// <summary>
     	/// f1/f2/f3 are the leading margin, flexible size and trailing margin flags. delta is split
     	/// among the flexible parts. Example: delta 30 with all three set moves pos by 10 and grows
-    	/// sz by 10; with none set the same 1/3 split applies.
+    	/// sz by 10; with none set the view keeps its position and size.
     	/// </summary>
     	private static void _resize(float psz, float npsz, float pos, float sz, bool f1, bool f2, bool f3, out float rpos, out float rsz)
     	{
@@ -322,7 +322,7 @@ namespace TORVITRO
     			rpos = pos;
     			rsz = sz + delta;
     		}
-    		else if (!f1 && !f2 && f3)
+    		else if (!f1 && !f2)
     		{
     			rpos = pos;
     			rsz = sz;
