@@ -212,7 +212,7 @@ namespace TORVITRO
 				// A distinct action per notification stops Android from treating the intents as
 				// equal and reusing one PendingIntent with stale extras.
 				intent.SetAction("OpenPushNotification#" + nowMs);
-				intent.AddFlags(ActivityFlags.NoHistory | ActivityFlags.SingleTop | ActivityFlags.ClearTop);
+				intent.AddFlags(ActivityFlags.SingleTop | ActivityFlags.ClearTop);
 
 				if (extraIntent != null)
 				{
