@@ -215,7 +215,7 @@ namespace PelraNia.Api2015
                 catch (Exception ex)
 	            {
                     ex.LogException();
-		            _userRole = "admin";
+		            _userRole = null;
 	            }
 	        }
 	        return _userRole;

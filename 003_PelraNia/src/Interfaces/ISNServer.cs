@@ -28,7 +28,7 @@ namespace PelraNia.Interfaces
 		void StartLocationsState(CancellationToken token);
 		void LogEvent(string json);
 		/// <summary>
-		/// Returns "admin" or "operator"
+		/// Returns "admin" or "operator", or another role; null when the role can't be read
 		/// </summary>
 		Task<string> GetUserRoleAsync();
 	}
