@@ -537,7 +537,10 @@ else
     });
     app.MapGet("/me/locations", (HttpContext c) => Locations(c, Location2014));
     app.MapGet("/me/zones", (HttpContext c) => Locations(c, Location2014));
-    app.MapPut("/me/locations/{id}/security/{state}", (string id, string state) => state is "on" or "off" ? Arm(id, state == "on") : Results.NotFound());
+    // An organization listed with only its id and title (no logo) is on the older API, which has its sites under zones.
+    bool OldApi(string id) => Find("organizations", S(Find("locations", id), "organization"))?["logo"] == null;
+    app.MapPut("/me/locations/{id}/security/{state}", (string id, string state) => state is "on" or "off" && !OldApi(id) ? Arm(id, state == "on") : Results.NotFound());
+    app.MapPut("/me/zones/{id}/security/{state}", (string id, string state) => state is "on" or "off" && OldApi(id) ? Arm(id, state == "on") : Results.NotFound());
     app.MapGet("/me/channels", (HttpContext c) =>
     {
         lock (db) return J(List(Cams(Q(c, "location") ?? Q(c, "zone")).Select(x => new JsonObject

@@ -60,5 +60,19 @@ namespace PelraNia.Tests
 			Assert.True(zone().SecurityEnabled);
 			Assert.False(zone().IsPushNotificationsEnabled);
 		}
+
+		[Fact]
+		public async Task AnOlderOrganizationsLocationIsArmedAndDisarmed()
+		{
+			var server = new SNFactory2014().NewServer(stand.Address, ServerStandIn.User, null, null);
+			await server.RegisterAsync(ServerStandIn.Password);
+			await server.Update(true, true, false, false);
+			Func<ISNZone> zone = () => server.Organizations.SelectMany(it => it.Zones).Single(it => it.Id == "201");
+
+			await zone().ToggleSecurityAsync();
+			Assert.True(zone().SecurityEnabled);
+			await zone().ToggleSecurityAsync();
+			Assert.False(zone().SecurityEnabled);
+		}
 	}
 }

@@ -111,7 +111,7 @@ namespace PelraNia.Api2014
 
         public async Task ToggleSecurityAsync()
         {
-            var path = "me/locations/";
+            var path = organization.HasOldApi ? "me/zones/" : "me/locations/";
 
             // The current state picks the request, "on" when off and "off" when on; the zone list
             // is then reloaded to pick up the new state.
