@@ -99,6 +99,9 @@ namespace PelraNia
 			// Drops events no longer in the latest window, so Count stays at most count.
 			foreach (var x in collection.Where(y => filtered.All(x => x.id != y.Id)).ToList())
 				collection.Remove(x);
+
+			// New events were appended after the held ones; the list is kept newest first.
+			collection = collection.OrderByDescending(it => it.StartTime).ToList();
 		}
 		static bool IsGoodEvent(SNEvent2015.EventData data)
 		{

@@ -81,6 +81,30 @@ namespace PelraNia.Tests
 		}
 
 		[Fact]
+		public async Task AFailedRoleRequestGivesNoRoleAndTheNextCallAsksAgain()
+		{
+			var server = await SignInAsync();
+			var token = server.AccessToken;
+			server.AccessToken = "stale";
+
+			Assert.Null(await server.GetUserRoleAsync());
+			server.AccessToken = token;
+			Assert.Equal("admin", await server.GetUserRoleAsync());
+		}
+
+		[Fact]
+		public async Task ACancelledRequestIsNotSent()
+		{
+			var server = await SignInAsync();
+			var rest = new SNRestApi();
+			rest.SetServer(server);
+
+			var error = await Assert.ThrowsAnyAsync<Exception>(() => rest.GetRequestAsync("/s7/users/me", new CancellationToken(true)));
+
+			Assert.NotNull(error.FindException<OperationCanceledException>());
+		}
+
+		[Fact]
 		public async Task ArmAndDisarmReachTheOtherSessionsThroughTheWebsocket()
 		{
 			var watcher = await SignInAsync();
@@ -136,6 +160,7 @@ namespace PelraNia.Tests
 			Assert.Equal(new[] { "1004", "1002" }, events.Select(it => it.Id));
 			Assert.True(await events.LoadNext(5));
 			Assert.Equal(new[] { "1004", "1002", "1001" }, events.Select(it => it.Id));
+			Assert.False(await events.LoadNext(5));
 
 			var critical = zone.GetEvents(new SNEventFilter(10, zone) { Priority = new List<SNEventFilter.PriorityTypes> { SNEventFilter.PriorityTypes.Critical } });
 			await critical.UpdateAsync();
@@ -207,6 +232,17 @@ namespace PelraNia.Tests
 			Assert.True(periods[1].End > DateTime.UtcNow.AddMinutes(-5));
 			Assert.StartsWith(stand.Address, stream.GetRtmpLiveUri());
 			Assert.Contains("archive", archive);
+		}
+
+		[Fact]
+		public async Task ThePlaybackStartQueryEndsWhenItsTokenIsCancelled()
+		{
+			var server = await SignInAsync();
+
+			var since = Channel(server, "11").GetStreams().First().GetLiveWsPlaybackSince(new CancellationToken(true));
+			await Task.WhenAny(since, Task.Delay(5000));
+
+			Assert.True(since.IsCanceled);
 		}
 
 		[Fact]

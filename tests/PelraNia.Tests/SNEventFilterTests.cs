@@ -80,5 +80,17 @@ namespace PelraNia.Tests
 			Assert.Equal("2015-03-01T12:29:59.000000Z", rest.Requests[4]["since"]);
 			Assert.Null(filter.Until);
 		}
+
+		[Fact]
+		public async Task TheCamerasLatestEventsStayNewestFirstWhenNewOnesArrive()
+		{
+			rest.Replies.Enqueue(Events(20, 10));
+			rest.Replies.Enqueue(Events(30, 20, 10));
+
+			await channel.Events16.UpdateAsync();
+			await channel.Events16.UpdateAsync();
+
+			Assert.Equal(new[] { "e30", "e20", "e10" }, channel.Events16.Select(it => it.Id));
+		}
 	}
 }

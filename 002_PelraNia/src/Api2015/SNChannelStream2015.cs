@@ -175,10 +175,11 @@ namespace PelraNia.Api2015
 					completion.TrySetResult(playbackSince);
 			});
 
-			// The socket runs unawaited; if it ends without such a message the returned task never
-			// completes, and the token does not cancel it.
+			// The socket runs unawaited; cancelling the token before such a message arrives cancels
+			// the returned task.
 			GGUtils.DoNotAwait(ws.Start(token));
-			return await completion.Task;
+			using (token.Register(() => completion.TrySetCanceled()))
+				return await completion.Task;
 		}
 
 		public Task<DateTime> GetLiveWsPlaybackSince(CancellationToken token)

@@ -96,13 +96,14 @@ namespace PelraNia.Api2015
 			var parameters = GetParams();
 			var json = await rest.GetRequestAsync(GetUrl(), parameters);
 
-			// Only the exact text "[]" counts as no more data; an object with an empty "items"
-			// list still returns true.
+			// The exact text "[]", or a page whose events are all held already (the overlap
+			// alone, or an empty "items" list), counts as no more data.
 			if (json == "[]")
 				return false;
 
+			var held = _collection.Count;
 			MergeCollection(json);
-			return true;
+			return _collection.Count > held;
 		}
 
 		private ISNChannel FindChannel(string cameraId)
