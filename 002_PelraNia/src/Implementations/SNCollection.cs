@@ -57,12 +57,17 @@ namespace PelraNia.Implementations
 
         public IObservable<Tuple<T, bool>> Observe()
         {
-            lock (_sync)
+            return Observable.Create<Tuple<T, bool>>(observer =>
             {
-                // Replays the current items as adds, then live changes; taking the snapshot under
-                // the lock keeps it consistent with later events.
-                return _collection.Select(it => new Tuple<T, bool>(it, true)).ToObservable().Concat(_subject);
-            }
+                lock (_sync)
+                {
+                    // Replays the current items as adds, then live changes; replaying and
+                    // subscribing under the lock keeps the snapshot consistent with later events.
+                    foreach (var it in _collection)
+                        observer.OnNext(new Tuple<T, bool>(it, true));
+                    return _subject.Subscribe(observer);
+                }
+            });
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -96,18 +101,22 @@ namespace PelraNia.Implementations
 
         public async Task UpdateAsync()
         {
+            Task t = null;
             try
             {
                 // Overlapping callers share one running update instead of starting another
                 // request.
-                var t = current ?? (current = UpdateCollectionAsync());
+                lock (_sync)
+                    t = current ?? (current = UpdateCollectionAsync());
                 await t;
             }
             finally
             {
-                // Clearing in finally lets the next call refetch, even after a failure; the first
-                // finisher clears it for everyone.
-                current = null;
+                // Clearing in finally lets the next call refetch, even after a failure; a caller
+                // that finishes late clears only its own update, never a later one.
+                lock (_sync)
+                    if (current == t)
+                        current = null;
             }
         }
     }
