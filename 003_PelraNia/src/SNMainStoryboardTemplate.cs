@@ -1200,7 +1200,7 @@ namespace PelraNia
 		/// Swaps in a fresh source and cancels the previous one, so starting a new run (from
 		/// launch, deep link or push) stops any run already in progress. With no tokens it makes a
 		/// standalone source; otherwise it links to the given tokens so cancelling any of them
-		/// cancels the run. The old source is cancelled but not disposed.
+		/// cancels the run. The old source is cancelled and disposed.
 		/// </summary>
 		static CancellationTokenSource NewCts(ref CancellationTokenSource cts, params CancellationToken[] tokens)
 		{
@@ -1216,6 +1216,7 @@ namespace PelraNia
 				// faults its pending state task as cancelled; that run then leaves its loop
 				// through the OperationCanceledException handler.
 				oldCts.Cancel();
+				oldCts.Dispose();
 			}
 			return newCts;
 		}

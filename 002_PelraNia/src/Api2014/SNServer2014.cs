@@ -150,9 +150,10 @@ namespace PelraNia.Api2014
                 await rest.DeleteRequestAsync("me/unlink");
             }
             catch (Exception ex) { ex.LogException(); }
-            AccessToken = null;
             // Notifies even when the token was already null, which the setter alone would not do.
-            _subject.OnNext(this);
+            if (AccessToken == null)
+                _subject.OnNext(this);
+            AccessToken = null;
         }
 
 

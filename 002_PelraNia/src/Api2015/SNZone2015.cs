@@ -329,7 +329,7 @@ namespace PelraNia.Api2015
 
 		    // Only entries with a parseable created_at and an armed or disarmed type are kept.
 		    // Order follows the server's descending order.
-		    return AKJson.DecodeOrNull<List<IncidentDto>>(json)
+		    return (AKJson.DecodeOrNull<List<IncidentDto>>(json) ?? new List<IncidentDto>())
                 .Select(it => new {it, date = it.created_at.ParseDatetime()})
                 .Where(it => it.date.HasValue)
                 .Select(it => new {it, isArmed = it.it.type == "LOCATION_ARMED"})

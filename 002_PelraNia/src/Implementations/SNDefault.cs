@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using AK;
@@ -109,9 +110,9 @@ namespace PelraNia.Implementations
 		/// </summary>
 		public static string ToUriString(this DateTimeOffset self)
         {
-			var date = self.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+			var date = self.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture);
             // The format itself yields no space or plus sign; these replacements only
-            // percent-encode them should a custom culture or format introduce one.
+            // percent-encode them should a custom format introduce one.
             return date.Replace(" ", "%20").Replace("+", "%2B");
         }
 
@@ -119,7 +120,7 @@ namespace PelraNia.Implementations
         {
 			// For a DateTime of Kind Unspecified, ToUniversalTime treats the value as local time
 			// and shifts it by the machine's offset.
-			var date = self.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+			var date = self.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture);
             return date.Replace(" ", "%20").Replace("+", "%2B");
         }
 
