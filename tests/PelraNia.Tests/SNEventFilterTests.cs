@@ -53,6 +53,17 @@ namespace PelraNia.Tests
 		}
 
 		[Fact]
+		public async Task TheQueryTimeIsWrittenTheSameUnderAnotherCalendar()
+		{
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+			rest.Replies.Enqueue("[]");
+
+			await channel.GetEvents(new SNEventFilter(1, null, channel) { Until = new DateTime(2015, 3, 1, 12, 0, 0, DateTimeKind.Utc) }).UpdateAsync();
+
+			Assert.Equal("2015-03-01T12:00:00.000000Z", rest.Requests.Single()["until"]);
+		}
+
+		[Fact]
 		public async Task NextPagesGoBackFromTheOldestOrOnFromTheNewestUntilTheServerHasNoMore()
 		{
 			var filter = new SNEventFilter(2, null, channel);

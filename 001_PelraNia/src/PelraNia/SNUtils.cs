@@ -357,7 +357,7 @@ namespace PelraNia
 		{
 			// Always rendered in UTC with microseconds. Spaces and '+' are percent-encoded for use
 			// inside a query.
-			return self.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ").Replace(" ", "%20").Replace("+", "%2B");
+			return self.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture).Replace(" ", "%20").Replace("+", "%2B");
 		}
 
 		public static string ToHipsterString(this DateTime self)

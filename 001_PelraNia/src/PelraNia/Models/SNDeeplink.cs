@@ -131,7 +131,7 @@ namespace PelraNia.Models
                     Uri.EscapeDataString(ServerHost),
                     Uri.EscapeDataString(ZoneId),
                     Uri.EscapeDataString(ChannelId),
-                    Uri.EscapeDataString(Time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                    Uri.EscapeDataString(Time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)));
             }
 
             public string ToHttpLink()
@@ -158,7 +158,7 @@ namespace PelraNia.Models
                     ServerHost,
                     ZoneId,
                     ChannelId,
-                    Time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                    Time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
             }
 
         }
