@@ -63,7 +63,7 @@ namespace PelraNia.Tests
 				// The plan's image shows once loaded, and the cameras are placed on it then.
 				var until = DateTime.Now.AddSeconds(15);
 				string[] screen;
-				while (!PlanImage(screen = Lines(app.Do("screen"))).StartsWith("ImageView") && DateTime.Now < until)
+				while (!PlanImage(screen = Lines(app.Do("screen"))).Contains(" image ") && DateTime.Now < until)
 					Thread.Sleep(200);
 				var plan = Bounds(PlanImage(screen));
 				foreach (var (name, x, y) in new[] { ("Entrance", 0.2, 0.3), ("Cash desk", 0.7, 0.6) })
@@ -94,7 +94,7 @@ namespace PelraNia.Tests
 				TapSettled(app, "Lobby plan");
 
 				// The plan's Stairs camera is none of Head office's: the plan shows all the same, with Lobby on it.
-				Assert.True(app.Until("screen", it => PlanImage(Lines(it)).StartsWith("ImageView")));
+				Assert.True(app.Until("screen", it => PlanImage(Lines(it)).Contains(" image ")));
 				Assert.Contains("\"Lobby\"", app.Do("screen"));
 				Assert.DoesNotContain("Load failed", app.Do("screen"));
 			}

@@ -75,8 +75,9 @@ namespace PelraNia
                 // Abandoned-object regions are outlined in orange, other regions in red.
                 var color = region.IsAbandoned ? "ffa500" : "ff0000";
                 // Single quotes are used for readability, then turned into double quotes for the
-                // SVG.
-                var svg = ("<svg viewBox='0 0 1 1'><polygon points='" + points + "' stroke='#" + color + "' stroke-width='1'/></svg>").Replace('\'', '"');
+                // SVG. The stroke is one pixel of the image, not one viewBox unit, and the region is
+                // not filled.
+                var svg = ("<svg viewBox='0 0 1 1'><polygon points='" + points + "' stroke='#" + color + "' stroke-width='1' fill='none' vector-effect='non-scaling-stroke'/></svg>").Replace('\'', '"');
                 var overlaid = SNUtils.RenderSvg(bytes, svg);
 
                 imageView.BackgroundColor = Color.Black;

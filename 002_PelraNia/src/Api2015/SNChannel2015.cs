@@ -493,8 +493,9 @@ namespace PelraNia.Api2015
                 item.Left.ToInvariantString() + "," + item.Bottom.ToInvariantString() + " ";
             var color = 0xffa500.ToString("x6");
 
-            // A viewBox of 0 0 1 1 lets the box coordinates be used as fractions of the image.
-            string svg = @"<svg viewBox='0 0 1 1'><polygon points='" + points + @"' stroke='#" + color + @"' stroke-width='1'/></svg>";
+            // A viewBox of 0 0 1 1 lets the box coordinates be used as fractions of the image. The
+            // stroke is one pixel of the image, not one viewBox unit, and the box is not filled.
+            string svg = @"<svg viewBox='0 0 1 1'><polygon points='" + points + @"' stroke='#" + color + @"' stroke-width='1' fill='none' vector-effect='non-scaling-stroke'/></svg>";
             svg = svg.Replace('\'', '\"');
             var ret = DefaultServices.Instance.RenderSvg(jpeg, svg);
             return ret;
