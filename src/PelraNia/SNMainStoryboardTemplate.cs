@@ -402,31 +402,31 @@ namespace PelraNia
 
                 public class OpenVideo : Result
                 {
-                    object result0;
+                    object secret;
 
                     public OpenVideo(object secret)
                     {
-                        result0 = secret;
+                        this.secret = secret;
                     }
 
                     public override void Match(Action failed, Action<object> openvideo, Action<object> singin)
                     {
-                        openvideo(result0);
+                        openvideo(secret);
                     }
                 }
 
                 public class SingIn : Result
                 {
-                    object result0;
+                    object code;
 
                     public SingIn(object code)
                     {
-                        result0 = code;
+                        this.code = code;
                     }
 
                     public override void Match(Action failed, Action<object> openvideo, Action<object> singin)
                     {
-                        singin(result0);
+                        singin(code);
                     }
                 }
 
@@ -649,16 +649,16 @@ namespace PelraNia
 
                 public class OpenLocation : Result
                 {
-                    ISNZone result0;
+                    ISNZone zone;
 
                     public OpenLocation(ISNZone zone)
                     {
-                        result0 = zone;
+                        this.zone = zone;
                     }
 
                     public override void Match(Action addnewserver, Action back, Action<ISNZone> openlocation, Action openserver, Action opensettings, Action<ISNServer> unauthorized)
                     {
-                        openlocation(result0);
+                        openlocation(zone);
                     }
                 }
 
@@ -680,16 +680,16 @@ namespace PelraNia
 
                 public class Unauthorized : Result
                 {
-                    ISNServer result0;
+                    ISNServer server;
 
                     public Unauthorized(ISNServer server)
                     {
-                        result0 = server;
+                        this.server = server;
                     }
 
                     public override void Match(Action addnewserver, Action back, Action<ISNZone> openlocation, Action openserver, Action opensettings, Action<ISNServer> unauthorized)
                     {
-                        unauthorized(result0);
+                        unauthorized(server);
                     }
                 }
 
@@ -905,31 +905,31 @@ namespace PelraNia
 
                 public class Success : Result
                 {
-                    ISNEvent result0;
+                    ISNEvent itEvent;
 
                     public Success(ISNEvent itEvent)
                     {
-                        result0 = itEvent;
+                        this.itEvent = itEvent;
                     }
 
                     public override void Match(Action failed, Action<ISNEvent> success, Action<ISNEvent> successlist)
                     {
-                        success(result0);
+                        success(itEvent);
                     }
                 }
 
                 public class SuccessList : Result
                 {
-                    ISNEvent result0;
+                    ISNEvent itList;
 
                     public SuccessList(ISNEvent itList)
                     {
-                        result0 = itList;
+                        this.itList = itList;
                     }
 
                     public override void Match(Action failed, Action<ISNEvent> success, Action<ISNEvent> successlist)
                     {
-                        successlist(result0);
+                        successlist(itList);
                     }
                 }
 
@@ -1015,61 +1015,61 @@ namespace PelraNia
 
                 public class OpenEmergencyNumber : Result
                 {
-                    ISNZone result0;
+                    ISNZone zone;
 
                     public OpenEmergencyNumber(ISNZone zone)
                     {
-                        result0 = zone;
+                        this.zone = zone;
                     }
 
                     public override void Match(Action addnewserver, Action back, Action<ISNZone> openemergencynumber, Action<ISNZone> openlocation, Action<ISNZone> openlocationevents, Action<ISNZone> openlocationmap, Action openmap, Action opensettings, Action<ISNServer> unauthorized)
                     {
-                        openemergencynumber(result0);
+                        openemergencynumber(zone);
                     }
                 }
 
                 public class OpenLocation : Result
                 {
-                    ISNZone result0;
+                    ISNZone zone;
 
                     public OpenLocation(ISNZone zone)
                     {
-                        result0 = zone;
+                        this.zone = zone;
                     }
 
                     public override void Match(Action addnewserver, Action back, Action<ISNZone> openemergencynumber, Action<ISNZone> openlocation, Action<ISNZone> openlocationevents, Action<ISNZone> openlocationmap, Action openmap, Action opensettings, Action<ISNServer> unauthorized)
                     {
-                        openlocation(result0);
+                        openlocation(zone);
                     }
                 }
 
                 public class OpenLocationEvents : Result
                 {
-                    ISNZone result0;
+                    ISNZone zone;
 
                     public OpenLocationEvents(ISNZone zone)
                     {
-                        result0 = zone;
+                        this.zone = zone;
                     }
 
                     public override void Match(Action addnewserver, Action back, Action<ISNZone> openemergencynumber, Action<ISNZone> openlocation, Action<ISNZone> openlocationevents, Action<ISNZone> openlocationmap, Action openmap, Action opensettings, Action<ISNServer> unauthorized)
                     {
-                        openlocationevents(result0);
+                        openlocationevents(zone);
                     }
                 }
 
                 public class OpenLocationMap : Result
                 {
-                    ISNZone result0;
+                    ISNZone zone;
 
                     public OpenLocationMap(ISNZone zone)
                     {
-                        result0 = zone;
+                        this.zone = zone;
                     }
 
                     public override void Match(Action addnewserver, Action back, Action<ISNZone> openemergencynumber, Action<ISNZone> openlocation, Action<ISNZone> openlocationevents, Action<ISNZone> openlocationmap, Action openmap, Action opensettings, Action<ISNServer> unauthorized)
                     {
-                        openlocationmap(result0);
+                        openlocationmap(zone);
                     }
                 }
 
@@ -1091,16 +1091,16 @@ namespace PelraNia
 
                 public class Unauthorized : Result
                 {
-                    ISNServer result0;
+                    ISNServer server;
 
                     public Unauthorized(ISNServer server)
                     {
-                        result0 = server;
+                        this.server = server;
                     }
 
                     public override void Match(Action addnewserver, Action back, Action<ISNZone> openemergencynumber, Action<ISNZone> openlocation, Action<ISNZone> openlocationevents, Action<ISNZone> openlocationmap, Action openmap, Action opensettings, Action<ISNServer> unauthorized)
                     {
-                        unauthorized(result0);
+                        unauthorized(server);
                     }
                 }
 
