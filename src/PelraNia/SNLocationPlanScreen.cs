@@ -132,8 +132,8 @@ namespace PelraNia {
 
             void OnEvents() {
                 if(Item.Channel != null) {
-                    // Events view opens filtered to this one channel with a period of 120.
-                    OpenEventsAction.TryInvoke(new SNEventFilter(period: 120, channels: new[] { Item.Channel }));
+                    // Events view opens filtered to this one channel with a count of 120.
+                    OpenEventsAction.TryInvoke(new SNEventFilter(count: 120, channels: new[] { Item.Channel }));
                 }
             }
             

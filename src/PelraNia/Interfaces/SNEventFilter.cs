@@ -14,9 +14,9 @@ namespace PelraNia.Interfaces
 
 		private readonly ISNChannel[] channels;
 
-		public SNEventFilter(int period, ISNZone zone = null, params ISNChannel[] channels)
+		public SNEventFilter(int count, ISNZone zone = null, params ISNChannel[] channels)
 		{
-			Count = period;
+			Count = count;
 			Zone = zone;
 			this.channels = channels ?? new ISNChannel[0];
 		}
