@@ -1,7 +1,6 @@
 using PelraNia.Implementations;
 using PelraNia.Interfaces;
 using System;
-using PelraNia.Interfaces.User;
 
 namespace PelraNia
 {

@@ -5,11 +5,9 @@ using Android.Runtime;
 using AndroidX.Core.Content;
 using Android.Content.PM;
 using Android.App;
-using PelraNia.Implementations.Services;
 using System.Reactive.Linq;
 using TORVITRO;
 using AndroidX.Core.App;
-using PelraNia.Interfaces.Services;
 using MainActivity = PelraNia.MainActivity;
 
 namespace TORVITRO

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using GG.ObbevioMobile;
 using TORVITRO;
 using PelraNia.Interfaces;
 using PelraNia.Implementations;

@@ -3,7 +3,6 @@ namespace PelraNia.Api2015
 	using TORVITRO;
 	using PelraNia.Implementations;
 	using PelraNia.Interfaces;
-	using PelraNia.Resources.Strings;
 	using static AKJson;
 	using SerializableAttribute = AKJson.SerializableAttribute;
 	using System;
