@@ -142,7 +142,7 @@ namespace PelraNia.Implementations
         }
     }
 
-    internal static class Extentions1
+    internal static class LoggingExtensions
     {
         public static Task<T> LogException<T>(this Task<T> self)
         {
