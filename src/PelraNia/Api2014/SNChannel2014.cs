@@ -148,8 +148,8 @@ namespace PelraNia.Api2014
         /// </summary>
         public byte[] TryGetSnapshot(int width, int height)
         {
-            var argd = SNUtils.AppendUriArgFormat(SnapshotUri, "size={0}x{1}", width, height);
-            return DefaultServices.Instance.GetFromCache(argd);
+            var uri = SNUtils.AppendUriArgFormat(SnapshotUri, "size={0}x{1}", width, height);
+            return DefaultServices.Instance.GetFromCache(uri);
         }
         /// <summary>
         /// A single timestamp covers every size, so downloading one size resets the two-minute

@@ -112,11 +112,11 @@ namespace PelraNia.Api2014
             this.EndTimeString = TryGetStringValue(args, "", "end_time");
             this.MiniatureUri = TryGetStringValue(args, null, "miniature_uri");
             this.SnapshotUri = TryGetStringValue(args, null, "snapshot_uri");
-            double minx = 0, miny = 0, maxx = 0, maxy = 0;
-            if (TryGetDoubleValue(args, ref minx, "bounding_box", "top")
-                && TryGetDoubleValue(args, ref miny, "bounding_box", "left")
-                && TryGetDoubleValue(args, ref maxx, "bounding_box", "right")
-                && TryGetDoubleValue(args, ref maxy, "bounding_box", "bottom"))
+            double top = 0, left = 0, right = 0, bottom = 0;
+            if (TryGetDoubleValue(args, ref top, "bounding_box", "top")
+                && TryGetDoubleValue(args, ref left, "bounding_box", "left")
+                && TryGetDoubleValue(args, ref right, "bounding_box", "right")
+                && TryGetDoubleValue(args, ref bottom, "bounding_box", "bottom"))
             {
             }
             HasBoundingBox = false;

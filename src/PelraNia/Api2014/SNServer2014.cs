@@ -86,12 +86,12 @@ namespace PelraNia.Api2014
                 _observableIsUpdating.OnNext(true);
                 if (organization)
                     await Organizations.UpdateAsync();
-                var oo = Organizations.ToArray();
-                _observableOrganizations.OnNext(oo);
+                var organizations = Organizations.ToArray();
+                _observableOrganizations.OnNext(organizations);
                 if (zones)
-                    await GGUtils.WhenAll(oo.Select(it => it.Zones.UpdateAsync()));
+                    await GGUtils.WhenAll(organizations.Select(it => it.Zones.UpdateAsync()));
                 if (channels)
-                    await GGUtils.WhenAll(oo.SelectMany(it => it.Zones).Select(it => it.Channels.UpdateAsync()));
+                    await GGUtils.WhenAll(organizations.SelectMany(it => it.Zones).Select(it => it.Channels.UpdateAsync()));
                 if (subscriptions)
                     await Subscriptions.UpdateAsync();
                 _observableError.OnNext(null);
