@@ -46,23 +46,23 @@ namespace PelraNia.Api2015
 				var limit = 32;
 				while (true)
 				{
-					var dd = await this.rest.GetRequestAsync(GetUrl(), new String[][] {
+					var response = await this.rest.GetRequestAsync(GetUrl(), new String[][] {
 						new String[] { "location_id",Zone.Id },
 						new String[] { "include_player_links", "true" },
 						new String[] { "offset", offset.ToString() },
 						new String[] { "limit", limit.ToString() }
 					});
 
-					var dataList = AKJson.Decode<List<SNChannelData2015>>(dd);
+					var dataList = AKJson.Decode<List<SNChannelData2015>>(response);
 					// Ids already collected are skipped, so overlapping pages never add the same
 					// camera twice.
 					var nonDuplicatedItems = dataList.Where(it => !ids.Contains(it.id)).ToList();
 					var hasNewItems = false;
-					foreach (var i in nonDuplicatedItems)
+					foreach (var item in nonDuplicatedItems)
 					{
 						hasNewItems = true;
-						channels.Add(i);
-						ids.Add(i.id);
+						channels.Add(item);
+						ids.Add(item.id);
 					}
 					// Paging stops at the first page that adds no unseen id, so an empty page or a
 					// server that ignores the offset and repeats a page ends the loop instead of

@@ -417,12 +417,12 @@ namespace PelraNia.Api2015
 				else
 					if (new[] { "FaceMatched" }.Contains(topic))
 				{
-					var person = @event.@params.GetIdentity2017();
-					if (person != null)
+					var identities = @event.@params.GetIdentity2017();
+					if (identities != null)
 					{
 						// Picks the identity group that holds the single most similar face. Groups
 						// with no faces are skipped first, so Max never runs on an empty list.
-						var result = person
+						var result = identities
 							.Where(p => p.faces?.Count > 0)
 							.OrderByDescending(p => p.faces.Max(f => f.similarity))
 							.FirstOrDefault();

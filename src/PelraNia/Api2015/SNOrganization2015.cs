@@ -41,12 +41,12 @@ namespace PelraNia.Api2015
 			this.rest = rest;
 	        this.factory.DefaultOrganization = this;
 
-			var dd = data.TransformObject<OrganizationData> ();
+			var organizationData = data.TransformObject<OrganizationData> ();
 			Server = server;
-			Id = dd.id;
-			Name = dd.name;
-			DevicesLevel = dd.devices_level;
-			LogoUri = dd.logo;
+			Id = organizationData.id;
+			Name = organizationData.name;
+			DevicesLevel = organizationData.devices_level;
+			LogoUri = organizationData.logo;
 			Zones = factory.NewZoneCollection();
 		}
 
@@ -97,12 +97,12 @@ namespace PelraNia.Api2015
 			var groups = new Dictionary<String, String>();
 			var locals = new Dictionary<String, String> ();
 
-			foreach (var gro in data.groups)
+			foreach (var group in data.groups)
 			{
-				foreach (var top in gro.Value.topics)
-					groups[top] = gro.Key;
+				foreach (var topic in group.Value.topics)
+					groups[topic] = group.Key;
 
-				locals[gro.Key] = ru ? gro.Value.localization.ru : gro.Value.localization.en;
+				locals[group.Key] = ru ? group.Value.localization.ru : group.Value.localization.en;
 			}
 
 			foreach (var kv in data.topics)
@@ -129,18 +129,18 @@ namespace PelraNia.Api2015
 
 		public async Task<IList<SNFaceListInfo>> GetFaceListsAsync()
 		{
-			var items = await rest.GetRequestAsync ("s7/facelists");
+			var json = await rest.GetRequestAsync ("s7/facelists");
 
-			var lists = items.DecodeOrNull<List<FaceListData>>();
+			var lists = json.DecodeOrNull<List<FaceListData>>();
 
 			return lists.Select(it => new SNFaceListInfo{ Id = it.id, Name = it.name, Enabled = it.enabled }).ToList();
 		}
 
 		public async Task<IList<SNPlateListInfo>> GetPlateListsAsync()
 		{
-			var items = await rest.GetRequestAsync ("s7/platelists");
+			var json = await rest.GetRequestAsync ("s7/platelists");
 
-			var lists = items.DecodeOrNull<List<PlateListData>>();
+			var lists = json.DecodeOrNull<List<PlateListData>>();
 
 			return lists.Select(it => new SNPlateListInfo{ Id = it.id, Name = it.name, Enabled = it.enabled }).ToList();
 		}

@@ -93,21 +93,21 @@ namespace PelraNia.Api2015
 				if (organization)
 					await Organizations.UpdateAsync ();
 
-				var oo = Organizations.ToArray ();
-				_observableOrganizations.OnNext (oo);
+				var organizations = Organizations.ToArray ();
+				_observableOrganizations.OnNext (organizations);
 
-				if (oo.Length == 0)
+				if (organizations.Length == 0)
 					throw new SNMessageException (Localization.T ("Organizations not found"));
 
 				if (zones)
-					await GGUtils.WhenAll(oo.Select(it => it.Zones.UpdateAsync()));
+					await GGUtils.WhenAll(organizations.Select(it => it.Zones.UpdateAsync()));
 
-				var ll = oo.SelectMany (it => it.Zones).ToArray ();
-				if (zones && ll.Length == 0)
+				var allZones = organizations.SelectMany (it => it.Zones).ToArray ();
+				if (zones && allZones.Length == 0)
 					throw new SNMessageException (Localization.T ("Places not found"));
 
 				if (channels)
-					await GGUtils.WhenAll(ll.Select(it => it.Channels.UpdateAsync()));
+					await GGUtils.WhenAll(allZones.Select(it => it.Channels.UpdateAsync()));
 
 				if (subscriptions)
 				    await Subscriptions.UpdateAsync();

@@ -25,7 +25,7 @@ namespace PelraNia.Api2015
 		private TimeZoneInfo timeZone;
 		private Subject<SNZone2015> _subject = new Subject<SNZone2015> ();
 		internal readonly Dictionary<string, SNLocationData2015.ModuleData.TopicData> topics = new Dictionary<string, SNLocationData2015.ModuleData.TopicData>();
-		TimeSpan timeSpan = TimeSpan.Zero;
+		TimeSpan utcOffset = TimeSpan.Zero;
 
 		#endregion
 
@@ -147,7 +147,7 @@ namespace PelraNia.Api2015
 			// time_zone_minutes wins unless it is zero, in which case tz_offset is used. This
 			// means a real zero offset also falls through to tz_offset. This fixed offset is only
 			// the fallback for GetUtcOffset when no TimeZoneInfo was resolved.
-			timeSpan = TimeSpan.FromMinutes(data.time_zone_minutes != 0 ? data.time_zone_minutes : data.tz_offset);
+			utcOffset = TimeSpan.FromMinutes(data.time_zone_minutes != 0 ? data.time_zone_minutes : data.tz_offset);
 		}
 
 		public IObservable<ISNZone> Observe()
@@ -312,7 +312,7 @@ namespace PelraNia.Api2015
             {
                 return timeZone.GetUtcOffset(utcDate);
             }
-            return timeSpan;
+            return utcOffset;
         }
 
         #endregion
