@@ -47,20 +47,20 @@ namespace PelraNia
 
 		private SNRemoteConfig(string json)
 		{
-			var x = AKJson.Decode<config_dto>(json);
+			var config = AKJson.Decode<config_dto>(json);
 			// Russian UI reads demo_server_ru; every other language uses demo_server_en.
 			if (Localization.Language == "ru")
 			{
 				// A missing section leaves the field empty instead of throwing.
-				this.ServerAddr = x.ToMonad(it => it.demo_server_ru).Select(it => it.server_addr);
-				this.Username = x.ToMonad(it => it.demo_server_ru).Select(it => it.username);
-				this.Password = x.ToMonad(it => it.demo_server_ru).Select(it => it.password);
+				this.ServerAddr = config.ToMonad(it => it.demo_server_ru).Select(it => it.server_addr);
+				this.Username = config.ToMonad(it => it.demo_server_ru).Select(it => it.username);
+				this.Password = config.ToMonad(it => it.demo_server_ru).Select(it => it.password);
 			}
 			else
 			{
-				this.ServerAddr = x.ToMonad(it => it.demo_server_en).Select(it => it.server_addr);
-				this.Username = x.ToMonad(it => it.demo_server_en).Select(it => it.username);
-				this.Password = x.ToMonad(it => it.demo_server_en).Select(it => it.password);
+				this.ServerAddr = config.ToMonad(it => it.demo_server_en).Select(it => it.server_addr);
+				this.Username = config.ToMonad(it => it.demo_server_en).Select(it => it.username);
+				this.Password = config.ToMonad(it => it.demo_server_en).Select(it => it.password);
 			}
 		}
 

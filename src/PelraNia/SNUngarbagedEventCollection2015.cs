@@ -60,7 +60,7 @@ namespace PelraNia
 		/// </summary>
 		public async Task UpdateAsync()
 		{
-			var now = DateTime.Now;
+			var until = DateTime.Now;
 			var filtered = new List<SNEvent2015.EventData>();
 
 			for (var i = 0; i < 5; i++)
@@ -73,7 +73,7 @@ namespace PelraNia
 					new[] { "count", this.count.ToString() },
 					new[] { "filter_continuous", "true" },
 					new[] { "order_type", "desc" },
-					new[] { "until", now.ToUriString() }
+					new[] { "until", until.ToUriString() }
 					)).Match(
 						it => items = AKJson.TransformObject<List<SNEvent2015.EventData>>(it["items"]),
 						it => items = AKJson.TransformObject<List<SNEvent2015.EventData>>(it)
@@ -81,14 +81,14 @@ namespace PelraNia
 
 
 				// Only the shortfall is taken from each page, so filtered never exceeds count.
-				var dif = this.count - filtered.Count;
-				filtered.AddRange(items.Where(IsGoodEvent).Take(dif));
+				var shortfall = this.count - filtered.Count;
+				filtered.AddRange(items.Where(IsGoodEvent).Take(shortfall));
 				// A short or empty page means nothing older is left, so paging stops.
 				if (filtered.Count >= this.count || items.Count < this.count || items.Count == 0) break;
 
 				// The next page ends at the oldest start time seen; unparsable times fall back to
 				// the current bound.
-				now = items.Min(it => it.start_time.ParseDatetime() ?? now);
+				until = items.Min(it => it.start_time.ParseDatetime() ?? until);
 			}
 
 			// Adds only new ids; a failing SNEvent2015 constructor is swallowed so one bad item

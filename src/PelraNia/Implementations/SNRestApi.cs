@@ -304,10 +304,10 @@ namespace PelraNia.Implementations
             // Pairs are joined without URL encoding, so keys and values must already be escaped;
             // each inner array needs at least two items. Example: {{"a","1"},{"b","2"}} gives
             // "?a=1&b=2".
-            string args2 = args.Length == 0 
+            string query = args.Length == 0 
                 ? "" 
                 : "?" + string.Join("&", args.Select(it => it[0] + "=" + it[1]));
-            Uri uri = server.ServerAddress.ToUri(path + args2);
+            Uri uri = server.ServerAddress.ToUri(path + query);
 
             return await GetRequestAsyncInternal(uri, token.Join(DefaultTimeout));
         }
