@@ -340,23 +340,23 @@ public static class Localization
     {
         // For example, Language "ru" with context "filter" gives "ru#filter". A context that
         // contains '#' or differs in case gets no match and falls back.
-        var c = Language + "#" + context;
-		if (!translations.ContainsKey(c))
+        var tableKey = Language + "#" + context;
+		if (!translations.ContainsKey(tableKey))
 		{
 			// The trace line names the missing key and the table key, laid out like an entry of
 			// the dictionaries below.
-			GGDebug.Trace(GGUtils.F("LOCALIZATION NOT FOUND: {1} {{ \"{0}\", \"{0}\" }},", self, c));
+			GGDebug.Trace(GGUtils.F("LOCALIZATION NOT FOUND: {1} {{ \"{0}\", \"{0}\" }},", self, tableKey));
             // Falls back to the general table for the current language, which also returns self
             // when the key is absent.
             return T(self);
         }
 
-        var d = translations[c];
+        var table = translations[tableKey];
 		// ContainsKey followed by the indexer does two lookups. The table is not changed here, so
 		// both see the same state.
-		if (d.ContainsKey(self))
+		if (table.ContainsKey(self))
 		{
-			return d[self];
+			return table[self];
 		}
         else
         {
@@ -364,7 +364,7 @@ public static class Localization
 			// than calling T(self), keeps screen wording and general wording apart. In English
 			// this is the usual path: "en#filter" holds only the two footer keys, so every other
 			// filter label comes back as its own English text and is logged.
-			GGDebug.Trace(GGUtils.F("LOCALIZATION NOT FOUND: {1} {{ \"{0}\", \"{0}\" }},", self, c));
+			GGDebug.Trace(GGUtils.F("LOCALIZATION NOT FOUND: {1} {{ \"{0}\", \"{0}\" }},", self, tableKey));
 			return self;
         }
 	}
@@ -373,13 +373,13 @@ public static class Localization
     {
         // Language is only ever set to "ru" or "en", and both keys exist, so the "en" branch only
         // matters if the table or Language changes.
-        var t = translations.ContainsKey(Language) ? translations[Language] : translations["en"];
+        var table = translations.ContainsKey(Language) ? translations[Language] : translations["en"];
         // A missing key returns the text unchanged, so English source strings need no "en" entry.
         // "en" lists only identifier-style keys such as SERVER_NOT_FOUND, and texts whose English
         // display differs, such as "Back" becoming "‹ Back".
-        if (t.ContainsKey(self))
+        if (table.ContainsKey(self))
         {
-			return t[self];
+			return table[self];
         }
         else
         {
