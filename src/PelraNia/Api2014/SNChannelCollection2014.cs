@@ -52,7 +52,7 @@ namespace PelraNia.Api2014
             }
             foreach (var item in toUpdate)
             {
-                ((SNChannel2014)(object)item.channel).Update(item.item);
+                ((SNChannel2014)item.channel).Update(item.item);
             }
         }
     }
