@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using AK;
-using AKMobile;
-using Charp;
 using TORVITRO;
 using PelraNia;
 using PelraNia.Api2014;
@@ -145,7 +142,7 @@ namespace PelraNia.Implementations
         }
     }
 
-    internal static class Extentions1
+    internal static class LoggingExtensions
     {
         public static Task<T> LogException<T>(this Task<T> self)
         {
