@@ -53,22 +53,21 @@ namespace TORVITRO
             // The grid grows so that every cell's index plus span fits. For example, with two
             // column definitions, a cell at column 2 with span 1 yields three columns, and the
             // extra one is star weight 1.
-            var eDef = Cells
+            var trackCounts = Cells
                 .Select(it => new { c = it.Item2.Column + it.Item2.ColumnSpan, r = it.Item2.Row + it.Item2.RowSpan })
                 .Aggregate(new { c = cDef.Length, r = rDef.Length }, (a, b) => new { c = GGUtils.Max(a.c, b.c), r = GGUtils.Max(a.r, b.r) });
 
-            var cols = Enumerable.Range(0, eDef.c).Select(i => cDef.ElementAtOrDefault(i) ?? new GGGridLength(1, true)).ToArray();
-            var rows = Enumerable.Range(0, eDef.r).Select(i => rDef.ElementAtOrDefault(i) ?? new GGGridLength(1, true)).ToArray();
+            var cols = Enumerable.Range(0, trackCounts.c).Select(i => cDef.ElementAtOrDefault(i) ?? new GGGridLength(1, true)).ToArray();
+            var rows = Enumerable.Range(0, trackCounts.r).Select(i => rDef.ElementAtOrDefault(i) ?? new GGGridLength(1, true)).ToArray();
 
             // Space left after padding and the gaps between tracks. For example, width 298, no
             // padding, 3 columns and spacing 4 leave 290.
             float width = Size.Width - Padding.Left - Padding.Right - ((cols.Length - 1) * ColumnSpacing);
             float height = Size.Height - Padding.Top - Padding.Bottom - ((rows.Length - 1) * RowSpacing);
 
-            // Despite the name, this is what remains for star tracks after the fixed lengths are
-            // taken out.
-            var fixedWidth = width - cols.Where(it => !it.HasStar).Sum(it => it.Length);
-            var fixedHeight = height - rows.Where(it => !it.HasStar).Sum(it => it.Length);
+            // What remains for star tracks after the fixed lengths are taken out.
+            var remainingWidth = width - cols.Where(it => !it.HasStar).Sum(it => it.Length);
+            var remainingHeight = height - rows.Where(it => !it.HasStar).Sum(it => it.Length);
 
             float starWidth = cols.Where(it => it.HasStar).Sum(it => it.Length);
             float starHeight = rows.Where(it => it.HasStar).Sum(it => it.Length);
@@ -85,7 +84,7 @@ namespace TORVITRO
                 // A star track takes its weight's share of the remainder. For example, with 200
                 // left and weights 1 and 3, the tracks get 50 and 150.
                 renderingCols[k] = it.HasStar
-                    ? x + fixedWidth * (it.Length / starWidth)
+                    ? x + remainingWidth * (it.Length / starWidth)
                     : x + it.Length;
                 x = renderingCols[k] + ColumnSpacing;
             }
@@ -96,7 +95,7 @@ namespace TORVITRO
                 var it = rows[i];
                 renderingRows[j] = y;
                 renderingRows[k] = it.HasStar
-                    ? y + fixedHeight * (it.Length / starHeight)
+                    ? y + remainingHeight * (it.Length / starHeight)
                     : y + it.Length;
                 y = renderingRows[k] + RowSpacing;
             }
@@ -157,10 +156,10 @@ namespace TORVITRO
             /// </summary>
             internal void Vacuum()
             {
-                var r0 = items.Count;
+                var countBefore = items.Count;
                 items.RemoveAll(it => it.Item1.SuperView == null);
-                var r1 = items.Count;
-                if (r0 != r1) GGDebug.Trace(r0, r1);
+                var countAfter = items.Count;
+                if (countBefore != countAfter) GGDebug.Trace(countBefore, countAfter);
             }
         }
 
