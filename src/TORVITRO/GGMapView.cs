@@ -42,7 +42,7 @@ namespace TORVITRO
             // Created here so that CreateAndroidView returns this same instance.
             mapView = new Android.Gms.Maps.MapView(Context);
             mapView.OnCreate(null);
-            GGUtils.AsyncVoid(ts);
+            GGUtils.AsyncVoid(LoadMapAsync);
         }
 
         protected override global::Android.Views.View CreateAndroidView() => mapView;
@@ -51,7 +51,7 @@ namespace TORVITRO
         /// Location permission is requested before the map is fetched, because the ready handler
         /// turns on the my-location layer, which needs that permission.
         /// </summary>
-        private async Task ts() {
+        private async Task LoadMapAsync() {
             await GGDirector.Instance.PermissionService.RequestLocationPermissionAsync();
 
             var callback = new MapReadyCallback();
@@ -157,12 +157,12 @@ namespace TORVITRO
             // camera where it is.
             if (markersInfos.Length != 0)
             {
-                var sz = new LatLngBounds(markersInfos.First().GetLatLng(), markersInfos.First().GetLatLng());
+                var bounds = new LatLngBounds(markersInfos.First().GetLatLng(), markersInfos.First().GetLatLng());
                 foreach (var it in markersInfos.Skip(1))
                 {
-                    sz = sz.Including(it.GetLatLng());
+                    bounds = bounds.Including(it.GetLatLng());
                 }
-                map.AnimateCamera(CameraUpdateFactory.NewLatLngBounds(sz, 50));
+                map.AnimateCamera(CameraUpdateFactory.NewLatLngBounds(bounds, 50));
             }
         });
 
