@@ -232,7 +232,7 @@ namespace TORVITRO
 			var nd2 = GGUtils_Shared.Multiply(n, d2);
 
 			// Same colour with alpha 0, used for the outer edge of the feather quads.
-			var t = Color.FromArgb(0, pen.Color);
+			var transparent = Color.FromArgb(0, pen.Color);
 
 			mesh.SetPositions(
 				GGUtils_Shared.Minus(p1, nd1),
@@ -251,7 +251,7 @@ namespace TORVITRO
 				matrix);
 			// The colours follow the vertex order above: the inner edge is opaque and the outer
 			// edge is transparent.
-			mesh.SetColors(pen.Color, t, t, pen.Color);
+			mesh.SetColors(pen.Color, transparent, transparent, pen.Color);
 			DrawMesh(coloredMaterial, mesh);
 
 			mesh.SetPositions(
@@ -260,7 +260,7 @@ namespace TORVITRO
 				GGUtils_Shared.Minus(p2, nd2),
 				GGUtils_Shared.Minus(p2, nd1),
 				matrix);
-			mesh.SetColors(pen.Color, t, t, pen.Color);
+			mesh.SetColors(pen.Color, transparent, transparent, pen.Color);
 			DrawMesh(coloredMaterial, mesh);
 		}
 
