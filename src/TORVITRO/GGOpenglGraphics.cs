@@ -759,8 +759,7 @@ namespace TORVITRO
 			public Mesh BuildMesh(string str, float x, float y, Color color)
 			{
 				mesh.Reset();
-				var xxx = x;
-				var yyy = y;
+				var cursorX = x;
 				for (int i = 0; i < str.Length; ++i)
 				{
 					var ch = str[i];
@@ -768,12 +767,12 @@ namespace TORVITRO
 					if (charInfoTemp == null)
 						continue;
 
-					charMesh.Positions[0] = xxx; charMesh.Positions[1] = yyy;
+					charMesh.Positions[0] = cursorX; charMesh.Positions[1] = y;
 					// Quads use the logical fontHeight, matching the atlas cell that was rendered
 					// at fontHeight * density.
-					charMesh.Positions[2] = xxx; charMesh.Positions[3] = yyy + fontHeight;
-					charMesh.Positions[4] = xxx + charInfoTemp.width; charMesh.Positions[5] = yyy + fontHeight;
-					charMesh.Positions[6] = xxx + charInfoTemp.width; charMesh.Positions[7] = yyy;
+					charMesh.Positions[2] = cursorX; charMesh.Positions[3] = y + fontHeight;
+					charMesh.Positions[4] = cursorX + charInfoTemp.width; charMesh.Positions[5] = y + fontHeight;
+					charMesh.Positions[6] = cursorX + charInfoTemp.width; charMesh.Positions[7] = y;
 
 					charMesh.UVs[0] = charInfoTemp.u1; charMesh.UVs[1] = charInfoTemp.v1;
 					charMesh.UVs[2] = charInfoTemp.u1; charMesh.UVs[3] = charInfoTemp.v2;
@@ -781,7 +780,7 @@ namespace TORVITRO
 					charMesh.UVs[6] = charInfoTemp.u2; charMesh.UVs[7] = charInfoTemp.v1;
 
 					mesh.Add(charMesh);
-					xxx += charInfoTemp.width;
+					cursorX += charInfoTemp.width;
 				}
 
 				// Every vertex of the string gets the same colour. The text shader takes RGB from
