@@ -342,13 +342,12 @@ namespace TORVITRO
 
 			public void Set(int width, int height, IntPtr ptr, PixelInternalFormat format)
 			{
-				var internalFormat = format;
 				var type = PixelType.UnsignedByte;
 				// In ES 2.0 the format must equal the internal format. The Rgba and Alpha enum
 				// values match between the two types, so the cast holds for those.
 				var pixelFormat = (PixelFormat)format;
 				GL.BindTexture(TextureTarget.Texture2D, handle);
-				GL.TexImage2D(TextureTarget.Texture2D, 0, internalFormat, width, height, 0, pixelFormat, type, ptr);
+				GL.TexImage2D(TextureTarget.Texture2D, 0, format, width, height, 0, pixelFormat, type, ptr);
 			}
 
 			public void Set(int width, int height, byte[] bytes, PixelInternalFormat format)
@@ -386,12 +385,12 @@ namespace TORVITRO
 
 			public Shader(string code, ShaderType type)
 			{
-				var h = handle = GL.CreateShader(type);
+				handle = GL.CreateShader(type);
 				if (handle == 0)
 					throw new Exception("Failed to create shader " + type);
 
-				GL.ShaderSource(h, code);
-				GL.CompileShader(h);
+				GL.ShaderSource(handle, code);
+				GL.CompileShader(handle);
 
 				var status = 0;
 				GL.GetShader(handle, ShaderParameter.CompileStatus, out status);
@@ -469,7 +468,7 @@ namespace TORVITRO
 			{
 				using (var d = new GGCompositeDisposable())
 				{
-					var h = handle = 0;
+					handle = 0;
 
 					d.Add(this);
 					var vsh = new Shader(vertexShader, ShaderType.VertexShader);
@@ -478,25 +477,25 @@ namespace TORVITRO
 					d.Add(fsh);
 
 					var result = 0;
-					h = handle = GL.CreateProgram();
-					if (h == 0)
+					handle = GL.CreateProgram();
+					if (handle == 0)
 						throw new Exception("Failed CreateProgram()");
-					GL.AttachShader(h, vsh.Handle);
-					GL.AttachShader(h, fsh.Handle);
+					GL.AttachShader(handle, vsh.Handle);
+					GL.AttachShader(handle, fsh.Handle);
 					result = 0;
-					GL.LinkProgram(h);
-					GL.GetProgram(h, ProgramParameter.LinkStatus, out result);
+					GL.LinkProgram(handle);
+					GL.GetProgram(handle, ProgramParameter.LinkStatus, out result);
 					if (!(result == 1))
 					{
-						var info = GL.GetProgramInfoLog(h);
+						var info = GL.GetProgramInfoLog(handle);
 						throw new Exception("GL.LinkProgram():" + info);
 					}
 
-					GL.ValidateProgram(h);
-					GL.GetProgram(h, ProgramParameter.ValidateStatus, out result);
+					GL.ValidateProgram(handle);
+					GL.GetProgram(handle, ProgramParameter.ValidateStatus, out result);
 					if (!(result == 1))
 					{
-						var info = GL.GetProgramInfoLog(h);
+						var info = GL.GetProgramInfoLog(handle);
 						throw new Exception("GL.ValidateProgram():" + info);
 					}
 
@@ -694,7 +693,6 @@ namespace TORVITRO
 			{
 				if (!chars.ContainsKey(ch))
 				{
-					var density = this.density;
 					// Glyphs are rendered at physical pixel size. Their stored width is divided
 					// back by density, so layout stays in logical units.
 					var fHeight = fontHeight * density;
