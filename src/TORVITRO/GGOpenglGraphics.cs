@@ -729,8 +729,8 @@ namespace TORVITRO
 					{
 						u1 = (float)textureX / textureWidth,
 						v1 = (float)textureY / textureHeight,
-						u2 = (float)(textureX + width) / textureWidth,
-						v2 = (float)(textureY + fHeight) / textureHeight,
+						u2 = (textureX + width) / textureWidth,
+						v2 = (textureY + fHeight) / textureHeight,
 						width = width / density,
 					};
 
