@@ -47,7 +47,7 @@ namespace TORVITRO {
 		}
 
 		public GGImageView(string name, float width, float height) : this(Color.White, width, height) {
-			ImageSource = (GGImageSource)name;
+			ImageSource = name;
 		}
 
 		public GGImageView(float width, float height) : this(Color.White, width, height) { }
