@@ -169,7 +169,6 @@ namespace TORVITRO
                 foreach (var key in intent.Extras.KeySet())
                 {
                     GGDebug.Trace("key:" + key);
-                    var key_data = intent.Extras.Get(key);
                     // Every extra is turned into its string form, so non-string values arrive as
                     // text.
                     var value_ = Java.Lang.String.ValueOf(intent.Extras.Get(key));
