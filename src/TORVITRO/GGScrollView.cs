@@ -179,10 +179,10 @@ namespace TORVITRO
                     queue.Enqueue(_owner);
                     while (queue.Count > 0)
                     {
-                        var x = queue.Dequeue();
-                        foreach (var y in x.SubViews)
-                            queue.Enqueue(y);
-                        GGDebug.Trace("$$$ " + x.GetType() + " -> " + x.NativeView.LayoutParameters);
+                        var view = queue.Dequeue();
+                        foreach (var subView in view.SubViews)
+                            queue.Enqueue(subView);
+                        GGDebug.Trace("$$$ " + view.GetType() + " -> " + view.NativeView.LayoutParameters);
                     }
                     
 
