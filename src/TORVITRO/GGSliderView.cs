@@ -38,13 +38,13 @@ namespace TORVITRO
 
             var width = Size.Width;
             var height = Size.Height;
-            const float h = 34f / 2;
-            // The thumb centre keeps h units from each edge. Width 300 and value 0.5 give 17 + 0.5
+            const float inset = 34f / 2;
+            // The thumb centre keeps inset units from each edge. Width 300 and value 0.5 give 17 + 0.5
             // * 266 = 150.
-            var x = h + value * (width - h - h);
+            var x = inset + value * (width - inset - inset);
             
-            g.RoundedRect(h, height/2 - 2, x - h, 4, 2, 0, 0, 2, null, orangeBrush);
-            g.RoundedRect(x, height / 2 - 2, width - h - x, 4, 0, 2, 2, 0, null, grayBrush);                
+            g.RoundedRect(inset, height/2 - 2, x - inset, 4, 2, 0, 0, 2, null, orangeBrush);
+            g.RoundedRect(x, height / 2 - 2, width - inset - x, 4, 0, 2, 2, 0, null, grayBrush);                
 
             // A dark 32-unit disc under a 30-unit one leaves a 1-unit outline.
             g.FillEllipse(darkGrayBrush, x - 16, height / 2 - 16, 32, 32);
