@@ -38,8 +38,8 @@ namespace TORVITRO {
 			GetWriter().Commit();
 		}
 
-		public string GetString(string key, string df = null) {
-			return GetReader().GetString(key, df);
+		public string GetString(string key, string defaultValue = null) {
+			return GetReader().GetString(key, defaultValue);
 		}
 
 		public void PutString(string key, string val) {
@@ -47,8 +47,8 @@ namespace TORVITRO {
 			if (AutoCommit) Commit();
 		}
 
-		internal bool GetBool(string key, bool df) {
-			return GetReader().GetBoolean(key, df);
+		internal bool GetBool(string key, bool defaultValue) {
+			return GetReader().GetBoolean(key, defaultValue);
 		}
 
 		internal void PutBool(string key, bool val) {
@@ -56,8 +56,8 @@ namespace TORVITRO {
 			if (AutoCommit) Commit();
 		}
 
-		internal int GetInt(string key, int df) {
-			return GetReader().GetInt(key, df);
+		internal int GetInt(string key, int defaultValue) {
+			return GetReader().GetInt(key, defaultValue);
 		}
 
 		internal void PutInt(string key, int val) {
