@@ -232,7 +232,7 @@ namespace TORVITRO
 			var nd2 = GGUtils_Shared.Multiply(n, d2);
 
 			// Same colour with alpha 0, used for the outer edge of the feather quads.
-			var t = Color.FromArgb(0, pen.Color);
+			var transparent = Color.FromArgb(0, pen.Color);
 
 			mesh.SetPositions(
 				GGUtils_Shared.Minus(p1, nd1),
@@ -251,7 +251,7 @@ namespace TORVITRO
 				matrix);
 			// The colours follow the vertex order above: the inner edge is opaque and the outer
 			// edge is transparent.
-			mesh.SetColors(pen.Color, t, t, pen.Color);
+			mesh.SetColors(pen.Color, transparent, transparent, pen.Color);
 			DrawMesh(coloredMaterial, mesh);
 
 			mesh.SetPositions(
@@ -260,7 +260,7 @@ namespace TORVITRO
 				GGUtils_Shared.Minus(p2, nd2),
 				GGUtils_Shared.Minus(p2, nd1),
 				matrix);
-			mesh.SetColors(pen.Color, t, t, pen.Color);
+			mesh.SetColors(pen.Color, transparent, transparent, pen.Color);
 			DrawMesh(coloredMaterial, mesh);
 		}
 
@@ -342,13 +342,12 @@ namespace TORVITRO
 
 			public void Set(int width, int height, IntPtr ptr, PixelInternalFormat format)
 			{
-				var internalFormat = format;
 				var type = PixelType.UnsignedByte;
 				// In ES 2.0 the format must equal the internal format. The Rgba and Alpha enum
 				// values match between the two types, so the cast holds for those.
 				var pixelFormat = (PixelFormat)format;
 				GL.BindTexture(TextureTarget.Texture2D, handle);
-				GL.TexImage2D(TextureTarget.Texture2D, 0, internalFormat, width, height, 0, pixelFormat, type, ptr);
+				GL.TexImage2D(TextureTarget.Texture2D, 0, format, width, height, 0, pixelFormat, type, ptr);
 			}
 
 			public void Set(int width, int height, byte[] bytes, PixelInternalFormat format)
@@ -386,12 +385,12 @@ namespace TORVITRO
 
 			public Shader(string code, ShaderType type)
 			{
-				var h = handle = GL.CreateShader(type);
+				handle = GL.CreateShader(type);
 				if (handle == 0)
 					throw new Exception("Failed to create shader " + type);
 
-				GL.ShaderSource(h, code);
-				GL.CompileShader(h);
+				GL.ShaderSource(handle, code);
+				GL.CompileShader(handle);
 
 				var status = 0;
 				GL.GetShader(handle, ShaderParameter.CompileStatus, out status);
@@ -469,7 +468,7 @@ namespace TORVITRO
 			{
 				using (var d = new GGCompositeDisposable())
 				{
-					var h = handle = 0;
+					handle = 0;
 
 					d.Add(this);
 					var vsh = new Shader(vertexShader, ShaderType.VertexShader);
@@ -478,25 +477,25 @@ namespace TORVITRO
 					d.Add(fsh);
 
 					var result = 0;
-					h = handle = GL.CreateProgram();
-					if (h == 0)
+					handle = GL.CreateProgram();
+					if (handle == 0)
 						throw new Exception("Failed CreateProgram()");
-					GL.AttachShader(h, vsh.Handle);
-					GL.AttachShader(h, fsh.Handle);
+					GL.AttachShader(handle, vsh.Handle);
+					GL.AttachShader(handle, fsh.Handle);
 					result = 0;
-					GL.LinkProgram(h);
-					GL.GetProgram(h, ProgramParameter.LinkStatus, out result);
+					GL.LinkProgram(handle);
+					GL.GetProgram(handle, ProgramParameter.LinkStatus, out result);
 					if (!(result == 1))
 					{
-						var info = GL.GetProgramInfoLog(h);
+						var info = GL.GetProgramInfoLog(handle);
 						throw new Exception("GL.LinkProgram():" + info);
 					}
 
-					GL.ValidateProgram(h);
-					GL.GetProgram(h, ProgramParameter.ValidateStatus, out result);
+					GL.ValidateProgram(handle);
+					GL.GetProgram(handle, ProgramParameter.ValidateStatus, out result);
 					if (!(result == 1))
 					{
-						var info = GL.GetProgramInfoLog(h);
+						var info = GL.GetProgramInfoLog(handle);
 						throw new Exception("GL.ValidateProgram():" + info);
 					}
 
@@ -694,7 +693,6 @@ namespace TORVITRO
 			{
 				if (!chars.ContainsKey(ch))
 				{
-					var density = this.density;
 					// Glyphs are rendered at physical pixel size. Their stored width is divided
 					// back by density, so layout stays in logical units.
 					var fHeight = fontHeight * density;
@@ -731,8 +729,8 @@ namespace TORVITRO
 					{
 						u1 = (float)textureX / textureWidth,
 						v1 = (float)textureY / textureHeight,
-						u2 = (float)(textureX + width) / textureWidth,
-						v2 = (float)(textureY + fHeight) / textureHeight,
+						u2 = (textureX + width) / textureWidth,
+						v2 = (textureY + fHeight) / textureHeight,
 						width = width / density,
 					};
 
@@ -759,8 +757,7 @@ namespace TORVITRO
 			public Mesh BuildMesh(string str, float x, float y, Color color)
 			{
 				mesh.Reset();
-				var xxx = x;
-				var yyy = y;
+				var cursorX = x;
 				for (int i = 0; i < str.Length; ++i)
 				{
 					var ch = str[i];
@@ -768,12 +765,12 @@ namespace TORVITRO
 					if (charInfoTemp == null)
 						continue;
 
-					charMesh.Positions[0] = xxx; charMesh.Positions[1] = yyy;
+					charMesh.Positions[0] = cursorX; charMesh.Positions[1] = y;
 					// Quads use the logical fontHeight, matching the atlas cell that was rendered
 					// at fontHeight * density.
-					charMesh.Positions[2] = xxx; charMesh.Positions[3] = yyy + fontHeight;
-					charMesh.Positions[4] = xxx + charInfoTemp.width; charMesh.Positions[5] = yyy + fontHeight;
-					charMesh.Positions[6] = xxx + charInfoTemp.width; charMesh.Positions[7] = yyy;
+					charMesh.Positions[2] = cursorX; charMesh.Positions[3] = y + fontHeight;
+					charMesh.Positions[4] = cursorX + charInfoTemp.width; charMesh.Positions[5] = y + fontHeight;
+					charMesh.Positions[6] = cursorX + charInfoTemp.width; charMesh.Positions[7] = y;
 
 					charMesh.UVs[0] = charInfoTemp.u1; charMesh.UVs[1] = charInfoTemp.v1;
 					charMesh.UVs[2] = charInfoTemp.u1; charMesh.UVs[3] = charInfoTemp.v2;
@@ -781,7 +778,7 @@ namespace TORVITRO
 					charMesh.UVs[6] = charInfoTemp.u2; charMesh.UVs[7] = charInfoTemp.v1;
 
 					mesh.Add(charMesh);
-					xxx += charInfoTemp.width;
+					cursorX += charInfoTemp.width;
 				}
 
 				// Every vertex of the string gets the same colour. The text shader takes RGB from
