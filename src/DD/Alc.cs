@@ -15,7 +15,7 @@ namespace DD
         public static extern bool MakeContextCurrent(IntPtr context);
 
         [DllImport("libopenal.so", EntryPoint = "alcCreateContext", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        public static extern IntPtr CreateContext(IntPtr device, int[] arr);
+        public static extern IntPtr CreateContext(IntPtr device, int[] attributes);
 
         [DllImport("libopenal.so", EntryPoint = "alcDestroyContext", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
         public static extern void DestroyContext(IntPtr context);

@@ -759,7 +759,7 @@ namespace DD
 		private static extern void alSourcei(int pHandle,int param,int value);
 
 		[DllImport("libopenal.so", EntryPoint = "alSourcef", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-		private static extern void alSourcef(int pHandle,int pitch,float value);
+		private static extern void alSourcef(int pHandle,int param,float value);
 
 		[DllImport("libopenal.so", EntryPoint = "alBufferData", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
 		public static extern void BufferData(int handle,OpenTK.Audio.OpenAL.ALFormat format,byte[] data, int length , int freq);
