@@ -811,7 +811,7 @@ namespace DD
 		public static OpenTK.Audio.OpenAL.ALSourceState GetSourceState(int handle)
 		{
 			var val = new int[1];
-			alGetSourcei(handle, (int)0x1010 /* AL_SOURCE_STATE */, val);
+			alGetSourcei(handle, (int)OpenTK.Audio.OpenAL.ALGetSourcei.SourceState, val);
 			return (OpenTK.Audio.OpenAL.ALSourceState)val[0];
 		}
 
