@@ -274,7 +274,7 @@ public sealed class ffFrame : IDisposable
 	/// run at x=64,y=0 comes from tile 1 at offset 0x800, and the run at x=128,y=0 from tile 6 at
 	/// offset 6*0x800.
 	/// </summary>
-	private void FillFrom64x32Tile2m8ka(int width, int height, int stride, int sliceHeight, IntPtr bytes, IntPtr bytes0)
+	private void FillFrom64x32Tile2m8ka(int width, int height, int stride, int sliceHeight, IntPtr destination, IntPtr source)
 	{
 		TORVITRO.GGDebug.Assert(width <= stride);
 		TORVITRO.GGDebug.Assert(height <= sliceHeight);
@@ -333,7 +333,7 @@ public sealed class ffFrame : IDisposable
 			TORVITRO.GGDebug.Assert(x_in_tile == 0);
 			TORVITRO.GGDebug.Assert(pos_x < tilesCount);
 			TORVITRO.GGDebug.Assert(int_offset < bytesSize);
-			ff.memcpy(TORVITRO.GGUtils_Shared.Add(bytes, i), TORVITRO.GGUtils_Shared.Add(bytes0, int_offset), 64);
+			ff.memcpy(TORVITRO.GGUtils_Shared.Add(destination, i), TORVITRO.GGUtils_Shared.Add(source, int_offset), 64);
 		}
 	}
 }
