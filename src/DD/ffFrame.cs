@@ -425,20 +425,20 @@ public class ffVideoSource : IDisposable
 
 		// AVFormatContext.streams
 		formatContext = GetFormatContext(pFormatContext);
-		nint[] stmptrptrs = new nint[formatContext.nb_streams];
-		Marshal.Copy(formatContext.streams, stmptrptrs, 0, stmptrptrs.Length);
+		nint[] streamPointers = new nint[formatContext.nb_streams];
+		Marshal.Copy(formatContext.streams, streamPointers, 0, streamPointers.Length);
 		streams = new ff.AVStream[formatContext.nb_streams];
-		ff.AVCodecContext[] cdcctxs = new ff.AVCodecContext[formatContext.nb_streams];
+		ff.AVCodecContext[] codecContexts = new ff.AVCodecContext[formatContext.nb_streams];
 		// If several streams share a type, the last one found is used.
 		for (int i = 0; i < streams.Length; i++)
 		{
-            streams[i] = ff.ToAVStream(stmptrptrs[i]);
-            cdcctxs[i] = ff.ToAVCodecContext(streams[i].codec);
-            if (cdcctxs[i].codec_type == 0 /* AVMEDIA_TYPE_VIDEO */)
+            streams[i] = ff.ToAVStream(streamPointers[i]);
+            codecContexts[i] = ff.ToAVCodecContext(streams[i].codec);
+            if (codecContexts[i].codec_type == 0 /* AVMEDIA_TYPE_VIDEO */)
             {
                 videoStreamIndex = i;
             }
-            else if (cdcctxs[i].codec_type == 1 /* AVMEDIA_TYPE_AUDIO */)
+            else if (codecContexts[i].codec_type == 1 /* AVMEDIA_TYPE_AUDIO */)
             {
                 audioStreamIndex = i;
             }
@@ -447,7 +447,7 @@ public class ffVideoSource : IDisposable
 		{
 			throw new Exception("Video stream not found");
 		}
-		codecContext = cdcctxs[videoStreamIndex];
+		codecContext = codecContexts[videoStreamIndex];
         if (codecContext.width <= 0 || codecContext.height <= 0)
         {
 			throw new Exception($"Incorrect video frame size ({codecContext.width} x {codecContext.height})");
@@ -476,7 +476,7 @@ public class ffVideoSource : IDisposable
 		// AUDIO
 		if (audioStreamIndex >= 0)
 		{
-			audioCodecContext = cdcctxs[audioStreamIndex];
+			audioCodecContext = codecContexts[audioStreamIndex];
 			if (audioCodecContext.bit_rate > 0)
 			{
 				var audioCodecPtr = ff.avcodec_find_decoder(audioCodecContext.codec_id);
@@ -681,9 +681,9 @@ public class ffVideoSource : IDisposable
 		return success;
 	}
 
-	public void CopyFrame(ffFrame frame2)
+	public void CopyFrame(ffFrame frame)
 	{
-		decoder.CopyFrame(frame2);
+		decoder.CopyFrame(frame);
 	}
 
 	public int GetAudioFrequency()
@@ -706,10 +706,10 @@ public class ffVideoSource : IDisposable
 		return success;
 	}
 
-	public void CopyAudioFrame(ffFrame frame2)
+	public void CopyAudioFrame(ffFrame frame)
 	{
 		if (audioDecoder == null) return;
-		audioDecoder.CopyFrame(frame2);
+		audioDecoder.CopyFrame(frame);
 	}
 
 	/// <summary>
