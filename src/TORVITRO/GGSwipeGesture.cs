@@ -48,12 +48,12 @@ namespace TORVITRO
         /// </summary>
         public class SwipePattern : Pattern
         {
-            private readonly float x, y, rr;
+            private readonly float x, y, radiusSquared;
             public SwipePattern(float x, float y, float radius)
             {
                 this.x = x;
                 this.y = y;
-                this.rr = radius * radius;
+                this.radiusSquared = radius * radius;
             }
             protected override IEnumerable<bool> NextYield()
             {
@@ -61,8 +61,8 @@ namespace TORVITRO
                 {
                     // Remaining offset to the target; each move subtracts the finger's
                     // displacement. For SwipeToRight, moving 60 right leaves (40, 0).
-                    var xx = x;
-                    var yy = y;
+                    var remainingX = x;
+                    var remainingY = y;
                     while (true)
                     {
                         // The press event itself adds no movement; tracking starts from the next
@@ -77,12 +77,12 @@ namespace TORVITRO
                         {
                             break;
                         }
-                        xx -= t0.X - t0.PrevX;
-                        yy -= t0.Y - t0.PrevY;
+                        remainingX -= t0.X - t0.PrevX;
+                        remainingY -= t0.Y - t0.PrevY;
 
-                        // Squared distances avoid a square root. rr is the radius squared, so 50
-                        // gives 2500 and the remaining (40, 0) gives 1600, which fires.
-                        if (xx * xx + yy * yy < rr)
+                        // Squared distances avoid a square root. A radius of 50 gives radiusSquared
+                        // 2500, and the remaining (40, 0) gives 1600, which fires.
+                        if (remainingX * remainingX + remainingY * remainingY < radiusSquared)
                         {
                             yield return true;
                             break;
