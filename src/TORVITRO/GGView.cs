@@ -557,10 +557,10 @@ namespace TORVITRO
     				if (_owner.IsRootNativeView)
     				{
     				    var density = GGDirector.Instance.Density;
-    				    var ww = (float)w / density;
-    				    var hh = (float)h / density;
+    				    var width = (float)w / density;
+    				    var height = (float)h / density;
 
-    				    GGUtils.DoNotAwait(GGDirector.Instance.PostOnMainThread(() => _owner.SetSize(ww, hh), TimeSpan.FromSeconds(0.1)));
+    				    GGUtils.DoNotAwait(GGDirector.Instance.PostOnMainThread(() => _owner.SetSize(width, height), TimeSpan.FromSeconds(0.1)));
     				}
     			}
     			catch (Exception e)
