@@ -287,50 +287,50 @@ namespace TORVITRO
     	}
 
     	/// <summary>
-    	/// f1/f2/f3 are the leading margin, flexible size and trailing margin flags. delta is split
-    	/// among the flexible parts. Example: delta 30 with all three set moves pos by 10 and grows
-    	/// sz by 10; with none set the view keeps its position and size.
+    	/// leading, flexible and trailing are the leading margin, flexible size and trailing margin
+    	/// flags. delta is split among the flexible parts. Example: delta 30 with all three set moves
+    	/// pos by 10 and grows size by 10; with none set the view keeps its position and size.
     	/// </summary>
-    	private static void _resize(float psz, float npsz, float pos, float sz, bool f1, bool f2, bool f3, out float rpos, out float rsz)
+    	private static void _resize(float oldParentSize, float newParentSize, float pos, float size, bool leading, bool flexible, bool trailing, out float newPos, out float newSize)
     	{
-    		var delta = npsz - psz;
+    		var delta = newParentSize - oldParentSize;
     		
-    		if (f1 && f2 && !f3)
+    		if (leading && flexible && !trailing)
     		{
-    			rpos = pos + delta / 2f;
-    			rsz = sz + delta / 2f;
+    			newPos = pos + delta / 2f;
+    			newSize = size + delta / 2f;
     		}
-    		else if (f1 && !f2 && f3)
+    		else if (leading && !flexible && trailing)
     		{
-    			rpos = pos + delta / 2f;
-    			rsz = sz;
+    			newPos = pos + delta / 2f;
+    			newSize = size;
     		}
-    		else if (!f1 && f2 && f3)
+    		else if (!leading && flexible && trailing)
     		{
-    			rpos = pos;
-    			rsz = sz + delta / 2f;
+    			newPos = pos;
+    			newSize = size + delta / 2f;
     		}
-    		else if (f1 && !f2 && !f3)
+    		else if (leading && !flexible && !trailing)
     		{
     			// Only the leading margin is flexible, so the view keeps its size and moves by the
     			// full delta (it stays pinned to the far edge).
-    			rpos = pos + delta;
-    			rsz = sz;
+    			newPos = pos + delta;
+    			newSize = size;
     		}
-    		else if (!f1 && f2 && !f3)
+    		else if (!leading && flexible && !trailing)
     		{
-    			rpos = pos;
-    			rsz = sz + delta;
+    			newPos = pos;
+    			newSize = size + delta;
     		}
-    		else if (!f1 && !f2)
+    		else if (!leading && !flexible)
     		{
-    			rpos = pos;
-    			rsz = sz;
+    			newPos = pos;
+    			newSize = size;
     		}
     		else
     		{
-    			rpos = pos + delta / 3f;
-    			rsz = sz + delta / 3f;
+    			newPos = pos + delta / 3f;
+    			newSize = size + delta / 3f;
     		}
     	}
 
