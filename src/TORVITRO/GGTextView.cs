@@ -190,18 +190,18 @@ namespace TORVITRO
         {
             try
             {
-                var den = GGDirector.Instance.Density;
+                var density = GGDirector.Instance.Density;
 
                 var textView = new TextView(GGDirector.Instance.Activity);
                 textView.SetText(text, TextView.BufferType.Normal);
                 textView.SetTextSize(global::Android.Util.ComplexUnitType.Dip, fontSize);
 
-                var widthSpec = View.MeasureSpec.MakeMeasureSpec((int)(width * den), MeasureSpecMode.AtMost);
+                var widthSpec = View.MeasureSpec.MakeMeasureSpec((int)(width * density), MeasureSpecMode.AtMost);
                 var heightSpec = View.MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified);
 
                 textView.Measure(widthSpec, heightSpec);
 
-                return textView.MeasuredHeight/den;
+                return textView.MeasuredHeight/density;
             }
             catch (Exception e)
             {
