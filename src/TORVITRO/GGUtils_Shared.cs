@@ -392,10 +392,10 @@ namespace TORVITRO
 			
 			return Color.FromArgb
 			(
-				(int)GGUtils.Clamp((int)(self.A * m + other.A * t), 0, 255),
-				(int)GGUtils.Clamp((int)(self.R * m + other.R * t), 0, 255),
-				(int)GGUtils.Clamp((int)(self.G * m + other.G * t), 0, 255),
-				(int)GGUtils.Clamp((int)(self.B * m + other.B * t), 0, 255)
+				GGUtils.Clamp((int)(self.A * m + other.A * t), 0, 255),
+				GGUtils.Clamp((int)(self.R * m + other.R * t), 0, 255),
+				GGUtils.Clamp((int)(self.G * m + other.G * t), 0, 255),
+				GGUtils.Clamp((int)(self.B * m + other.B * t), 0, 255)
 			);
 		}
 		
