@@ -224,11 +224,9 @@ namespace TORVITRO
 				return;
 			}
 
-			var notificationIdentifier = nowMs;
-			
 			// From API 31 a PendingIntent must declare its mutability explicitly, or creating it
 			// throws.
-			var pending = PendingIntent.GetActivity(activity, notificationIdentifier, intent, (int)Build.VERSION.SdkInt >= 31 ? PendingIntentFlags.Mutable : PendingIntentFlags.UpdateCurrent);
+			var pending = PendingIntent.GetActivity(activity, nowMs, intent, (int)Build.VERSION.SdkInt >= 31 ? PendingIntentFlags.Mutable : PendingIntentFlags.UpdateCurrent);
 
 			// The channel is created only once, so title and desc from the first call name the
 			// channel; later calls don't change it.
