@@ -289,7 +289,7 @@ namespace TORVITRO
 		/// <summary>
 		/// Reads 4 bytes most-significant first (big-endian). Example: 00 00 01 02 gives 258.
 		/// </summary>
-		public static int ReadInt32BigLittle(this IntPtr self)
+		public static int ReadInt32BigEndian(this IntPtr self)
 		{
 			var data = new byte[4];
 			System.Runtime.InteropServices.Marshal.Copy(self, data, 0, 4);

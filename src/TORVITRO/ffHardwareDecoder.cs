@@ -180,7 +180,7 @@ public unsafe class ffHardwareDecoder : ffDecoder
 
             // Each NAL unit has a 4-byte big-endian length. A negative length, or one that runs
             // past the end of the packet, stops the walk.
-            var chunkSize = (packet.data + offset).ReadInt32BigLittle();
+            var chunkSize = (packet.data + offset).ReadInt32BigEndian();
             if (chunkSize < 0 || chunkSize > packet.size - offset - 4)
                 break;
 
