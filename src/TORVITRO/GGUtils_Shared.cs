@@ -281,9 +281,9 @@ namespace TORVITRO
 			return String.Join(glue, self.Take(bytesCount).Select(it => it.ToString("x2")).ToArray());
 		}
 		
-		public static IntPtr Add(this IntPtr self, int sz)
+		public static IntPtr Add(this IntPtr self, int offset)
 		{
-			return IntPtr.Add(self, sz);
+			return IntPtr.Add(self, offset);
 		}
 		
 		/// <summary>
