@@ -418,7 +418,7 @@ namespace TORVITRO
 
                 // Zoom is kept between 1 and the larger of the width or height ratio of the frame
                 // to the view, times 2.
-                scale = (float)GGUtils.Max(GGUtils.Min(scale, Math.Max(currentFrame.Width / this.Size.Width * 2.0f, currentFrame.Height / this.Size.Height * 2.0f)), 1.0f);
+                scale = GGUtils.Max(GGUtils.Min(scale, Math.Max(currentFrame.Width / this.Size.Width * 2.0f, currentFrame.Height / this.Size.Height * 2.0f)), 1.0f);
                 Matrix4 transform = ortho * Matrix4.Scale(scale, scale, 0f);
                 var tr = Vector3.TransformPosition(new Vector3(1, 1, 0), transform);
                 var br = Vector3.TransformPosition(new Vector3(-1, -1, 0), transform);
@@ -432,8 +432,8 @@ namespace TORVITRO
                 var maxShiftX = (diffTransformedX) / 2;
                 var minShiftY = -(diffTransformedY) / 2;
                 var maxShiftY = (diffTransformedY) / 2;
-                shiftX = (minShiftX < maxShiftX ? (float)shiftX.Clamp(minShiftX, maxShiftX) : 0.0f);
-                shiftY = (minShiftY < maxShiftY ? (float)shiftY.Clamp(minShiftY, maxShiftY) : 0.0f);
+                shiftX = (minShiftX < maxShiftX ? shiftX.Clamp(minShiftX, maxShiftX) : 0.0f);
+                shiftY = (minShiftY < maxShiftY ? shiftY.Clamp(minShiftY, maxShiftY) : 0.0f);
                 // The clamped shift is written back in view pixels so later pan gestures start
                 // from the limited value.
                 shift = new SizeF(shiftX / 2 * Size.Width, -shiftY / 2 * Size.Height);
