@@ -285,11 +285,11 @@ namespace TORVITRO
                 if (frames.Length >= 2)
                     GGDebug.Trace("TTTTTTTTTTTTTTTTT frames.Length:" + frames.Length);
                 
-                var lastFrame = frames.FirstOrDefault();
-                if (lastFrame != null)
+                var firstFrame = frames.FirstOrDefault();
+                if (firstFrame != null)
                 {
-                    PTS = lastFrame.PTS;
-                    RenderFrame(lastFrame);
+                    PTS = firstFrame.PTS;
+                    RenderFrame(firstFrame);
                 }
                 frames.ToList().ForEach(availableImages.Enqueue);
             
