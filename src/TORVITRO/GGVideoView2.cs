@@ -303,13 +303,13 @@ namespace TORVITRO
             await audioScheduler;
             try
             {
-                using (var ffplay = new ffAudioRenderer(videoSource.GetAudioFrequency()))
+                using (var audioRenderer = new ffAudioRenderer(videoSource.GetAudioFrequency()))
                 {
                     while (!token.IsCancellationRequested)
                     {
                         Thread.Sleep(1);
-                        ffplay.UnqueueProcessed();
-                        if (!ffplay.CanQueue)
+                        audioRenderer.UnqueueProcessed();
+                        if (!audioRenderer.CanQueue)
                             continue;
 
                         ffFrame frame = null;
@@ -322,7 +322,7 @@ namespace TORVITRO
                             var plane = frame.GetPlane(0);
                             try
                             {
-                                ffplay.Queue(plane.Bytes, plane.Width * plane.BytesPerPixel, frame.Type);
+                                audioRenderer.Queue(plane.Bytes, plane.Width * plane.BytesPerPixel, frame.Type);
                             }
                             catch (NotSupportedException ex)
                             {
