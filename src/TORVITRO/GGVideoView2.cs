@@ -420,13 +420,13 @@ namespace TORVITRO
                 // to the view, times 2.
                 scale = GGUtils.Max(GGUtils.Min(scale, Math.Max(currentFrame.Width / this.Size.Width * 2.0f, currentFrame.Height / this.Size.Height * 2.0f)), 1.0f);
                 Matrix4 transform = ortho * Matrix4.Scale(scale, scale, 0f);
-                var tr = Vector3.TransformPosition(new Vector3(1, 1, 0), transform);
-                var br = Vector3.TransformPosition(new Vector3(-1, -1, 0), transform);
+                var topRight = Vector3.TransformPosition(new Vector3(1, 1, 0), transform);
+                var bottomLeft = Vector3.TransformPosition(new Vector3(-1, -1, 0), transform);
                 // This is how far the zoomed picture extends beyond the clip space of width 2 on
                 // each axis; pan is limited to half of it on each side, and is reset to 0 when the
                 // picture does not fill the axis.
-                var diffTransformedX = tr.X - br.X - 2.0f;
-                var diffTransformedY = tr.Y - br.Y - 2.0f;
+                var diffTransformedX = topRight.X - bottomLeft.X - 2.0f;
+                var diffTransformedY = topRight.Y - bottomLeft.Y - 2.0f;
 
                 var minShiftX = -(diffTransformedX) / 2;
                 var maxShiftX = (diffTransformedX) / 2;
