@@ -233,9 +233,8 @@ namespace TORVITRO
 
                         queuedImages.Enqueue(frame);
 
-                        var now = DateTime.Now;
                         idleCounter = 0;
-                        startTime = now;
+                        startTime = DateTime.Now;
                     }
                     else
                     {
