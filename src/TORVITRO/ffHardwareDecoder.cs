@@ -89,11 +89,11 @@ public unsafe class ffHardwareDecoder : ffDecoder
 
         // Reads four bytes: profile, compatibility, level, and the length-size byte. The low 2
         // bits of that last byte are not checked.
-        Int32 variable_3bytes = reader.ReadInt32();
+        Int32 profileLevelAndLengthSize = reader.ReadInt32();
 
         // The low 5 bits give the SPS count, and only a single SPS is accepted.
-        var NALUnitLength = reader.ReadByte() & 0x1F;
-        if (NALUnitLength != 1)
+        var sequenceParameterSetCount = reader.ReadByte() & 0x1F;
+        if (sequenceParameterSetCount != 1)
             throw new Exception($"extradata[5] & 0x1f != 1");
 
         // The high byte of the 16-bit SPS length is skipped, so an SPS longer than 255 bytes is
