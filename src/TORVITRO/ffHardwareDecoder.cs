@@ -390,10 +390,10 @@ public unsafe class ffHardwareDecoder : ffDecoder
     /// Swaps instead of copying: the caller gets the latest frame, and this instance keeps the
     /// caller's old buffer.
     /// </summary>
-    public override void CopyFrame(ffFrame frame2)
+    public override void CopyFrame(ffFrame target)
     {
         lock (this.frame)
-            this.frame.Swap(frame2);
+            this.frame.Swap(target);
     }
 
     void OnDispose()
