@@ -287,13 +287,13 @@ namespace TORVITRO
 
             // RGBA4444 planes keep four channels so the shader can read the packed chroma; every
             // other plane is single-channel luminance.
-            PixelInternalFormat pif = (pixelType == PixelType.UnsignedShort4444
-                                      ? PixelInternalFormat.Rgba
-                                      : PixelInternalFormat.Luminance);
+            PixelInternalFormat internalFormat = (pixelType == PixelType.UnsignedShort4444
+                                                 ? PixelInternalFormat.Rgba
+                                                 : PixelInternalFormat.Luminance);
 
-            PixelFormat pf = (pixelType == PixelType.UnsignedShort4444
-                             ? PixelFormat.Rgba
-                             : PixelFormat.Luminance);
+            PixelFormat format = (pixelType == PixelType.UnsignedShort4444
+                                 ? PixelFormat.Rgba
+                                 : PixelFormat.Luminance);
 
             GL.ActiveTexture(TextureUnit.Texture0 + index);
             GL.BindTexture(TextureTarget.Texture2D, _glTextures[index]);
@@ -301,8 +301,8 @@ namespace TORVITRO
 
             // Re-uploads the whole plane on every frame; the plane's Width must be the pixel count
             // per row for the given pixel type.
-            GL.TexImage2D(TextureTarget.Texture2D, 0, pif,
-                plane.Width, plane.Height, 0, pf, pixelType, plane.Bytes);
+            GL.TexImage2D(TextureTarget.Texture2D, 0, internalFormat,
+                plane.Width, plane.Height, 0, format, pixelType, plane.Bytes);
         }
 
         /// <summary>
