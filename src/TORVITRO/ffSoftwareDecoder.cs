@@ -34,13 +34,13 @@ namespace TORVITRO
 
         public override bool DecodePacket(IntPtr pPacket)
         {
-            int i = 0;
+            int gotPicture = 0;
 
             // The return code is not checked; a frame is reported only when the got-picture flag
             // becomes 1.
-            var ret = ff.avcodec_decode_video2(pCodecContext, pFrame, ref i, pPacket);
+            var ret = ff.avcodec_decode_video2(pCodecContext, pFrame, ref gotPicture, pPacket);
 
-            if (i == 1)
+            if (gotPicture == 1)
             {
                 var packet = ff.ToAVPacket(pPacket);
                 // Keeps the pts of the packet that completed a picture, and CopyFrame later turns
@@ -48,7 +48,7 @@ namespace TORVITRO
                 packetPts = packet.pts;
             }
 
-            return i == 1;
+            return gotPicture == 1;
         }
 
         public static void ConvertFrame(ffFrame frame,
