@@ -274,7 +274,7 @@ public sealed class ffFrame : IDisposable
 	/// run at x=64,y=0 comes from tile 1 at offset 0x800, and the run at x=128,y=0 from tile 6 at
 	/// offset 6*0x800.
 	/// </summary>
-	private void FillFrom64x32Tile2m8ka(int width, int height, int stride, int sliceHeight, IntPtr bytes, IntPtr bytes0)
+	private void FillFrom64x32Tile2m8ka(int width, int height, int stride, int sliceHeight, IntPtr destination, IntPtr source)
 	{
 		TORVITRO.GGDebug.Assert(width <= stride);
 		TORVITRO.GGDebug.Assert(height <= sliceHeight);
@@ -333,7 +333,7 @@ public sealed class ffFrame : IDisposable
 			TORVITRO.GGDebug.Assert(x_in_tile == 0);
 			TORVITRO.GGDebug.Assert(pos_x < tilesCount);
 			TORVITRO.GGDebug.Assert(int_offset < bytesSize);
-			ff.memcpy(TORVITRO.GGUtils_Shared.Add(bytes, i), TORVITRO.GGUtils_Shared.Add(bytes0, int_offset), 64);
+			ff.memcpy(TORVITRO.GGUtils_Shared.Add(destination, i), TORVITRO.GGUtils_Shared.Add(source, int_offset), 64);
 		}
 	}
 }
@@ -425,20 +425,20 @@ public class ffVideoSource : IDisposable
 
 		// AVFormatContext.streams
 		formatContext = GetFormatContext(pFormatContext);
-		nint[] stmptrptrs = new nint[formatContext.nb_streams];
-		Marshal.Copy(formatContext.streams, stmptrptrs, 0, stmptrptrs.Length);
+		nint[] streamPointers = new nint[formatContext.nb_streams];
+		Marshal.Copy(formatContext.streams, streamPointers, 0, streamPointers.Length);
 		streams = new ff.AVStream[formatContext.nb_streams];
-		ff.AVCodecContext[] cdcctxs = new ff.AVCodecContext[formatContext.nb_streams];
+		ff.AVCodecContext[] codecContexts = new ff.AVCodecContext[formatContext.nb_streams];
 		// If several streams share a type, the last one found is used.
 		for (int i = 0; i < streams.Length; i++)
 		{
-            streams[i] = ff.ToAVStream(stmptrptrs[i]);
-            cdcctxs[i] = ff.ToAVCodecContext(streams[i].codec);
-            if (cdcctxs[i].codec_type == 0 /* AVMEDIA_TYPE_VIDEO */)
+            streams[i] = ff.ToAVStream(streamPointers[i]);
+            codecContexts[i] = ff.ToAVCodecContext(streams[i].codec);
+            if (codecContexts[i].codec_type == 0 /* AVMEDIA_TYPE_VIDEO */)
             {
                 videoStreamIndex = i;
             }
-            else if (cdcctxs[i].codec_type == 1 /* AVMEDIA_TYPE_AUDIO */)
+            else if (codecContexts[i].codec_type == 1 /* AVMEDIA_TYPE_AUDIO */)
             {
                 audioStreamIndex = i;
             }
@@ -447,7 +447,7 @@ public class ffVideoSource : IDisposable
 		{
 			throw new Exception("Video stream not found");
 		}
-		codecContext = cdcctxs[videoStreamIndex];
+		codecContext = codecContexts[videoStreamIndex];
         if (codecContext.width <= 0 || codecContext.height <= 0)
         {
 			throw new Exception($"Incorrect video frame size ({codecContext.width} x {codecContext.height})");
@@ -476,7 +476,7 @@ public class ffVideoSource : IDisposable
 		// AUDIO
 		if (audioStreamIndex >= 0)
 		{
-			audioCodecContext = cdcctxs[audioStreamIndex];
+			audioCodecContext = codecContexts[audioStreamIndex];
 			if (audioCodecContext.bit_rate > 0)
 			{
 				var audioCodecPtr = ff.avcodec_find_decoder(audioCodecContext.codec_id);
@@ -681,9 +681,9 @@ public class ffVideoSource : IDisposable
 		return success;
 	}
 
-	public void CopyFrame(ffFrame frame2)
+	public void CopyFrame(ffFrame frame)
 	{
-		decoder.CopyFrame(frame2);
+		decoder.CopyFrame(frame);
 	}
 
 	public int GetAudioFrequency()
@@ -706,10 +706,10 @@ public class ffVideoSource : IDisposable
 		return success;
 	}
 
-	public void CopyAudioFrame(ffFrame frame2)
+	public void CopyAudioFrame(ffFrame frame)
 	{
 		if (audioDecoder == null) return;
-		audioDecoder.CopyFrame(frame2);
+		audioDecoder.CopyFrame(frame);
 	}
 
 	/// <summary>
@@ -759,7 +759,7 @@ namespace DD
 		private static extern void alSourcei(int pHandle,int param,int value);
 
 		[DllImport("libopenal.so", EntryPoint = "alSourcef", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-		private static extern void alSourcef(int pHandle,int pitch,float value);
+		private static extern void alSourcef(int pHandle,int param,float value);
 
 		[DllImport("libopenal.so", EntryPoint = "alBufferData", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
 		public static extern void BufferData(int handle,OpenTK.Audio.OpenAL.ALFormat format,byte[] data, int length , int freq);
@@ -811,7 +811,7 @@ namespace DD
 		public static OpenTK.Audio.OpenAL.ALSourceState GetSourceState(int handle)
 		{
 			var val = new int[1];
-			alGetSourcei(handle, (int)0x1010 /* AL_SOURCE_STATE */, val);
+			alGetSourcei(handle, (int)OpenTK.Audio.OpenAL.ALGetSourcei.SourceState, val);
 			return (OpenTK.Audio.OpenAL.ALSourceState)val[0];
 		}
 

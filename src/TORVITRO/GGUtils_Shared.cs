@@ -224,11 +224,9 @@ namespace TORVITRO
 				return;
 			}
 
-			var notificationIdentifier = nowMs;
-			
 			// From API 31 a PendingIntent must declare its mutability explicitly, or creating it
 			// throws.
-			var pending = PendingIntent.GetActivity(activity, notificationIdentifier, intent, (int)Build.VERSION.SdkInt >= 31 ? PendingIntentFlags.Mutable : PendingIntentFlags.UpdateCurrent);
+			var pending = PendingIntent.GetActivity(activity, nowMs, intent, (int)Build.VERSION.SdkInt >= 31 ? PendingIntentFlags.Mutable : PendingIntentFlags.UpdateCurrent);
 
 			// The channel is created only once, so title and desc from the first call name the
 			// channel; later calls don't change it.
@@ -283,15 +281,15 @@ namespace TORVITRO
 			return String.Join(glue, self.Take(bytesCount).Select(it => it.ToString("x2")).ToArray());
 		}
 		
-		public static IntPtr Add(this IntPtr self, int sz)
+		public static IntPtr Add(this IntPtr self, int offset)
 		{
-			return IntPtr.Add(self, sz);
+			return IntPtr.Add(self, offset);
 		}
 		
 		/// <summary>
 		/// Reads 4 bytes most-significant first (big-endian). Example: 00 00 01 02 gives 258.
 		/// </summary>
-		public static int ReadInt32BigLittle(this IntPtr self)
+		public static int ReadInt32BigEndian(this IntPtr self)
 		{
 			var data = new byte[4];
 			System.Runtime.InteropServices.Marshal.Copy(self, data, 0, 4);
@@ -392,10 +390,10 @@ namespace TORVITRO
 			
 			return Color.FromArgb
 			(
-				(int)GGUtils.Clamp((int)(self.A * m + other.A * t), 0, 255),
-				(int)GGUtils.Clamp((int)(self.R * m + other.R * t), 0, 255),
-				(int)GGUtils.Clamp((int)(self.G * m + other.G * t), 0, 255),
-				(int)GGUtils.Clamp((int)(self.B * m + other.B * t), 0, 255)
+				GGUtils.Clamp((int)(self.A * m + other.A * t), 0, 255),
+				GGUtils.Clamp((int)(self.R * m + other.R * t), 0, 255),
+				GGUtils.Clamp((int)(self.G * m + other.G * t), 0, 255),
+				GGUtils.Clamp((int)(self.B * m + other.B * t), 0, 255)
 			);
 		}
 		

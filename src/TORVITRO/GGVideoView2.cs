@@ -233,9 +233,8 @@ namespace TORVITRO
 
                         queuedImages.Enqueue(frame);
 
-                        var now = DateTime.Now;
                         idleCounter = 0;
-                        startTime = now;
+                        startTime = DateTime.Now;
                     }
                     else
                     {
@@ -285,11 +284,11 @@ namespace TORVITRO
                 if (frames.Length >= 2)
                     GGDebug.Trace("TTTTTTTTTTTTTTTTT frames.Length:" + frames.Length);
                 
-                var lastFrame = frames.FirstOrDefault();
-                if (lastFrame != null)
+                var firstFrame = frames.FirstOrDefault();
+                if (firstFrame != null)
                 {
-                    PTS = lastFrame.PTS;
-                    RenderFrame(lastFrame);
+                    PTS = firstFrame.PTS;
+                    RenderFrame(firstFrame);
                 }
                 frames.ToList().ForEach(availableImages.Enqueue);
             
@@ -303,13 +302,13 @@ namespace TORVITRO
             await audioScheduler;
             try
             {
-                using (var ffplay = new ffAudioRenderer(videoSource.GetAudioFrequency()))
+                using (var audioRenderer = new ffAudioRenderer(videoSource.GetAudioFrequency()))
                 {
                     while (!token.IsCancellationRequested)
                     {
                         Thread.Sleep(1);
-                        ffplay.UnqueueProcessed();
-                        if (!ffplay.CanQueue)
+                        audioRenderer.UnqueueProcessed();
+                        if (!audioRenderer.CanQueue)
                             continue;
 
                         ffFrame frame = null;
@@ -322,7 +321,7 @@ namespace TORVITRO
                             var plane = frame.GetPlane(0);
                             try
                             {
-                                ffplay.Queue(plane.Bytes, plane.Width * plane.BytesPerPixel, frame.Type);
+                                audioRenderer.Queue(plane.Bytes, plane.Width * plane.BytesPerPixel, frame.Type);
                             }
                             catch (NotSupportedException ex)
                             {
@@ -418,22 +417,22 @@ namespace TORVITRO
 
                 // Zoom is kept between 1 and the larger of the width or height ratio of the frame
                 // to the view, times 2.
-                scale = (float)GGUtils.Max(GGUtils.Min(scale, Math.Max(currentFrame.Width / this.Size.Width * 2.0f, currentFrame.Height / this.Size.Height * 2.0f)), 1.0f);
+                scale = GGUtils.Max(GGUtils.Min(scale, Math.Max(currentFrame.Width / this.Size.Width * 2.0f, currentFrame.Height / this.Size.Height * 2.0f)), 1.0f);
                 Matrix4 transform = ortho * Matrix4.Scale(scale, scale, 0f);
-                var tr = Vector3.TransformPosition(new Vector3(1, 1, 0), transform);
-                var br = Vector3.TransformPosition(new Vector3(-1, -1, 0), transform);
+                var topRight = Vector3.TransformPosition(new Vector3(1, 1, 0), transform);
+                var bottomLeft = Vector3.TransformPosition(new Vector3(-1, -1, 0), transform);
                 // This is how far the zoomed picture extends beyond the clip space of width 2 on
                 // each axis; pan is limited to half of it on each side, and is reset to 0 when the
                 // picture does not fill the axis.
-                var diffTransformedX = tr.X - br.X - 2.0f;
-                var diffTransformedY = tr.Y - br.Y - 2.0f;
+                var diffTransformedX = topRight.X - bottomLeft.X - 2.0f;
+                var diffTransformedY = topRight.Y - bottomLeft.Y - 2.0f;
 
                 var minShiftX = -(diffTransformedX) / 2;
                 var maxShiftX = (diffTransformedX) / 2;
                 var minShiftY = -(diffTransformedY) / 2;
                 var maxShiftY = (diffTransformedY) / 2;
-                shiftX = (minShiftX < maxShiftX ? (float)shiftX.Clamp(minShiftX, maxShiftX) : 0.0f);
-                shiftY = (minShiftY < maxShiftY ? (float)shiftY.Clamp(minShiftY, maxShiftY) : 0.0f);
+                shiftX = (minShiftX < maxShiftX ? shiftX.Clamp(minShiftX, maxShiftX) : 0.0f);
+                shiftY = (minShiftY < maxShiftY ? shiftY.Clamp(minShiftY, maxShiftY) : 0.0f);
                 // The clamped shift is written back in view pixels so later pan gestures start
                 // from the limited value.
                 shift = new SizeF(shiftX / 2 * Size.Width, -shiftY / 2 * Size.Height);

@@ -89,11 +89,11 @@ public unsafe class ffHardwareDecoder : ffDecoder
 
         // Reads four bytes: profile, compatibility, level, and the length-size byte. The low 2
         // bits of that last byte are not checked.
-        Int32 variable_3bytes = reader.ReadInt32();
+        Int32 profileLevelAndLengthSize = reader.ReadInt32();
 
         // The low 5 bits give the SPS count, and only a single SPS is accepted.
-        var NALUnitLength = reader.ReadByte() & 0x1F;
-        if (NALUnitLength != 1)
+        var sequenceParameterSetCount = reader.ReadByte() & 0x1F;
+        if (sequenceParameterSetCount != 1)
             throw new Exception($"extradata[5] & 0x1f != 1");
 
         // The high byte of the 16-bit SPS length is skipped, so an SPS longer than 255 bytes is
@@ -180,7 +180,7 @@ public unsafe class ffHardwareDecoder : ffDecoder
 
             // Each NAL unit has a 4-byte big-endian length. A negative length, or one that runs
             // past the end of the packet, stops the walk.
-            var chunkSize = (packet.data + offset).ReadInt32BigLittle();
+            var chunkSize = (packet.data + offset).ReadInt32BigEndian();
             if (chunkSize < 0 || chunkSize > packet.size - offset - 4)
                 break;
 
@@ -390,10 +390,10 @@ public unsafe class ffHardwareDecoder : ffDecoder
     /// Swaps instead of copying: the caller gets the latest frame, and this instance keeps the
     /// caller's old buffer.
     /// </summary>
-    public override void CopyFrame(ffFrame frame2)
+    public override void CopyFrame(ffFrame target)
     {
         lock (this.frame)
-            this.frame.Swap(frame2);
+            this.frame.Swap(target);
     }
 
     void OnDispose()
