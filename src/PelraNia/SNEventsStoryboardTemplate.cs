@@ -116,31 +116,31 @@ namespace PelraNia
 
                 public class OpenDrawRegion : Result
                 {
-                    Action<SNPostFactumResult> result0;
+                    Action<SNPostFactumResult> saveRegion;
 
                     public OpenDrawRegion(Action<SNPostFactumResult> saveRegion)
                     {
-                        result0 = saveRegion;
+                        this.saveRegion = saveRegion;
                     }
 
                     public override void Match(Action back, Action<Action<SNPostFactumResult>> opendrawregion, Action<ISNEvent> openevent)
                     {
-                        opendrawregion(result0);
+                        opendrawregion(saveRegion);
                     }
                 }
 
                 public class OpenEvent : Result
                 {
-                    ISNEvent result0;
+                    ISNEvent itEvent;
 
                     public OpenEvent(ISNEvent itEvent)
                     {
-                        result0 = itEvent;
+                        this.itEvent = itEvent;
                     }
 
                     public override void Match(Action back, Action<Action<SNPostFactumResult>> opendrawregion, Action<ISNEvent> openevent)
                     {
-                        openevent(result0);
+                        openevent(itEvent);
                     }
                 }
 
