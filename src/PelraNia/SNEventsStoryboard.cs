@@ -57,7 +57,7 @@ namespace PelraNia
                 });
         }
 
-        protected override void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> arg0)
+        protected override void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> saveRegion)
         {
             MainPage = SNUtils.StoryboardShowReusablePage(
                 postFactumSettingsScreen,
@@ -67,12 +67,12 @@ namespace PelraNia
                     screen.BackAction = state.CompleteWithBack;
                     // The result handler comes from the template state, so the saved region
                     // reaches whatever asked for it.
-                    screen.SaveRegionAction = arg0;
+                    screen.SaveRegionAction = saveRegion;
                 }
                 );
         }
 
-        protected override void FullEvent(FullEventState state, ISNEvent arg1)
+        protected override void FullEvent(FullEventState state, ISNEvent itEvent)
         {
             // The nested event flow shares this flow's setter and token, so stopping this flow
             // also cancels it.
@@ -81,7 +81,7 @@ namespace PelraNia
                 new SNFullEventStoryboard(_setter)
                 {
                     BackAction = state.CompleteWithBack,
-                    Event = arg1,
+                    Event = itEvent,
                     Events = _proxyEvents,
                 },
                 it => it.RunFromStart,
