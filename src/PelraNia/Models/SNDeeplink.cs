@@ -64,44 +64,44 @@ namespace PelraNia.Models
             if (args.ContainsKey("url"))
                 return FromObbevioLink(Uri.UnescapeDataString(args["url"]));
 
-            string str1 = "/deeplink/";
-            int num = uri.AbsolutePath.IndexOf(str1, StringComparison.OrdinalIgnoreCase);
-            if (num == -1)
+            string prefix = "/deeplink/";
+            int prefixIndex = uri.AbsolutePath.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
+            if (prefixIndex == -1)
                 throw new ArgumentException("does not contain /deeplink/");
-            string base64String = uri.AbsolutePath.Substring(num + str1.Length);
+            string base64String = uri.AbsolutePath.Substring(prefixIndex + prefix.Length);
             if (base64String.Length % 4 == 2)
                 base64String = base64String + "==";
             else if (base64String.Length % 4 == 3)
                 base64String += "=";
-            string[] strArray;
+            string[] items;
             if (Encoding.UTF8.GetString(Convert.FromBase64String(base64String)).Contains("/"))
             {
 
                 int idx = Encoding.UTF8.GetString(Convert.FromBase64String(base64String)).IndexOf("/");
                 var action= Encoding.UTF8.GetString(Convert.FromBase64String(base64String)).Substring(0, idx);
 
-                 strArray = Encoding.UTF8.GetString(Convert.FromBase64String(base64String)).Substring(idx+1).Split('&');
+                 items = Encoding.UTF8.GetString(Convert.FromBase64String(base64String)).Substring(idx+1).Split('&');
                 if (action== OPENVIDEO_SHORT)
                 {
                     return Matchable<OpenVideoPayload, SingInPayload>.FromFirst(new OpenVideoPayload(
-                        Uri.UnescapeDataString(strArray[0]), Uri.UnescapeDataString(strArray[1]), Uri.UnescapeDataString(strArray[2]), _1970.AddSeconds((double)long.Parse(strArray[3]))));
+                        Uri.UnescapeDataString(items[0]), Uri.UnescapeDataString(items[1]), Uri.UnescapeDataString(items[2]), _1970.AddSeconds((double)long.Parse(items[3]))));
                 }
 
                 if (action== SIGNIN_SHORT)
                 {
                     return Matchable<OpenVideoPayload, SingInPayload>.FromSecond(new SingInPayload(
-                        Uri.UnescapeDataString(strArray[0]), Uri.UnescapeDataString(strArray[1]), Uri.UnescapeDataString(strArray[2])));
+                        Uri.UnescapeDataString(items[0]), Uri.UnescapeDataString(items[1]), Uri.UnescapeDataString(items[2])));
                 }
 
                 throw new ArgumentException("unknown action '" + action + "'");
             }
 
-            strArray = Encoding.UTF8.GetString(Convert.FromBase64String(base64String)).Split('&');
+            items = Encoding.UTF8.GetString(Convert.FromBase64String(base64String)).Split('&');
 
-            if (strArray.Length != 4)
+            if (items.Length != 4)
                 throw new ArgumentException("does not contain 4 items");
             return Matchable<OpenVideoPayload, SingInPayload>.FromFirst(new OpenVideoPayload(
-                Uri.UnescapeDataString(strArray[0]), Uri.UnescapeDataString(strArray[1]), Uri.UnescapeDataString(strArray[2]), _1970.AddSeconds((double)long.Parse(strArray[3]))));
+                Uri.UnescapeDataString(items[0]), Uri.UnescapeDataString(items[1]), Uri.UnescapeDataString(items[2]), _1970.AddSeconds((double)long.Parse(items[3]))));
 
         }
 
