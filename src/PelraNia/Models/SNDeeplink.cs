@@ -84,7 +84,7 @@ namespace PelraNia.Models
                 if (action== OPENVIDEO_SHORT)
                 {
                     return Matchable<OpenVideoPayload, SingInPayload>.FromFirst(new OpenVideoPayload(
-                        Uri.UnescapeDataString(items[0]), Uri.UnescapeDataString(items[1]), Uri.UnescapeDataString(items[2]), _1970.AddSeconds((double)long.Parse(items[3]))));
+                        Uri.UnescapeDataString(items[0]), Uri.UnescapeDataString(items[1]), Uri.UnescapeDataString(items[2]), _1970.AddSeconds(long.Parse(items[3]))));
                 }
 
                 if (action== SIGNIN_SHORT)
@@ -101,7 +101,7 @@ namespace PelraNia.Models
             if (items.Length != 4)
                 throw new ArgumentException("does not contain 4 items");
             return Matchable<OpenVideoPayload, SingInPayload>.FromFirst(new OpenVideoPayload(
-                Uri.UnescapeDataString(items[0]), Uri.UnescapeDataString(items[1]), Uri.UnescapeDataString(items[2]), _1970.AddSeconds((double)long.Parse(items[3]))));
+                Uri.UnescapeDataString(items[0]), Uri.UnescapeDataString(items[1]), Uri.UnescapeDataString(items[2]), _1970.AddSeconds(long.Parse(items[3]))));
 
         }
 
