@@ -112,7 +112,7 @@ namespace PelraNia
             // type and its constructor.
             object obj;
 
-            PelraNia.Api2015.SNOrganization2015 obj1 =
+            PelraNia.Api2015.SNOrganization2015 organization =
                 new PelraNia.Api2015.SNOrganization2015();
             obj = new PelraNia.Api2015.SNOrganization2015.TopicsData();
             obj = new PelraNia.Api2015.SNOrganization2015.TopicsData.LocalizationData();
@@ -122,12 +122,12 @@ namespace PelraNia
             obj = new PelraNia.Api2015.SNOrganization2015.OrganizationData();
             // Assigning the fields keeps their setters referenced, so deserialisation can still
             // set them after linking.
-            PelraNia.Api2015.SNZone2015.PlanData pd1 = new PelraNia.Api2015.SNZone2015.PlanData();
-            pd1.id = null;
-            pd1.name = null;
-            pd1.image = null;
-            pd1.positions = null;
-            pd1.extensions = null;
+            PelraNia.Api2015.SNZone2015.PlanData planData = new PelraNia.Api2015.SNZone2015.PlanData();
+            planData.id = null;
+            planData.name = null;
+            planData.image = null;
+            planData.positions = null;
+            planData.extensions = null;
             obj = new PelraNia.Api2015.SNZone2015.RealtimeMessage();
 
 
@@ -178,7 +178,7 @@ namespace PelraNia
             obj = new PelraNia.Api2015.SNZone2015.PlanData.PlanItemData.ParamsData();
             obj = new PelraNia.Api2015.SNZone2015.PlanData.ExtensionData();
             // A second instance kept in a local, in the same way as the one above.
-            var planX = new PelraNia.Api2015.SNZone2015.PlanData.ExtensionData();
+            var extension = new PelraNia.Api2015.SNZone2015.PlanData.ExtensionData();
             obj = new PelraNia.Api2015.SNZone2015.PlanData.ExtensionData.EntityData();
             obj = new PelraNia.Api2015.SNZone2015.IncidentDto();
             obj = new PelraNia.Api2015.SNZone2015.PlanData.ExtensionData.EntityData.ParamsData();
