@@ -85,12 +85,12 @@ namespace PelraNia
 				(
 					task =>
 					{
-						var imageHeight = 200;
+						var imageWidth = 200;
 						// Space left above the list, below the 76 px top offset, for the image
 						// block.
 						var contentHeight = sheetView.Size.Height - itemHeight - 40 - sheetView.gridView.Size.Height - 16;
 						sheetView.SubViews.Add(
-							new GGView(imageHeight, contentHeight)
+							new GGView(imageWidth, contentHeight)
 							{
 								Center = new PointF(sheetView.Size.Width / 2, 76 + contentHeight / 2),
 								AutoresizingMask = Autoresizing.Left | Autoresizing.Right | Autoresizing.Height,
@@ -98,21 +98,21 @@ namespace PelraNia
 								{
 									new GGView(200, 200)
 									{
-										Center = new PointF(imageHeight/2, contentHeight/2),
+										Center = new PointF(imageWidth/2, contentHeight/2),
 										AutoresizingMask = Autoresizing.LeftRightTopBottom,
 										BackgroundColor = Color.White,
 										CornerRadius = 5
 									},
 									new GGImageView(190, 190)
 									{
-										Center = new PointF(imageHeight/2, contentHeight/2),
+										Center = new PointF(imageWidth/2, contentHeight/2),
 										AutoresizingMask = Autoresizing.LeftRightTopBottom,
 										ImageSource = new GGImageSource(task.Result),
 										BackgroundColor = Color.Gray
 									},
 									new GGButtonView(200, 200)
 									{
-										Center = new PointF(imageHeight/2, contentHeight/2),
+										Center = new PointF(imageWidth/2, contentHeight/2),
 										AutoresizingMask = Autoresizing.LeftRightTopBottom,
 										Action = defaultAction
 									}
@@ -145,7 +145,7 @@ namespace PelraNia
 			var gridHeight = itemCount * itemHeight;
 
 			var titleHeight = string.IsNullOrEmpty(title) ? 0 : 60;
-			var cancelHeight = 100;
+			var cellSize = 100;
 
 			gridHeight += titleHeight;
 
@@ -160,7 +160,7 @@ namespace PelraNia
 					Cells =
 					{
 						{
-							new GGTextView(title, cancelHeight, cancelHeight)
+							new GGTextView(title, cellSize, cellSize)
 							{
 								TextColor = Color.Black,
 								TextSize = 14,
@@ -170,7 +170,7 @@ namespace PelraNia
 							0, 0
 						},
 						{
-							this.actionsList = new GGView(cancelHeight, cancelHeight),
+							this.actionsList = new GGView(cellSize, cellSize),
 							0, 1
 						},
 					}
