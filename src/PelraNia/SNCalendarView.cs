@@ -30,7 +30,7 @@ namespace PelraNia
         public SNCalendarView(DateTime date1, DateTime date2)
             : base(298, 302)
         {
-            var fontSize = 100f;
+            var cellSize = 100f;
 
             Padding = 0;
             RowDefinitions = new TORVITRO.GGGridLength[]
@@ -47,7 +47,7 @@ namespace PelraNia
                     {
                         SubViews =
                         {
-					        new TORVITRO.GGGridView(fontSize, 64)
+					        new TORVITRO.GGGridView(cellSize, 64)
                             {
                                 BackgroundColor = Color.White,
 						        ColumnDefinitions = new TORVITRO.GGGridLength[]
@@ -58,9 +58,9 @@ namespace PelraNia
 						        },
                                 Cells =
                                 {
-							        { startDateText = new TORVITRO.GGTextView("", fontSize, fontSize) { TextColor = Constants.ui_dark_text_color }, 0, 0 },
-							        { new TORVITRO.GGTextView("/", fontSize, fontSize) { TextSize = 30, TextColor = Constants.ui_light_text_color }, 1, 0 },
-							        { endDateText = new TORVITRO.GGTextView("", fontSize, fontSize) { TextColor = Constants.ui_dark_text_color }, 2, 0 },
+							        { startDateText = new TORVITRO.GGTextView("", cellSize, cellSize) { TextColor = Constants.ui_dark_text_color }, 0, 0 },
+							        { new TORVITRO.GGTextView("/", cellSize, cellSize) { TextSize = 30, TextColor = Constants.ui_light_text_color }, 1, 0 },
+							        { endDateText = new TORVITRO.GGTextView("", cellSize, cellSize) { TextColor = Constants.ui_dark_text_color }, 2, 0 },
 						        },
 				            }, 
 
@@ -118,8 +118,8 @@ namespace PelraNia
 					BackgroundColor = Color.White,
                     Cells =
                     {
-                        { new TORVITRO.GGButtonView(L.Filter.Reset, fontSize, fontSize, OnReset) { CornerRadius = 4, TextColor = Constants.menu_color }, 0, 0 },
-                        { new TORVITRO.GGButtonView(L.Filter.Apply, fontSize, fontSize, OnApply) { CornerRadius = 4, BackgroundColor = Constants.menu_color, TextColor = Color.White }, 1, 0 },
+                        { new TORVITRO.GGButtonView(L.Filter.Reset, cellSize, cellSize, OnReset) { CornerRadius = 4, TextColor = Constants.menu_color }, 0, 0 },
+                        { new TORVITRO.GGButtonView(L.Filter.Apply, cellSize, cellSize, OnApply) { CornerRadius = 4, BackgroundColor = Constants.menu_color, TextColor = Color.White }, 1, 0 },
                     },
                 }, 0, 2); 
 
@@ -390,14 +390,14 @@ namespace PelraNia
             internal WeekDayNamesView()
                 : base(300, 40)
             {
-                var fontSize = 100;
+                var cellSize = 100;
 
                 // Finds the Monday within the next seven days, so the headers start on Monday to
                 // match GetDayOfWeekIndex.
                 var firstMonday = Enumerable.Range(0, 7).Select(it => DateTime.Today.AddDays(it)).First(it => it.DayOfWeek == DayOfWeek.Monday);
                 for (var i = 0; i < 7; i++)
                 {
-                    Cells.Add(new TORVITRO.GGTextView(firstMonday.AddDays(i).ToString("ddd").ToUpper(), fontSize, fontSize)
+                    Cells.Add(new TORVITRO.GGTextView(firstMonday.AddDays(i).ToString("ddd").ToUpper(), cellSize, cellSize)
                     {
                         TextColor = Constants.ui_light_text_color,
                         TextSize = Constants.ui_light_text_size,
@@ -413,8 +413,8 @@ namespace PelraNia
             internal MonthNameView()
                 : base(300, 40)
             {
-                var fontSize = 100;
-                Cells.Add(textView = new TORVITRO.GGTextView("", fontSize, fontSize) { TextColor = Color.Gray }, 0, 0);
+                var cellSize = 100;
+                Cells.Add(textView = new TORVITRO.GGTextView("", cellSize, cellSize) { TextColor = Color.Gray }, 0, 0);
             }
 
             internal void SetDate(DateTime date)
@@ -476,29 +476,29 @@ namespace PelraNia
                     new TORVITRO.GGGridLength(2, isRelative: true)
                 };
 
-                var fontSize100 = 100f;
-                Cells.Add(new TORVITRO.GGGridView(fontSize100, fontSize100)
+                var cellSize = 100f;
+                Cells.Add(new TORVITRO.GGGridView(cellSize, cellSize)
                 {
                     Cells =
                     {
-                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_up_white_48pt_2x, fontSize100, fontSize100, OnHoursUp) { TintColor = Color.Gray, CornerRadius = 4 }, 0, 0 },
-                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_up_white_48pt_2x, fontSize100, fontSize100, OnMinutesUp) { TintColor = Color.Gray, CornerRadius = 4 }, 1, 0 },
-                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_up_white_48pt_2x, fontSize100, fontSize100, OnSecondsUp) { TintColor = Color.Gray, CornerRadius = 4 }, 2, 0 },
+                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_up_white_48pt_2x, cellSize, cellSize, OnHoursUp) { TintColor = Color.Gray, CornerRadius = 4 }, 0, 0 },
+                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_up_white_48pt_2x, cellSize, cellSize, OnMinutesUp) { TintColor = Color.Gray, CornerRadius = 4 }, 1, 0 },
+                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_up_white_48pt_2x, cellSize, cellSize, OnSecondsUp) { TintColor = Color.Gray, CornerRadius = 4 }, 2, 0 },
                     },
                 }, 0, 0);
-                Cells.Add(new TORVITRO.GGGridView(fontSize100, fontSize100)
+                Cells.Add(new TORVITRO.GGGridView(cellSize, cellSize)
                 {
                     Cells =
                     {
-                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_down_white_48pt_2x, fontSize100, fontSize100, OnHoursDown) { TintColor = Color.Gray, CornerRadius = 4 }, 0, 0 },
-                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_down_white_48pt_2x, fontSize100, fontSize100, OnMinutesDown) { TintColor = Color.Gray, CornerRadius = 4 }, 1, 0 },
-                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_down_white_48pt_2x, fontSize100, fontSize100, OnSecondsDown) { TintColor = Color.Gray, CornerRadius = 4 }, 2, 0 },
+                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_down_white_48pt_2x, cellSize, cellSize, OnHoursDown) { TintColor = Color.Gray, CornerRadius = 4 }, 0, 0 },
+                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_down_white_48pt_2x, cellSize, cellSize, OnMinutesDown) { TintColor = Color.Gray, CornerRadius = 4 }, 1, 0 },
+                        { new TORVITRO.GGImageButtonView(Constants.ic_arrow_drop_down_white_48pt_2x, cellSize, cellSize, OnSecondsDown) { TintColor = Color.Gray, CornerRadius = 4 }, 2, 0 },
                     },
                 }, 0, 2);
 
-                var fontSize30 = 30f;
-                var fontSize13 = 13f;
-                Cells.Add(new TORVITRO.GGGridView(fontSize100, fontSize100)
+                var digitsTextSize = 30f;
+                var unitsTextSize = 13f;
+                Cells.Add(new TORVITRO.GGGridView(cellSize, cellSize)
                 {
                     ColumnSpacing = 2,
                     ColumnDefinitions = new TORVITRO.GGGridLength[]
@@ -519,14 +519,14 @@ namespace PelraNia
 					},
                     Cells =
                     {
-						{ hoursText = new TORVITRO.GGTextView("00", fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize30, TextAlign = TORVITRO.GGTextAlignment.Right }, 0, 0, 1, 2 },
-						{ new TORVITRO.GGTextView(L.Filter.h, fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize13, TextAlign = TORVITRO.GGTextAlignment.Left }, 1, 1 },
-						{ new TORVITRO.GGTextView(":", fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize30, TextAlign = TORVITRO.GGTextAlignment.Center }, 2, 0, 1, 2 },
-						{ minutesText = new TORVITRO.GGTextView("00", fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize30, TextAlign = TORVITRO.GGTextAlignment.Right }, 3, 0, 1, 2 },
-						{ new TORVITRO.GGTextView(L.Filter.min, fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize13, TextAlign = TORVITRO.GGTextAlignment.Left }, 4, 1 },
-						{ new TORVITRO.GGTextView(":", fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize30, TextAlign = TORVITRO.GGTextAlignment.Center }, 5, 0, 1, 2 },
-						{ secondsText = new TORVITRO.GGTextView("00", fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize30, TextAlign = TORVITRO.GGTextAlignment.Right }, 6, 0, 1, 2 },
-						{ new TORVITRO.GGTextView(L.Filter.sec, fontSize100, fontSize100) { TextColor = Color.Black, TextSize = fontSize13, TextAlign = TORVITRO.GGTextAlignment.Left }, 7, 1 },
+						{ hoursText = new TORVITRO.GGTextView("00", cellSize, cellSize) { TextColor = Color.Black, TextSize = digitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Right }, 0, 0, 1, 2 },
+						{ new TORVITRO.GGTextView(L.Filter.h, cellSize, cellSize) { TextColor = Color.Black, TextSize = unitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Left }, 1, 1 },
+						{ new TORVITRO.GGTextView(":", cellSize, cellSize) { TextColor = Color.Black, TextSize = digitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Center }, 2, 0, 1, 2 },
+						{ minutesText = new TORVITRO.GGTextView("00", cellSize, cellSize) { TextColor = Color.Black, TextSize = digitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Right }, 3, 0, 1, 2 },
+						{ new TORVITRO.GGTextView(L.Filter.min, cellSize, cellSize) { TextColor = Color.Black, TextSize = unitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Left }, 4, 1 },
+						{ new TORVITRO.GGTextView(":", cellSize, cellSize) { TextColor = Color.Black, TextSize = digitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Center }, 5, 0, 1, 2 },
+						{ secondsText = new TORVITRO.GGTextView("00", cellSize, cellSize) { TextColor = Color.Black, TextSize = digitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Right }, 6, 0, 1, 2 },
+						{ new TORVITRO.GGTextView(L.Filter.sec, cellSize, cellSize) { TextColor = Color.Black, TextSize = unitsTextSize, TextAlign = TORVITRO.GGTextAlignment.Left }, 7, 1 },
 					},
                 }, 0, 1);
             }
