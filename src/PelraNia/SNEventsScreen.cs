@@ -28,9 +28,9 @@ namespace PelraNia
 		readonly GGImageButtonView doNotDisturbButton;
 		readonly SNSidemenuItem doNotDisturbMenuItem;
 
-		public SNEventsScreen(Interfaces.ISNEvent event1, Interfaces.ISNEvent[] events)
+		public SNEventsScreen(Interfaces.ISNEvent currentEvent, Interfaces.ISNEvent[] events)
 		{
-			CurrentEvent = event1;
+			CurrentEvent = currentEvent;
 			Events = events;
 
 			var width = Size.Width;
@@ -43,7 +43,7 @@ namespace PelraNia
 							AutoresizingMask = GGView.Autoresizing.WidthBottom,
 							BackgroundColor = Constants.menu_color_transparent,
 				SubViews = {
-				new GGTextView(event1.Channel.Name, width - 200, 56) {
+				new GGTextView(currentEvent.Channel.Name, width - 200, 56) {
 				  Position = new PointF(50, 0),
 				  AutoresizingMask = GGView.Autoresizing.WidthHeight,
 				  TailTruncation = true, 
@@ -56,7 +56,7 @@ namespace PelraNia
 				  TintColor = Constants.main_action_color,
 				},
 				(doNotDisturbButton = new GGImageButtonView (Constants.ic_do_not_disturb_on_white_48pt_2x, 48, 48, () => OnMuteUntil()){
-				  Center = new PointF(width - (event1.Channel.Zone.HasAnyPhoneNumber() ? 125 : 75), 28),
+				  Center = new PointF(width - (currentEvent.Channel.Zone.HasAnyPhoneNumber() ? 125 : 75), 28),
 				  AutoresizingMask = GGView.Autoresizing.LeftBottom,
 				  TintColor = Color.FromArgb(0xd9, 0x53, 0x4f),
 				}),
@@ -64,7 +64,7 @@ namespace PelraNia
 				  Center = new PointF(width - 75, 28),
 						AutoresizingMask = GGView.Autoresizing.LeftBottom,
 				  TintColor = Color.FromArgb(0xd9, 0x53, 0x4f),
-				  IsVisible = event1.Channel.Zone.HasAnyPhoneNumber(),
+				  IsVisible = currentEvent.Channel.Zone.HasAnyPhoneNumber(),
 				},
 				new GGImageButtonView (Constants.ic_menu_white_48dp, 48, 48, () => sidemenuView.Show()){
 				  Center = new PointF(width - 25, 28),
@@ -82,7 +82,7 @@ namespace PelraNia
 			}
 			);
 
-			var channel = event1.Channel;
+			var channel = currentEvent.Channel;
 
 			Disposables.Add(
 			  channel.MuteUntil.Subscribe(it =>
@@ -251,24 +251,24 @@ namespace PelraNia
 		  }
 		}
 
-		public static void AddEventInfo(Interfaces.ISNEvent event1, GGView page)
+		public static void AddEventInfo(Interfaces.ISNEvent evnt, GGView page)
 		{
 			var width = page.Size.Width;
 			var height = page.Size.Height;
-			var xxx = event1.StartTime.ToEventLongTwoString(event1.Channel.Zone.GetUtcOffset(event1.StartTime));
+			var timeText = evnt.StartTime.ToEventLongTwoString(evnt.Channel.Zone.GetUtcOffset(evnt.StartTime));
 			page.SubViews.Add(new GGView(width, 56) {
 				Position = new PointF(0, 56),
 				AutoresizingMask = GGView.Autoresizing.WidthBottom,
 				BackgroundColor = Constants.menu_color_transparent,
 				SubViews = {
-					new GGTextView (event1.Name, width / 2, 56) {
+					new GGTextView (evnt.Name, width / 2, 56) {
 						Position = new PointF(0, 0),
 						AutoresizingMask = GGView.Autoresizing.Width | GGView.Autoresizing.Right | GGView.Autoresizing.Bottom,
 					  TextColor = Color.White,
 					  TextSize = 15,
 					  TextAlign = -1
 					},
-					new GGTextView (xxx, width / 2 - 40, 56) {
+					new GGTextView (timeText, width / 2 - 40, 56) {
 						Position = new PointF(width / 2, 0),
 						AutoresizingMask = GGView.Autoresizing.Left | GGView.Autoresizing.Width | GGView.Autoresizing.Bottom,
 					  TextColor = Color.White,
@@ -278,7 +278,7 @@ namespace PelraNia
 					new GGImageView(24, 24) {
 						Center = new PointF(width - 20, 28),
 						AutoresizingMask = GGView.Autoresizing.LeftBottom,
-					  TintColor = event1.GetColor(),
+					  TintColor = evnt.GetColor(),
 					  ImageSource = new GGImageSource(Constants.ic_lens_white_48dp)
 					},
 				}});
