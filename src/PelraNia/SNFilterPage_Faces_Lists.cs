@@ -776,8 +776,8 @@ public SNFilterPage_Faces_Features(Boolean showTime)
 
         public SNFilterPage_Faces_Photo(Boolean showTime)
         {
-            // Passed as the icon size of the camera button.
-            var iconSize = 100f;
+            // Passed as the width of the camera button.
+            var buttonWidth = 100f;
 
             SubViews.AddRange(new GGView[]
             {
@@ -804,7 +804,7 @@ public SNFilterPage_Faces_Features(Boolean showTime)
                      }
                  },
 
-                 new GGImageButtonView(Constants.ic_camera_alt_white_48dp, iconSize, 250f, OnTakePhoto)
+                 new GGImageButtonView(Constants.ic_camera_alt_white_48dp, buttonWidth, 250f, OnTakePhoto)
                     {
                         Margin = new GGThickness(12f, 24f),
                         BackgroundColor = System.Drawing.Color.DarkGray,
