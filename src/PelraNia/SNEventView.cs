@@ -105,7 +105,6 @@ namespace PelraNia
 			if (token.IsCancellationRequested)
 				return;
 
-			Exception error = null;
 			try
 			{
 				miniature = await model.GetMiniatureAsync(MINIATURE_SIZE, MINIATURE_SIZE);
@@ -120,8 +119,7 @@ namespace PelraNia
 			}
 			catch (Exception ex)
 			{
-				error = ex;
-				GGDebug.LogException(error);
+				GGDebug.LogException(ex);
 				// The failure text is posted to the main thread and skipped if the tile has been
 				// given a new event meanwhile.
 				GGDirector.Instance.PostOnMainThread(() =>
