@@ -234,8 +234,7 @@ namespace PelraNia
 		  // or throws.
 		  using (GGUtils.Using(() => activityView.IsVisible = false))
 		  {
-		    var i = await evnt.GetSnapshotAsync();
-		    byte[] bytes = i; 
+		    byte[] bytes = await evnt.GetSnapshotAsync();
 
 		    if (bytes != null)
 		    {
