@@ -105,9 +105,7 @@ namespace PelraNia {
                     await Task.Delay(100);
                     if (token.IsCancellationRequested) return;
 
-                    var bytes = await channel.DownloadSnapshotAsync(240, 240);
-                    rawbytes = bytes;
-                    bytes = null;
+                    rawbytes = await channel.DownloadSnapshotAsync(240, 240);
 
                     // Resumes on the UI thread before the image view is touched, then checks
                     // again, because the token may have been cancelled during the download.
