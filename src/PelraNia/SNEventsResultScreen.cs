@@ -352,9 +352,8 @@ namespace PelraNia
 			var currentLineY = _padding.Top;
 			var nextLineY = _padding.Top;
 			var indexInRow = 0;
-			foreach (var _holder in holders)
+			foreach (var holder in holders)
 			{
-				var holder = _holder;
 				holder.Item.Match(
 					(string it) =>
 					{
