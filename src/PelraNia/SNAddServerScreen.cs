@@ -50,21 +50,21 @@ namespace PelraNia
 										(_serverInputView = new GGTextInputView("", Localization.T("Server"), rowWidth, 48)),
 										new GGView(rowWidth, 2) {BackgroundColor = Color.Gray},
 										new GGTextView(Localization.T("Server").ToUpper(), rowWidth, 24) {
-											TextColor = Color.Gray, TextSize = 10, TextAlign = -1, TextLineAlign = 1
+											TextColor = Color.Gray, TextSize = 10, TextAlign = TORVITRO.TextAlign.Left, TextLineAlign = TORVITRO.TextLineAlign.Top
 										},
 										(_usernameInputView = new GGTextInputView("", Localization.T("Email or phone number"), rowWidth, 48) {
 											IsEMail = true
 										}),
 										new GGView(rowWidth, 2) {BackgroundColor = Color.Gray},
 										new GGTextView(Localization.T("Email or phone number").ToUpper(), rowWidth, 24) {
-											TextColor = Color.Gray, TextSize = 10, TextAlign = -1, TextLineAlign = 1
+											TextColor = Color.Gray, TextSize = 10, TextAlign = TORVITRO.TextAlign.Left, TextLineAlign = TORVITRO.TextLineAlign.Top
 										},
 										(_passwordInputView = new GGTextInputView("", Localization.T("Password"), rowWidth, 48) {
 											IsPassword = true
 										}),
 										new GGView(rowWidth, 2) {BackgroundColor = Color.Gray},
 										new GGTextView(Localization.T("Password").ToUpper(), rowWidth, 24) {
-											TextColor = Color.Gray, TextSize = 10, TextAlign = -1, TextLineAlign = 1
+											TextColor = Color.Gray, TextSize = 10, TextAlign = TORVITRO.TextAlign.Left, TextLineAlign = TORVITRO.TextLineAlign.Top
 										},
 									}
 								}
