@@ -97,7 +97,7 @@ namespace PelraNia
 								},
 								(debugInfo = new GGTextView("", width, 500) {
 									TextColor = Color.Black.WithAlpha(127),
-									TextAlign=-1, TextLineAlign=1, TextSize=10,
+									TextAlign=TORVITRO.TextAlign.Left, TextLineAlign=TORVITRO.TextLineAlign.Top, TextSize=10,
 									IsVisible=false
 								}),
 							}
@@ -107,7 +107,7 @@ namespace PelraNia
 				new GGTextView(SNMobileDevice.AppVersion, width, 36) {
 					Position = new PointF(0, height-36),
 					AutoresizingMask = Autoresizing.WidthTop,
-					TextAlign = 0, TextLineAlign = 0, TextColor = Color.Gray, TextSize = 12,
+					TextAlign = TORVITRO.TextAlign.Center, TextLineAlign = TORVITRO.TextLineAlign.Middle, TextColor = Color.Gray, TextSize = 12,
 					BackgroundColor = Color.White,
 					Gestures = { new GGTapGesture(OnAppVersionTap) },
 				},
