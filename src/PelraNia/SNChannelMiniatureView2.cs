@@ -51,7 +51,7 @@ namespace PelraNia {
                     BackgroundColor = Color.FromArgb(127, Color.Black),
                     TextSize = 13,
                     TextAlign = TextAlign.Left,
-                    TextLineAlign = TextAlign.Right
+                    TextLineAlign = TextLineAlign.Top
                 }
             );
         }
