@@ -265,14 +265,14 @@ namespace PelraNia
 						AutoresizingMask = GGView.Autoresizing.Width | GGView.Autoresizing.Right | GGView.Autoresizing.Bottom,
 					  TextColor = Color.White,
 					  TextSize = 15,
-					  TextAlign = -1
+					  TextAlign = TORVITRO.TextAlign.Left
 					},
 					new GGTextView (timeText, width / 2 - 40, 56) {
 						Position = new PointF(width / 2, 0),
 						AutoresizingMask = GGView.Autoresizing.Left | GGView.Autoresizing.Width | GGView.Autoresizing.Bottom,
 					  TextColor = Color.White,
 					  TextSize = 15,
-					  TextAlign = 1
+					  TextAlign = TORVITRO.TextAlign.Right
 					},
 					new GGImageView(24, 24) {
 						Center = new PointF(width - 20, 28),
