@@ -220,7 +220,7 @@ namespace PelraNia
 			AddEventInfo(evnt, page);
 
 			// add play button
-			page.SubViews.Add(new GGImageButtonView(Constants.ic_play_arrow_white_48dp, 56, 80, 80, () => GGUtils.TryInvoke(OpenVideoAction, evnt.Channel, evnt.StartTime.AddSeconds(-5))) {
+			page.SubViews.Add(new GGImageButtonView(Constants.ic_play_arrow_white_48dp, 56, 80, 80, () => GGUtils.TryInvoke(OpenVideoAction, evnt.Channel, evnt.StartTime.AddSeconds(Constants.event_add_start_sec))) {
 					Position = new PointF(width / 2 - 40, height - 80 - 20),
 					AutoresizingMask = GGView.Autoresizing.Left | GGView.Autoresizing.Right | GGView.Autoresizing.Top // center
 				});
