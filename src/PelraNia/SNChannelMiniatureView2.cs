@@ -42,7 +42,7 @@ namespace PelraNia {
                 playIcon = new GGImageView(w/4, h/4) {
                     Center = new PointF(w/2, h/2),
                     AutoresizingMask = Autoresizing.LeftRightTopBottom,
-                    ImageSource = (GGImageSource) Constants.ic_play_arrow_white_48dp
+                    ImageSource = Constants.ic_play_arrow_white_48dp
                 },
                 timeText = new GGTextView(" " + Localization.T("LIVE"), w - 0 - 0, 22) {
                     Position      = new PointF(0, 0),
@@ -88,7 +88,7 @@ namespace PelraNia {
             // Clears the old snapshot first so a reused tile never briefly shows the previous
             // channel's picture.
             this.imageView.ImageSource = null;
-            this.playIcon.ImageSource = (GGImageSource) Constants.ic_play_arrow_white_48dp;
+            this.playIcon.ImageSource = Constants.ic_play_arrow_white_48dp;
 
             try {
                 // A short delay lets rapid rebinds cancel before any snapshot work starts.
