@@ -67,7 +67,7 @@ namespace PelraNia
                 TORVITRO.GGUtils.TryInvoke(openDrawRegion, it => completion.TrySetResult(it));
                 region = await completion.Task;
 
-                var size = GGUtils_Shared.ResizeToFitIn(new SizeF((float)region.DefaultFrameWidth, (float)region.DefaultFrameHeight), 400, 400);
+                var size = GGUtils_Shared.ResizeToFitIn(new SizeF(region.DefaultFrameWidth, region.DefaultFrameHeight), 400, 400);
                 var bytes = await channel.DownloadSnapshotAsync((int)size.Width, (int)size.Height); 
 
                 // overlay region
