@@ -181,8 +181,8 @@ namespace PelraNia
             var height = Size.Height;
 
             var sectionHeaderHeight = 56f;
-            var buttonSize = 100f;
-            var buttonColor = Constants.menu_color;
+            var cellSize = 100f;
+            var headerColor = Constants.menu_color;
 
             //params
             Cells.Add(mainViewContainer = new GGGridView(298, 302)
@@ -198,9 +198,9 @@ namespace PelraNia
                     {
                         //header
                         {
-                            new GGGridView(buttonSize, sectionHeaderHeight)
+                            new GGGridView(cellSize, sectionHeaderHeight)
                             {
-                                BackgroundColor = buttonColor,
+                                BackgroundColor = headerColor,
                                 ColumnDefinitions = new GGGridLength[]
                                 {
                                     50f,
@@ -210,14 +210,14 @@ namespace PelraNia
                                 Cells =
                                 {
                                     {
-                                        new GGTextView(L.Filter.EventFilter.ToUpper(), buttonSize, buttonSize)
+                                        new GGTextView(L.Filter.EventFilter.ToUpper(), cellSize, cellSize)
                                         {
                                             TextColor = Color.White
                                         },
                                         0, 0, 2, 1
                                     },
                                     { 
-                                        new GGImageButtonView(Constants.ic_close_white_48dp, buttonSize, buttonSize, () => CloseViewCommand?.Invoke())
+                                        new GGImageButtonView(Constants.ic_close_white_48dp, cellSize, cellSize, () => CloseViewCommand?.Invoke())
                                         {
                                             TintColor = Constants.main_action_color
                                         }, 2, 0 
@@ -274,14 +274,14 @@ namespace PelraNia
                                 Cells =
                                 {
                                     { 
-                                        new GGButtonView(L.Filter.Reset, buttonSize, buttonSize, () => OnClear())
+                                        new GGButtonView(L.Filter.Reset, cellSize, cellSize, () => OnClear())
                                         {
                                             CornerRadius = 4,
                                             TextColor = Constants.menu_color
                                         }, 0, 0 
                                     },
                                     { 
-                                        new GGButtonView(L.Filter.Apply, buttonSize, buttonSize, () => OnApply())
+                                        new GGButtonView(L.Filter.Apply, cellSize, cellSize, () => OnApply())
                                         {
                                             CornerRadius = 4,
                                             BackgroundColor = Constants.menu_color,
@@ -295,7 +295,7 @@ namespace PelraNia
                 }, 0, 0);
 
             //sub views
-            Cells.Add(subViewContainer = new GGGridView(buttonSize, buttonSize)
+            Cells.Add(subViewContainer = new GGGridView(cellSize, cellSize)
 				{
 					IsVisible = false,
                     BackgroundColor = Color.FromArgb(0xff, 0xf9, 0xf9, 0xf9),
@@ -308,9 +308,9 @@ namespace PelraNia
                     {
                         //header
                         {
-                            new GGGridView(buttonSize, buttonSize)
+                            new GGGridView(cellSize, cellSize)
                             {
-                                BackgroundColor = buttonColor,
+                                BackgroundColor = headerColor,
                                 ColumnDefinitions = new GGGridLength[]
                                 {
                                     50f,
@@ -319,13 +319,13 @@ namespace PelraNia
                                 Cells =
                                 {
                                     {
-                                        new GGImageButtonView(Constants.ic_arrow_back_white_48dp, buttonSize, buttonSize, HideSubPage)
+                                        new GGImageButtonView(Constants.ic_arrow_back_white_48dp, cellSize, cellSize, HideSubPage)
                                         {
                                             TintColor = Constants.main_action_color
                                         }, 0, 0
                                     },
                                     {
-                                        (subViewTitle = new GGTextView("", buttonSize, buttonSize)
+                                        (subViewTitle = new GGTextView("", cellSize, cellSize)
                                         {
                                             TextColor = Color.White
                                         }), 1, 0
