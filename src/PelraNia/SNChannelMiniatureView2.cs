@@ -42,7 +42,7 @@ namespace PelraNia {
                 playIcon = new GGImageView(w/4, h/4) {
                     Center = new PointF(w/2, h/2),
                     AutoresizingMask = Autoresizing.LeftRightTopBottom,
-                    ImageSource = (GGImageSource) Constants.ic_play_arrow_white_48dp
+                    ImageSource = Constants.ic_play_arrow_white_48dp
                 },
                 timeText = new GGTextView(" " + Localization.T("LIVE"), w - 0 - 0, 22) {
                     Position      = new PointF(0, 0),
@@ -51,7 +51,7 @@ namespace PelraNia {
                     BackgroundColor = Color.FromArgb(127, Color.Black),
                     TextSize = 13,
                     TextAlign = TextAlign.Left,
-                    TextLineAlign = TextAlign.Right
+                    TextLineAlign = TextLineAlign.Top
                 }
             );
         }
@@ -88,7 +88,7 @@ namespace PelraNia {
             // Clears the old snapshot first so a reused tile never briefly shows the previous
             // channel's picture.
             this.imageView.ImageSource = null;
-            this.playIcon.ImageSource = (GGImageSource) Constants.ic_play_arrow_white_48dp;
+            this.playIcon.ImageSource = Constants.ic_play_arrow_white_48dp;
 
             try {
                 // A short delay lets rapid rebinds cancel before any snapshot work starts.
@@ -105,9 +105,7 @@ namespace PelraNia {
                     await Task.Delay(100);
                     if (token.IsCancellationRequested) return;
 
-                    var bytes = await channel.DownloadSnapshotAsync(240, 240);
-                    rawbytes = bytes;
-                    bytes = null;
+                    rawbytes = await channel.DownloadSnapshotAsync(240, 240);
 
                     // Resumes on the UI thread before the image view is touched, then checks
                     // again, because the token may have been cancelled during the download.
