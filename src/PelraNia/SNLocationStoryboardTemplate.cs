@@ -206,61 +206,61 @@ namespace PelraNia
 
                 public class OpenEvent : Result
                 {
-                    ISNEvent result0;
+                    ISNEvent itEvent;
 
                     public OpenEvent(ISNEvent itEvent)
                     {
-                        result0 = itEvent;
+                        this.itEvent = itEvent;
                     }
 
                     public override void Match(Action back, Action<ISNEvent> openevent, Action<SNEventFilter> openevents, Action<ISNPlan> openplan, Action<ISNChannel> openvideo)
                     {
-                        openevent(result0);
+                        openevent(itEvent);
                     }
                 }
 
                 public class OpenEvents : Result
                 {
-                    SNEventFilter result0;
+                    SNEventFilter filter;
 
                     public OpenEvents(SNEventFilter filter)
                     {
-                        result0 = filter;
+                        this.filter = filter;
                     }
 
                     public override void Match(Action back, Action<ISNEvent> openevent, Action<SNEventFilter> openevents, Action<ISNPlan> openplan, Action<ISNChannel> openvideo)
                     {
-                        openevents(result0);
+                        openevents(filter);
                     }
                 }
 
                 public class OpenPlan : Result
                 {
-                    ISNPlan result0;
+                    ISNPlan plan;
 
                     public OpenPlan(ISNPlan plan)
                     {
-                        result0 = plan;
+                        this.plan = plan;
                     }
 
                     public override void Match(Action back, Action<ISNEvent> openevent, Action<SNEventFilter> openevents, Action<ISNPlan> openplan, Action<ISNChannel> openvideo)
                     {
-                        openplan(result0);
+                        openplan(plan);
                     }
                 }
 
                 public class OpenVideo : Result
                 {
-                    ISNChannel result0;
+                    ISNChannel channel;
 
                     public OpenVideo(ISNChannel channel)
                     {
-                        result0 = channel;
+                        this.channel = channel;
                     }
 
                     public override void Match(Action back, Action<ISNEvent> openevent, Action<SNEventFilter> openevents, Action<ISNPlan> openplan, Action<ISNChannel> openvideo)
                     {
-                        openvideo(result0);
+                        openvideo(channel);
                     }
                 }
 
@@ -304,31 +304,31 @@ namespace PelraNia
 
                 public class OpenEvents : Result
                 {
-                    SNEventFilter result0;
+                    SNEventFilter filter;
 
                     public OpenEvents(SNEventFilter filter)
                     {
-                        result0 = filter;
+                        this.filter = filter;
                     }
 
                     public override void Match(Action back, Action<SNEventFilter> openevents, Action<ISNChannel> openvideo)
                     {
-                        openevents(result0);
+                        openevents(filter);
                     }
                 }
 
                 public class OpenVideo : Result
                 {
-                    ISNChannel result0;
+                    ISNChannel channel;
 
                     public OpenVideo(ISNChannel channel)
                     {
-                        result0 = channel;
+                        this.channel = channel;
                     }
 
                     public override void Match(Action back, Action<SNEventFilter> openevents, Action<ISNChannel> openvideo)
                     {
-                        openvideo(result0);
+                        openvideo(channel);
                     }
                 }
 
