@@ -98,11 +98,11 @@ internal class SNLocationStoryboard : SNLocationStoryboardTemplate, IDisposable
         BackAction.TryInvoke();
     }
 
-    protected override void Location(LocationState state, ISNZone arg1)
+    protected override void Location(LocationState state, ISNZone zone)
     {
         // The zone is stored before the page is built, because the details and plan screens read
         // _zone when they are created.
-        _zone = arg1;
+        _zone = zone;
 
         Location(state);
     }
@@ -117,11 +117,11 @@ internal class SNLocationStoryboard : SNLocationStoryboardTemplate, IDisposable
             screen.OpenEventsAction = state.CompleteWithOpenEvents;
             screen.OpenPlanAction = it => state.CompleteWithOpenPlan(it);
             screen.OpenVideoAction = state.CompleteWithOpenVideo;
-            screen.OpenEventAction = (e, ee) =>
+            screen.OpenEventAction = (e, events) =>
             {
                 // The list is saved before the state completes, since completing moves the flow
                 // straight to Event, which reads _proxyEvents.
-                _proxyEvents = ee;
+                _proxyEvents = events;
                 
                 state.CompleteWithOpenEvent(e);
             };
@@ -135,7 +135,7 @@ internal class SNLocationStoryboard : SNLocationStoryboardTemplate, IDisposable
         Plans(state, null);
     }
 
-    protected override void Plans(PlansState state, ISNPlan arg0)
+    protected override void Plans(PlansState state, ISNPlan plan)
     {
         MainPage = SNUtils.StoryboardShowReusablePage(locationPlanScreen, () => new SNLocationPlanScreen(_zone), screen =>
         {
@@ -143,55 +143,55 @@ internal class SNLocationStoryboard : SNLocationStoryboardTemplate, IDisposable
             screen.OpenVideoAction = state.CompleteWithOpenVideo;
             screen.OpenEventsAction = state.CompleteWithOpenEvents;
 
-            if (arg0 != null)
-                screen.LastActivePlanId = arg0.Id;
+            if (plan != null)
+                screen.LastActivePlanId = plan.Id;
         });
     }
 
-    protected override void PlansVideo(PlansVideoState state, ISNChannel arg1)
+    protected override void PlansVideo(PlansVideoState state, ISNChannel channel)
     {
         // The child storyboard gets the parent's setter so its pages show in the same host. It
         // runs under the flow's cancellation token.
         SNUtils.StoryboardShowStoryboard(videoStoryboard, new SNVideoStoryboard(_setter)
         {
             BackAction = state.CompleteWithBack,
-            Channel = arg1
+            Channel = channel
         }, it => it.RunFromStartVideo, cts.Token);
     }
 
-    protected override void PlansEvents(PlansEventsState state, SNEventFilter arg1)
+    protected override void PlansEvents(PlansEventsState state, SNEventFilter filter)
     {
         SNUtils.StoryboardShowStoryboard(eventsStoryboard, new SNEventsStoryboard(_setter)
         {
             BackAction = state.CompleteWithBack,
-            Filter = arg1,
+            Filter = filter,
         }, it => it.RunFromStart, cts.Token);
     }
 
-    protected override void Video(VideoState state, ISNChannel arg1)
+    protected override void Video(VideoState state, ISNChannel channel)
     {
         SNUtils.StoryboardShowStoryboard(videoStoryboard, new SNVideoStoryboard(_setter)
         {
             BackAction = state.CompleteWithBack,
-            Channel = arg1
+            Channel = channel
         }, it => it.RunFromStartVideo, cts.Token);
     }
     
-    protected override void Events(EventsState state, SNEventFilter arg1)
+    protected override void Events(EventsState state, SNEventFilter filter)
     {
         SNUtils.StoryboardShowStoryboard(eventsStoryboard, new SNEventsStoryboard(_setter)
         {
             BackAction = state.CompleteWithBack,
-            Filter = arg1,
+            Filter = filter,
         }, it => it.RunFromStart, cts.Token);
     }
 
-    protected override void Event(EventState state, ISNEvent arg1)
+    protected override void Event(EventState state, ISNEvent itEvent)
     {
         SNUtils.StoryboardShowStoryboard(fullEventStoryboard, new SNFullEventStoryboard(_setter)
         {
             BackAction = state.CompleteWithBack,
-            Event = arg1,
+            Event = itEvent,
             Events = _proxyEvents
             
         }, it => it.RunFromStart, cts.Token);
