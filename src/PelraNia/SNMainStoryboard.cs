@@ -37,7 +37,7 @@ namespace PelraNia {
             _setter = setter;
         }
 
-        protected override async void DeeplinkLoading(DeeplinkLoadingState state, System.Uri arg1)
+        protected override async void DeeplinkLoading(DeeplinkLoadingState state, System.Uri uri)
         {
             MainPage = SNUtils.StoryboardShowPage(waitScreen, new SNWaitScreen(Localization.T("Loading")), state.GetResult);
 
@@ -46,7 +46,7 @@ namespace PelraNia {
                 // A link either names video, which must load into a payload first, or carries
                 // sign-in data passed straight on; a null payload or any exception ends in the
                 // failed branch.
-                await SNDeeplink.FromAnyLink(arg1).MatchAsync
+                await SNDeeplink.FromAnyLink(uri).MatchAsync
                 (
                     async it => {
                         var payload = await SNDeeplinkLoader.LoadDeeplinkAsync(it);
@@ -70,9 +70,9 @@ namespace PelraNia {
             }
         }
 
-        protected override void DeeplinkVideo(DeeplinkVideoState state, object arg1)
+        protected override void DeeplinkVideo(DeeplinkVideoState state, object secret)
         {
-            var payload = (System.Tuple<PelraNia.Interfaces.ISNChannel, System.DateTime>)arg1;
+            var payload = (System.Tuple<PelraNia.Interfaces.ISNChannel, System.DateTime>)secret;
             SNUtils.StoryboardShowStoryboard(videoStoryboard, new SNVideoStoryboard(_setter) {
                 BackAction = state.CompleteWithBack,
                 Channel = payload.Item1,
@@ -80,13 +80,13 @@ namespace PelraNia {
             }, it => it.RunFromStartVideo, cts.Token);
         }
 
-        protected override async void PushLoading(PushLoadingState state, object arg1)
+        protected override async void PushLoading(PushLoadingState state, object pushNotification)
         {
             MainPage = SNUtils.StoryboardShowPage(waitScreen, new SNWaitScreen(Localization.T("Loading")), state.GetResult);
 
             try {
 
-                var payload = await SNPushNotification.LoadNotificationAsync((System.Collections.Generic.Dictionary<string, string>)arg1);
+                var payload = await SNPushNotification.LoadNotificationAsync((System.Collections.Generic.Dictionary<string, string>)pushNotification);
                 if (payload != null)
                 {
                     // The pushed event's server becomes the last used server, so the server screen
@@ -140,24 +140,24 @@ namespace PelraNia {
             }
         }
 
-        protected override void PushEventsList(PushEventsListState state, Interfaces.ISNEvent arg0) => SNUtils.StoryboardShowStoryboard(
+        protected override void PushEventsList(PushEventsListState state, Interfaces.ISNEvent itEvent) => SNUtils.StoryboardShowStoryboard(
             eventsStoryboard,
             new SNEventsStoryboard(_setter) {
                 BackAction = state.CompleteWithBack,
-                Filter = new(120, arg0.Channel.Zone) {
-                    Until = arg0.StartTime.AddSeconds(1),
+                Filter = new(120, itEvent.Channel.Zone) {
+                    Until = itEvent.StartTime.AddSeconds(1),
                 }
             },
             it => it.RunFromStart,
             cts.Token
         );
 
-        protected override void PushEvent(PushEventState state, Interfaces.ISNEvent arg1) => SNUtils.StoryboardShowStoryboard(
+        protected override void PushEvent(PushEventState state, Interfaces.ISNEvent itEvent) => SNUtils.StoryboardShowStoryboard(
             fullEventStoryboard,
             new SNFullEventStoryboard(_setter) {
                 BackAction = state.CompleteWithBack,
-                Event = arg1,
-                Events = new[] { arg1 },
+                Event = itEvent,
+                Events = new[] { itEvent },
             },
             it => it.RunFromStart,
             cts.Token
@@ -170,7 +170,7 @@ namespace PelraNia {
             try {
 
                 var servers = await SNServerCollection.GetAll();
-                var config1 = SNRemoteConfig.GetConfigAsync();
+                var configTask = SNRemoteConfig.GetConfigAsync();
 
                 try {
 
@@ -179,12 +179,12 @@ namespace PelraNia {
                         // Only on a first start with no stored servers does the client wait for
                         // remote settings, and for at most five seconds; after that the default
                         // server is skipped and startup goes on.
-                        await GGUtils.WhenAny(new Task[] { config1, Task.Delay(System.TimeSpan.FromSeconds(5)) });
+                        await GGUtils.WhenAny(new Task[] { configTask, Task.Delay(System.TimeSpan.FromSeconds(5)) });
 
-                        if (config1.IsCompleted)
+                        if (configTask.IsCompleted)
                         {
-                            // Config is fetched a second time rather than read from config1;
-                            // config1 has already finished here, so this await adds no further
+                            // Config is fetched a second time rather than read from configTask;
+                            // configTask has already finished here, so this await adds no further
                             // wait on that first request.
                             var remoteConfig = await SNRemoteConfig.GetConfigAsync();
 
@@ -228,7 +228,7 @@ namespace PelraNia {
             it => it.RunFromStart,
             cts.Token);
 
-        protected override void AddNewServer(AddNewServerState state, object arg1)
+        protected override void AddNewServer(AddNewServerState state, object code)
         {
             MainPage = SNUtils.StoryboardShowPage(addServerScreen, new SNAddServerScreen {
                 BackAction = state.CompleteWithBack,
@@ -236,7 +236,7 @@ namespace PelraNia {
 
             // Auto sign-in runs only when a sign-in link brought this state; opening the screen
             // from the server list passes null and shows an empty form.
-            if (arg1 is SNDeeplink.SingInPayload signIn) {
+            if (code is SNDeeplink.SingInPayload signIn) {
                 // This uses the screen just stored in addServerScreen by the line above, so the
                 // order of these two steps matters.
                 addServerScreen.Disposable.AutoLogin(signIn.ServerHost, signIn.Username, signIn.Password);
@@ -245,40 +245,40 @@ namespace PelraNia {
 
         protected override void AddNewServer(AddNewServerState state) => AddNewServer(state, null);
 
-        protected override void Location(LocationState state, Interfaces.ISNZone arg1) => SNUtils.StoryboardShowStoryboard(
+        protected override void Location(LocationState state, Interfaces.ISNZone zone) => SNUtils.StoryboardShowStoryboard(
             locationStoryboard,
             new SNLocationStoryboard(_setter) { BackAction = state.CompleteWithBack, },
-            it => { return token => it.RunFromStart(arg1, token); },
+            it => { return token => it.RunFromStart(zone, token); },
             cts.Token);
 
-        protected override void LocationEvents(LocationEventsState state, Interfaces.ISNZone arg1) => SNUtils.StoryboardShowStoryboard(eventsStoryboard,
+        protected override void LocationEvents(LocationEventsState state, Interfaces.ISNZone zone) => SNUtils.StoryboardShowStoryboard(eventsStoryboard,
             new SNEventsStoryboard(_setter) {
                 BackAction = state.CompleteWithBack,
-                Filter = new(120, arg1),
+                Filter = new(120, zone),
             },
             it => it.RunFromStart,
             cts.Token
         );
 
-        protected override void EmergencyNumber(EmergencyNumberState state, Interfaces.ISNZone arg1) => MainPage = SNUtils.StoryboardShowPage(
-            emergencyNumberScreen, new SNEmergencyNumberScreen(arg1) { BackAction = state.CompleteWithBack }, state.GetResult);
+        protected override void EmergencyNumber(EmergencyNumberState state, Interfaces.ISNZone zone) => MainPage = SNUtils.StoryboardShowPage(
+            emergencyNumberScreen, new SNEmergencyNumberScreen(zone) { BackAction = state.CompleteWithBack }, state.GetResult);
 
-        protected override void Unauthorized(UnauthorizedState state, Interfaces.ISNServer arg1) => MainPage = SNUtils.StoryboardShowPage(
-            unauthorizedScreen, new SNUnauthorizedScreen(arg1) { BackAction = state.CompleteWithBack }, state.GetResult);
+        protected override void Unauthorized(UnauthorizedState state, Interfaces.ISNServer server) => MainPage = SNUtils.StoryboardShowPage(
+            unauthorizedScreen, new SNUnauthorizedScreen(server) { BackAction = state.CompleteWithBack }, state.GetResult);
 
         /// <summary>
         /// The map's unauthorized state shares the unauthorized holder with the server list, so a
         /// new screen from either path replaces the other's.
         /// </summary>
-        protected override void MapUnauthorized(MapUnauthorizedState state, Interfaces.ISNServer arg1) => MainPage = SNUtils.StoryboardShowPage(
-            unauthorizedScreen, new SNUnauthorizedScreen(arg1) { BackAction = state.CompleteWithBack }, state.GetResult);
+        protected override void MapUnauthorized(MapUnauthorizedState state, Interfaces.ISNServer server) => MainPage = SNUtils.StoryboardShowPage(
+            unauthorizedScreen, new SNUnauthorizedScreen(server) { BackAction = state.CompleteWithBack }, state.GetResult);
 
         /// <summary>
         /// Opening the map without a location passes null, so no location is highlighted.
         /// </summary>
         protected override void Map(MapState state) => Map(state, null);
 
-        protected override void Map(MapState state, Interfaces.ISNZone arg1) => MainPage = SNUtils.StoryboardShowPage(mapScreen,
+        protected override void Map(MapState state, Interfaces.ISNZone zone) => MainPage = SNUtils.StoryboardShowPage(mapScreen,
             new SNMapScreen {
                 BackAction = state.CompleteWithBack,
                 OpenServerAction = state.CompleteWithOpenServer,
@@ -286,15 +286,15 @@ namespace PelraNia {
                 OpenAddServerAction = state.CompleteWithAddNewServer,
                 OpenSettingsAction = state.CompleteWithOpenSettings,
                 UnauthorizedAction = state.CompleteWithUnauthorized,
-                HighlightedLocation = arg1,
+                HighlightedLocation = zone,
             },
             state.GetResult
         );
 
-        protected override void MapLocation(MapLocationState state, Interfaces.ISNZone arg1) => SNUtils.StoryboardShowStoryboard(
+        protected override void MapLocation(MapLocationState state, Interfaces.ISNZone zone) => SNUtils.StoryboardShowStoryboard(
             locationStoryboard,
             new SNLocationStoryboard(_setter) { BackAction = state.CompleteWithBack, },
-            it => token => it.RunFromStart(arg1, token),
+            it => token => it.RunFromStart(zone, token),
             cts.Token);
 
         protected override void MapSettings(MapSettingsState state) => SNUtils.StoryboardShowStoryboard(
