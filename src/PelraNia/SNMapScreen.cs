@@ -157,11 +157,11 @@ namespace PelraNia
 
 				if (token.IsCancellationRequested) return;
 
-				SNServerCollection ss = await SNServerCollection.GetAll();
+				SNServerCollection servers = await SNServerCollection.GetAll();
 
 				// Falls back to the first server when the remembered id is missing; a null server
 				// clears the map.
-				OnSelectServer(ss.FirstOrDefault(it => it.ServerId == SNServerScreen.LastServerId) ?? ss.FirstOrDefault(), token);
+				OnSelectServer(servers.FirstOrDefault(it => it.ServerId == SNServerScreen.LastServerId) ?? servers.FirstOrDefault(), token);
 			}
 			catch (Exception ex) { ex.LogException(); }
 		}
@@ -180,9 +180,9 @@ namespace PelraNia
 		{
 			GGUtils.AsyncVoid(async () =>
 			{
-				var f = await SNServerCollection.DeleteCurrentServer();
+				var deleted = await SNServerCollection.DeleteCurrentServer();
 
-				if (f)
+				if (deleted)
 				{
 					// Exit then enter cancels the old screen token and reloads the remaining
 					// servers from scratch.
@@ -240,7 +240,7 @@ namespace PelraNia
 			catch (Exception ex) { ex.LogException(); }
 		}
 
-		void SetMarkers(ISNZone[] zz)
+		void SetMarkers(ISNZone[] shownZones)
 		{
 			// Clears the markers and the previous zone subscription first, so only the zones
 			// passed in stay observed.
@@ -248,10 +248,10 @@ namespace PelraNia
 			mapView.SetMarkers(new GGMapView.MarkerInfo[0]);
 			// Any zone change redraws all markers; the 50 ms throttle collapses bursts of changes
 			// into one redraw.
-			zonesSubscription.Disposable = zz.Select(it => it.Observe()).Merge().Throttle(TimeSpan.FromMilliseconds(50)).SubscribeWithTryCatchOnMainThread(xz =>
+			zonesSubscription.Disposable = shownZones.Select(it => it.Observe()).Merge().Throttle(TimeSpan.FromMilliseconds(50)).SubscribeWithTryCatchOnMainThread(_ =>
 			{
 				GGDebug.Trace("mapView.SetMarkers");
-				mapView.SetMarkers(zz.Select(it => new GGMapView.MarkerInfo
+				mapView.SetMarkers(shownZones.Select(it => new GGMapView.MarkerInfo
 				{
 					Latitude = it.Latitude,
 					Longtitude = it.Longitude,
