@@ -315,8 +315,8 @@ namespace PelraNia
 				// unarmed ones get a 38 px plain green dot.
 				var size = new Size(50, 50);
 				var g = gFunc(size);
-				var cx = (float)size.Width * 0.5f;
-				var cy = (float)size.Height * 0.5f;
+				var cx = size.Width * 0.5f;
+				var cy = size.Height * 0.5f;
 				g.FillEllipse(shadow, cx - 24, cy - 22, 48, 48);
 				g.FillEllipse(shadow, cx - 23, cy - 22, 46, 46);
 				g.FillEllipse(white, cx - 22, cy - 22, 44, 44);
@@ -328,8 +328,8 @@ namespace PelraNia
 			{
 				var size = new Size(38, 38);
 				var g = gFunc(size);
-				var cx = (float)size.Width * 0.5f;
-				var cy = (float)size.Height * 0.5f;
+				var cx = size.Width * 0.5f;
+				var cy = size.Height * 0.5f;
 				g.FillEllipse(shadow, cx - 17, cy - 15, 34, 34);
 				g.FillEllipse(shadow, cx - 16, cy - 15, 32, 32);
 				g.FillEllipse(white, cx - 15, cy - 15, 30, 30);
