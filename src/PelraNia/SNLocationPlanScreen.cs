@@ -119,11 +119,11 @@ namespace PelraNia {
                 // Picks the stream with the fewest pixels; First throws if the channel has no
                 // streams, which the tap handler logs.
                 var stream = Item.Channel.GetStreams().OrderBy(it => it.Width * it.Height).First();
-                var sz = new SizeF(stream.Width, stream.Height);
+                var streamSize = new SizeF(stream.Width, stream.Height);
                 // Requests a snapshot fitted into 240×240 keeping aspect, e.g. 1920×1080 becomes
                 // 240×135.
-                var sz2 = sz.ResizeToFitIn(240, 240).ToSize();
-                return await Item.Channel.DownloadSnapshotAsync(sz2.Width, sz2.Height);
+                var snapshotSize = streamSize.ResizeToFitIn(240, 240).ToSize();
+                return await Item.Channel.DownloadSnapshotAsync(snapshotSize.Width, snapshotSize.Height);
             }
             
             void OnVideo() {
