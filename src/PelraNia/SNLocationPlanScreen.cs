@@ -272,9 +272,7 @@ namespace PelraNia {
                     // even one.
                     if(plans.Length > (GGUtils.IsDebug ? 0 : 1))  {
                         menuButton.Visible = true;
-                        foreach(var plan_ in plans) {
-                            // Copy per iteration so each menu item's closure selects its own plan.
-                            var plan = plan_;
+                        foreach(var plan in plans) {
                             sidemenuView.Items.Add(new SNSidemenuItem(Constants.ic_map_white_48dp, plan.Name, () => SelectPlan(plan).DoNotAwait()));
                         }
                     } else {
