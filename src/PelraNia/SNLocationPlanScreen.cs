@@ -313,7 +313,7 @@ namespace PelraNia {
                 var h_ratio = 2000/(float)size.Height;
                 var ratio = GGUtils.Min(w_ratio, h_ratio);
                 imageContentSize = new SizeF(size.Width * ratio, size.Height * ratio).ToSize();
-                zoomableView.ContentSize = (SizeF)(imageContentSize) + new SizeF(40, 40);
+                zoomableView.ContentSize = imageContentSize + new SizeF(40, 40);
             }
         }
 
