@@ -101,7 +101,7 @@ namespace PelraNia
 							ColumnDefinitions = new GGGridLength[] { GGGridLength.Star, 40f },
 							Cells = {
 								{ (searchInputView = new GGTextInputView("", Localization.T("Search"), 100, 40) {
-									TextAlign = -1,
+									TextAlign = TORVITRO.TextAlign.Left,
 									TextColor = Constants.main_action_color,
 									HintColor = Constants.main_action_color_inactive,
 									TextChanged = OnSearchTextChanged

@@ -8,7 +8,7 @@ namespace PelraNia
             Margin = new GGThickness(16, 0, 16, 16);
             TextColor = Constants.ui_light_text_color;
             TextSize = 13;
-            TextAlign = -1;
+            TextAlign = TORVITRO.TextAlign.Left;
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace PelraNia
                 {
                     Position = new PointF(250, 0),
                     AutoresizingMask = Autoresizing.LeftHeight,
-                    TextAlign = 1,
+                    TextAlign = TORVITRO.TextAlign.Right,
                     TextColor = Constants.ui_light_text_color,
                     TextSize = Constants.ui_light_text_size
                 }

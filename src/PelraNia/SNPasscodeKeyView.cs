@@ -31,8 +31,8 @@ namespace PelraNia
                 buttonView = new GGButtonView(text, size - 2, size - 2, action) {
                     Center = new PointF(size / 2, size / 2),
                     CornerRadius = (int)size / 2 - 1,
-                    TextAlign = 0,
-                    TextLineAlign = 0,
+                    TextAlign = TORVITRO.TextAlign.Center,
+                    TextLineAlign = TORVITRO.TextLineAlign.Middle,
                     TextSize = 30,
                     TextColor = Constants.primary_color,
                     BackgroundColor = Color.WhiteSmoke

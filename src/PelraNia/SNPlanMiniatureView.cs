@@ -56,8 +56,8 @@ namespace PelraNia
                     AutoresizingMask = Autoresizing.WidthTop,
                     TextColor = Color.White,
                     TextSize = 13,
-                    TextAlign = -1,
-                    TextLineAlign = 0
+                    TextAlign = TORVITRO.TextAlign.Left,
+                    TextLineAlign = TORVITRO.TextLineAlign.Middle
                 }
             });
         }

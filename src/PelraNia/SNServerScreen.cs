@@ -82,7 +82,7 @@ namespace PelraNia
 								(searchInputView = new GGTextInputView("", Localization.T("Search"), width - 152, 40) {
 									Position = new PointF(12, 0),
 									AutoresizingMask = Autoresizing.WidthHeight,
-									TextAlign = -1,
+									TextAlign = TORVITRO.TextAlign.Left,
 									TextColor = Constants.main_action_color,
 									HintColor = Constants.main_action_color_inactive,
 									IsVisible = false,
