@@ -21,7 +21,7 @@ namespace PelraNia
 		public SNServerHeaderView(bool onDarkBg) : base(300, 70)
 		{
 			Disposables.Add(subscriptions);
-			float s = 100;
+			float cellSize = 100;
 
 			SubViews.Add(new GGGridView(300, 70)
 			{
@@ -30,16 +30,16 @@ namespace PelraNia
 				RowDefinitions = new[] { new GGGridLength(15), GGGridLength.Auto },
 				Cells =
 				{
-					{ activityView = new GGActivityLineView(Constants.primary_color, s, s) { Position = new PointF(0, 56), AutoresizingMask = GGView.Autoresizing.WidthBottom, IsVisible = false }, 0, 0 },
+					{ activityView = new GGActivityLineView(Constants.primary_color, cellSize, cellSize) { Position = new PointF(0, 56), AutoresizingMask = GGView.Autoresizing.WidthBottom, IsVisible = false }, 0, 0 },
 					{
 						new GGGridView(298, 302)
 						{
 							ColumnDefinitions = new[] { GGGridLength.Auto, new GGGridLength(55) },
 							Cells =
 							{
-								{ serverNameAndUser = new GGTextView("", s, s){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.ALIGN_CENTER, TextColor = onDarkBg ? Color.White : Color.DarkGray }, 0, 0 },
-								{ serverName = new GGTextView("", s, s){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.ALIGN_CENTER, TextColor = Color.Black }, 0, 0 },
-								{ warningButton = new GGImageButtonView(Constants.ic_warning_white_48dp, s, s, OnWarning){ Margin = new GGThickness(8), BackgroundColor = Color.Orange, CornerRadius = 5, IsVisible = false }, 1, 0 }
+								{ serverNameAndUser = new GGTextView("", cellSize, cellSize){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.ALIGN_CENTER, TextColor = onDarkBg ? Color.White : Color.DarkGray }, 0, 0 },
+								{ serverName = new GGTextView("", cellSize, cellSize){ Margin = new GGThickness(10, 0), TextAlign = GGTextView.ALIGN_CENTER, TextColor = Color.Black }, 0, 0 },
+								{ warningButton = new GGImageButtonView(Constants.ic_warning_white_48dp, cellSize, cellSize, OnWarning){ Margin = new GGThickness(8), BackgroundColor = Color.Orange, CornerRadius = 5, IsVisible = false }, 1, 0 }
 							}
 						},
 						0, 1
@@ -48,13 +48,13 @@ namespace PelraNia
 			});
 		}
 
-		public void SetSource(ISNServer s)
+		public void SetSource(ISNServer server)
 		{
 			// Old subscriptions are dropped first so a previous server can no longer write into
 			// the labels.
 			subscriptions.Clear();
 
-			if (s == null)
+			if (server == null)
 			{
 				activityView.IsVisible = false;
 				warningButton.IsVisible = false;
@@ -64,10 +64,10 @@ namespace PelraNia
 			{
 				// Shows the first organization name followed by " - " and the user name; with no
 				// organizations only the user name remains.
-				subscriptions.Add(s.ObservableOrganizations.SubscribeWithTryCatchOnMainThread((oo) => serverNameAndUser.Text = (oo == null ? "" : oo.Select((it) => it.Name + " - ").FirstOrDefault()) + s.Username));
+				subscriptions.Add(server.ObservableOrganizations.SubscribeWithTryCatchOnMainThread((organizations) => serverNameAndUser.Text = (organizations == null ? "" : organizations.Select((it) => it.Name + " - ").FirstOrDefault()) + server.Username));
 				// The warning button is visible exactly while the server reports an error.
-				subscriptions.Add(s.ObservableError.SubscribeWithTryCatchOnMainThread((it) => warningButton.IsVisible = it != null));
-				subscriptions.Add(s.ObservableIsUpdating.SubscribeWithTryCatchOnMainThread((it) => activityView.IsVisible = it));
+				subscriptions.Add(server.ObservableError.SubscribeWithTryCatchOnMainThread((it) => warningButton.IsVisible = it != null));
+				subscriptions.Add(server.ObservableIsUpdating.SubscribeWithTryCatchOnMainThread((it) => activityView.IsVisible = it));
 			}
 		}
 

@@ -151,16 +151,16 @@ namespace PelraNia
 				if (token.IsCancellationRequested) return;
 
 				// zeroing locations when loading data
-				var ss0 = await SNServerCollection.GetAll();
+				var allServers = await SNServerCollection.GetAll();
 				// Sends a location exit for every server before reselecting, resetting the
 				// location state for the new load.
-				foreach (var s in ss0)
+				foreach (var server in allServers)
 				{
-					SNRemoteLogger.SendLocationExit(s);
+					SNRemoteLogger.SendLocationExit(server);
 				}
 
-				SNServerCollection ss = await SNServerCollection.GetAll();
-				OnSelectServer(ss.FirstOrDefault(it => it.ServerId == LastServerId) ?? ss.FirstOrDefault());
+				SNServerCollection servers = await SNServerCollection.GetAll();
+				OnSelectServer(servers.FirstOrDefault(it => it.ServerId == LastServerId) ?? servers.FirstOrDefault());
 			}
 			catch (Exception ex) { ex.LogException(); }
 		}
@@ -169,9 +169,9 @@ namespace PelraNia
 		{
 			GGUtils.AsyncVoid(async () =>
 			{
-				var f = await SNServerCollection.DeleteCurrentServer();
+				var deleted = await SNServerCollection.DeleteCurrentServer();
 
-				if (f)
+				if (deleted)
 				{
 					OnExit();
 					OnEnter();

@@ -70,15 +70,15 @@ namespace PelraNia
 			};
 		}
 
-		void OnFillView(GGView v, object m, CancellationToken token)
+		void OnFillView(GGView view, object model, CancellationToken token)
 		{
-			var vw = v as SNPlaceView;
-			var item = m as ISNZone;
+			var placeView = view as SNPlaceView;
+			var zone = model as ISNZone;
 
-			vw.SetViewModel(new SNPlaceView.ViewModel(SNPlaceView.ViewModel.Types.AddPlace, item.Organization.Server, item.Organization, item));
+			placeView.SetViewModel(new SNPlaceView.ViewModel(SNPlaceView.ViewModel.Types.AddPlace, zone.Organization.Server, zone.Organization, zone));
 		}
 
-		public async void SetSource(ISNServer s)
+		public async void SetSource(ISNServer server)
 		{
 			// A new token cancels any location tracking started for the previously shown server.
 			var token = GGUtils.NewCts(ref cts).Token;
@@ -87,13 +87,13 @@ namespace PelraNia
 			{
 				// Recorded before loading so the header and side menu treat this server as
 				// current.
-				SNServerScreen.LastServerId = s?.ServerId;
+				SNServerScreen.LastServerId = server?.ServerId;
 
 				subscriptions.Clear();
 
-				serverHeaderView.SetSource(s);
+				serverHeaderView.SetSource(server);
 
-				if (s == null)
+				if (server == null)
 				{
 					zones = new ISNZone[0];
 					locationList.ItemsSource = new object[0];
@@ -102,7 +102,7 @@ namespace PelraNia
 				{
 					bool first = true;
 
-					subscriptions.Add(s.ObservableIsUpdating.SubscribeWithTryCatchOnMainThread((it) =>
+					subscriptions.Add(server.ObservableIsUpdating.SubscribeWithTryCatchOnMainThread((it) =>
 					{
 						// The list is filled on the first notification and after each finished
 						// update, not while an update runs.
@@ -111,15 +111,15 @@ namespace PelraNia
 							first = false;
 							// Zones are sorted by name; SetFilter works on this array and keeps the
 							// filter last set.
-							zones = s.GetZones().OrderBy(z => z.Name).ToArray();
+							zones = server.GetZones().OrderBy(z => z.Name).ToArray();
 							SetFilter(filter);
 						}
 					}));
 
-					await s.Update(true, true, true, true);
+					await server.Update(true, true, true, true);
 					// Location state starts only after the update finishes; an update failure is
 					// logged and skips it.
-					s.StartLocationsState(token);
+					server.StartLocationsState(token);
 				}
 			}
 			catch (Exception ex)
