@@ -27,7 +27,7 @@ namespace PelraNia
 		}
 		string _currentPasscode = "";
 
-		public SNPasscodeScreen(float www, float hhh) : base(www, hhh)
+		public SNPasscodeScreen(float width, float height) : base(width, height)
 		{
 			Position = new PointF(0, 0);
 			AutoresizingMask = Autoresizing.WidthHeight;
@@ -35,35 +35,35 @@ namespace PelraNia
 
 			BackgroundColor = Color.WhiteSmoke;
 
-			var s1 = Size.Width - 70;
-			var s2 = Size.Height - 50;
-			var s3 = GGUtils.Min(GGUtils.Min(s1 / 5, s2 / 5), 100);
-			var s4 = s3 * 3;
-			var s5 = s3 * 5;
-			var s9 = s3 - 10;
+			var availableWidth = Size.Width - 70;
+			var availableHeight = Size.Height - 50;
+			var itemWidth = GGUtils.Min(GGUtils.Min(availableWidth / 5, availableHeight / 5), 100);
+			var panelWidth = itemWidth * 3;
+			var panelHeight = itemWidth * 5;
+			var buttonWidth = itemWidth - 10;
 
-			var s6 = s4 / 6;
-			var s10 = s5 / 10;
+			var gridCell = panelWidth / 6;
+			var gridCellV = panelHeight / 10;
 
-			SubViews.Add(panel = new GGView(s4, s5)
+			SubViews.Add(panel = new GGView(panelWidth, panelHeight)
 			{
 				Center = new PointF(Size.Width / 2, Size.Height / 2),
 				AutoresizingMask = Autoresizing.LeftRightTopBottom,
 				SubViews =
 				{
-					new GGTextView(Localization.T("Enter your PIN"), s4, s9 / 2) { Center = new PointF(3f * s6, 0.5f * s10), TextSize = 16 },
-					(passText = new GGTextView("", s4, s9 / 2) { Center = new PointF(3f * s6, 1.5f * s10), TextSize = 25 }),
+					new GGTextView(Localization.T("Enter your PIN"), panelWidth, buttonWidth / 2) { Center = new PointF(3f * gridCell, 0.5f * gridCellV), TextSize = 16 },
+					(passText = new GGTextView("", panelWidth, buttonWidth / 2) { Center = new PointF(3f * gridCell, 1.5f * gridCellV), TextSize = 25 }),
 
-					new SNPasscodeKeyView("1", s9, OnKey1) { Center = new PointF(1f * s6, 3f * s10) },
-					new SNPasscodeKeyView("2", s9, OnKey2) { Center = new PointF(3f * s6, 3f * s10) },
-					new SNPasscodeKeyView("3", s9, OnKey3) { Center = new PointF(5f * s6, 3f * s10) },
-					new SNPasscodeKeyView("4", s9, OnKey4) { Center = new PointF(1f * s6, 5f * s10) },
-					new SNPasscodeKeyView("5", s9, OnKey5) { Center = new PointF(3f * s6, 5f * s10) },
-					new SNPasscodeKeyView("6", s9, OnKey6) { Center = new PointF(5f * s6, 5f * s10) },
-					new SNPasscodeKeyView("7", s9, OnKey7) { Center = new PointF(1f * s6, 7f * s10) },
-					new SNPasscodeKeyView("8", s9, OnKey8) { Center = new PointF(3f * s6, 7f * s10) },
-					new SNPasscodeKeyView("9", s9, OnKey9) { Center = new PointF(5f * s6, 7f * s10) },
-					new SNPasscodeKeyView("0", s9, OnKey0) { Center = new PointF(3f * s6, 9f * s10) }
+					new SNPasscodeKeyView("1", buttonWidth, OnKey1) { Center = new PointF(1f * gridCell, 3f * gridCellV) },
+					new SNPasscodeKeyView("2", buttonWidth, OnKey2) { Center = new PointF(3f * gridCell, 3f * gridCellV) },
+					new SNPasscodeKeyView("3", buttonWidth, OnKey3) { Center = new PointF(5f * gridCell, 3f * gridCellV) },
+					new SNPasscodeKeyView("4", buttonWidth, OnKey4) { Center = new PointF(1f * gridCell, 5f * gridCellV) },
+					new SNPasscodeKeyView("5", buttonWidth, OnKey5) { Center = new PointF(3f * gridCell, 5f * gridCellV) },
+					new SNPasscodeKeyView("6", buttonWidth, OnKey6) { Center = new PointF(5f * gridCell, 5f * gridCellV) },
+					new SNPasscodeKeyView("7", buttonWidth, OnKey7) { Center = new PointF(1f * gridCell, 7f * gridCellV) },
+					new SNPasscodeKeyView("8", buttonWidth, OnKey8) { Center = new PointF(3f * gridCell, 7f * gridCellV) },
+					new SNPasscodeKeyView("9", buttonWidth, OnKey9) { Center = new PointF(5f * gridCell, 7f * gridCellV) },
+					new SNPasscodeKeyView("0", buttonWidth, OnKey0) { Center = new PointF(3f * gridCell, 9f * gridCellV) }
 				}
 			});
 		}
