@@ -119,7 +119,7 @@ namespace PelraNia
 			for (float t = 0; t < time; t += step)
 			{
 				await Task.Delay(TimeSpan.FromSeconds(step));
-				var dx = (float)(Math.Sin((double)(t * power)) * 10);
+				var dx = (float)(Math.Sin(t * power) * 10);
 				panel.SetCenter(Size.Width / 2 + dx, Size.Height / 2);
 			}
 			panel.SetCenter(Size.Width / 2, Size.Height / 2);
