@@ -164,8 +164,8 @@ namespace PelraNia
 			await Task.Delay(150);
 			var step = 1f / 60;
 			var time = 0.4f;
-			var pixel_move = Math.PI * 2 * 3;
-			var speed = (float)(pixel_move / time);
+			var totalPhase = Math.PI * 2 * 3;
+			var speed = (float)(totalPhase / time);
 			// 6π over 0.4 s gives three full sine cycles across the animation.
 			for (float t = 0; t < time; t += step)
 			{
