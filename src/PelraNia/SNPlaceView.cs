@@ -51,7 +51,7 @@ namespace PelraNia
         }
 
         private readonly GGTextView title;
-        private readonly GGTextView details1;
+        private readonly GGTextView detailsView;
         private readonly GGImageView smallIcon1;
         private readonly GGImageView smallIcon2;
         private readonly GGButtonView moreButton;
@@ -94,7 +94,7 @@ namespace PelraNia
                             TailTruncation = true,
                             BackgroundColor = Color.Transparent
                         }),
-                        (details1 = new GGTextView(String.Empty, w - 16 - 80, 24)
+                        (detailsView = new GGTextView(String.Empty, w - 16 - 80, 24)
                         {
                             Position = new PointF(8, 8 + 32),
                             AutoresizingMask = Autoresizing.WidthBottom,
@@ -213,35 +213,34 @@ namespace PelraNia
 
         private void InitZoneView()
         {
-            var c = Model.Server;
-            var o = Model.Organization;
-            var z = Model.Zone;
-            title.Text = z.Name;
+            var server = Model.Server;
+            var zone = Model.Zone;
+            title.Text = zone.Name;
             title.TextColor = Color.Black;
-            details1.Text = "";
+            detailsView.Text = "";
 
             moreButton.Visible = true;
             moreIcon.Visible = true;
 
             smallIcon1.Visible = true;
             smallIcon1.TintColor = Color.Black;
-            smallIcon1.ImageSource = z.IsPushNotificationsEnabled ? Constants.ic_notifications_on_white_48dp : Constants.ic_notifications_off_white_48dp;
-            subscribtions.Add(c.Subscriptions.Observe().Where(it => it.Item1.ZoneId == z.Id)
+            smallIcon1.ImageSource = zone.IsPushNotificationsEnabled ? Constants.ic_notifications_on_white_48dp : Constants.ic_notifications_off_white_48dp;
+            subscribtions.Add(server.Subscriptions.Observe().Where(it => it.Item1.ZoneId == zone.Id)
                     .Subscribe(change => GGDirector.Instance.PostOnMainThread(() => smallIcon1.ImageSource =
-                        (z.IsPushNotificationsEnabled ? Constants.ic_notifications_on_white_48dp : Constants.ic_notifications_off_white_48dp))));
+                        (zone.IsPushNotificationsEnabled ? Constants.ic_notifications_on_white_48dp : Constants.ic_notifications_off_white_48dp))));
 
             smallIcon2.Visible = true;
             smallIcon2.TintColor = Color.Black;
-            smallIcon2.ImageSource = z.SecurityEnabled ? Constants.ic_lock_white_48dp : Constants.ic_lock_open_white_48dp;
-            subscribtions.Add(z.Observe().Subscribe(it => GGDirector.Instance.PostOnMainThread(() => smallIcon2.ImageSource =
-                        (z.SecurityEnabled ? Constants.ic_lock_white_48dp : Constants.ic_lock_open_white_48dp))));
+            smallIcon2.ImageSource = zone.SecurityEnabled ? Constants.ic_lock_white_48dp : Constants.ic_lock_open_white_48dp;
+            subscribtions.Add(zone.Observe().Subscribe(it => GGDirector.Instance.PostOnMainThread(() => smallIcon2.ImageSource =
+                        (zone.SecurityEnabled ? Constants.ic_lock_white_48dp : Constants.ic_lock_open_white_48dp))));
         }
 
         private void InitError(string text, string details)
         {
             title.Text = text;
             title.TextColor = Constants.error_text_color;
-            details1.Text = details;
+            detailsView.Text = details;
 
             smallIcon1.Visible = true;
             smallIcon1.ImageSource = Constants.ic_warning_white_48dp;
@@ -272,8 +271,8 @@ namespace PelraNia
 
         private void InitNoPlacesView()
         {
-            var zone = Model.Organization;
-            InitError(Localization.T("Places not found"), zone.Name);
+            var organization = Model.Organization;
+            InitError(Localization.T("Places not found"), organization.Name);
         }
     }
 }
