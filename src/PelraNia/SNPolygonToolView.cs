@@ -8,10 +8,10 @@ namespace PelraNia
 {
     internal class SNPolygonToolView : GGCustomView
     {
-        private readonly int radius = 50;
+        private readonly int handleSize = 50;
 
         private readonly Pen pen, penReadonly;
-        private readonly Brush brush1, brush2;
+        private readonly Brush pointBrush, selectedPointBrush;
 
         public readonly int frameWidth, frameHeight;
 
@@ -24,8 +24,8 @@ namespace PelraNia
         {
             this.pen = new Pen(baseColor, 3);
             this.penReadonly = new Pen(baseColor, 2);
-            this.brush1 = new SolidBrush(Color.FromArgb(63, baseColor));
-            this.brush2 = new SolidBrush(Color.FromArgb(95, baseColor));
+            this.pointBrush = new SolidBrush(Color.FromArgb(63, baseColor));
+            this.selectedPointBrush = new SolidBrush(Color.FromArgb(95, baseColor));
 
             // Frame aspect sizes are kept at least 16 and 9, also avoiding division by zero in the
             // mapping.
@@ -53,8 +53,8 @@ namespace PelraNia
         {
             this.pen = new Pen(baseColor, 3);
             this.penReadonly = new Pen(baseColor, 2);
-            this.brush1 = new SolidBrush(Color.FromArgb(63, baseColor));
-            this.brush2 = new SolidBrush(Color.FromArgb(95, baseColor));
+            this.pointBrush = new SolidBrush(Color.FromArgb(63, baseColor));
+            this.selectedPointBrush = new SolidBrush(Color.FromArgb(95, baseColor));
 
             this.frameWidth = Math.Max(16, frameWidth);
             this.frameHeight = Math.Max(9, frameHeight);
@@ -83,7 +83,7 @@ namespace PelraNia
             for (int i = 0; i < Points.Length && !IsReadonly; i++)
             {
                 var p = PointToScreen(Points[i]);
-                g.FillEllipse(selected.Contains(i) ? brush2 : brush1, p.X - radius / 2, p.Y - radius / 2, radius, radius);
+                g.FillEllipse(selected.Contains(i) ? selectedPointBrush : pointBrush, p.X - handleSize / 2, p.Y - handleSize / 2, handleSize, handleSize);
             }
 
             // The center cross is drawn only for editable polygons of three or more points.
@@ -110,12 +110,12 @@ namespace PelraNia
 
                 // Each vertex and the centroid compete by squared distance; picking the centroid
                 // selects every index, so dragging it moves the whole polygon.
-                var vp = Points.Select((it, i) => new { i = new int[] { i }, d = GGUtils.SqrDist(it.X, it.Y, tp.X, tp.Y) })
+                var nearest = Points.Select((it, i) => new { i = new int[] { i }, d = GGUtils.SqrDist(it.X, it.Y, tp.X, tp.Y) })
                     .Concat(new [] {
                         new { i = Enumerable.Range(0, Points.Length).ToArray(), d = GetMiddlePoint().ToValueMonad(it => GGUtils.SqrDist(it.X, it.Y, tp.X, tp.Y)).ToResult()}
                     }).OrderBy(it => it.d).Select(it => it.i).First();
                 selected.Clear();
-                selected.AddRange(vp);
+                selected.AddRange(nearest);
             }
             if (t.IsUp)
             {
@@ -128,9 +128,9 @@ namespace PelraNia
             {
                 var pt = ScreenToPoint(new PointF(t.X, t.Y));
 
-                var diffpt = ScreenToPoint(new PointF(t.PrevX, t.PrevY));
+                var prevPt = ScreenToPoint(new PointF(t.PrevX, t.PrevY));
 
-                var delta = new PointF(pt.X - diffpt.X, pt.Y - diffpt.Y);
+                var delta = new PointF(pt.X - prevPt.X, pt.Y - prevPt.Y);
 
                 foreach (var s in selected)
                     Points[s] = new PointF(GGUtils.Clamp(Points[s].X + delta.X, 0, 1), GGUtils.Clamp(Points[s].Y + delta.Y, 0, 1));
