@@ -124,10 +124,10 @@ namespace PelraNia
         PointF ViewToVideo(float x, float y)
         {
             // The letterbox scale is the smaller of width and height ratios, so the whole video
-            // fits the view; the names scx/scy are swapped but the minimum is the same.
-            var scy = this.Size.Width / videoWidth;
-            var scx = this.Size.Height / videoHeight;
-            var sc = Math.Min(scx, scy);
+            // fits the view.
+            var scx = this.Size.Width / videoWidth;
+            var scy = this.Size.Height / videoHeight;
+            var sc = Math.Min(scy, scx);
             var w = videoWidth * sc;
             var h = videoHeight * sc;
 
@@ -143,9 +143,9 @@ namespace PelraNia
         {
             var cx = this.Size.Width / 2;
             var cy = this.Size.Height / 2;
-            var scy = this.Size.Width / videoWidth;
-            var scx = this.Size.Height / videoHeight;
-            var sc = Math.Min(scx, scy);
+            var scx = this.Size.Width / videoWidth;
+            var scy = this.Size.Height / videoHeight;
+            var sc = Math.Min(scy, scx);
             var w = videoWidth * sc;
             var h = videoHeight * sc;
             var x0 = cx - (w / 2);
