@@ -163,23 +163,23 @@ namespace PelraNia
 			var unsubscribe_url = data.TryGetValue("unsubscribe_url",out string id5) ? id5.ToString() : "";
 
 			var all = await SNServerCollection.GetAll();
-			var ss = all.Where(it=> it.ServerId == source_notification_id).ToList();
+			var servers = all.Where(it=> it.ServerId == source_notification_id).ToList();
 			// Update failures on individual servers are swallowed so one unreachable server does
 			// not stop the lookup.
-			await GGUtils.WhenAll(ss.Select(it=>GGUtils.DoNotThrow(it.Update(true,true,false,false))));
-			var zz = ss.SelectMany(it=>it.GetZones()).Where(it=>it.Id == zone_id).ToList();
-			await GGUtils.WhenAll(zz.Select(it=>it.Channels.UpdateAsync()));
-			var cc = zz.SelectMany(it=>it.Channels).FirstOrDefault(it=>it.Id == channel_id);
-			if( cc != null)
+			await GGUtils.WhenAll(servers.Select(it=>GGUtils.DoNotThrow(it.Update(true,true,false,false))));
+			var zones = servers.SelectMany(it=>it.GetZones()).Where(it=>it.Id == zone_id).ToList();
+			await GGUtils.WhenAll(zones.Select(it=>it.Channels.UpdateAsync()));
+			var channel = zones.SelectMany(it=>it.Channels).FirstOrDefault(it=>it.Id == channel_id);
+			if( channel != null)
 			{
-				var evnt = await cc.GetEventAsync(event_id);
+				var evnt = await channel.GetEventAsync(event_id);
 				return evnt;
 			}
 
 			// When no matching zone exists on any saved server, the notification's unsubscribe
 			// address is called so the server can stop sending pushes for it; the failure alert is
 			// still shown.
-			if( zz.Count == 0)
+			if( zones.Count == 0)
 				await GGUtils.DoNotThrow(new SNRestApi().DeleteRequestAsync(unsubscribe_url));
 
 			await new GGAlert{ Title = Localization.T("Event loading failed"), NegativeButton = "OK" }.GetResult();
@@ -196,14 +196,14 @@ namespace PelraNia
 
     public static void SendLocationEnter(this ISNZone self)
     {
-			var k = self.Organization.Server;
+			var server = self.Organization.Server;
 			// Repeated enters into the same location are not logged again; entering another
 			// location replaces the stored one without sending an exit.
-			if( serverId_locationId.ContainsKey(k.ServerId) && serverId_locationId[k.ServerId] == self.Id) return;
-			serverId_locationId[k.ServerId] = self.Id;
+			if( serverId_locationId.ContainsKey(server.ServerId) && serverId_locationId[server.ServerId] == self.Id) return;
+			serverId_locationId[server.ServerId] = self.Id;
 			// The location id is inserted without quotes, so the JSON is valid only when the id is
 			// numeric.
-			k.LogEvent($"{{\"event\": \"enter_location\", \"data\": {{\"location_id\": {self.Id} }} }}");
+			server.LogEvent($"{{\"event\": \"enter_location\", \"data\": {{\"location_id\": {self.Id} }} }}");
     }
 
     public static void SendLocationExit(this ISNServer self)
@@ -331,22 +331,22 @@ namespace PelraNia
 			var server = (await GetAll()).FirstOrDefault(it=> it.ServerId == SNServerScreen.LastServerId);
 			if( server is not null && await DeleteServer(server))
 			{
-				var server2 = (await GetAll()).FirstOrDefault();
+				var firstServer = (await GetAll()).FirstOrDefault();
 				// After deletion the first remaining server becomes current, or none when the
 				// collection is now empty.
-				SNServerScreen.LastServerId = server2 is null ? null : server2.ServerId;
+				SNServerScreen.LastServerId = firstServer is null ? null : firstServer.ServerId;
 				return true;
 			}
 			return false;
 		}
 
-		public static async Task<bool> DeleteServer(ISNServer s)
+		public static async Task<bool> DeleteServer(ISNServer server)
 		{
 			var alert = new GGAlert
 			{
 				Icon = Constants.red_ic_delete_white_48dp,
 			  Title = L.SignOut,
-				Message = L.AreYouSureYouWantToSignOut+"?\n\n"+s.ServerAddress+"\n\n"+s.Username,
+				Message = L.AreYouSureYouWantToSignOut+"?\n\n"+server.ServerAddress+"\n\n"+server.Username,
 			  PositiveButton = L.SignOut,
 			  NegativeButton = L.Cancel,
 			};
@@ -355,8 +355,8 @@ namespace PelraNia
 				var all = await GetAll();
 				// Removal happens before unregistering, so the account is gone locally even if the
 				// server call fails.
-				all.Remove(s);
-				await GGUtils.DoNotThrow(s.Unregister());
+				all.Remove(server);
+				await GGUtils.DoNotThrow(server.Unregister());
 				return true;
 			}
 			return false;
