@@ -172,8 +172,7 @@ namespace PelraNia
 			var channel = zones.SelectMany(it=>it.Channels).FirstOrDefault(it=>it.Id == channel_id);
 			if( channel != null)
 			{
-				var evnt = await channel.GetEventAsync(event_id);
-				return evnt;
+				return await channel.GetEventAsync(event_id);
 			}
 
 			// When no matching zone exists on any saved server, the notification's unsubscribe
