@@ -13,20 +13,20 @@ namespace PelraNia
 	public class SNSectionCheckboxView : GGView
 	{
 		private readonly System.Action<bool> onChange;
-		private bool yes;
+		private bool isChecked;
 		private readonly GGImageView iconView;
 		private readonly GGTextView textView;
 		private readonly GGImageView imageView;
 
 		public bool Checked
 		{
-			get => yes;
+			get => isChecked;
 			set
 			{
-				yes = value;
+				isChecked = value;
 				// Unchecked shows no image at all, not an empty box.
-				imageView.ImageSource = yes ? Constants.ic_check_white_48dp : null;
-				textView.IsTextBold = yes;
+				imageView.ImageSource = isChecked ? Constants.ic_check_white_48dp : null;
+				textView.IsTextBold = isChecked;
 			}
 		}
 

@@ -11,7 +11,7 @@ namespace PelraNia
 	/// </summary>
 	public class SNSectionHeaderView : GGView
 	{
-		const int _height = 2;
+		const int lineHeight = 2;
 		public SNSectionHeaderView(string text) : base(300, 42)
 		{
 			var frameWidth = 300;
@@ -27,7 +27,7 @@ namespace PelraNia
 					TextSize = 14,
 					TextColor = System.Drawing.Color.DarkGray,
 				},
-				new GGView(frameWidth, _height) 
+				new GGView(frameWidth, lineHeight) 
 				{
 					Position = new System.Drawing.PointF(0, frameHeight), 
 					AutoresizingMask = Autoresizing.WidthBottom, 

@@ -14,26 +14,26 @@ namespace PelraNia
 		readonly GGImageView imageView;
 		readonly GGTextView textView;
 
-		bool yes;
+		bool isChecked;
 
 		public event Action IsCheckedChanged = null;
 		public bool Checked
 		{
 			get
 			{
-				return yes;
+				return isChecked;
 			}
 			set
 			{
 				// Setting the value always raises IsCheckedChanged, even when it does not change.
-				yes = value;
-				imageView.ImageSource = yes ? Constants.ic_check_white_48dp : null;
-				textView.IsTextBold = yes;
+				isChecked = value;
+				imageView.ImageSource = isChecked ? Constants.ic_check_white_48dp : null;
+				textView.IsTextBold = isChecked;
 				GGUtils.CallEvent(IsCheckedChanged);
 			}
 		}
 
-		public SNSectionRadioView(string text, bool yes) : base(300, 48)
+		public SNSectionRadioView(string text, bool value) : base(300, 48)
 		{
 			SubViews.AddRange(
 				new GGButtonView(300, 48, OnCheckboxTapped) { Position = new PointF(0, 0), AutoresizingMask = Autoresizing.WidthHeight },
@@ -47,7 +47,7 @@ namespace PelraNia
 				},
 				imageView = new GGImageView(24, 24) { Center = new PointF(275, 24), AutoresizingMask = Autoresizing.LeftBottom, TintColor = Constants.menu_color }
 			);
-			Checked = yes;
+			Checked = value;
 		}
 
 		void OnCheckboxTapped()
