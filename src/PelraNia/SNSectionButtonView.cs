@@ -51,7 +51,7 @@ namespace PelraNia {
                     Center = new PointF(276, 24),
                     AutoresizingMask = Autoresizing.LeftBottom,
                     TintColor = Constants.ui_dark_text_color,
-                    ImageSource = (GGImageSource) Constants.ic_chevron_right_white_48dp
+                    ImageSource = Constants.ic_chevron_right_white_48dp
                 }
             );
         }
