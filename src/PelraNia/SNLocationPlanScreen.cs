@@ -119,11 +119,11 @@ namespace PelraNia {
                 // Picks the stream with the fewest pixels; First throws if the channel has no
                 // streams, which the tap handler logs.
                 var stream = Item.Channel.GetStreams().OrderBy(it => it.Width * it.Height).First();
-                var sz = new SizeF(stream.Width, stream.Height);
+                var streamSize = new SizeF(stream.Width, stream.Height);
                 // Requests a snapshot fitted into 240×240 keeping aspect, e.g. 1920×1080 becomes
                 // 240×135.
-                var sz2 = sz.ResizeToFitIn(240, 240).ToSize();
-                return await Item.Channel.DownloadSnapshotAsync(sz2.Width, sz2.Height);
+                var snapshotSize = streamSize.ResizeToFitIn(240, 240).ToSize();
+                return await Item.Channel.DownloadSnapshotAsync(snapshotSize.Width, snapshotSize.Height);
             }
             
             void OnVideo() {
@@ -272,9 +272,7 @@ namespace PelraNia {
                     // even one.
                     if(plans.Length > (GGUtils.IsDebug ? 0 : 1))  {
                         menuButton.Visible = true;
-                        foreach(var plan_ in plans) {
-                            // Copy per iteration so each menu item's closure selects its own plan.
-                            var plan = plan_;
+                        foreach(var plan in plans) {
                             sidemenuView.Items.Add(new SNSidemenuItem(Constants.ic_map_white_48dp, plan.Name, () => SelectPlan(plan).DoNotAwait()));
                         }
                     } else {
@@ -315,7 +313,7 @@ namespace PelraNia {
                 var h_ratio = 2000/(float)size.Height;
                 var ratio = GGUtils.Min(w_ratio, h_ratio);
                 imageContentSize = new SizeF(size.Width * ratio, size.Height * ratio).ToSize();
-                zoomableView.ContentSize = (SizeF)(imageContentSize) + new SizeF(40, 40);
+                zoomableView.ContentSize = imageContentSize + new SizeF(40, 40);
             }
         }
 

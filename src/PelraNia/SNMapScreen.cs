@@ -101,7 +101,7 @@ namespace PelraNia
 							ColumnDefinitions = new GGGridLength[] { GGGridLength.Star, 40f },
 							Cells = {
 								{ (searchInputView = new GGTextInputView("", Localization.T("Search"), 100, 40) {
-									TextAlign = -1,
+									TextAlign = TORVITRO.TextAlign.Left,
 									TextColor = Constants.main_action_color,
 									HintColor = Constants.main_action_color_inactive,
 									TextChanged = OnSearchTextChanged
@@ -157,11 +157,11 @@ namespace PelraNia
 
 				if (token.IsCancellationRequested) return;
 
-				SNServerCollection ss = await SNServerCollection.GetAll();
+				SNServerCollection servers = await SNServerCollection.GetAll();
 
 				// Falls back to the first server when the remembered id is missing; a null server
 				// clears the map.
-				OnSelectServer(ss.FirstOrDefault(it => it.ServerId == SNServerScreen.LastServerId) ?? ss.FirstOrDefault(), token);
+				OnSelectServer(servers.FirstOrDefault(it => it.ServerId == SNServerScreen.LastServerId) ?? servers.FirstOrDefault(), token);
 			}
 			catch (Exception ex) { ex.LogException(); }
 		}
@@ -180,9 +180,9 @@ namespace PelraNia
 		{
 			GGUtils.AsyncVoid(async () =>
 			{
-				var f = await SNServerCollection.DeleteCurrentServer();
+				var deleted = await SNServerCollection.DeleteCurrentServer();
 
-				if (f)
+				if (deleted)
 				{
 					// Exit then enter cancels the old screen token and reloads the remaining
 					// servers from scratch.
@@ -240,7 +240,7 @@ namespace PelraNia
 			catch (Exception ex) { ex.LogException(); }
 		}
 
-		void SetMarkers(ISNZone[] zz)
+		void SetMarkers(ISNZone[] shownZones)
 		{
 			// Clears the markers and the previous zone subscription first, so only the zones
 			// passed in stay observed.
@@ -248,10 +248,10 @@ namespace PelraNia
 			mapView.SetMarkers(new GGMapView.MarkerInfo[0]);
 			// Any zone change redraws all markers; the 50 ms throttle collapses bursts of changes
 			// into one redraw.
-			zonesSubscription.Disposable = zz.Select(it => it.Observe()).Merge().Throttle(TimeSpan.FromMilliseconds(50)).SubscribeWithTryCatchOnMainThread(xz =>
+			zonesSubscription.Disposable = shownZones.Select(it => it.Observe()).Merge().Throttle(TimeSpan.FromMilliseconds(50)).SubscribeWithTryCatchOnMainThread(_ =>
 			{
 				GGDebug.Trace("mapView.SetMarkers");
-				mapView.SetMarkers(zz.Select(it => new GGMapView.MarkerInfo
+				mapView.SetMarkers(shownZones.Select(it => new GGMapView.MarkerInfo
 				{
 					Latitude = it.Latitude,
 					Longtitude = it.Longitude,
@@ -315,8 +315,8 @@ namespace PelraNia
 				// unarmed ones get a 38 px plain green dot.
 				var size = new Size(50, 50);
 				var g = gFunc(size);
-				var cx = (float)size.Width * 0.5f;
-				var cy = (float)size.Height * 0.5f;
+				var cx = size.Width * 0.5f;
+				var cy = size.Height * 0.5f;
 				g.FillEllipse(shadow, cx - 24, cy - 22, 48, 48);
 				g.FillEllipse(shadow, cx - 23, cy - 22, 46, 46);
 				g.FillEllipse(white, cx - 22, cy - 22, 44, 44);
@@ -328,8 +328,8 @@ namespace PelraNia
 			{
 				var size = new Size(38, 38);
 				var g = gFunc(size);
-				var cx = (float)size.Width * 0.5f;
-				var cy = (float)size.Height * 0.5f;
+				var cx = size.Width * 0.5f;
+				var cy = size.Height * 0.5f;
 				g.FillEllipse(shadow, cx - 17, cy - 15, 34, 34);
 				g.FillEllipse(shadow, cx - 16, cy - 15, 32, 32);
 				g.FillEllipse(white, cx - 15, cy - 15, 30, 30);
