@@ -58,11 +58,11 @@ namespace PelraNia
                         Time = t;
                         state.CompleteWithOpenAnotherChannel();
                     };
-                    screen.OpenDrawRegionAction = (il) => state.CompleteWithOpenDrawRegion(il);
+                    screen.OpenDrawRegionAction = (saveRegion) => state.CompleteWithOpenDrawRegion(saveRegion);
                 });
         }
 
-        protected override void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> arg0)
+        protected override void DrawRegion(DrawRegionState state, Action<SNPostFactumResult> saveRegion)
         {
             MainPage = SNUtils.StoryboardShowReusablePage(
                 postFactumSettingsScreen,
@@ -72,7 +72,7 @@ namespace PelraNia
                     screen.BackAction = () => state.CompleteWithBack();
                     // The save callback comes from the state machine and is handed straight to the
                     // screen.
-                    screen.SaveRegionAction = arg0;
+                    screen.SaveRegionAction = saveRegion;
                 });
         }
 

@@ -116,16 +116,16 @@ namespace PelraNia
 
                 public class OpenDrawRegion : Result
                 {
-                    Action<SNPostFactumResult> result0;
+                    Action<SNPostFactumResult> saveRegion;
 
                     public OpenDrawRegion(Action<SNPostFactumResult> saveRegion)
                     {
-                        result0 = saveRegion;
+                        this.saveRegion = saveRegion;
                     }
 
                     public override void Match(Action back, Action openanotherchannel, Action<Action<SNPostFactumResult>> opendrawregion)
                     {
-                        opendrawregion(result0);
+                        opendrawregion(saveRegion);
                     }
                 }
 
