@@ -54,25 +54,25 @@ namespace PelraNia {
             // Centre limits: content smaller than the view stays centred; larger content may pan
             // only until an edge reaches the view edge. E.g. view 400 wide, content 1000 at scale
             // 1: centre x is kept in [-100, 500].
-            var shiftXmin = Size.Width / 2;
-            var shiftXmax = GGUtils.Min(
-                shiftXmin,
+            var viewCenterX = Size.Width / 2;
+            var minCenterX = GGUtils.Min(
+                viewCenterX,
                 Size.Width - contentSize.Width * currentScale / 2);
-            var shiftXmin2 = GGUtils.Max(
-                shiftXmin,
+            var maxCenterX = GGUtils.Max(
+                viewCenterX,
                 contentSize.Width * currentScale / 2);
 
-            var shiftYmin = Size.Height / 2;
-            var shiftYmax = GGUtils.Min(
-                shiftYmin,
+            var viewCenterY = Size.Height / 2;
+            var minCenterY = GGUtils.Min(
+                viewCenterY,
                 Size.Height - contentSize.Height * currentScale / 2);
-            var shiftYmin2 = GGUtils.Max(
-                shiftYmin,
+            var maxCenterY = GGUtils.Max(
+                viewCenterY,
                 contentSize.Height * currentScale / 2);
 
             currentShift = new PointF(
-                GGUtils.Clamp(currentShift.X, shiftXmax, shiftXmin2),
-                GGUtils.Clamp(currentShift.Y, shiftYmax, shiftYmin2)
+                GGUtils.Clamp(currentShift.X, minCenterX, maxCenterX),
+                GGUtils.Clamp(currentShift.Y, minCenterY, maxCenterY)
             );
             
             view.Size = contentSize.Multiply(currentScale);
