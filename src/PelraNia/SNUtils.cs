@@ -465,18 +465,18 @@ namespace PelraNia
 			paint.Color = Android.Graphics.Color.Red;
 			paint.SetStyle(Paint.Style.Stroke);
 			paint.StrokeWidth = 2;
-			var ww = bitmap.Width;
-			var hh = bitmap.Height;
+			var width = bitmap.Width;
+			var height = bitmap.Height;
 			RenderSvg(svg, (l, t, r, b, c, w) =>
 			{
 				paint.Color = c.GetAndroidColor();
 				paint.StrokeWidth = w;
-				canvas.DrawRect(l * ww, t * hh, r * ww, b * hh, paint);
+				canvas.DrawRect(l * width, t * height, r * width, b * height, paint);
 			}, (pp, c, w) =>
 			{
 				paint.Color = c.GetAndroidColor();
 				paint.StrokeWidth = w;
-				for (int i = 0, j = 1; j < pp.Length; i++, j++) canvas.DrawLine(pp[i].X * ww, pp[i].Y * hh, pp[j].X * ww, pp[j].Y * hh, paint);
+				for (int i = 0, j = 1; j < pp.Length; i++, j++) canvas.DrawLine(pp[i].X * width, pp[i].Y * height, pp[j].X * width, pp[j].Y * height, paint);
 			}, (pp, c, w) =>
 			{
 				paint.Color = c.GetAndroidColor();
@@ -486,7 +486,7 @@ namespace PelraNia
 				for (var i = 0; i < pp.Length; i++)
 				{
 					var j = (i + 1) % pp.Length;
-					canvas.DrawLine(pp[i].X * ww, pp[i].Y * hh, pp[j].X * ww, pp[j].Y * hh, paint);
+					canvas.DrawLine(pp[i].X * width, pp[i].Y * height, pp[j].X * width, pp[j].Y * height, paint);
 				}
 			});
 			var ms = new MemoryStream();
