@@ -276,12 +276,12 @@ namespace PelraNia
 			// A null result from the picker is treated as cancellation.
 			if (data == null) throw new TaskCanceledException();
 			var id = data.Data.LastPathSegment;
-			using var cc = GGDirector.Instance.Activity.ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "contact_id = ?", new []{id}, null);
+			using var cursor = GGDirector.Instance.Activity.ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "contact_id = ?", new []{id}, null);
 			var numbers = new List<string>();
-			for (var move = cc.MoveToFirst(); move; move = cc.MoveToNext())
+			for (var move = cursor.MoveToFirst(); move; move = cursor.MoveToNext())
 			{
 				// In phone rows, column data1 holds the number.
-				numbers.Add(cc.GetString(cc.GetColumnIndex("data1")));
+				numbers.Add(cursor.GetString(cursor.GetColumnIndex("data1")));
 			}
 			return numbers;
 		}
@@ -344,9 +344,9 @@ namespace PelraNia
 				if (url != null) cr.Delete(url, null, null);
 				if (source != null)
 				{
-					var ll = MediaStore.Images.Media.InsertImage(cr, source, title, "");
-					GGDebug.Trace(ll);
-					if (ll != null) return;
+					var insertedUrl = MediaStore.Images.Media.InsertImage(cr, source, title, "");
+					GGDebug.Trace(insertedUrl);
+					if (insertedUrl != null) return;
 				}
 				throw;
 			}
@@ -410,9 +410,9 @@ namespace PelraNia
 				var doc = DDXml.DecodeXml(svg);
 				var root = doc.ChildNodes.FirstOrDefault();
 				var viewBox = root.GetAttribute("viewBox");
-				var vv = viewBox.Split(' ').Select(int.Parse).ToArray();
-				float width = vv[2];
-				float height = vv[3];
+				var viewBoxValues = viewBox.Split(' ').Select(int.Parse).ToArray();
+				float width = viewBoxValues[2];
+				float height = viewBoxValues[3];
 				foreach (var it in root.ChildNodes)
 				{
 					if (it.Name == "rect")
