@@ -208,10 +208,9 @@ namespace PelraNia
                     }
                 }
                 catch (Exception ex) {
-                    var ex2 = ex;
                     marker.failed = true;
-                    GGDebug.LogException(ex2);
-                    var reqestexs = GGUtils.FindException<SNRequestException>(ex2);
+                    GGDebug.LogException(ex);
+                    var reqestexs = GGUtils.FindException<SNRequestException>(ex);
                     marker.canretry = null;
                     if(reqestexs != null) {
                         // Only a 410 status leaves a retry stamp. Any other failure clears
@@ -943,10 +942,9 @@ namespace PelraNia
 
         float GetX(DateTime time)
         {
-            var a = WindowStartTime;
             // This maps a time linearly onto the window. WindowStartTime gives 0, WindowEndTime
             // gives Size.Width, and times outside the window fall outside that range.
-            float x = (float)((time - a).TotalSeconds / timeInterval.TotalSeconds);
+            float x = (float)((time - WindowStartTime).TotalSeconds / timeInterval.TotalSeconds);
             return x * Size.Width;
         }
 
