@@ -757,7 +757,7 @@ namespace PelraNia
                 // The zoom factor is the old finger distance over the new one, so spreading the
                 // fingers shrinks the interval. Factors under 0.1 are ignored as spurious, and the
                 // interval stays between 2 minutes and 24 hours.
-                var percent = (float)Math.Abs(touches[0].PrevX - touches[1].PrevX) / (float)Math.Abs(touches[0].X - touches[1].X);
+                var percent = Math.Abs(touches[0].PrevX - touches[1].PrevX) / Math.Abs(touches[0].X - touches[1].X);
 
                 if (Math.Abs(percent) < 0.1 || !float.IsFinite(percent))
                     GGDebug.Trace("percent:" + percent);
