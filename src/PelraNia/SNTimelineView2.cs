@@ -215,7 +215,7 @@ namespace PelraNia
                     if(reqestexs != null) {
                         // Only a 410 status leaves a retry stamp. Any other failure clears
                         // canretry, so that marker is never fetched again.
-                        if ((int)reqestexs.StatusCode == 410)
+                        if (reqestexs.StatusCode == System.Net.HttpStatusCode.Gone)
                             marker.canretry = DateTime.Now.ToUniversalTime();
                     }
                 }
