@@ -433,14 +433,14 @@ namespace PelraNia
             // earlier pass returns markers and ends the loop.
             if( mid != now && source.LoadBetweenDates != null) {
                 foreach( var gap in markersRanges.GetGaps( mid, now) ) {
-                    var start1 = gap.Start;
-                    var end1 = GGUtils.Min(gap.End, gap.Start.AddMinutes(30));
-                    MarkerSource[] array = await source.LoadBetweenDates(start1, end1);
+                    var sliceStart = gap.Start;
+                    var sliceEnd = GGUtils.Min(gap.End, gap.Start.AddMinutes(30));
+                    MarkerSource[] array = await source.LoadBetweenDates(sliceStart, sliceEnd);
                     if (token.IsCancellationRequested)
                         return;
                     // The slice is recorded even when it is empty, so every pass shrinks the gaps
                     // and the loop cannot ask for the same slice again.
-                    markersRanges.Add(start1, end1);
+                    markersRanges.Add(sliceStart, sliceEnd);
                     if (array.Length != 0) {
                         foreach (var info in array) {
                             newMarkers.Add(CreateMarker(info, source));
@@ -453,14 +453,14 @@ namespace PelraNia
             }
             if (start != mid && source.LoadBetweenDates != null) {
                 foreach (var gap in markersRanges.GetGaps(start, mid).Reverse()) {
-                    var end1 = gap.End;
+                    var sliceEnd = gap.End;
                     // Working backward, each slice ends at the gap end and reaches at most 30
                     // minutes back, clamped to the gap start.
-                    var start1 = GGUtils.Max(gap.Start , end1.AddMinutes(-30));
-                    MarkerSource[] array = await source.LoadBetweenDates(start1, end1);
+                    var sliceStart = GGUtils.Max(gap.Start , sliceEnd.AddMinutes(-30));
+                    MarkerSource[] array = await source.LoadBetweenDates(sliceStart, sliceEnd);
                     if (token.IsCancellationRequested)
                         return;
-                    markersRanges.Add(start1, end1);
+                    markersRanges.Add(sliceStart, sliceEnd);
                     if (array.Length != 0) {
                         foreach (var info in array) {
                             newMarkers.Add(CreateMarker(info,source));
