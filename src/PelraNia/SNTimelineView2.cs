@@ -653,24 +653,24 @@ namespace PelraNia
             if (markers.Length == 0)
                 return;
             float maxright = Size.Width;
-            var startIndex1 = GGUtils.BinaryIndexOf(markers, it => it.X, 0f);
+            var firstVisibleIndex = GGUtils.BinaryIndexOf(markers, it => it.X, 0f);
             // Five extra markers before the first one with X >= 0 are included, so a bar that
             // starts off-screen but still reaches into view is drawn.
-            var startIndex2 = GGUtils.Max(0, startIndex1 - 5);
-            for (var i = startIndex2; i < markers.Length; i++) {
+            var drawFromIndex = GGUtils.Max(0, firstVisibleIndex - 5);
+            for (var i = drawFromIndex; i < markers.Length; i++) {
                 var m = markers[i];
-                float minleft = m.X - 1;
-                float maxright1 = m.X2+1;
+                float barLeft = m.X - 1;
+                float barRight = m.X2+1;
 
-                if (maxright1 < 0)
+                if (barRight < 0)
                     continue;
-                if (minleft > maxright)
+                if (barLeft > maxright)
                     break;
-                if (minleft < 0)
-                    minleft = 0;
-                if (maxright1 > maxright)
-                    maxright1 = maxright;
-                g.FillRectangle(m.Brush, minleft, 75, maxright1 - minleft, 12);
+                if (barLeft < 0)
+                    barLeft = 0;
+                if (barRight > maxright)
+                    barRight = maxright;
+                g.FillRectangle(m.Brush, barLeft, 75, barRight - barLeft, 12);
                 
             }
         }
