@@ -809,16 +809,16 @@ namespace PelraNia
 
 		void OnHideNearestCameras()
 		{
-			var topY1 = -44f;
-			var topY2 = 56f;
+			var camerasTop = -44f;
+			var hideButtonTop = 56f;
 			// The hide button is centred horizontally over the archive controls.
-			var leftX2 = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
+			var hideButtonLeft = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
 
 			GGUtils.AsyncVoid(async () =>
 				{
 					await Task.WhenAll(
-						GGAnimation.MoveTo(0.2f, new PointF(0, topY1)).Start(nearestCamerasView),
-						GGAnimation.MoveTo(0.2f, new PointF(leftX2, topY2)).Start(nearestCamerasHideButton)
+						GGAnimation.MoveTo(0.2f, new PointF(0, camerasTop)).Start(nearestCamerasView),
+						GGAnimation.MoveTo(0.2f, new PointF(hideButtonLeft, hideButtonTop)).Start(nearestCamerasHideButton)
 					);
 
 					activityNearestCamerasView.IsVisible = false;
@@ -831,9 +831,9 @@ namespace PelraNia
 
 		void OnShowNearestCameras()
 		{
-			var topY1 = 56f;
-			var topY2 = 156f;
-			var leftX2 = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
+			var camerasTop = 56f;
+			var hideButtonTop = 156f;
+			var hideButtonLeft = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
 			// This flag is shared by both tasks. If the load finishes before the slide-in
 			// animation ends, the animation task reads false and leaves the spinner hidden.
 			var shouldShowIndication = true;
@@ -849,8 +849,8 @@ namespace PelraNia
 					nearestCamerasShowButton.IsVisible = false;
 
 					await Task.WhenAll(
-						GGAnimation.MoveTo(0.2f, new PointF(0, topY1)).Start(nearestCamerasView),
-						GGAnimation.MoveTo(0.2f, new PointF(leftX2, topY2)).Start(nearestCamerasHideButton)
+						GGAnimation.MoveTo(0.2f, new PointF(0, camerasTop)).Start(nearestCamerasView),
+						GGAnimation.MoveTo(0.2f, new PointF(hideButtonLeft, hideButtonTop)).Start(nearestCamerasHideButton)
 					);
 
 					activityNearestCamerasView.IsVisible = shouldShowIndication;
