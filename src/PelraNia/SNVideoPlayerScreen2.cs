@@ -1057,13 +1057,13 @@ namespace PelraNia
 			try
 			{
 				var stream = channel.GetDefaultStream();
-				var s = await SNActionSheetView2.Show(this, channel.GetStreams(),
+				var selectedStream = await SNActionSheetView2.Show(this, channel.GetStreams(),
 					it => (it == stream) ? Constants.ic_radio_button_on_white_48dp : Constants.ic_radio_button_off_white_48dp,
 					it => it.Width + "x" + it.Height);
 
-				if (stream != s)
+				if (stream != selectedStream)
 				{
-					stream = channel.SetDefaultStream(s);
+					stream = channel.SetDefaultStream(selectedStream);
 					// Playback is restarted at the current timeline position so it reconnects
 					// using the newly chosen stream. The timeline source is rebuilt to use that
 					// stream's snapshots and depth.
@@ -1073,7 +1073,7 @@ namespace PelraNia
 				else
 				{
 					// when selecting the same stream - set it as default
-					channel.SetDefaultStream(s);
+					channel.SetDefaultStream(selectedStream);
 				}
 			}
 			catch (Exception ex)
