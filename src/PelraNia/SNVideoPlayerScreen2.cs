@@ -146,7 +146,7 @@ namespace PelraNia
 							(timeTextView = new GGTextView("", width / 2 - 32, 44) {
 								Position = new PointF(8, 0),
 								AutoresizingMask = Autoresizing.RightBottom,
-								TextAlign = -1,
+								TextAlign = GGView.ViewAlign.LEFT,
 								TextSize = 13,
 								TextColor = Color.White
 							}),

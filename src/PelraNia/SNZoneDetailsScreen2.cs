@@ -251,8 +251,8 @@ namespace PelraNia
 					Position = new PointF(8,0),
 					AutoresizingMask = Autoresizing.WidthBottom,
 					TailTruncation = true,
-					TextAlign = -1,
-					TextLineAlign = 0
+					TextAlign = GGView.ViewAlign.LEFT,
+					TextLineAlign = GGTextView.LINE_CENTER
 				},
 				moreEventsButton = new GGButtonView(Localization.T("Events"), a, titleHeight, OnMoreEvents) {
 					Position = new PointF(400-a, 0),
