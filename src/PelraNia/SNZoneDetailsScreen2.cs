@@ -34,10 +34,10 @@ namespace PelraNia
 
 		readonly CompositeDisposable subscribtions = new CompositeDisposable();
 
-		public SNZoneDetailsScreen2(ISNZone zone_)
+		public SNZoneDetailsScreen2(ISNZone zone)
 		{
 			GGDebug.Trace();
-			Zone = zone_;
+			Zone = zone;
 			var width = Size.Width; var height = Size.Height;
 			SubViews.AddRange(new GGView[] {
 				channelsView = new GGRecyclerView(GGOrientation.Vertical, CreateView, UpdateView) {
@@ -243,19 +243,19 @@ namespace PelraNia
 			BackgroundColor = Color.White;
 			CornerRadius = 4;
 			// The Events button is sized to its localized text plus 10; the title takes the rest
-			// of the 400 width, less the 8 left inset and 4 spare. For a 60-wide label: a = 70,
-			// title width 392 - 70 - 4 = 318.
-			float a = GGTextView.MeasureStringWidth(Localization.T("Events"), 20) + 10;
+			// of the 400 width, less the 8 left inset and 4 spare. For a 60-wide label: button
+			// width 70, title width 392 - 70 - 4 = 318.
+			float eventsButtonWidth = GGTextView.MeasureStringWidth(Localization.T("Events"), 20) + 10;
 			SubViews.AddRange(new GGView[] {
-				channelName = new GGTextView("", 392-a-4, titleHeight) {
+				channelName = new GGTextView("", 392-eventsButtonWidth-4, titleHeight) {
 					Position = new PointF(8,0),
 					AutoresizingMask = Autoresizing.WidthBottom,
 					TailTruncation = true,
 					TextAlign = GGView.ViewAlign.LEFT,
 					TextLineAlign = GGTextView.LINE_CENTER
 				},
-				moreEventsButton = new GGButtonView(Localization.T("Events"), a, titleHeight, OnMoreEvents) {
-					Position = new PointF(400-a, 0),
+				moreEventsButton = new GGButtonView(Localization.T("Events"), eventsButtonWidth, titleHeight, OnMoreEvents) {
+					Position = new PointF(400-eventsButtonWidth, 0),
 					AutoresizingMask = Autoresizing.LeftBottom,
 					TextAlign = GGTextView.ALIGN_CENTER,
 					TextLineAlign = GGTextView.LINE_CENTER,
