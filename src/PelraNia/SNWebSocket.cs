@@ -92,9 +92,9 @@ namespace PelraNia
 							ipHostInfo = new IPHostEntry {AddressList = Dns.GetHostAddresses(uri.Host)};
 						}
 						var ipAddress = ipHostInfo.AddressList.First();
-						var localEndPoint = new IPEndPoint(ipAddress, uri.Port);
+						var remoteEndPoint = new IPEndPoint(ipAddress, uri.Port);
 						var tcpClient = new TcpClient();
-						tcpClient.Connect(localEndPoint);
+						tcpClient.Connect(remoteEndPoint);
 
 						Stream stream;
 						if (uri.Scheme == "wss")
@@ -216,8 +216,8 @@ namespace PelraNia
 			}
 
 			var lines = response.Split("\n\r".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-			var fl = lines.FirstOrDefault()?.Split(' ');
-			if (fl?.FirstOrDefault() != "HTTP/1.1" || fl?.Skip(1).FirstOrDefault() != "101")
+			var statusLineParts = lines.FirstOrDefault()?.Split(' ');
+			if (statusLineParts?.FirstOrDefault() != "HTTP/1.1" || statusLineParts?.Skip(1).FirstOrDefault() != "101")
 			{
 				throw new Exception("'HTTP/1.1 101 Switching Protocols' expected", new Exception(response));
 			}
