@@ -112,7 +112,7 @@ namespace PelraNia
 						var upgradeRequest = BuildUpgradeRequest(uri, 
 							this.server != null 
 							? this.server.AccessToken
-							: (string)null);
+							: null);
 						stream.Write(upgradeRequest, 0, upgradeRequest.Length);
 						SkipHttpResponse(token, stream);
 						ReadMessages(token, stream, subject, ref bytes);
