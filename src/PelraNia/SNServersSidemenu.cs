@@ -99,10 +99,10 @@ namespace PelraNia
 				// loads.
 				serversList.ItemsSource = null;
 
-				var ss = (await SNServerCollection.GetAll()).ToList();
-				serversList.ItemsSource = ss;
+				var servers = (await SNServerCollection.GetAll()).ToList();
+				serversList.ItemsSource = servers;
 
-				var current = ss.FirstOrDefault(it => it.ServerId == SNServerScreen.LastServerId);
+				var current = servers.FirstOrDefault(it => it.ServerId == SNServerScreen.LastServerId);
 
 				// Sign-out appears only when the last opened server is still in the collection,
 				// and names its host.
