@@ -114,9 +114,9 @@ namespace PelraNia
             }
         }
 
-        public static void SendTextEmail(ISNEvent event1)
+        public static void SendTextEmail(ISNEvent @event)
         {
-            SendTextEmail(event1.Channel, event1.StartTime, event1.TryGetSnapshot());
+            SendTextEmail(@event.Channel, @event.StartTime, @event.TryGetSnapshot());
         }
         public static void SendTextEmail(ISNChannel channel, DateTime time, byte[] attach)
         {
