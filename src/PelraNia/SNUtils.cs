@@ -245,9 +245,9 @@ namespace PelraNia
 						NegativeButton = "OK"
 					}.GetResult();
 				}
-				catch (Exception exception2)
+				catch (Exception alertException)
 				{
-					GGDebug.LogException(exception2);
+					GGDebug.LogException(alertException);
 				}
 			}
 		}
