@@ -208,15 +208,14 @@ namespace PelraNia
                     }
                 }
                 catch (Exception ex) {
-                    var ex2 = ex;
                     marker.failed = true;
-                    GGDebug.LogException(ex2);
-                    var reqestexs = GGUtils.FindException<SNRequestException>(ex2);
+                    GGDebug.LogException(ex);
+                    var reqestexs = GGUtils.FindException<SNRequestException>(ex);
                     marker.canretry = null;
                     if(reqestexs != null) {
                         // Only a 410 status leaves a retry stamp. Any other failure clears
                         // canretry, so that marker is never fetched again.
-                        if ((int)reqestexs.StatusCode == 410)
+                        if (reqestexs.StatusCode == System.Net.HttpStatusCode.Gone)
                             marker.canretry = DateTime.Now.ToUniversalTime();
                     }
                 }
@@ -434,14 +433,14 @@ namespace PelraNia
             // earlier pass returns markers and ends the loop.
             if( mid != now && source.LoadBetweenDates != null) {
                 foreach( var gap in markersRanges.GetGaps( mid, now) ) {
-                    var start1 = gap.Start;
-                    var end1 = GGUtils.Min(gap.End, gap.Start.AddMinutes(30));
-                    MarkerSource[] array = await source.LoadBetweenDates(start1, end1);
+                    var sliceStart = gap.Start;
+                    var sliceEnd = GGUtils.Min(gap.End, gap.Start.AddMinutes(30));
+                    MarkerSource[] array = await source.LoadBetweenDates(sliceStart, sliceEnd);
                     if (token.IsCancellationRequested)
                         return;
                     // The slice is recorded even when it is empty, so every pass shrinks the gaps
                     // and the loop cannot ask for the same slice again.
-                    markersRanges.Add(start1, end1);
+                    markersRanges.Add(sliceStart, sliceEnd);
                     if (array.Length != 0) {
                         foreach (var info in array) {
                             newMarkers.Add(CreateMarker(info, source));
@@ -454,14 +453,14 @@ namespace PelraNia
             }
             if (start != mid && source.LoadBetweenDates != null) {
                 foreach (var gap in markersRanges.GetGaps(start, mid).Reverse()) {
-                    var end1 = gap.End;
+                    var sliceEnd = gap.End;
                     // Working backward, each slice ends at the gap end and reaches at most 30
                     // minutes back, clamped to the gap start.
-                    var start1 = GGUtils.Max(gap.Start , end1.AddMinutes(-30));
-                    MarkerSource[] array = await source.LoadBetweenDates(start1, end1);
+                    var sliceStart = GGUtils.Max(gap.Start , sliceEnd.AddMinutes(-30));
+                    MarkerSource[] array = await source.LoadBetweenDates(sliceStart, sliceEnd);
                     if (token.IsCancellationRequested)
                         return;
-                    markersRanges.Add(start1, end1);
+                    markersRanges.Add(sliceStart, sliceEnd);
                     if (array.Length != 0) {
                         foreach (var info in array) {
                             newMarkers.Add(CreateMarker(info,source));
@@ -654,24 +653,24 @@ namespace PelraNia
             if (markers.Length == 0)
                 return;
             float maxright = Size.Width;
-            var startIndex1 = GGUtils.BinaryIndexOf(markers, it => it.X, 0f);
+            var firstVisibleIndex = GGUtils.BinaryIndexOf(markers, it => it.X, 0f);
             // Five extra markers before the first one with X >= 0 are included, so a bar that
             // starts off-screen but still reaches into view is drawn.
-            var startIndex2 = GGUtils.Max(0, startIndex1 - 5);
-            for (var i = startIndex2; i < markers.Length; i++) {
+            var drawFromIndex = GGUtils.Max(0, firstVisibleIndex - 5);
+            for (var i = drawFromIndex; i < markers.Length; i++) {
                 var m = markers[i];
-                float minleft = m.X - 1;
-                float maxright1 = m.X2+1;
+                float barLeft = m.X - 1;
+                float barRight = m.X2+1;
 
-                if (maxright1 < 0)
+                if (barRight < 0)
                     continue;
-                if (minleft > maxright)
+                if (barLeft > maxright)
                     break;
-                if (minleft < 0)
-                    minleft = 0;
-                if (maxright1 > maxright)
-                    maxright1 = maxright;
-                g.FillRectangle(m.Brush, minleft, 75, maxright1 - minleft, 12);
+                if (barLeft < 0)
+                    barLeft = 0;
+                if (barRight > maxright)
+                    barRight = maxright;
+                g.FillRectangle(m.Brush, barLeft, 75, barRight - barLeft, 12);
                 
             }
         }
@@ -758,7 +757,7 @@ namespace PelraNia
                 // The zoom factor is the old finger distance over the new one, so spreading the
                 // fingers shrinks the interval. Factors under 0.1 are ignored as spurious, and the
                 // interval stays between 2 minutes and 24 hours.
-                var percent = (float)Math.Abs(touches[0].PrevX - touches[1].PrevX) / (float)Math.Abs(touches[0].X - touches[1].X);
+                var percent = Math.Abs(touches[0].PrevX - touches[1].PrevX) / Math.Abs(touches[0].X - touches[1].X);
 
                 if (Math.Abs(percent) < 0.1 || !float.IsFinite(percent))
                     GGDebug.Trace("percent:" + percent);
@@ -943,10 +942,9 @@ namespace PelraNia
 
         float GetX(DateTime time)
         {
-            var a = WindowStartTime;
             // This maps a time linearly onto the window. WindowStartTime gives 0, WindowEndTime
             // gives Size.Width, and times outside the window fall outside that range.
-            float x = (float)((time - a).TotalSeconds / timeInterval.TotalSeconds);
+            float x = (float)((time - WindowStartTime).TotalSeconds / timeInterval.TotalSeconds);
             return x * Size.Width;
         }
 

@@ -245,9 +245,9 @@ namespace PelraNia
 						NegativeButton = "OK"
 					}.GetResult();
 				}
-				catch (Exception exception2)
+				catch (Exception alertException)
 				{
-					GGDebug.LogException(exception2);
+					GGDebug.LogException(alertException);
 				}
 			}
 		}
@@ -276,12 +276,12 @@ namespace PelraNia
 			// A null result from the picker is treated as cancellation.
 			if (data == null) throw new TaskCanceledException();
 			var id = data.Data.LastPathSegment;
-			using var cc = GGDirector.Instance.Activity.ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "contact_id = ?", new []{id}, null);
+			using var cursor = GGDirector.Instance.Activity.ContentResolver.Query(ContactsContract.CommonDataKinds.Phone.ContentUri, null, "contact_id = ?", new []{id}, null);
 			var numbers = new List<string>();
-			for (var move = cc.MoveToFirst(); move; move = cc.MoveToNext())
+			for (var move = cursor.MoveToFirst(); move; move = cursor.MoveToNext())
 			{
 				// In phone rows, column data1 holds the number.
-				numbers.Add(cc.GetString(cc.GetColumnIndex("data1")));
+				numbers.Add(cursor.GetString(cursor.GetColumnIndex("data1")));
 			}
 			return numbers;
 		}
@@ -344,9 +344,9 @@ namespace PelraNia
 				if (url != null) cr.Delete(url, null, null);
 				if (source != null)
 				{
-					var ll = MediaStore.Images.Media.InsertImage(cr, source, title, "");
-					GGDebug.Trace(ll);
-					if (ll != null) return;
+					var insertedUrl = MediaStore.Images.Media.InsertImage(cr, source, title, "");
+					GGDebug.Trace(insertedUrl);
+					if (insertedUrl != null) return;
 				}
 				throw;
 			}
@@ -410,9 +410,9 @@ namespace PelraNia
 				var doc = DDXml.DecodeXml(svg);
 				var root = doc.ChildNodes.FirstOrDefault();
 				var viewBox = root.GetAttribute("viewBox");
-				var vv = viewBox.Split(' ').Select(int.Parse).ToArray();
-				float width = vv[2];
-				float height = vv[3];
+				var viewBoxValues = viewBox.Split(' ').Select(int.Parse).ToArray();
+				float width = viewBoxValues[2];
+				float height = viewBoxValues[3];
 				foreach (var it in root.ChildNodes)
 				{
 					if (it.Name == "rect")
@@ -465,18 +465,18 @@ namespace PelraNia
 			paint.Color = Android.Graphics.Color.Red;
 			paint.SetStyle(Paint.Style.Stroke);
 			paint.StrokeWidth = 2;
-			var ww = bitmap.Width;
-			var hh = bitmap.Height;
+			var width = bitmap.Width;
+			var height = bitmap.Height;
 			RenderSvg(svg, (l, t, r, b, c, w) =>
 			{
 				paint.Color = c.GetAndroidColor();
 				paint.StrokeWidth = w;
-				canvas.DrawRect(l * ww, t * hh, r * ww, b * hh, paint);
+				canvas.DrawRect(l * width, t * height, r * width, b * height, paint);
 			}, (pp, c, w) =>
 			{
 				paint.Color = c.GetAndroidColor();
 				paint.StrokeWidth = w;
-				for (int i = 0, j = 1; j < pp.Length; i++, j++) canvas.DrawLine(pp[i].X * ww, pp[i].Y * hh, pp[j].X * ww, pp[j].Y * hh, paint);
+				for (int i = 0, j = 1; j < pp.Length; i++, j++) canvas.DrawLine(pp[i].X * width, pp[i].Y * height, pp[j].X * width, pp[j].Y * height, paint);
 			}, (pp, c, w) =>
 			{
 				paint.Color = c.GetAndroidColor();
@@ -486,7 +486,7 @@ namespace PelraNia
 				for (var i = 0; i < pp.Length; i++)
 				{
 					var j = (i + 1) % pp.Length;
-					canvas.DrawLine(pp[i].X * ww, pp[i].Y * hh, pp[j].X * ww, pp[j].Y * hh, paint);
+					canvas.DrawLine(pp[i].X * width, pp[i].Y * height, pp[j].X * width, pp[j].Y * height, paint);
 				}
 			});
 			var ms = new MemoryStream();

@@ -146,7 +146,7 @@ namespace PelraNia
 							(timeTextView = new GGTextView("", width / 2 - 32, 44) {
 								Position = new PointF(8, 0),
 								AutoresizingMask = Autoresizing.RightBottom,
-								TextAlign = -1,
+								TextAlign = GGView.ViewAlign.LEFT,
 								TextSize = 13,
 								TextColor = Color.White
 							}),
@@ -809,16 +809,16 @@ namespace PelraNia
 
 		void OnHideNearestCameras()
 		{
-			var topY1 = -44f;
-			var topY2 = 56f;
+			var camerasTop = -44f;
+			var hideButtonTop = 56f;
 			// The hide button is centred horizontally over the archive controls.
-			var leftX2 = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
+			var hideButtonLeft = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
 
 			GGUtils.AsyncVoid(async () =>
 				{
 					await Task.WhenAll(
-						GGAnimation.MoveTo(0.2f, new PointF(0, topY1)).Start(nearestCamerasView),
-						GGAnimation.MoveTo(0.2f, new PointF(leftX2, topY2)).Start(nearestCamerasHideButton)
+						GGAnimation.MoveTo(0.2f, new PointF(0, camerasTop)).Start(nearestCamerasView),
+						GGAnimation.MoveTo(0.2f, new PointF(hideButtonLeft, hideButtonTop)).Start(nearestCamerasHideButton)
 					);
 
 					activityNearestCamerasView.IsVisible = false;
@@ -831,9 +831,9 @@ namespace PelraNia
 
 		void OnShowNearestCameras()
 		{
-			var topY1 = 56f;
-			var topY2 = 156f;
-			var leftX2 = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
+			var camerasTop = 56f;
+			var hideButtonTop = 156f;
+			var hideButtonLeft = archiveControls.Size.Width / 2 - nearestCamerasHideButton.Size.Width / 2;
 			// This flag is shared by both tasks. If the load finishes before the slide-in
 			// animation ends, the animation task reads false and leaves the spinner hidden.
 			var shouldShowIndication = true;
@@ -849,8 +849,8 @@ namespace PelraNia
 					nearestCamerasShowButton.IsVisible = false;
 
 					await Task.WhenAll(
-						GGAnimation.MoveTo(0.2f, new PointF(0, topY1)).Start(nearestCamerasView),
-						GGAnimation.MoveTo(0.2f, new PointF(leftX2, topY2)).Start(nearestCamerasHideButton)
+						GGAnimation.MoveTo(0.2f, new PointF(0, camerasTop)).Start(nearestCamerasView),
+						GGAnimation.MoveTo(0.2f, new PointF(hideButtonLeft, hideButtonTop)).Start(nearestCamerasHideButton)
 					);
 
 					activityNearestCamerasView.IsVisible = shouldShowIndication;
@@ -1057,13 +1057,13 @@ namespace PelraNia
 			try
 			{
 				var stream = channel.GetDefaultStream();
-				var s = await SNActionSheetView2.Show(this, channel.GetStreams(),
+				var selectedStream = await SNActionSheetView2.Show(this, channel.GetStreams(),
 					it => (it == stream) ? Constants.ic_radio_button_on_white_48dp : Constants.ic_radio_button_off_white_48dp,
 					it => it.Width + "x" + it.Height);
 
-				if (stream != s)
+				if (stream != selectedStream)
 				{
-					stream = channel.SetDefaultStream(s);
+					stream = channel.SetDefaultStream(selectedStream);
 					// Playback is restarted at the current timeline position so it reconnects
 					// using the newly chosen stream. The timeline source is rebuilt to use that
 					// stream's snapshots and depth.
@@ -1073,7 +1073,7 @@ namespace PelraNia
 				else
 				{
 					// when selecting the same stream - set it as default
-					channel.SetDefaultStream(s);
+					channel.SetDefaultStream(selectedStream);
 				}
 			}
 			catch (Exception ex)
