@@ -43,7 +43,7 @@ namespace PelraNia
 									SubViews =
 									{
 										(_errorView = new GGTextView("", rowWidth, 1) {
-											TextAlign = -1, // center
+											TextAlign = TORVITRO.TextAlign.Left,
 											TextColor = Color.Red,
 											Visible = false
 										}),

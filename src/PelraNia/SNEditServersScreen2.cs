@@ -140,7 +140,7 @@ namespace PelraNia
 
 		void OnAppVersionTap()
 		{
-			// The first seven taps each add a space to the hidden text; from the eighth tap on, a
+			// The first eight taps each add a space to the hidden text; from the ninth tap on, a
 			// test notification is posted and the debug panel shows push token, device details and
 			// server ids.
 			if ((debugInfo.Text ?? "").Length < 8)

@@ -43,7 +43,7 @@ namespace PelraNia
 									TextColor = Constants.primary_color,
 								},
 								new GGTextView(Localization.T("Default number:") + " " + GetNumber(null), rowWidth, 48) {
-									TextAlign = -1, // center
+									TextAlign = TORVITRO.TextAlign.Left,
 									TextColor = Color.Gray,
 									TextSize = 15,
 									Visible = (zone != null && GetNumber(null) != null)

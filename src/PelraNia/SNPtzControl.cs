@@ -127,7 +127,7 @@ namespace PelraNia
             // fits the view.
             var scx = this.Size.Width / videoWidth;
             var scy = this.Size.Height / videoHeight;
-            var sc = Math.Min(scy, scx);
+            var sc = Math.Min(scx, scy);
             var w = videoWidth * sc;
             var h = videoHeight * sc;
 
@@ -145,7 +145,7 @@ namespace PelraNia
             var cy = this.Size.Height / 2;
             var scx = this.Size.Width / videoWidth;
             var scy = this.Size.Height / videoHeight;
-            var sc = Math.Min(scy, scx);
+            var sc = Math.Min(scx, scy);
             var w = videoWidth * sc;
             var h = videoHeight * sc;
             var x0 = cx - (w / 2);

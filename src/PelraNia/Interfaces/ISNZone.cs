@@ -78,7 +78,7 @@ namespace PelraNia.Interfaces
         /// Initializes the observing of the overall state of the zone, that is, the state of all its cameras and the activist detector
         /// </summary>
         /// <param name="token">token to cancel the operation</param>
-        /// <remarks>All ISNCamera instances created after this call will observe their own states as well because of this call</remarks>
+        /// <remarks>All ISNChannel instances created after this call will observe their own states as well because of this call</remarks>
         void StartCamerasState(CancellationToken token);
 		/// <summary>
 		/// Returns a channel title name in the language settings

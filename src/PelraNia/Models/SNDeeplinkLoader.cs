@@ -24,31 +24,31 @@ namespace PelraNia.Models
 
             GGDebug.Trace("server:" + server + "; zone:" + zone + "; channel:" + channel + "; time:" + time);
 
-            var sn = await SNServerCollection.GetAll();
-            var ss = sn.Where(it => it.ServerHost == server).ToList();
+            var allServers = await SNServerCollection.GetAll();
+            var servers = allServers.Where(it => it.ServerHost == server).ToList();
 
-            await GGUtils.WhenAll(ss.Select(it => it.Update(true, false, false, false)));
-            await GGUtils.WhenAll(ss.Select(it => it.Organizations.UpdateAsync()));
+            await GGUtils.WhenAll(servers.Select(it => it.Update(true, false, false, false)));
+            await GGUtils.WhenAll(servers.Select(it => it.Organizations.UpdateAsync()));
 
             await Task.Delay(50);
 
-            var oo = ss.SelectMany(it => it.Organizations).ToList();
+            var organizations = servers.SelectMany(it => it.Organizations).ToList();
 
-            await GGUtils.WhenAll(oo.Select(it => it.Zones.UpdateAsync()));
+            await GGUtils.WhenAll(organizations.Select(it => it.Zones.UpdateAsync()));
 
-            var zz = oo.SelectMany(it => it.Zones).Where(it => it.Id == zone).ToList();
+            var zones = organizations.SelectMany(it => it.Zones).Where(it => it.Id == zone).ToList();
 
-            await GGUtils.WhenAll(zz.Select(it => it.Channels.UpdateAsync()));
+            await GGUtils.WhenAll(zones.Select(it => it.Channels.UpdateAsync()));
 
-            var cc = zz.SelectMany(it => it.Channels).FirstOrDefault(it => it.Id == channel);
-            if (cc != null)
+            var foundChannel = zones.SelectMany(it => it.Channels).FirstOrDefault(it => it.Id == channel);
+            if (foundChannel != null)
             {
-                GGDebug.Trace(GGUtils.F("s:{0},o:{1},z:{2},c:{3}", sn.Count, oo.Count, zz.Count, cc));
+                GGDebug.Trace(GGUtils.F("s:{0},o:{1},z:{2},c:{3}", allServers.Count, organizations.Count, zones.Count, foundChannel));
                 await Task.Delay(50);
-                return new Tuple<ISNChannel, DateTime>(cc, time);
+                return new Tuple<ISNChannel, DateTime>(foundChannel, time);
             }
 
-            GGDebug.Trace(GGUtils.F("s:{0},o:{1},z:{2},c:{3}", sn.Count, oo.Count, zz.Count, cc));
+            GGDebug.Trace(GGUtils.F("s:{0},o:{1},z:{2},c:{3}", allServers.Count, organizations.Count, zones.Count, foundChannel));
 
             var title = Localization.T("Access is limited");
             await new GGAlert { Title = title, NegativeButton = "OK" }.GetResult();
