@@ -23,7 +23,7 @@ namespace PelraNia
 					Position = new System.Drawing.PointF(0, 0),
 					AutoresizingMask = Autoresizing.WidthBottom,
 					TextAlign = GGTextAlign.Leading,
-					TextLineAlign = GGTextAlign.Leading,
+					TextLineAlign = GGView.ViewAlign.BOTTOM,
 					TextSize = 14,
 					TextColor = System.Drawing.Color.DarkGray,
 				},

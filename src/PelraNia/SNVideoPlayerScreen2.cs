@@ -173,14 +173,14 @@ namespace PelraNia
 							(errorView = new GGTextView(Localization.T("Error of playing video"), width, 100) {
 								Center = new PointF(width / 2, height / 2),
 								AutoresizingMask = Autoresizing.Width | Autoresizing.TopBottom,
-								TextLineAlign = 1,
+								TextLineAlign = TORVITRO.TextLineAlign.Top,
 								TextSize = 18,
 								TextColor = Constants.error_text_color,
 								SubViews = {
 									(errorMessageView = new GGTextView("", width, 70) {
 										Position = new PointF(0, 30),
 										AutoresizingMask = Autoresizing.WidthHeight,
-										TextLineAlign = 1,
+										TextLineAlign = TORVITRO.TextLineAlign.Top,
 										TextSize = 14,
 										TextColor = Color.White
 									})
